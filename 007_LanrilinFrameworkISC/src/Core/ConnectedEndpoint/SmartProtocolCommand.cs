@@ -1,0 +1,7 @@
+namespace Lanrilin.Framework.ISC.Core.ConnectedEndpoint
+{
+    public enum SmartProtocolCommand : byte
+    {
+        None = 0
+    };
+}

@@ -1,0 +1,10 @@
+using System.Text;
+
+namespace Lanrilin.Magma.Common.SocketLib
+{
+    public interface IPacketBuilder
+    {
+        string BuildPacket(StringBuilder stringBuilder);
+        string GetKeepAliveString();
+    }
+}

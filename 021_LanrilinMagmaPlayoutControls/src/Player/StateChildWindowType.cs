@@ -1,0 +1,7 @@
+namespace Lanrilin.Magma.Playout.Controls.Player
+{
+    /// <summary>
+    /// Defines GUI State
+    /// </summary>
+    public enum StateChildWindowType { Closed, Open }
+}
