@@ -601,6 +601,8 @@ namespace Lanrilin.Framework.Logging
             {
                 lock (syncObj)
                 {
+                    // A worker started again after Stop must wait between flushes once more.
+                    outOfBusiness.Reset();
                     var thread = new Thread(new ThreadStart(this.Loop));
                     thread.Name = string.Format("{0}_{1}", name, thread.ManagedThreadId);
                     thread.Start();

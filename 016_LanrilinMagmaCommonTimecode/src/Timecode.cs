@@ -199,7 +199,7 @@ namespace Lanrilin.Magma.Common.Timecode
         public static long ConvertFromTicksToFrame(long ticks, int frameRate, bool hasDropFrames)
         {
             var timespan = new TimeSpan(ticks);
-            var framefraction = (int) Math.Round((double) timespan.Ticks * frameRate / 13d, 0);
+            var framefraction = (int) Math.Round((double) (timespan.Ticks % TimeSpan.TicksPerSecond) * frameRate / TimeSpan.TicksPerSecond, 0);
 
             return GetFrameFromTimeWithFrameFraction(timespan, framefraction, frameRate, hasDropFrames);
         }

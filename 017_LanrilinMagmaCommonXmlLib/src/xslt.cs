@@ -16,7 +16,7 @@ namespace Lanrilin.Magma.Common.XmlLib
     /// <summary>
     /// Works in one of two modes, chosen by constructor. The parameterless one keeps compiled
     /// stylesheets in a dictionary by lowercased name, and they never expire. The MemoryCache one
-    /// keys entries by file path and drops an entry when its file changes.
+    /// keys entries by lowercased name too, and drops an entry when its file changes.
     /// </summary>
     public class Xslt
     {
@@ -78,14 +78,16 @@ namespace Lanrilin.Magma.Common.XmlLib
 
             else if (memCache != null)
             {
+                // Entries are stored under the lowercased name (see AddInCache). TryGetXsltInCache
+                // passes the name as the second argument when it has no name to give.
+                if (!string.IsNullOrEmpty(xsltName))
+                {
+                    return memCache.Contains(xsltName);
+                }
+
                 if (!string.IsNullOrEmpty(xsltUri))
                 {
                     return memCache.Contains(xsltUri);
-                }
-
-                if (string.IsNullOrEmpty(xsltName))
-                {
-                    return memCache.Contains(xsltName);
                 }
             }
 
@@ -126,7 +128,7 @@ namespace Lanrilin.Magma.Common.XmlLib
                     // and compiles the file again.
                     policy.ChangeMonitors.Add(new HostFileChangeMonitor(filePath));
 
-                    memCache.Set(xsltUri, transform, policy);
+                    memCache.Set(xsltName, transform, policy);
                 }
             }
         }
