@@ -1,17 +1,13 @@
 using System.Collections.Generic;
 using System.Runtime.Serialization;
 using Lanrilin.TELTARIA.DTO.Config;
-using Lanrilin.TELTARIA.DTO.Contest;
 using Lanrilin.TELTARIA.DTO.Directory;
 using Lanrilin.TELTARIA.DTO.GeoData;
 using Lanrilin.TELTARIA.DTO.Match;
 using Lanrilin.TELTARIA.DTO.Match.Mark;
-using Lanrilin.TELTARIA.DTO.Match.TimingIntegration.v2;
-using Lanrilin.TELTARIA.DTO.Match.WatchFolder;
 using Lanrilin.TELTARIA.DTO.People;
 using Lanrilin.TELTARIA.DTO.Standing;
 using Lanrilin.TELTARIA.DTO.Statistic;
-using Lanrilin.TELTARIA.DTO.Sport;
 using PhaseType = Lanrilin.TELTARIA.DTO.Config.PhaseTypeDTO;
 
 namespace Lanrilin.TELTARIA.DTO.Calendar
