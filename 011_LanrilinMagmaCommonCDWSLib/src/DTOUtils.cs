@@ -1,4 +1,3 @@
-using Lanrilin.TELTARIA.v1_1.DTO;
 using System.Xml.Linq;
 using System.Runtime.Serialization;
 

@@ -9,7 +9,6 @@ using System.Security.Cryptography;
 
 using Lanrilin.TELTARIA.DTO.Match;
 using Lanrilin.TELTARIA.DTO.Match.Enum;
-using Lanrilin.TELTARIA.DTO.Entities;
 using System.Collections;
 using System.Collections.Generic;
 
@@ -86,25 +85,25 @@ namespace Lanrilin.Magma.Common.CDWSLib
             string[] arrArgs = args.Split(',');            
             // An own goal needs the Goal tag, "Performed" in args and any PlayerOrigin attribute
             // bit; "Counted" is not required.
-            if ((typeBW & MarkTag.Goal) == MarkTag.Goal && arrArgs.Contains("Performed") && (attrBW & MarkAttribute.PlayerOrigin) != 0)
+            if ((typeBW & MarkTag.MatchWhistles_Goal) == MarkTag.MatchWhistles_Goal && arrArgs.Contains("Performed") && (attrBW & MarkAttribute.MatchWhistles_Owngoal) != 0)
                 typeText = "owngoal";
-            else if ((typeBW & MarkTag.Penalty) == MarkTag.Penalty && arrArgs.Contains("Performed") && (typeBW & MarkTag.Goal) != MarkTag.Goal)
+            else if ((typeBW & MarkTag.MatchWhistles_Penalty) == MarkTag.MatchWhistles_Penalty && arrArgs.Contains("Performed") && (typeBW & MarkTag.MatchWhistles_Goal) != MarkTag.MatchWhistles_Goal)
                 typeText = "penaltyFail";
-            else if ((typeBW & MarkTag.Penalty) == MarkTag.Penalty && arrArgs.Contains("Performed") && arrArgs.Contains("Counted"))
+            else if ((typeBW & MarkTag.MatchWhistles_Penalty) == MarkTag.MatchWhistles_Penalty && arrArgs.Contains("Performed") && arrArgs.Contains("Counted"))
                 typeText = "penalty";
-            else if ((typeBW & MarkTag.Goal) == MarkTag.Goal && arrArgs.Contains("Performed") && arrArgs.Contains("Counted"))
+            else if ((typeBW & MarkTag.MatchWhistles_Goal) == MarkTag.MatchWhistles_Goal && arrArgs.Contains("Performed") && arrArgs.Contains("Counted"))
                 typeText = "goal";
-            else if ((typeBW & MarkTag.Goal) == MarkTag.Goal && attribute != "8" && arrArgs.Contains("Performed") && arrArgs.Contains("Counted") && (typeBW & MarkTag.Penalty) != MarkTag.Penalty)
+            else if ((typeBW & MarkTag.MatchWhistles_Goal) == MarkTag.MatchWhistles_Goal && attribute != "8" && arrArgs.Contains("Performed") && arrArgs.Contains("Counted") && (typeBW & MarkTag.MatchWhistles_Penalty) != MarkTag.MatchWhistles_Penalty)
                 typeText = "goal";
-            else if ((typeBW & MarkTag.Substitution) == MarkTag.Substitution && arrArgs.Contains("Substituted"))
+            else if ((typeBW & MarkTag.MatchWhistles_Substitution) == MarkTag.MatchWhistles_Substitution && arrArgs.Contains("Substituted"))
                 typeText = "subsOut";
-            else if ((typeBW & MarkTag.Substitution) == MarkTag.Substitution && arrArgs.Contains("Replaced"))
+            else if ((typeBW & MarkTag.MatchWhistles_Substitution) == MarkTag.MatchWhistles_Substitution && arrArgs.Contains("Replaced"))
                 typeText = "subsIn";
-            else if ((typeBW & MarkTag.YellowCard) != MarkTag.YellowCard && (typeBW & MarkTag.RedCard) == MarkTag.RedCard)
+            else if ((typeBW & MarkTag.MatchWhistles_Yellowcard) != MarkTag.MatchWhistles_Yellowcard && (typeBW & MarkTag.MatchWhistles_RedCard) == MarkTag.MatchWhistles_RedCard)
                 typeText = "redcard";
-            else if ((typeBW & MarkTag.YellowCard) == MarkTag.YellowCard && (typeBW & MarkTag.RedCard) != MarkTag.RedCard)
+            else if ((typeBW & MarkTag.MatchWhistles_Yellowcard) == MarkTag.MatchWhistles_Yellowcard && (typeBW & MarkTag.MatchWhistles_RedCard) != MarkTag.MatchWhistles_RedCard)
                 typeText = "yellowcard";
-            else if ((typeBW & MarkTag.YellowCard) == MarkTag.YellowCard && (typeBW & MarkTag.RedCard) == MarkTag.RedCard)
+            else if ((typeBW & MarkTag.MatchWhistles_Yellowcard) == MarkTag.MatchWhistles_Yellowcard && (typeBW & MarkTag.MatchWhistles_RedCard) == MarkTag.MatchWhistles_RedCard)
                 typeText = "doubleYellowcard";
             return typeText;
         }
@@ -160,7 +159,7 @@ namespace Lanrilin.Magma.Common.CDWSLib
                     if (isShotOffTarget((UInt64.Parse(type)), (UInt64.Parse(attribute))))
                     {
                         string breadcrumb = "shotsOffTarget";
-                        if ((attrBW & MarkAttribute.ShotOnCrossbar) == MarkAttribute.ShotOnCrossbar || (attrBW & MarkAttribute.ShotOnPostOrCrossbar) == MarkAttribute.ShotOnPostOrCrossbar)
+                        if ((attrBW & MarkAttribute.Touches_OnBar) == MarkAttribute.Touches_OnBar || (attrBW & MarkAttribute.Touches_OnPost) == MarkAttribute.Touches_OnPost)
                             breadcrumb += "Woodworks";
                         return breadcrumb;
                     }
@@ -398,7 +397,7 @@ namespace Lanrilin.Magma.Common.CDWSLib
         {
             bool check = false;
 
-            if (isGoal(markTagBw) && (attrMarkTagBw & (UInt64)MarkAttribute.PlayerOrigin) != 0)
+            if (isGoal(markTagBw) && (attrMarkTagBw & (UInt64)MarkAttribute.MatchWhistles_Owngoal) != 0)
             {
                 check = true;
             }
@@ -407,42 +406,42 @@ namespace Lanrilin.Magma.Common.CDWSLib
 
         public bool isGoal(UInt64 bw)
         {
-            return (bw & (UInt64)MarkTag.Goal) != 0;
+            return (bw & (UInt64)MarkTag.MatchWhistles_Goal) != 0;
         }
 
         public bool isYellowCard(UInt64 bw)
         {
-            return (bw & (UInt64)MarkTag.YellowCard) != 0;
+            return (bw & (UInt64)MarkTag.MatchWhistles_Yellowcard) != 0;
         }
 
         public bool isRedCard(UInt64 bw)
         {
-            return (bw & (UInt64)MarkTag.RedCard) != 0;
+            return (bw & (UInt64)MarkTag.MatchWhistles_RedCard) != 0;
         }
 
         public bool isSubstitution(UInt64 bw)
         {
-            return (bw & (UInt64)MarkTag.Substitution) != 0;
+            return (bw & (UInt64)MarkTag.MatchWhistles_Substitution) != 0;
 
         }
 
         public bool isMain(UInt64 bw)
         {
             // Headline events are goals, cards and substitutions, plus every timing flag.
-            return ((bw & ((UInt64)MarkTag.Goal | (UInt64)MarkTag.YellowCard | (UInt64)MarkTag.RedCard | (UInt64)MarkTag.Substitution)) != 0) || isTiming(bw);
+            return ((bw & ((UInt64)MarkTag.MatchWhistles_Goal | (UInt64)MarkTag.MatchWhistles_Yellowcard | (UInt64)MarkTag.MatchWhistles_RedCard | (UInt64)MarkTag.MatchWhistles_Substitution)) != 0) || isTiming(bw);
             
         }
 
         public bool isTiming(UInt64 bw)
         {
-            return (bw & ((UInt64)MarkTag.TossCoin | (UInt64)MarkTag.StartPeriodStoppage | (UInt64)MarkTag.EndPeriodStoppage | (UInt64)MarkTag.PeriodPause | (UInt64)MarkTag.InjuryTime | (UInt64)MarkTag.ResumePeriod | (UInt64)MarkTag.Suspension | (UInt64)MarkTag.Timeout | (UInt64)MarkTag.EndPeriod)) != 0;
+            return (bw & ((UInt64)MarkTag.MatchWhistles_Tosscoin | (UInt64)MarkTag.MatchTiming_StartTime | (UInt64)MarkTag.MatchTiming_EndTime | (UInt64)MarkTag.MatchTiming_CurrentPhase | (UInt64)MarkTag.MatchTiming_InjuryTime | (UInt64)MarkTag.MatchTiming_PauseTime | (UInt64)MarkTag.MatchTiming_Suspension | (UInt64)MarkTag.MatchTiming_Timeout | (UInt64)MarkTag.MatchTiming_ResumeTime)) != 0;
         }
 
         public bool isCoolingBreaks(UInt64 markTagBw, UInt64 attrMarkTagBw)
         {
             bool check = false;
 
-            if ((markTagBw & (UInt64)MarkTag.Break) != 0 && (attrMarkTagBw & (UInt64)MarkAttribute.FreeStyle) != 0)
+            if ((markTagBw & (UInt64)MarkTag.Break) != 0 && (attrMarkTagBw & (UInt64)MarkAttribute.MatchTiming_CoolingBreak) != 0)
             {
                 check = true;
             }
@@ -451,14 +450,14 @@ namespace Lanrilin.Magma.Common.CDWSLib
 
         public bool isPenalty(UInt64 bw)
         {
-            return (bw & (UInt64)MarkTag.Penalty) != 0;
+            return (bw & (UInt64)MarkTag.MatchWhistles_Penalty) != 0;
         }
 
         public bool isInjury(UInt64 bw)
         {
             bool check = false;
 
-            if ((bw & (UInt64)MarkTag.Injury) != 0)
+            if ((bw & (UInt64)MarkTag.MatchWhistles_PlayerInjury) != 0)
             {
                 check = true;
             }
@@ -469,7 +468,7 @@ namespace Lanrilin.Magma.Common.CDWSLib
         {
             string check = String.Empty;
 
-            if (isInjury(markTagBw) && (attrMarkTagBw & (UInt64)MarkAttribute.Out) != 0)
+            if (isInjury(markTagBw) && (attrMarkTagBw & (UInt64)MarkAttribute.MatchWhistles_PlayerOut) != 0)
             {
                 check = "out";
             }
@@ -480,7 +479,7 @@ namespace Lanrilin.Magma.Common.CDWSLib
         {
             bool check = false;
 
-            if (isFreeKick(markTagBw) && (attrMarkTagBw & (UInt64)MarkAttribute.OnTarget) != 0)
+            if (isFreeKick(markTagBw) && (attrMarkTagBw & (UInt64)MarkAttribute.Touches_OnTarget) != 0)
             {
                 check = true;
             }
@@ -493,7 +492,7 @@ namespace Lanrilin.Magma.Common.CDWSLib
 
             if (isFreeKick(markTagBw))
             {
-                if ((attrMarkTagBw & (UInt64)MarkAttribute.OffTarget) != 0 || (attrMarkTagBw & (UInt64)MarkAttribute.ShotOnCrossbar) != 0 || (attrMarkTagBw & (UInt64)MarkAttribute.ShotOnPostOrCrossbar) != 0)
+                if ((attrMarkTagBw & (UInt64)MarkAttribute.Touches_OffTarget) != 0 || (attrMarkTagBw & (UInt64)MarkAttribute.Touches_OnBar) != 0 || (attrMarkTagBw & (UInt64)MarkAttribute.Touches_OnPost) != 0)
                 {
                     check = true;
                 }
@@ -507,11 +506,11 @@ namespace Lanrilin.Magma.Common.CDWSLib
 
             if (isFreeKick(markTagBw))
             {
-                if ((attrMarkTagBw & (UInt64)MarkAttribute.DirectFreeKick) != 0)
+                if ((attrMarkTagBw & (UInt64)MarkAttribute.Touches_Direct) != 0)
                 {
                     check = "direct";
                 }
-                else if ((attrMarkTagBw & (UInt64)MarkAttribute.IndirectFreeKick) != 0)
+                else if ((attrMarkTagBw & (UInt64)MarkAttribute.Touches_Indirect) != 0)
                 {
                     check = "indirect";
                 }
@@ -524,7 +523,7 @@ namespace Lanrilin.Magma.Common.CDWSLib
         {
             bool check = false;
 
-            if ((markTagBw & (UInt64)MarkTag.AttackingAction) != 0 && (attrMarkTagBw & (UInt64)MarkAttribute.OnTarget) != 0)
+            if ((markTagBw & (UInt64)MarkTag.Touches_Shot) != 0 && (attrMarkTagBw & (UInt64)MarkAttribute.Touches_OnTarget) != 0)
             {
                 check = true;
             }
@@ -537,11 +536,11 @@ namespace Lanrilin.Magma.Common.CDWSLib
 
             if (isShotOffTarget(markTagBw,attrMarkTagBw))
             {
-                if ((attrMarkTagBw & (UInt64)MarkAttribute.ShotOnCrossbar) != 0)
+                if ((attrMarkTagBw & (UInt64)MarkAttribute.Touches_OnBar) != 0)
                 {
                     check = "onBar";
                 }
-                else if ((attrMarkTagBw & (UInt64)MarkAttribute.ShotOnPostOrCrossbar) != 0)
+                else if ((attrMarkTagBw & (UInt64)MarkAttribute.Touches_OnPost) != 0)
                 {
                     check = "onPost";
                 }
@@ -556,7 +555,7 @@ namespace Lanrilin.Magma.Common.CDWSLib
 
             // Because of operator precedence, a crossbar or post attribute alone makes this true,
             // even without the AttackingAction tag; only OffTarget is tied to the tag.
-            if (((markTagBw & (UInt64)MarkTag.AttackingAction) != 0 && (attrMarkTagBw & (UInt64)MarkAttribute.OffTarget) != 0 || (attrMarkTagBw & (UInt64)MarkAttribute.ShotOnCrossbar) != 0 || (attrMarkTagBw & (UInt64)MarkAttribute.ShotOnPostOrCrossbar) != 0))
+            if (((markTagBw & (UInt64)MarkTag.Touches_Shot) != 0 && (attrMarkTagBw & (UInt64)MarkAttribute.Touches_OffTarget) != 0 || (attrMarkTagBw & (UInt64)MarkAttribute.Touches_OnBar) != 0 || (attrMarkTagBw & (UInt64)MarkAttribute.Touches_OnPost) != 0))
             {
                 check = true;
             }
@@ -566,14 +565,14 @@ namespace Lanrilin.Magma.Common.CDWSLib
 
         public bool isGoalOpportunity(UInt64 bw)
         {
-            return (bw & (UInt64)MarkTag.DefendingAction) != 0;
+            return (bw & (UInt64)MarkTag.BigChance) != 0;
         }
 
         public bool isAssist(UInt64 markTagBw, UInt64 attrMarkTagBw)
         {
             bool check = false;
 
-            if ((markTagBw & (UInt64)MarkTag.DuelActive) != 0 && (attrMarkTagBw & (UInt64)MarkAttribute.Assist) != 0)
+            if ((markTagBw & (UInt64)MarkTag.BallTouch_Touch) != 0 && (attrMarkTagBw & (UInt64)MarkAttribute.BallTouch_Assist) != 0)
             {
                 check = true;
             }
@@ -583,29 +582,29 @@ namespace Lanrilin.Magma.Common.CDWSLib
 
         public bool isCorners(UInt64 bw)
         {
-            return (bw & (UInt64)MarkTag.Corner) != 0;
+            return (bw & (UInt64)MarkTag.Touches_Corner) != 0;
         }
 
         public bool isOffsides(UInt64 bw)
         {
-            return (bw & (UInt64)MarkTag.Offside) != 0;
+            return (bw & (UInt64)MarkTag.MatchWhistles_Offside) != 0;
         }
 
         public bool isDribbling(UInt64 bw)
         {
-            return (bw & (UInt64)MarkTag.DribbleCatch) != 0;
+            return (bw & (UInt64)MarkTag.Touches_Dribbling) != 0;
         }
 
         public bool isAttacks(UInt64 bw)
         {
-            return (bw & (UInt64)MarkTag.Attack) != 0;
+            return (bw & (UInt64)MarkTag.Touches_Attack) != 0;
         }
 
         public bool isOrganizedAttacks(UInt64 markTagBw, UInt64 attrMarkTagBw)
         {
             bool check = false;
 
-            if (isAttacks(markTagBw) && (attrMarkTagBw & (UInt64)MarkAttribute.Organized) != 0)
+            if (isAttacks(markTagBw) && (attrMarkTagBw & (UInt64)MarkAttribute.OrganizedAttack) != 0)
             {
                 check = true;
             }
@@ -642,7 +641,7 @@ namespace Lanrilin.Magma.Common.CDWSLib
         {
             bool check = false;
 
-            if (isAttacks(markTagBw) && (attrMarkTagBw & (UInt64)MarkAttribute.Center) != 0)
+            if (isAttacks(markTagBw) && (attrMarkTagBw & (UInt64)MarkAttribute.Zone_Attack_Center) != 0)
             {
                 check = true;
             }
@@ -673,7 +672,7 @@ namespace Lanrilin.Magma.Common.CDWSLib
                 {
                     check = "left";
                 }
-                else if ((attrMarkTagBw & (UInt64)MarkAttribute.Center) != 0)
+                else if ((attrMarkTagBw & (UInt64)MarkAttribute.Zone_Attack_Center) != 0)
                 {
                     check = "center";
                 }
@@ -695,17 +694,17 @@ namespace Lanrilin.Magma.Common.CDWSLib
 
         public bool isFreeKick(UInt64 bw)
         {
-            return (bw & (UInt64)MarkTag.Freekick) != 0;
+            return (bw & (UInt64)MarkTag.Touches_FreeKick) != 0;
         }
 
         public bool isSavesBlocks(UInt64 bw)
         {
-            return (bw & (UInt64)MarkTag.BlockSave) != 0;
+            return (bw & (UInt64)MarkTag.Touches_Save) != 0;
         }
 
         public bool isClearences(UInt64 bw)
         {
-            return (bw & (UInt64)MarkTag.Clearance) != 0;
+            return (bw & (UInt64)MarkTag.Touches_Clearance) != 0;
 
         }
 
@@ -713,7 +712,7 @@ namespace Lanrilin.Magma.Common.CDWSLib
         {
             bool check = false;
 
-            if (isClearences(markTagBw) && (attrMarkTagBw & (UInt64)MarkAttribute.ClearancePossession) != 0)
+            if (isClearences(markTagBw) && (attrMarkTagBw & (UInt64)MarkAttribute.Successful) != 0)
             {
                 check = true;
             }
@@ -726,7 +725,7 @@ namespace Lanrilin.Magma.Common.CDWSLib
         {
             bool check = false;
 
-            if (isClearences(markTagBw) && (attrMarkTagBw & (UInt64)MarkAttribute.ClearanceFail) != 0)
+            if (isClearences(markTagBw) && (attrMarkTagBw & (UInt64)MarkAttribute.Failed) != 0)
             {
                 check = true;
             }
@@ -736,14 +735,14 @@ namespace Lanrilin.Magma.Common.CDWSLib
 
         public bool isTackles(UInt64 bw)
         {
-            return (bw & (UInt64)MarkTag.Tackle) != 0;
+            return (bw & (UInt64)MarkTag.Touches_Tackle) != 0;
         }
 
         public bool isGainingBall(UInt64 markTagBw, UInt64 attrMarkTagBw, UInt64 statusBW)
         {
             bool check = false;
 
-            if (isTackles(markTagBw) && (markTagBw & (UInt64)MarkTag.DuelActive) != 0 && (statusBW & (UInt64)PassingStatus.Succeessful) != 0)
+            if (isTackles(markTagBw) && (markTagBw & (UInt64)MarkTag.BallTouch_Touch) != 0 && (statusBW & (UInt64)BallTouchPassingStatus.WentToSameTeam) != 0)
             {
                 check = true;
             }
@@ -755,7 +754,7 @@ namespace Lanrilin.Magma.Common.CDWSLib
         {
             bool check = false;
 
-            if (isTackles(markTagBw) && (markTagBw & (UInt64)MarkTag.DuelActive) != 0 && (statusBW & (UInt64)PassingStatus.Succeessful) == 0)
+            if (isTackles(markTagBw) && (markTagBw & (UInt64)MarkTag.BallTouch_Touch) != 0 && (statusBW & (UInt64)BallTouchPassingStatus.WentToSameTeam) == 0)
             {
                 check = true;
             }
@@ -769,7 +768,7 @@ namespace Lanrilin.Magma.Common.CDWSLib
 
             // Recovered and lost balls leave out set pieces (corner, free kick, throw-in) and
             // events where the player is the recipient.
-            if ((markTagBw & (UInt64)MarkTag.DuelActive) != 0 && (markTagBw & (UInt64)MarkTag.Corner) == 0 && (markTagBw & (UInt64)MarkTag.Freekick) == 0 && (markTagBw & (UInt64)MarkTag.ThrowIn) == 0 && (attrMarkTagBw & (UInt64)MarkAttribute.Recipient) == 0 && (statusBW & (UInt64)PassingStatus.Recovery) != 0)
+            if ((markTagBw & (UInt64)MarkTag.BallTouch_Touch) != 0 && (markTagBw & (UInt64)MarkTag.Touches_Corner) == 0 && (markTagBw & (UInt64)MarkTag.Touches_FreeKick) == 0 && (markTagBw & (UInt64)MarkTag.Touches_ThrowIn) == 0 && (attrMarkTagBw & (UInt64)MarkAttribute.Recipient) == 0 && (statusBW & (UInt64)BallTouchPassingStatus.RecoveredBall) != 0)
             {
                 check = true;
             }
@@ -780,11 +779,11 @@ namespace Lanrilin.Magma.Common.CDWSLib
         {
             bool check = false;
 
-            if ((markTagBw & (UInt64)MarkTag.DuelActive) != 0 && (markTagBw & (UInt64)MarkTag.Corner) == 0 && (markTagBw & (UInt64)MarkTag.Freekick) == 0 && (markTagBw & (UInt64)MarkTag.ThrowIn) == 0 && (attrMarkTagBw & (UInt64)MarkAttribute.Recipient) == 0)
+            if ((markTagBw & (UInt64)MarkTag.BallTouch_Touch) != 0 && (markTagBw & (UInt64)MarkTag.Touches_Corner) == 0 && (markTagBw & (UInt64)MarkTag.Touches_FreeKick) == 0 && (markTagBw & (UInt64)MarkTag.Touches_ThrowIn) == 0 && (attrMarkTagBw & (UInt64)MarkAttribute.Recipient) == 0)
             {
                 // A ball lost out of play counts only when no whistle bit is set; an out-of-range
                 // status counts either way.
-                if ((statusBW & (UInt64)PassingStatus.OutOfRange) != 0 || ((statusBW & (UInt64)PassingStatus.Outside) != 0 && (statusBW & (UInt64)PassingStatus.Whistle) == 0))
+                if ((statusBW & (UInt64)BallTouchPassingStatus.LostBall) != 0 || ((statusBW & (UInt64)BallTouchPassingStatus.WentOut) != 0 && (statusBW & (UInt64)BallTouchPassingStatus.WasWhistled) == 0))
                 {
                     check = true;
                 }
@@ -796,7 +795,7 @@ namespace Lanrilin.Magma.Common.CDWSLib
         {
             bool check = false;
 
-            if ((markTagBw & (UInt64)MarkTag.DuelActive) != 0 && (statusBW & (UInt64)PassingStatus.Passing) != 0)
+            if ((markTagBw & (UInt64)MarkTag.BallTouch_Touch) != 0 && (statusBW & (UInt64)BallTouchPassingStatus.CountAsPass) != 0)
             {
                 check = true;
             }
@@ -808,7 +807,7 @@ namespace Lanrilin.Magma.Common.CDWSLib
         {
             bool check = false;
 
-            if (isPasses(markTagBw, statusBW) && (attrMarkTagBw & (UInt64)MarkAttribute.LengthShort) != 0)
+            if (isPasses(markTagBw, statusBW) && (attrMarkTagBw & (UInt64)MarkAttribute.Touches_Short) != 0)
             {
                 check = true;
             }
@@ -820,7 +819,7 @@ namespace Lanrilin.Magma.Common.CDWSLib
         {
             bool check = false;
 
-            if (isPasses(markTagBw, statusBW) && (attrMarkTagBw & (UInt64)MarkAttribute.LengthMedium) != 0)
+            if (isPasses(markTagBw, statusBW) && (attrMarkTagBw & (UInt64)MarkAttribute.Touches_Medium) != 0)
             {
                 check = true;
             }
@@ -832,7 +831,7 @@ namespace Lanrilin.Magma.Common.CDWSLib
         {
             bool check = false;
 
-            if (isPasses(markTagBw, statusBW) && (attrMarkTagBw & (UInt64)MarkAttribute.LengthLong) != 0)
+            if (isPasses(markTagBw, statusBW) && (attrMarkTagBw & (UInt64)MarkAttribute.Touches_Long) != 0)
             {
                 check = true;
             }
@@ -846,7 +845,7 @@ namespace Lanrilin.Magma.Common.CDWSLib
 
             // The Passing bit is already required by isPasses; completion needs Successful set and
             // Unsuccessful clear.
-            if (isPasses(markTagBw, statusBW) && (statusBW & (UInt64)PassingStatus.Passing) != 0 && (statusBW & (UInt64)PassingStatus.Succeessful) != 0 && (statusBW & (UInt64)PassingStatus.Unsuccessful) == 0)
+            if (isPasses(markTagBw, statusBW) && (statusBW & (UInt64)BallTouchPassingStatus.CountAsPass) != 0 && (statusBW & (UInt64)BallTouchPassingStatus.WentToSameTeam) != 0 && (statusBW & (UInt64)BallTouchPassingStatus.WentToOtherTeam) == 0)
             {
                 check = true;
             }
@@ -858,7 +857,7 @@ namespace Lanrilin.Magma.Common.CDWSLib
         {
             bool check = false;
 
-            if (isPassesCompleted(markTagBw, statusBW) && (attrMarkTagBw & (UInt64)MarkAttribute.LengthShort) != 0)
+            if (isPassesCompleted(markTagBw, statusBW) && (attrMarkTagBw & (UInt64)MarkAttribute.Touches_Short) != 0)
             {
                 check = true;
             }
@@ -870,7 +869,7 @@ namespace Lanrilin.Magma.Common.CDWSLib
         {
             bool check = false;
 
-            if (isPassesCompleted(markTagBw, statusBW) && (attrMarkTagBw & (UInt64)MarkAttribute.LengthMedium) != 0)
+            if (isPassesCompleted(markTagBw, statusBW) && (attrMarkTagBw & (UInt64)MarkAttribute.Touches_Medium) != 0)
             {
                 check = true;
             }
@@ -882,7 +881,7 @@ namespace Lanrilin.Magma.Common.CDWSLib
         {
             bool check = false;
 
-            if (isPassesCompleted(markTagBw, statusBW) && (attrMarkTagBw & (UInt64)MarkAttribute.LengthLong) != 0)
+            if (isPassesCompleted(markTagBw, statusBW) && (attrMarkTagBw & (UInt64)MarkAttribute.Touches_Long) != 0)
             {
                 check = true;
             }
@@ -894,15 +893,15 @@ namespace Lanrilin.Magma.Common.CDWSLib
         {
             string check = string.Empty;
 
-            if (isPasses(markTagBw, statusBW) && (attrMarkTagBw & (UInt64)MarkAttribute.LengthShort) != 0)
+            if (isPasses(markTagBw, statusBW) && (attrMarkTagBw & (UInt64)MarkAttribute.Touches_Short) != 0)
             {
                 check = "short";
             }
-            else if (isPasses(markTagBw, statusBW) && (attrMarkTagBw & (UInt64)MarkAttribute.LengthMedium) != 0)
+            else if (isPasses(markTagBw, statusBW) && (attrMarkTagBw & (UInt64)MarkAttribute.Touches_Medium) != 0)
             {
                 check = "medium";
             }
-            else if (isPasses(markTagBw, statusBW) && (attrMarkTagBw & (UInt64)MarkAttribute.LengthLong) != 0)
+            else if (isPasses(markTagBw, statusBW) && (attrMarkTagBw & (UInt64)MarkAttribute.Touches_Long) != 0)
             {
                 check = "long";
             }
@@ -914,7 +913,7 @@ namespace Lanrilin.Magma.Common.CDWSLib
         {
             bool check = false;
 
-            if ((markTagBw & (UInt64)MarkTag.DuelActive) != 0 && (statusBW & (UInt64)PassingStatus.Error) != 0 && (statusBW & (UInt64)PassingStatus.Unsuccessful) == 0)
+            if ((markTagBw & (UInt64)MarkTag.BallTouch_Touch) != 0 && (statusBW & (UInt64)BallTouchPassingStatus.DeliveryIntoPenaltyArea) != 0 && (statusBW & (UInt64)BallTouchPassingStatus.WentToOtherTeam) == 0)
             {
                 check = true;
             }
@@ -926,7 +925,7 @@ namespace Lanrilin.Magma.Common.CDWSLib
         {
             bool check = false;
 
-            if ((markTagBw & (UInt64)MarkTag.DuelActive) != 0 && (attrMarkTagBw & (UInt64)MarkAttribute.PenaltyAreaCross) != 0)
+            if ((markTagBw & (UInt64)MarkTag.BallTouch_Touch) != 0 && (attrMarkTagBw & (UInt64)MarkAttribute.BallTouch_Cross) != 0)
             {
                 check = true;
             }
@@ -938,7 +937,7 @@ namespace Lanrilin.Magma.Common.CDWSLib
         {
             bool check = false;
 
-            if (isCrosses(markTagBw, attrMarkTagBw) && (statusBW & (UInt64)PassingStatus.Passing) != 0 && (statusBW & (UInt64)PassingStatus.Succeessful) != 0 && (statusBW & (UInt64)PassingStatus.Unsuccessful) == 0)
+            if (isCrosses(markTagBw, attrMarkTagBw) && (statusBW & (UInt64)BallTouchPassingStatus.CountAsPass) != 0 && (statusBW & (UInt64)BallTouchPassingStatus.WentToSameTeam) != 0 && (statusBW & (UInt64)BallTouchPassingStatus.WentToOtherTeam) == 0)
             {
                 check = true;
             }
@@ -952,7 +951,7 @@ namespace Lanrilin.Magma.Common.CDWSLib
 
             // Not completed means only that Successful is clear; the Unsuccessful bit is not
             // looked at.
-            if (isCrosses(markTagBw, attrMarkTagBw) && (statusBW & (UInt64)PassingStatus.Passing) != 0 && (statusBW & (UInt64)PassingStatus.Succeessful) == 0)
+            if (isCrosses(markTagBw, attrMarkTagBw) && (statusBW & (UInt64)BallTouchPassingStatus.CountAsPass) != 0 && (statusBW & (UInt64)BallTouchPassingStatus.WentToSameTeam) == 0)
             {
                 check = true;
             }
@@ -964,7 +963,7 @@ namespace Lanrilin.Magma.Common.CDWSLib
         {
             bool check = false;
 
-            if ((markTagBw & (UInt64)MarkTag.DuelActive) != 0 && (attrMarkTagBw & (UInt64)MarkAttribute.BallHitByGoalkeeper) != 0)
+            if ((markTagBw & (UInt64)MarkTag.BallTouch_Touch) != 0 && (attrMarkTagBw & (UInt64)MarkAttribute.Touches_GoalkeeperKick) != 0)
             {
                 check = true;
             }
@@ -976,7 +975,7 @@ namespace Lanrilin.Magma.Common.CDWSLib
         {
             bool check = false;
 
-            if (isGoalKeeperKick(markTagBw, attrMarkTagBw) && (statusBW & (UInt64)PassingStatus.Passing) != 0 && (statusBW & (UInt64)PassingStatus.Succeessful) != 0 && (statusBW & (UInt64)PassingStatus.Unsuccessful) == 0)
+            if (isGoalKeeperKick(markTagBw, attrMarkTagBw) && (statusBW & (UInt64)BallTouchPassingStatus.CountAsPass) != 0 && (statusBW & (UInt64)BallTouchPassingStatus.WentToSameTeam) != 0 && (statusBW & (UInt64)BallTouchPassingStatus.WentToOtherTeam) == 0)
             {
                 check = true;
             }
@@ -988,7 +987,7 @@ namespace Lanrilin.Magma.Common.CDWSLib
         {
             bool check = false;
 
-            if (isGoalKeeperKick(markTagBw, attrMarkTagBw) && (statusBW & (UInt64)PassingStatus.Passing) != 0 && (statusBW & (UInt64)PassingStatus.Succeessful) == 0)
+            if (isGoalKeeperKick(markTagBw, attrMarkTagBw) && (statusBW & (UInt64)BallTouchPassingStatus.CountAsPass) != 0 && (statusBW & (UInt64)BallTouchPassingStatus.WentToSameTeam) == 0)
             {
                 check = true;
             }
@@ -1000,7 +999,7 @@ namespace Lanrilin.Magma.Common.CDWSLib
         {
             bool check = false;
 
-            if ((markTagBw & (UInt64)MarkTag.ThrowIn) != 0)
+            if ((markTagBw & (UInt64)MarkTag.Touches_ThrowIn) != 0)
             {
                 check = true;
             }
@@ -1012,7 +1011,7 @@ namespace Lanrilin.Magma.Common.CDWSLib
         {
             bool check = false;
 
-            if (isThowIns(markTagBw, attrMarkTagBw) && (statusBW & (UInt64)PassingStatus.Passing) != 0 && (statusBW & (UInt64)PassingStatus.Succeessful) != 0 && (statusBW & (UInt64)PassingStatus.Unsuccessful) == 0)
+            if (isThowIns(markTagBw, attrMarkTagBw) && (statusBW & (UInt64)BallTouchPassingStatus.CountAsPass) != 0 && (statusBW & (UInt64)BallTouchPassingStatus.WentToSameTeam) != 0 && (statusBW & (UInt64)BallTouchPassingStatus.WentToOtherTeam) == 0)
             {
                 check = true;
             }
@@ -1024,7 +1023,7 @@ namespace Lanrilin.Magma.Common.CDWSLib
         {
             bool check = false;
 
-            if (isThowIns(markTagBw, attrMarkTagBw) && (statusBW & (UInt64)PassingStatus.Passing) != 0 && (statusBW & (UInt64)PassingStatus.Succeessful) == 0)
+            if (isThowIns(markTagBw, attrMarkTagBw) && (statusBW & (UInt64)BallTouchPassingStatus.CountAsPass) != 0 && (statusBW & (UInt64)BallTouchPassingStatus.WentToSameTeam) == 0)
             {
                 check = true;
             }
@@ -1036,7 +1035,7 @@ namespace Lanrilin.Magma.Common.CDWSLib
         {
             bool check = false;
 
-            if (isFouls(markTagBw) && (attrMarkTagBw & (UInt64)MarkAttribute.HandBall) != 0)
+            if (isFouls(markTagBw) && (attrMarkTagBw & (UInt64)MarkAttribute.MatchWhistles_Handball) != 0)
             {
                 check = true;
             }
@@ -1046,7 +1045,7 @@ namespace Lanrilin.Magma.Common.CDWSLib
         public bool isFouls(UInt64 markTagBw)
         {
             bool check = false;
-            if ((markTagBw & (UInt64)MarkTag.Foul) != 0)
+            if ((markTagBw & (UInt64)MarkTag.MatchWhistles_Foul) != 0)
             {
                 check = true;
             }
@@ -1056,7 +1055,7 @@ namespace Lanrilin.Magma.Common.CDWSLib
         public bool isBallTouch(UInt64 markTagBw)
         {
             bool check = false;
-            if ((markTagBw & (UInt64)MarkTag.DuelActive) != 0)
+            if ((markTagBw & (UInt64)MarkTag.BallTouch_Touch) != 0)
             {
                 check = true;
             }
@@ -1067,11 +1066,11 @@ namespace Lanrilin.Magma.Common.CDWSLib
             string check = string.Empty;
             if (isBallTouch(markTagBw))
             {
-                if ((statusBW & (UInt64)PassingStatus.Outside) != 0)
+                if ((statusBW & (UInt64)BallTouchPassingStatus.WentOut) != 0)
                 {
                     check = "ball out";
                 }
-                else if ((statusBW & (UInt64)PassingStatus.Whistle) != 0)
+                else if ((statusBW & (UInt64)BallTouchPassingStatus.WasWhistled) != 0)
                 {
                     check = "wistle";
                 }
@@ -1084,7 +1083,7 @@ namespace Lanrilin.Magma.Common.CDWSLib
             bool check = false;
             // TossCoin is also one of the timing bits, so the caller has to test this before
             // isTiming to get its own label.
-            if ((markTagBw & (UInt64)MarkTag.TossCoin) != 0)
+            if ((markTagBw & (UInt64)MarkTag.MatchWhistles_Tosscoin) != 0)
             {
                 check = true;
             }
@@ -1094,7 +1093,7 @@ namespace Lanrilin.Magma.Common.CDWSLib
         public bool isGoalKeeperCurrent(UInt64 markTagBw)
         {
             bool check = false;
-            if ((markTagBw & (UInt64)MarkTag.GoalKeeper) != 0)
+            if ((markTagBw & (UInt64)MarkTag.MatchWhistles_GoalkeeperChangeCurrent) != 0)
             {
                 check = true;
             }
@@ -1114,7 +1113,7 @@ namespace Lanrilin.Magma.Common.CDWSLib
         public bool isPlayingDirection(UInt64 markTagBw)
         {
             bool check = false;
-            if ((markTagBw & (UInt64)MarkTag.PlayingDirection) != 0)
+            if ((markTagBw & (UInt64)MarkTag.PlayingLeft) != 0)
             {
                 check = true;
             }
@@ -1124,7 +1123,7 @@ namespace Lanrilin.Magma.Common.CDWSLib
         public bool isPenaltyGoalPosition(UInt64 markTagBw)
         {
             bool check = false;
-            if ((markTagBw & (UInt64)MarkTag.TechnicalPenaltyGoalPosition) != 0)
+            if ((markTagBw & (UInt64)MarkTag.PenaltyGoalPosition) != 0)
             {
                 check = true;
             }
@@ -1137,11 +1136,11 @@ namespace Lanrilin.Magma.Common.CDWSLib
 
             if (isPenaltyGoalPosition(markTagBw))
             {
-                if ((attrMarkTagBw & (UInt64)MarkAttribute.FromGL) != 0)
+                if ((attrMarkTagBw & (UInt64)MarkAttribute.Left) != 0)
                 {
                     check = "left";
                 }
-                else if ((attrMarkTagBw & (UInt64)MarkAttribute.FromGR) != 0)
+                else if ((attrMarkTagBw & (UInt64)MarkAttribute.Right) != 0)
                 {
                     check = "right";
                 }
@@ -1152,13 +1151,13 @@ namespace Lanrilin.Magma.Common.CDWSLib
         }
 
         /// <summary>
-        /// Sprint start and end differ only by the attribute bit: Statistics for the start,
-        /// Measurements for the end.
+        /// Sprint start and end differ only by the attribute bit: Sprint_Start for the start,
+        /// Sprint_Stop for the end.
         /// </summary>
         public bool isSprintStart(UInt64 markTagBw, UInt64 attrMarkTagBw)
         {
             bool check = false;
-            if ((markTagBw & (UInt64)MarkTag.Technical) != 0 && (attrMarkTagBw & (UInt64)MarkAttribute.Statistics) != 0)
+            if ((markTagBw & (UInt64)MarkTag.Sprint) != 0 && (attrMarkTagBw & (UInt64)MarkAttribute.Sprint_Start) != 0)
             {
                 check = true;
             }
@@ -1168,7 +1167,7 @@ namespace Lanrilin.Magma.Common.CDWSLib
         public bool isSprintEnd(UInt64 markTagBw, UInt64 attrMarkTagBw)
         {
             bool check = false;
-            if ((markTagBw & (UInt64)MarkTag.Technical) != 0 && (attrMarkTagBw & (UInt64)MarkAttribute.Measurements) != 0)
+            if ((markTagBw & (UInt64)MarkTag.Sprint) != 0 && (attrMarkTagBw & (UInt64)MarkAttribute.Sprint_Stop) != 0)
             {
                 check = true;
             }
@@ -1188,28 +1187,28 @@ namespace Lanrilin.Magma.Common.CDWSLib
             switch (bwtag)
             {
 
-                case MarkTag.StartPeriodStoppage:
+                case MarkTag.MatchTiming_StartTime:
                     str = "Start";
                     break;
-                case MarkTag.EndPeriodStoppage:
+                case MarkTag.MatchTiming_EndTime:
                     str = "End";
                     break;
-                case MarkTag.PeriodPause:
+                case MarkTag.MatchTiming_CurrentPhase:
                     str = "Current Phase";
                     break;
-                case MarkTag.InjuryTime:
+                case MarkTag.MatchTiming_InjuryTime:
                     str = "Injury";
                     break;
-                case MarkTag.ResumePeriod:
+                case MarkTag.MatchTiming_PauseTime:
                     str = "Pause";
                     break;
-                case MarkTag.Suspension:
+                case MarkTag.MatchTiming_Suspension:
                     str = "Suspension";
                     break;
-                case MarkTag.Timeout:
+                case MarkTag.MatchTiming_Timeout:
                     str = "Timeout";
                     break;
-                case MarkTag.EndPeriod:
+                case MarkTag.MatchTiming_ResumeTime:
                     str = "Resume";
                     break;
             }
@@ -1258,27 +1257,27 @@ namespace Lanrilin.Magma.Common.CDWSLib
             if (!string.IsNullOrEmpty(attributeBW))
             {
                 int iAttributeBW = int.Parse(attributeBW);
-                if ((iAttributeBW & (int)Lanrilin.TELTARIA.DTO.Opta.PlayerStatus.YellowCard) == (int)Lanrilin.TELTARIA.DTO.Opta.PlayerStatus.YellowCard)
+                if ((iAttributeBW & (int)TypeMatchPlayerAttributeBW.Booked) == (int)TypeMatchPlayerAttributeBW.Booked)
                 {
                     attributes = attributes + "<status>Booked</status>";
                 }
-                if ((iAttributeBW & (int)Lanrilin.TELTARIA.DTO.Opta.PlayerStatus.NoStatus) == (int)Lanrilin.TELTARIA.DTO.Opta.PlayerStatus.NoStatus)
+                if ((iAttributeBW & (int)TypeMatchPlayerAttributeBW.Absent) == (int)TypeMatchPlayerAttributeBW.Absent)
                 {
                     attributes = attributes + "<status>Absent</status>";
                 }
-                if ((iAttributeBW & (int)Lanrilin.TELTARIA.DTO.Opta.PlayerStatus.SubstitutedIn) == (int)Lanrilin.TELTARIA.DTO.Opta.PlayerStatus.SubstitutedIn)
+                if ((iAttributeBW & (int)TypeMatchPlayerAttributeBW.Fielded) == (int)TypeMatchPlayerAttributeBW.Fielded)
                 {
                     attributes = attributes + "<status>Fielded</status>";
                 }
-                if ((iAttributeBW & (int)Lanrilin.TELTARIA.DTO.Opta.PlayerStatus.Injured) == (int)Lanrilin.TELTARIA.DTO.Opta.PlayerStatus.Injured)
+                if ((iAttributeBW & (int)TypeMatchPlayerAttributeBW.Injured) == (int)TypeMatchPlayerAttributeBW.Injured)
                 {
                     attributes = attributes + "<status>Injured</status>";
                 }
-                if ((iAttributeBW & (int)Lanrilin.TELTARIA.DTO.Opta.PlayerStatus.NotOnPitch) == (int)Lanrilin.TELTARIA.DTO.Opta.PlayerStatus.NotOnPitch)
+                if ((iAttributeBW & (int)TypeMatchPlayerAttributeBW.NotInLineup) == (int)TypeMatchPlayerAttributeBW.NotInLineup)
                 {
                     attributes = attributes + "<status>NotInLineup</status>";
                 }
-                if ((iAttributeBW & (int)Lanrilin.TELTARIA.DTO.Opta.PlayerStatus.Suspended) == (int)Lanrilin.TELTARIA.DTO.Opta.PlayerStatus.Suspended)
+                if ((iAttributeBW & (int)TypeMatchPlayerAttributeBW.Suspended) == (int)TypeMatchPlayerAttributeBW.Suspended)
                 {
                     attributes = attributes + "<status>Suspended</status>";
                 }
@@ -1295,7 +1294,7 @@ namespace Lanrilin.Magma.Common.CDWSLib
         /// </summary>
         public string isCaptain(string attributeBW)
         {
-            if ((int.Parse(attributeBW) & (int)Lanrilin.TELTARIA.DTO.Opta.PlayerStatus.TheCaptain) == (int)Lanrilin.TELTARIA.DTO.Opta.PlayerStatus.TheCaptain)
+            if ((int.Parse(attributeBW) & (int)TypeMatchPlayerAttributeBW.Captain) == (int)TypeMatchPlayerAttributeBW.Captain)
             {
                 return "true";
             }

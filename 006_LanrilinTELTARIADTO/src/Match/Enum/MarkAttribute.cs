@@ -93,6 +93,8 @@ namespace Lanrilin.TELTARIA.DTO.Match.Enum
         /// </summary>
         Overhead = 0x0000_0000_0000_0400,
 
-        CausingPenalty = 0x0000_0000_0010_0000
+        CausingPenalty = 0x0000_0000_0010_0000,
+
+        Recipient = 0x1000_0000_0000_0000 //the player received the ball
     }
 }

@@ -64,6 +64,8 @@ namespace Lanrilin.TELTARIA.DTO.Match.Enum
         Touches_AerialDuel              = 0x00000080_00000000,
         Touches_Punch                   = 0x00000100_00000000, //"Punch away"
 
-        Skill                           = 0x00000200_00000000 //"Flick-on"
+        Skill                           = 0x00000200_00000000, //"Flick-on"
+
+        Break                           = 0x00000400_00000000  //Break in play; a cooling break also carries the MatchTiming_CoolingBreak attribute
     }
 }
