@@ -104,6 +104,18 @@ namespace Lanrilin.Framework.Logging
                 source.Value;
         }
 
+        /// <summary>
+        /// The type's full name with generic arguments written out, e.g. "Ns.Box<System.Int32>", used
+        /// as a default name by the loggers' users.
+        /// </summary>
+        public static string GetTypeFullname(Type type)
+        {
+            if (!type.IsGenericType)
+                return type.FullName ?? type.Name;
+            var name = type.GetGenericTypeDefinition().FullName;
+            return name.Substring(0, name.IndexOf('`')) + "<" + string.Join(",", type.GetGenericArguments().Select(GetTypeFullname)) + ">";
+        }
+
         private static string UniqueId(string name, object obj)
         {
             // Loggers are keyed by name plus the object's hash code. For example, name "Db" with

@@ -80,6 +80,11 @@ namespace Lanrilin.Framework.ISC.Core
 			: base(logger, command, "Unknown command")
 		{
 		}
+
+		public UnknownCommandException(string command, string message, params object[] pars)
+			: base(command, string.Format(message, pars))
+		{
+		}
 	}
 
 	public class WrongCommandArgumentsException : CommandException
@@ -200,6 +205,14 @@ namespace Lanrilin.Framework.ISC.Core
 		public string Subject { get; private set; }
 
 		public string Partition { get; private set; }
+
+		public MessageNotAcceptedException(string scope, string subject, string partition, string message, Exception innerException)
+			: base("{0}", innerException, message)
+		{
+			Scope = scope;
+			Subject = subject;
+			Partition = partition;
+		}
 	}
 
 	public class MessageMismatchException : ISCException

@@ -128,12 +128,12 @@ namespace Lanrilin.Framework.ISC.Data
         {
         }
 
-        internal static AlignableItem<T> GetPrototype(Lanrilin.Framework.ISC.Data.Types.MessageType type)
+        internal static AlignableItem<T> GetPrototype(Lanrilin.Framework.ISC.Data.Structure.IFieldsDefiner type)
         {
             // The content is assigned directly to the field, so the prototype starts without any
             // update stamp.
             var a = new AlignableItem<T> { _content = new T() };
-            if (type != null && a._content is Message) a.Content = (T)(object)new Message(type);
+            if (type != null && a._content is Message) a.Content = (T)(object)new Message((Lanrilin.Framework.ISC.Data.Types.MessageType)type);
 
             return a;
         }

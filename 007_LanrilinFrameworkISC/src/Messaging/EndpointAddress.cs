@@ -7,7 +7,7 @@ using Lanrilin.Framework.ISC.Core.Host;
 using Lanrilin.Framework.Monitoring.Exposers;
 using Lanrilin.Framework.Monitoring;
 namespace Lanrilin.Framework.ISC.Messaging {
-    [Monitorable("EndpointAddress", "The EndpointAddress class", MonitorLevelTypes.Config, "Framework.EndpointAddress")]
+    [Monitorable("EndpointAddress", "The EndpointAddress class", MonitorLevelTypes.Framework, "Framework.EndpointAddress")]
     public class EndpointAddress : ISerializable, ICloneable {
 
         private IMessagingProvider _provider;
@@ -25,10 +25,10 @@ namespace Lanrilin.Framework.ISC.Messaging {
             }
         }
 
-        [Monitorable("ProviderName", "The endpoint's provider type", MonitorLevelTypes.Config, "Framework.EndpointAddress.ProviderName")]
+        [Monitorable("ProviderName", "The endpoint's provider type", MonitorLevelTypes.Framework, "Framework.EndpointAddress.ProviderName")]
         public string ProviderName { get; private set; }
 
-        [Monitorable("Address", "The endpoint's address expressed in the provider's syntax", MonitorLevelTypes.Config, "Framework.EndpointAddress.Address")]
+        [Monitorable("Address", "The endpoint's address expressed in the provider's syntax", MonitorLevelTypes.Framework, "Framework.EndpointAddress.Address")]
         public string Address { get; internal set; }
 
         public string NetworkNodeName { get; set; }
@@ -38,7 +38,7 @@ namespace Lanrilin.Framework.ISC.Messaging {
         /// <summary>
         /// Gets/Sets the endpoint's identifier used to identify the endpoint that insist on the same address (shared address)
         /// </summary>
-        [Monitorable("Identifier", "The endpoint's identifier used to identify the endpoint that insist on the same address (shared address)", MonitorLevelTypes.Config, "Framework.EndpointAddress.Identifier")]
+        [Monitorable("Identifier", "The endpoint's identifier used to identify the endpoint that insist on the same address (shared address)", MonitorLevelTypes.Framework, "Framework.EndpointAddress.Identifier")]
         public string Identifier { get; set; }
 
         public ushort Metric {

@@ -6,7 +6,6 @@ using System.Text;
 using System.Text.RegularExpressions;
 using System.Xml.Linq;
 using Lanrilin.Framework.Configuration;
-using Lanrilin.Framework.Configuration.Xml;
 using Lanrilin.Framework.ISC.Data.Collections;
 using Lanrilin.Framework.ISC.Language;
 using Lanrilin.Framework.ISC.Messaging;

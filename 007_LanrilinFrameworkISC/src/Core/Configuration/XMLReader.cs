@@ -4,7 +4,6 @@ using System.Linq;
 using System.Text.RegularExpressions;
 using System.Xml.Linq;
 using Lanrilin.Framework.Configuration;
-using Lanrilin.Framework.Configuration.Xml;
 namespace Lanrilin.Framework.ISC.Core.Configuration
 {
     public static class XElementXPathExtentions

@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Linq;
 using Lanrilin.Framework.ISC.Messaging;
 using Lanrilin.Framework.ISC.Messaging.Control;
-using Lanrilin.Framework.ISC.Core.Synchronization;
 using Lanrilin.Framework.ISC.Core.ConnectedEndpoint.Direct;
 
 namespace Lanrilin.Framework.ISC.Core.ConnectedEndpoint

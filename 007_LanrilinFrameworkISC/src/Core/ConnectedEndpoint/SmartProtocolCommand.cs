@@ -2,6 +2,6 @@ namespace Lanrilin.Framework.ISC.Core.ConnectedEndpoint
 {
     public enum SmartProtocolCommand : byte
     {
-        None = 0
+        Ok = 0
     };
 }

@@ -3,7 +3,7 @@ using System.Collections.Generic;
 using System.Reflection;
 
 using Lanrilin.Framework.ISC.Core.Configuration;
-using Lanrilin.Framework.ISC.Core.Configuration.Application;
+using static Lanrilin.Framework.ISC.Core.Configuration.Application;
 
 namespace Lanrilin.Framework.ISC.Core.Loaders
 {

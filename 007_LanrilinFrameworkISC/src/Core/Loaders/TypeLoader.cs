@@ -1,7 +1,7 @@
 using System;
 using System.Reflection;
 
-using Lanrilin.Framework.ISC.Core.Configuration.Application;
+using static Lanrilin.Framework.ISC.Core.Configuration.Application;
 
 namespace Lanrilin.Framework.ISC.Core.Loaders
 {

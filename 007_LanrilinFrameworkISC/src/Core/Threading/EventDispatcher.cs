@@ -2,12 +2,12 @@ using System;
 using System.Collections.Generic;
 using System.Threading;
 
-using Monitor = Lanrilin.Framework.Monitoring.Exposers.Monitorable;
+using Monitor = Lanrilin.Framework.Monitoring.Exposers.MonitorableAttribute;
 using MonitorAttr = Lanrilin.Framework.Monitoring.Exposers.MonitorableAttribute;
 
 namespace Lanrilin.Framework.ISC.Core.Threading
 {
-	[Monitor("EventDispatcher", "The dispatcher used to post events", Monitoring.MonitorLevelTypes.Critical, "Framework.EventDispatcher")]
+	[Monitor("EventDispatcher", "The dispatcher used to post events", Monitoring.MonitorLevelTypes.Framework, "Framework.EventDispatcher")]
 	public class EventDispatcher<T> : IEventDispatcher<T>, IDisposable, IInternalEventDispatcher where T : class, ICloneable
 	{
 		private T _current = default(T);
@@ -30,7 +30,7 @@ namespace Lanrilin.Framework.ISC.Core.Threading
 
         public string Name { get; set; }
 
-		[MonitorAttr("QueuedEvents", "The number of events still to dispatch", Monitoring.MonitorLevelTypes.Critical, "Framework.EventDispatcher.EventCount")]
+		[MonitorAttr("QueuedEvents", "The number of events still to dispatch", Monitoring.MonitorLevelTypes.Framework, "Framework.EventDispatcher.EventCount")]
 		public int EventCount
 		{
 			get

@@ -16,7 +16,7 @@ namespace Lanrilin.Framework.ISC.Core.Threading
 		[Monitorable("Dispatcher", "The threading dispatcher", MonitorLevelTypes.Debug, "Framework.Threading.Dispatcher")]
 		public EventDispatcher<EventForwarder.DispatchedEvent> Dispatcher { get; set; }
 
-		public ThreadingInformation(string family, IDispatchingContext context, IDispatchingContext internalContext)
+		public ThreadingInformation(string family, IDispatchingContext context, IDispatchingContext internalContext = null)
 		{
 			Family = string.IsNullOrEmpty(family) ? Settings.ThreadingDefaltFamily : family;
 			// Contexts not passed in are looked up from the global threading model, which throws

@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Threading.Tasks;
 
-using Lanrilin.Framework.Core;
 
 using Lanrilin.Framework.ISC.Core;
 using Lanrilin.Framework.ISC.Core.Threading;
@@ -16,6 +15,7 @@ using Lanrilin.Framework.ISC.Messaging.Runtime.Connectables;
 using Lanrilin.Framework.ISC.Messaging.Locator;
 using Lanrilin.Framework.ISC.Messaging.Control;
 using Lanrilin.Framework.ISC.Storage;
+using Lanrilin.Framework.Monitoring;
 using Lanrilin.Framework.Monitoring.Exposers;
 
 namespace Lanrilin.Framework.ISC.Data.Collections
@@ -30,7 +30,7 @@ namespace Lanrilin.Framework.ISC.Data.Collections
     {
         #region Properties
 
-        [Monitorable("Subscriber", "The aligned set's subscriber", Monitoring.MonitorLevelTypes.Detailed, "Framework.Collection.Subscriber")]
+        [Monitorable("Subscriber", "The aligned set's subscriber", MonitorLevelTypes.Framework, "Framework.Collection.Subscriber")]
         internal StatefulSubscriber<Checkpoint, AlignableItem<T>> _subscriber = null;
 
         /// <summary>
@@ -42,13 +42,13 @@ namespace Lanrilin.Framework.ISC.Data.Collections
         /// <summary>
         /// Service informations
         /// </summary>
-        [Monitorable("ServiceInformation", "The aligned set's information", Monitoring.MonitorLevelTypes.Detailed, "Framework.Collection.ServiceInformation")]
+        [Monitorable("ServiceInformation", "The aligned set's information", MonitorLevelTypes.Framework, "Framework.Collection.ServiceInformation")]
         public ServiceInformation Information { get { return ((_subscriber == null) ? null : _subscriber.Information); } }
 
         /// <summary>
         /// Set status
         /// </summary>
-        [Monitorable("Status", "The aligned set's status", Monitoring.MonitorLevelTypes.Detailed, "Framework.Collection.Status")]
+        [Monitorable("Status", "The aligned set's status", MonitorLevelTypes.Framework, "Framework.Collection.Status")]
         public Status<AlignedStatus> Status { get; private set; }
 
         /// <summary>

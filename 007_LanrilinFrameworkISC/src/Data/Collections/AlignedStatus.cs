@@ -18,7 +18,7 @@ namespace Lanrilin.Framework.ISC.Data.Collections
 		/// <summary>
 		/// The collection is considered Aligned and syncronized with the remote counterpart.
 		/// </summary>
-		Synchonized,
+		Open,
 
 		/// <summary>
 		/// Alignment completation is in progress.

@@ -1,11 +1,12 @@
 using Lanrilin.Framework.ISC.Core;
 using Lanrilin.Framework.ISC.Core.Configuration;
+using Lanrilin.Framework.Monitoring;
 using Lanrilin.Framework.Monitoring.Exposers;
 using System;
 
 namespace Lanrilin.Framework.ISC.Data.Collections
 {
-	[Monitorable("CollectionInformation", "The CollectionInformation class", Monitoring.MonitorLevelTypes.Basic, "Framework.CollectionInformation")]
+	[Monitorable("CollectionInformation", "The CollectionInformation class", MonitorLevelTypes.Framework, "Framework.CollectionInformation")]
 	public class CollectionInformation
 	{
 		/// <summary>
@@ -25,8 +26,8 @@ namespace Lanrilin.Framework.ISC.Data.Collections
 				// Amounts to always copying specific's flag, so false in specific also turns
 				// clearing off.
 				if (specific.ClearStorage || specific.ClearStorage != ret.ClearStorage) ret.ClearStorage = specific.ClearStorage;
-				// Likewise always copies specific's mode, including Immediate.
-				if (specific.NotificationMode != CollectionNotificationMode.Immediate || specific.NotificationMode != ret.NotificationMode) ret.NotificationMode = specific.NotificationMode;
+				// Likewise always copies specific's mode, including Synchronous.
+				if (specific.NotificationMode != CollectionNotificationMode.Synchronous || specific.NotificationMode != ret.NotificationMode) ret.NotificationMode = specific.NotificationMode;
 				if (!string.IsNullOrEmpty(specific.Type)) ret.Type = specific.Type;
 				if (!string.IsNullOrEmpty(specific.Owner)) ret.Owner = specific.Owner;
 			}
@@ -53,13 +54,13 @@ namespace Lanrilin.Framework.ISC.Data.Collections
 			return ret;
 		}
 
-		[Monitorable("Type", "The storage type", Monitoring.MonitorLevelTypes.Basic, "Framework.CollectionInformation.Type")]
+		[Monitorable("Type", "The storage type", MonitorLevelTypes.Framework, "Framework.CollectionInformation.Type")]
 		public string Type { get; set; }
-		[Monitorable("Identifier", "The storage identifier", Monitoring.MonitorLevelTypes.Basic, "Framework.CollectionInformation.Identifier")]
+		[Monitorable("Identifier", "The storage identifier", MonitorLevelTypes.Framework, "Framework.CollectionInformation.Identifier")]
 		public string Identifier { get; set; }
-		[Monitorable("Owner", "The storage owner", Monitoring.MonitorLevelTypes.Basic, "Framework.CollectionInformation.Owner")]
+		[Monitorable("Owner", "The storage owner", MonitorLevelTypes.Framework, "Framework.CollectionInformation.Owner")]
 		public string Owner { get; set; }
-		[Monitorable("NotificationMode", "The collection notification mode", Monitoring.MonitorLevelTypes.Basic, "Framework.CollectionInformation.NotificationMode")]
+		[Monitorable("NotificationMode", "The collection notification mode", MonitorLevelTypes.Framework, "Framework.CollectionInformation.NotificationMode")]
 		public CollectionNotificationMode NotificationMode { get; set; }
 		public bool ClearStorage { get; set; }
 

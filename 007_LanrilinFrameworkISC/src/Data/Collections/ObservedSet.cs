@@ -2,12 +2,10 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using Lanrilin.Framework.ISC.Core;
-using Lanrilin.Framework.ISC.Data.Collections.Chunking;
 using Lanrilin.Framework.ISC.Data.Collections.Command;
 using Lanrilin.Framework.ISC.Data.Structure;
 using Lanrilin.Framework.ISC.Messaging.Runtime.Services;
 using Lanrilin.Framework.Monitoring.Exposers;
-using Lanrilin.Framework.Monitoring.Collectors;
 using Lanrilin.Framework.Monitoring;
 using Lanrilin.Framework.ISC.Messaging;
 using Lanrilin.Framework.ISC.Storage;
@@ -27,7 +25,7 @@ namespace Lanrilin.Framework.ISC.Data.Collections
     public class ObservedSet<T> : RemotableSet<T>, IService
         where T : class, IMessage, IStorable, new()
     {
-        [Monitorable("Publisher", "The observed set's publisher", MonitorLevelTypes.Basic, "Framework.Collection.Publisher")]
+        [Monitorable("Publisher", "The observed set's publisher", MonitorLevelTypes.Framework, "Framework.Collection.Publisher")]
         internal StatefulPublisher<Checkpoint, AlignableItem<T>> _publisher;
 
         protected bool _fullPreventDiscard = false;
@@ -56,13 +54,13 @@ namespace Lanrilin.Framework.ISC.Data.Collections
             get { return _publisher == null ? null : _publisher.Information.Partitions; }
         }
 
-        [Monitorable("ServiceInformation", "The observed set's information", MonitorLevelTypes.Basic, "Framework.Collection.ServiceInformation")]
+        [Monitorable("ServiceInformation", "The observed set's information", MonitorLevelTypes.Framework, "Framework.Collection.ServiceInformation")]
         public ServiceInformation Information
         {
             get { return _publisher == null ? null : _publisher.Information; }
         }
 
-        [Monitorable("Status", "The observed set's status", MonitorLevelTypes.Basic, "Framework.Collection.Status")]
+        [Monitorable("Status", "The observed set's status", MonitorLevelTypes.Framework, "Framework.Collection.Status")]
         public Status<ServiceStatus> Status
         {
             get { return _publisher == null ? null : _publisher.Status; }

@@ -1,3 +1,4 @@
+using Lanrilin.Framework.ISC.Core;
 using Lanrilin.Framework.ISC.Core.Threading;
 using Lanrilin.Framework.ISC.Data.Command;
 using Lanrilin.Framework.ISC.Data.Collections.Command;
@@ -8,6 +9,7 @@ using Lanrilin.Framework.ISC.Messaging;
 using Lanrilin.Framework.ISC.Messaging.Control;
 using Lanrilin.Framework.ISC.Messaging.Runtime;
 using Lanrilin.Framework.ISC.Storage;
+using Lanrilin.Framework.Monitoring;
 using Lanrilin.Framework.Monitoring.Exposers;
 using System;
 using System.Collections.Generic;
@@ -24,7 +26,7 @@ namespace Lanrilin.Framework.ISC.Data.Collections
 	public class RemotableSet<T> : MessageSet<T>, IRemotableCollection<T>, IDevicableCollection<T>, IDevicable where T : class, IMessage, IStorable, new()
 	{
 
-		[Monitorable("Receiver", "The service receiver", Monitoring.MonitorLevelTypes.Basic, "Framework.Collection.Receiver")]
+		[Monitorable("Receiver", "The service receiver", MonitorLevelTypes.Framework, "Framework.Collection.Receiver")]
 		internal CollectionReceiver<T> _receiver;
 
 		internal virtual string[] Partitions { get; set; }

@@ -71,7 +71,7 @@ namespace Lanrilin.Framework.ISC.Data.Collections
 		private Dictionary<string, Aligner.Receiver> _aligners = new Dictionary<string, Aligner.Receiver>();
 		private Dictionary<string, Checkpoint> _minorCheckpoints = new Dictionary<string, Checkpoint>();
 
-		[Monitorable("ConflictManager", "The collection's conflict manager", MonitorLevelTypes.Detail, "Framework.ConflictManager")]
+		[Monitorable("ConflictManager", "The collection's conflict manager", MonitorLevelTypes.Framework, "Framework.ConflictManager")]
 		private ConflictManager<SharedCollectionCommand<T>> _conflictManager;
         private object syncObjConflictManager = new object();
 		private Aligner.Master _aligner;
@@ -137,7 +137,7 @@ namespace Lanrilin.Framework.ISC.Data.Collections
 					_locator = locator;
 					_source = source;
 					_client = new InternalQueryClient<SharedQuery, AlignableItem<T>>(
-						string.Format("{0}_{1}", Locator.Locator.InternalScope, scope),
+						string.Format("{0}_{1}", Messaging.Locator.Locator.InternalScope, scope),
 						string.Format("{0}/{1}", source.InternalSubject, "Aligner"),
 						new[] { relevance }, prototype, ServiceInterface.Query, null, null, _locator);
 					_client.Error += source.HandleError;
@@ -212,9 +212,9 @@ namespace Lanrilin.Framework.ISC.Data.Collections
 				internal Master(string scope, string subject, string relevance, EndpointAddress[] endpoints, SharedObservedSet<T> source, ILocator locator)
 				{
 					_service = new InternalQueryService<SharedQuery, AlignableItem<T>>(locator,
-						string.Format("{0}_{1}", Locator.Locator.InternalScope, scope),
+						string.Format("{0}_{1}", Messaging.Locator.Locator.InternalScope, scope),
 						string.Format("{0}/{1}", source.InternalSubject, "Aligner"),
-						new[] { relevance }, new SharedQuery(), ServiceInterface.Query, ServiceBehavior.Exclusive, endpoints);
+						new[] { relevance }, new SharedQuery(), ServiceInterface.Query, ServiceBehavior.Exclusive, endpoints, null, null);
 
 					_service.Error += source.HandleError;
 					_service.QueryReceived += source.HandleAlignerQuery;
@@ -790,7 +790,7 @@ namespace Lanrilin.Framework.ISC.Data.Collections
 				return base.Contains(searchItem, key);
 			}
 		}
-		[Monitorable("Count", "Number of items in the collection", MonitorLevelTypes.Detail, "Framework.Collection.Count")]
+		[Monitorable("Count", "Number of items in the collection", MonitorLevelTypes.Framework, "Framework.Collection.Count")]
 		public override int Count
 		{
 			get

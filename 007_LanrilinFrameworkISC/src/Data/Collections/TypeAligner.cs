@@ -24,11 +24,11 @@ namespace Lanrilin.Framework.ISC.Data.Collections
 			// The static constructor runs once, so this check is always true here.
 			if (Type == null)
 			{
-				Type = new MessageType("AllTypes", "Locator", new SimpleField[] { new StringField("Scope", 1000), new StringField("Subject", 1000), new StringField("Source", 1000), new SimpleField("Definition", MessageFieldType.GetTypeByName("byte"), 64000) });
+				Type = new MessageType("AllTypes", "Locator", new SimpleField[] { new StringField("Scope", 1000), new StringField("Subject", 1000), new StringField("Source", 1000), new SimpleField("Definition", MessageFieldType.GetTypeByName("byte"), 64000) }, null);
 				ServiceMessagesetType setType = new ServiceMessagesetType("TypeManager", "UnitTests",
 					new ServiceDataItem("AllTypes", new ServiceItem("data", Type), 
-						new ServiceKeyItem[] { new ServiceKeyItem("primary", true, new SimpleField[] { Type.Fields.First(f => f.Name == "Scope"), Type.Fields.First(f => f.Name == "Subject") }, new FieldOrder[2]) }),
-					new ServicePartitionItem("partition", new SimpleField[] { Type.Fields.First(f => f.Name == "Source") }));
+						new ServiceKeyItem[] { new ServiceKeyItem("primary", true, new SimpleField[] { Type.Fields.First(f => f.Name == "Scope"), Type.Fields.First(f => f.Name == "Subject") }, new FieldOrder[2]) },
+					new ServicePartitionItem("partition", new SimpleField[] { Type.Fields.First(f => f.Name == "Source") })));
 				Definition = new CollectionDefinition(setType);
 			}
 		}
@@ -56,7 +56,7 @@ namespace Lanrilin.Framework.ISC.Data.Collections
 				// The source combines the node name with a random hash, so each Observed instance
 				// publishes in its own partition, even on the same node.
 				_source = string.Format("{0}_{1}", Hosting.NetworkNodeName, System.Guid.NewGuid().GetHashCode());
-				_observed = new ObservedSet<Message>(Definition, Locator.InternalScope, "Definitions", new string[] { "Source" }, ServiceBehavior.Exclusive);
+				_observed = new ObservedSet<Message>(Definition, Locator.InternalScope, "Definitions", new string[] { "Source" }, ServiceBehavior.Exclusive, endpoints: (Messaging.EndpointAddress[])null);
 			}
 
 			public void Start()
@@ -94,7 +94,7 @@ namespace Lanrilin.Framework.ISC.Data.Collections
 			{
 				// Only additions raise DefinitionAdded; updated or removed definitions are not
 				// reported.
-				if (e.Operation != NotifyCollectionChangedAction.Add) return;
+				if (e.Operation != LocalCollectionOperations.Add) return;
 				string scope = e.NewItem["Scope"].GetString();
 				string subject = e.NewItem["Subject"].GetString();
 				CollectionDefinition definition = new CollectionDefinition();

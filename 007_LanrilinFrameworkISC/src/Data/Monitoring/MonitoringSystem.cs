@@ -1,9 +1,8 @@
 using Lanrilin.Framework.ISC.Core;
-using Lanrilin.Framework.Logger;
 using Lanrilin.Framework.Monitoring;
 using System;
 using System.Collections.Generic;
-using Lanrilin.Framework.Configuration;
+using Lanrilin.Framework.ISC.Core.Configuration;
 
 namespace Lanrilin.Framework.ISC.Data.Monitoring
 {

@@ -4,7 +4,6 @@ using Lanrilin.Framework.ISC.Data.Collections.Command;
 using Lanrilin.Framework.ISC.Data.Collections.Structure;
 using Lanrilin.Framework.ISC.Messaging;
 using Lanrilin.Framework.ISC.Messaging.Locator;
-using Lanrilin.Framework.ISC.Messaging.Protocol;
 using Lanrilin.Framework.ISC.Messaging.Runtime;
 using Lanrilin.Framework.ISC.Messaging.Runtime.Services;
 using Lanrilin.Framework.ISC.Messaging.Runtime.Services.Statistics;

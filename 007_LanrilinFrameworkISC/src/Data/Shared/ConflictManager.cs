@@ -19,7 +19,7 @@ namespace Lanrilin.Framework.ISC.Data.Shared
 	/// Coordinates a shared device. Local commands go to the resolver and to the dispatcher, and
 	/// resolved commands come back through the Apply event to the wrapped device.
 	/// </summary>
-	[Monitorable("ConflictManager","The ConflictManager class", MonitorLevelTypes.Info, "Framework.ConflictManager")]
+	[Monitorable("ConflictManager","The ConflictManager class", MonitorLevelTypes.Framework, "Framework.ConflictManager")]
 	internal class ConflictManager<T> : IDevicable, IDisposable where T : class, ISharedCommand
 	{
 		#region Properties
@@ -74,13 +74,13 @@ namespace Lanrilin.Framework.ISC.Data.Shared
 		/// <summary>
 		/// Get the object's statistics
 		/// </summary>
-		[Monitorable("Statistics", "The conflict manager's statistics", MonitorLevelTypes.Info, "Framework.ConflictManager.Statistics")]
+		[Monitorable("Statistics", "The conflict manager's statistics", MonitorLevelTypes.Framework, "Framework.ConflictManager.Statistics")]
 		public ConflictManagerStatistics Statistics { get; protected set; }
 
 		/// <summary>
 		/// Get the object's status
 		/// </summary>
-		[Monitorable("Status", "The conflict manager's status", MonitorLevelTypes.Info, "Framework.ConflictManager.Status")]
+		[Monitorable("Status", "The conflict manager's status", MonitorLevelTypes.Framework, "Framework.ConflictManager.Status")]
 		internal Status<ServiceStatus> Status { get; private set; }
 		
 		#endregion
@@ -166,7 +166,7 @@ namespace Lanrilin.Framework.ISC.Data.Shared
 			_device = target;
 
 			// Create the resolver
-			string resolverScope = String.Format("{0}_{1}", Locator.Locator.InternalScope, scope);
+			string resolverScope = String.Format("{0}_{1}", Messaging.Locator.Locator.InternalScope, scope);
 			// Resolver and dispatcher share one scope and subject so that they meet on the same
 			// channel. For example, subject "Orders" becomes "Orders/ConflictManager".
 			string resolverSubject = String.Format("{0}/{1}", subject, "ConflictManager");

@@ -488,7 +488,7 @@ namespace Lanrilin.Framework.ISC.Data.Shared
 				OnApply(incomingCommand);
 
 			// In the Solitary case, apply the changes immediately
-			if (ResolutionMethod == ConflictResolutionOptions.NoApply && _majorRelevances.Count == 0)
+			if (ResolutionMethod == ConflictResolutionOptions.Pessimistic && _majorRelevances.Count == 0)
 				OnPerform(incomingCommand);
 
 			// In the ConsistentWrites case, apply the changes immediately, without waiting any confirm

@@ -8,7 +8,7 @@ namespace Lanrilin.Framework.ISC.Data.Structure
 		/// <summary>
 		/// For nullable fields informs that it is present or not
 		/// </summary>
-        IsPresent = 1,
+        IsBorn = 1,
 		/// <summary>
 		/// For readeable fields informs that it is null or not
 		/// </summary>

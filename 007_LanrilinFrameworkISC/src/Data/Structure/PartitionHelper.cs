@@ -73,7 +73,7 @@ namespace Lanrilin.Framework.ISC.Data.Structure
 
         #region Set opeartions
 
-        public static string[] Intersection(string[] first, string[] second)
+        public static string[] Intersection(this string[] first, string[] second)
         {
             if (first == null || second == null) return null;
             // Every pair from first and second keeps its deeper name, and pairs that do not nest
@@ -118,7 +118,7 @@ namespace Lanrilin.Framework.ISC.Data.Structure
             return intersection == null || (intersection != null && intersection.Length == 0);
         }
 
-        public static bool AreEquivalent(string[] first, string[] second)
+        public static bool AreEquivalent(this string[] first, string[] second)
         {
             string[] firstR = Reduce(first), secondR = Reduce(second);
             return firstR.Except(secondR).Count() == 0;
@@ -128,7 +128,7 @@ namespace Lanrilin.Framework.ISC.Data.Structure
         /// Removes only exact matches, so "a" in second does not remove "a.b". An empty first gives
         /// null, and an empty second returns first itself.
         /// </summary>
-        public static string[] Minus(string[] first, string[] second)
+        public static string[] Minus(this string[] first, string[] second)
         {
             if (first == null || first.Length == 0) return null;
             if (second == null || second.Length == 0) return first;

@@ -8,7 +8,6 @@ namespace Lanrilin.Framework.ISC.Data.Types
 	using System.Collections.Generic;
 
 	using Monitoring;
-	using Logger;
 	using Lanrilin.Framework.ISC.Messaging;
 
 	/// <summary>

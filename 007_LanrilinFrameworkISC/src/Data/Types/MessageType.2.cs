@@ -187,23 +187,23 @@ namespace Lanrilin.Framework.ISC.Data.Types
                 if (kind == 0)
                 {
                        MessageType mType = ISCContext.Serializer.Deserialize<MessageType>(stream, new MessageType(), ref offset);
-                       Fields[i] = new MessageField(name, new MessageFieldMessage(mType), arraySize, isOptional);
+                       Fields[i] = new MessageField(name, new MessageFieldMessage(mType), arraySize, isOptional, null);
                 }
                 else if (kind == 1)
                 {
                        EnumType mType = ISCContext.Serializer.Deserialize<EnumType>(stream, new EnumType(), ref offset);
-                       Fields[i] = new EnumField(name, new MessageFieldEnum(mType ), arraySize, isOptional);
+                       Fields[i] = new EnumField(name, new MessageFieldEnum(mType ), arraySize, isOptional, null);
                        Fields[i].FieldType.IsNullable = isNullable;
                 }
                 else if (kind == 2)
                 {
                     var length = ISCContext.Serializer.DeserializeInt(stream, ref offset);
-                    Fields[i] = new StringField(name, arraySize, length, isOptional);
+                    Fields[i] = new StringField(name, arraySize, length, isOptional, null);
                 }
                 else
                 {
                     // The type name read earlier matters only for this simple-field case.
-                    Fields[i] = new SimpleField(name, MessageFieldType.GetTypeByName(fType), arraySize, isOptional);
+                    Fields[i] = new SimpleField(name, MessageFieldType.GetTypeByName(fType), arraySize, isOptional, null);
                     Fields[i].FieldType.IsNullable = isNullable;
                 }
             }

@@ -8,7 +8,6 @@ using System.Reflection;
 using Lanrilin.Framework.ISC.Data;
 using Lanrilin.Framework.ISC.Data.Structure;
 using Lanrilin.Framework.ISC.Data.Types;
-using Lanrilin.Framework.Logger;
 using Lanrilin.Framework.ISC.Core;
 using Lanrilin.Framework.ISC.Storage;
 using Lanrilin.Framework.ISC.Messaging;

@@ -9,7 +9,6 @@ using Lanrilin.Framework.Logging;
 using Lanrilin.Framework.ISC.Core;
 using Lanrilin.Framework.ISC.Core.Configuration;
 using Lanrilin.Framework.ISC.Core.Threading;
-using Lanrilin.Framework.ISC.Data.Formatters.Binary;
 using Lanrilin.Framework.ISC.Messaging.Runtime;
 using Lanrilin.Framework.ISC.Messaging.Locator;
 using Lanrilin.Framework.ISC.Messaging.Runtime.Connectables;

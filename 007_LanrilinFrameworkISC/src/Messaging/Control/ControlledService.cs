@@ -6,7 +6,6 @@ using Lanrilin.Framework.ISC.Messaging.Locator;
 using Lanrilin.Framework.ISC.Core;
 using Lanrilin.Framework.ISC.Core.Loaders;
 using Lanrilin.Framework.ISC.Core.Threading;
-using Lanrilin.Framework.ISC.Messaging.Network;
 using Lanrilin.Framework.ISC.Messaging.Runtime;
 
 #endregion

@@ -10,7 +10,6 @@ using Lanrilin.Framework.ISC.Core.Threading;
 using Lanrilin.Framework.ISC.Data.Structure;
 using Lanrilin.Framework.ISC.Messaging.Control;
 using Lanrilin.Framework.ISC.Messaging.Runtime;
-using Lanrilin.Framework.ISC.Messaging.Scheduler;
 
 using Logger = Lanrilin.Framework.Logging.Logger;
 

@@ -6,7 +6,6 @@ using Lanrilin.Framework.Configuration;
 using Lanrilin.Framework.Logging;
 using Lanrilin.Framework.ISC.Data.Structure;
 using Lanrilin.Framework.ISC.Core;
-using Lanrilin.Framework.ISC.Core.Network;
 
 #endregion
 

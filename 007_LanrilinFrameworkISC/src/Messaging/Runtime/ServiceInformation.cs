@@ -1,5 +1,4 @@
 using Lanrilin.Framework.ISC.Core;
-using Lanrilin.Framework.ISC.Interface;
 using Lanrilin.Framework.ISC.Messaging.Locator;
 using Lanrilin.Framework.Monitoring;
 using Lanrilin.Framework.Monitoring.Exposers;

@@ -2,7 +2,7 @@ using System;
 using System.Net;
 using System.Net.Sockets;
 using System.Threading;
-using Lanrilin.Framework.ISC.Core.Configuration.Application;
+using static Lanrilin.Framework.ISC.Core.Configuration.Application;
 using Lanrilin.Framework.ISC.Core.Threading;
 using Lanrilin.Framework.Logging;
 using System.Threading.Tasks;

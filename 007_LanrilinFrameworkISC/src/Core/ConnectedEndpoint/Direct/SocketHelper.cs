@@ -1,7 +1,7 @@
 using System;
 using System.Net.Sockets;
 
-using Lanrilin.Framework.ISC.Core.Configuration.Application;
+using static Lanrilin.Framework.ISC.Core.Configuration.Application;
 using Lanrilin.Framework.Logging;
 
 namespace Lanrilin.Framework.ISC.Core.ConnectedEndpoint.Direct

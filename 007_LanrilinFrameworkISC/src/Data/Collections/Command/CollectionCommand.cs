@@ -161,7 +161,7 @@ namespace Lanrilin.Framework.ISC.Data.Collections.Command
             var signal = new CollectionSignal<T>();
             signal.SearchItem = (T)prototype.Clone();
             signal.Item = (T)prototype.Clone();
-            signal.Key = new KeyDefinition("", false);
+            signal.Key = new KeyDefinition("", false, new KeyDefinition.Segment[0]);
             signal.Query = new CollectionQuery();
             return signal;
         }

@@ -2,7 +2,6 @@ using System;
 using Lanrilin.Framework.ISC.Core;
 using Lanrilin.Framework.ISC.Data.Command;
 using Lanrilin.Framework.ISC.Storage;
-using Lanrilin.Framework.ISC.Data.Collections.Chunking;
 using Lanrilin.Framework.ISC.Messaging;
 using Lanrilin.Framework.ISC.Data.Collections.Structure;
 using Lanrilin.Framework.ISC.Data.Types;
@@ -32,10 +31,10 @@ namespace Lanrilin.Framework.ISC.Data.Collections.Command
         /// When a message type is given and T is a Message, the prototype item is built from that
         /// type so the signal can be deserialized into the right shape.
         /// </summary>
-        internal static SharedCollectionCommand<T> GetPrototype(MessageType type)
+        internal static SharedCollectionCommand<T> GetPrototype(IFieldsDefiner type)
         {
             var prototype = new T();
-            if (type != null && prototype is Message) prototype = (T)(object)new Message(type);
+            if (type != null && prototype is Message) prototype = (T)(object)new Message((MessageType)type);
 
             return new SharedCollectionCommand<T>
             {

@@ -17,7 +17,7 @@ using Lanrilin.Framework.Monitoring;
 
 namespace Lanrilin.Framework.ISC.Data.Collections.Remote
 {
-    [Monitorable("CollectionReceiver", "The CollectionReceiver class", MonitorLevelTypes.Medium, "Framework.CollectionReceiver")]
+    [Monitorable("CollectionReceiver", "The CollectionReceiver class", MonitorLevelTypes.Framework, "Framework.CollectionReceiver")]
     internal class CollectionReceiver<T> : IDisposable where T : class, IMessage, IStorable, new()
     {
         Logger _logger;
@@ -25,14 +25,14 @@ namespace Lanrilin.Framework.ISC.Data.Collections.Remote
 
         internal EventDispatcher<EventForwarder.DispatchedEvent> Dispatcher => _service.Threading.Dispatcher;
 
-        [Monitorable("Name", "The service unique name", MonitorLevelTypes.Medium, "Framework.CollectionReceiver.Name")]
+        [Monitorable("Name", "The service unique name", MonitorLevelTypes.Framework, "Framework.CollectionReceiver.Name")]
         public string Name { get; private set; }
 
-        [Monitorable("ServiceInformation", "The service information", MonitorLevelTypes.Medium,
+        [Monitorable("ServiceInformation", "The service information", MonitorLevelTypes.Framework,
             "Framework.CollectionReceiver.ServiceInformation")]
         public ServiceInformation Information => _service.Information;
 
-        [Monitorable("Status", "The receiver status", MonitorLevelTypes.Medium, "Framework.CollectionReceiver.Status")]
+        [Monitorable("Status", "The receiver status", MonitorLevelTypes.Framework, "Framework.CollectionReceiver.Status")]
         public Status<ServiceStatus> Status => _service.Status;
 
         public CollectionCommandOperations[] AllowedOperations { get; set; }
@@ -159,7 +159,7 @@ namespace Lanrilin.Framework.ISC.Data.Collections.Remote
             // and partitions, e.g. "Receiver [s@subj.*]_123456".
             Name = string.Format("Receiver [{0}@{1}.{2}]", scope, subject,
                 partitions == null ? "*" : string.Join(".", partitions)) + "_" + GetHashCode();
-            _ = ISCContext.Monitoring.Add(new TaggedMembersExposer(this), "Receiver");
+            ISCContext.Monitoring.Add(new TaggedMembersExposer(this), "Receiver");
         }
 
         public void Start()
@@ -181,7 +181,7 @@ namespace Lanrilin.Framework.ISC.Data.Collections.Remote
             {
                 // Only the managed path unregisters and disposes; the finalizer path touches
                 // nothing.
-                _ = ISCContext.Monitoring.Remove(this);
+                ISCContext.Monitoring.Remove(this);
 
                 if (_service != null)
                     _service.Dispose();

@@ -18,7 +18,7 @@ using Lanrilin.Framework.ISC.Messaging.Control;
 
 namespace Lanrilin.Framework.ISC.Data.Collections.Remote
 {
-    [Monitorable("CollectionRemote", "The CollectionRemote class", MonitorLevelTypes.Medium, "Framework.CollectionRemote")]
+    [Monitorable("CollectionRemote", "The CollectionRemote class", MonitorLevelTypes.Framework, "Framework.CollectionRemote")]
     public class CollectionRemote<T> : IRemoteCollection<T>, ICollection<T>, IDisposable, IAlignableCollection<T> where T : class, IMessage, IStorable, new()
     {
         protected Logger _logger;
@@ -28,18 +28,18 @@ namespace Lanrilin.Framework.ISC.Data.Collections.Remote
 
         internal ThreadingInformation Threading => _query?.Threading;
 
-        [Monitorable("Name", "The remote service unique name", MonitorLevelTypes.Medium, "Framework.CollectionRemote.ServiceInformation")]
+        [Monitorable("Name", "The remote service unique name", MonitorLevelTypes.Framework, "Framework.CollectionRemote.ServiceInformation")]
         internal string Name { get; private set; }
 
-        [Monitorable("ServiceInformation", "The service information", MonitorLevelTypes.Medium, "Framework.CollectionRemote.ServiceInformation")]
+        [Monitorable("ServiceInformation", "The service information", MonitorLevelTypes.Framework, "Framework.CollectionRemote.ServiceInformation")]
         internal ServiceInformation Information => _query?.Information;
 
-        [Monitorable("Status", "The remote's status", MonitorLevelTypes.Medium, "Framework.CollectionRemote.Status")]
+        [Monitorable("Status", "The remote's status", MonitorLevelTypes.Framework, "Framework.CollectionRemote.Status")]
         public Status<CollectionRemoteStatus> Status { get; private set; }
 
         public ControlledConnectable Control => _query?.Control;
 
-        [Monitorable("Statistics", "The remote's statistics", MonitorLevelTypes.Medium, "Framework.CollectionRemote.Statistics")]
+        [Monitorable("Statistics", "The remote's statistics", MonitorLevelTypes.Framework, "Framework.CollectionRemote.Statistics")]
         public QueryClientStatistics Statistics => _query?.Statistics;
 
         /// <summary>
@@ -154,7 +154,7 @@ namespace Lanrilin.Framework.ISC.Data.Collections.Remote
             // and partitions.
             Name = string.Format("Remote [{0}@{1}.{2}]", scope, subject,
                 partitions == null ? "*" : string.Join(".", partitions)) + "_" + GetHashCode();
-            _= ISCContext.Monitoring.Add(new TaggedMembersExposer(this), "Remote");
+            ISCContext.Monitoring.Add(new TaggedMembersExposer(this), "Remote");
         }
 
         /// <summary>
@@ -282,7 +282,7 @@ namespace Lanrilin.Framework.ISC.Data.Collections.Remote
         {
             if (disposing)
             {
-                _ = ISCContext.Monitoring.Remove(this);
+                ISCContext.Monitoring.Remove(this);
 
                 if (_query != null)
                     _query.Dispose();

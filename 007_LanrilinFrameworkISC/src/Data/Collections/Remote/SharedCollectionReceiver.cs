@@ -7,7 +7,6 @@ using Lanrilin.Framework.ISC.Storage;
 using Lanrilin.Framework.ISC.Data;
 using Lanrilin.Framework.ISC.Data.Command;
 using Lanrilin.Framework.ISC.Data.Collections.Structure;
-using Lanrilin.Framework.ISC.IO;
 using Lanrilin.Framework.ISC.Messaging;
 using Lanrilin.Framework.ISC.Messaging.Runtime;
 using Lanrilin.Framework.ISC.Messaging.Runtime.Services;

@@ -2,7 +2,6 @@ using Lanrilin.Framework.Monitoring;
 using Lanrilin.Framework.Monitoring.Exposers;
 
 using Lanrilin.Framework.ISC;
-using Lanrilin.Framework.ISC.IO;
 using Lanrilin.Framework.ISC.Storage;
 using Lanrilin.Framework.ISC.Messaging;
 using Lanrilin.Framework.ISC.Messaging.Runtime;

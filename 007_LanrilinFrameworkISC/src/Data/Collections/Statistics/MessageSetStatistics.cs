@@ -3,7 +3,6 @@ using System;
 using Lanrilin.Framework.Monitoring;
 using Lanrilin.Framework.Monitoring.Exposers;
 
-using Lanrilin.Framework.ISC.IO;
 using Lanrilin.Framework.ISC.Storage;
 using Lanrilin.Framework.ISC.Messaging;
 using Lanrilin.Framework.ISC.Data.Collections.Command;

@@ -2,7 +2,6 @@ using Lanrilin.Framework.ISC.Messaging;
 using Lanrilin.Framework.ISC.Messaging.Locator;
 using Lanrilin.Framework.ISC.Messaging.Runtime;
 using Lanrilin.Framework.ISC.Messaging.Runtime.Connectables;
-using Lanrilin.Framework.ISC.Messaging.Runtime.Receivers;
 using Lanrilin.Framework.ISC.Messaging.Runtime.Services;
 using Lanrilin.Framework.ISC.Core;
 using Lanrilin.Framework.ISC.Core.Host;

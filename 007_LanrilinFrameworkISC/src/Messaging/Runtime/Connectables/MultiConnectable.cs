@@ -2,7 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using Lanrilin.Framework.ISC.Core;
-using Lanrilin.Framework.ISC.Core.Configuration.Application;
+using static Lanrilin.Framework.ISC.Core.Configuration.Application;
 using Lanrilin.Framework.ISC.Data.Structure;
 using Lanrilin.Framework.ISC.Core.Threading;
 using Lanrilin.Framework.ISC.Messaging.Control;
@@ -43,9 +43,9 @@ namespace Lanrilin.Framework.ISC.Messaging.Runtime.Connectables
             if (prototype == null)
                 throw new ArgumentNullException("prototype");
 
-            ServiceConfiguration _configuration = ISCContext.Application.GetServiceConfiguration(scope, subject, family);
+            ServiceConfiguration _configuration = ISCContext.Application.GetServiceConfiguration(scope, subject, family, null);
             Threading = new ThreadingInformation(_configuration.Family, dispctx);
-            Information = new ServiceInformation(scope, subject, partitions, interfaces, ServiceBehavior.Exclusive, null);
+            Information = new ServiceInformation(scope, subject, partitions, interfaces, ServiceBehavior.Exclusive, null, null);
             _prototype = prototype;
 
             Status = new Status<ConnectableStatus>();

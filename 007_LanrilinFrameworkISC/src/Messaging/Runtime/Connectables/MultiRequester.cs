@@ -5,7 +5,6 @@ using System.Collections.Generic;
 using Lanrilin.Framework.ISC.Core;
 using Lanrilin.Framework.ISC.Core.Threading;
 using Lanrilin.Framework.ISC.Messaging.Locator;
-using Lanrilin.Framework.Logger;
 
 namespace Lanrilin.Framework.ISC.Messaging.Runtime.Connectables
 {

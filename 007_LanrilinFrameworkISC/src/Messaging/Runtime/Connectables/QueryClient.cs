@@ -4,7 +4,6 @@ namespace Lanrilin.Framework.ISC.Messaging.Runtime.Connectables {
 	using System.Threading;
     using System.Threading.Tasks;
 	using Core;
-	using Core.Manifest;
 	using Core.Threading;
 	using Data;
 	using Framework.Logging;

@@ -4,7 +4,6 @@ namespace Lanrilin.Framework.ISC.Messaging.Runtime.Connectables {
 	using System.Threading;
     using System.Threading.Tasks;
 	using Core;
-	using Core.Manifest;
 	using Core.Threading;
 	using Locator;
 	using Control;
@@ -12,7 +11,6 @@ namespace Lanrilin.Framework.ISC.Messaging.Runtime.Connectables {
 	using Monitoring.Exposers;
     using Statistics;
 	using Framework.Logging;
-	using Messaging.Data;
 
 	/// <summary>
 	/// Request/reply client: one pending request at a time, status per partition, reconnects after

@@ -19,14 +19,14 @@ namespace Lanrilin.Framework.ISC.Messaging.Runtime.Connectables
     /// a partition is Connecting or Synchronizing are queued and replayed once synchronization
     /// ends.
     /// </summary>
-    [Monitorable("StatefulSubscriber", "The StatefulSubscriber class", MonitorLevelTypes.Technical, "Framework.StatefulSubscriber")]
+    [Monitorable("StatefulSubscriber", "The StatefulSubscriber class", MonitorLevelTypes.Framework, "Framework.StatefulSubscriber")]
     internal class StatefulSubscriber<TCheckpoint, T> : IConnectable, IDisposable
         where T        : class, IAlignable
         where TCheckpoint : class, ISerializable, new() {
         protected Logger _logger;
-        [Monitorable("Subscriber", "The subscriber that receives the messages", MonitorLevelTypes.Technical, "Framework.StatefulSubscriber.Subscriber")]
+        [Monitorable("Subscriber", "The subscriber that receives the messages", MonitorLevelTypes.Framework, "Framework.StatefulSubscriber.Subscriber")]
         private InternalSubscriber<T> _subscriber;
-        [Monitorable("QueryClient", "The query client used to align", MonitorLevelTypes.Technical, "Framework.StatefulSubscriber.QueryClient")]
+        [Monitorable("QueryClient", "The query client used to align", MonitorLevelTypes.Framework, "Framework.StatefulSubscriber.QueryClient")]
         private InternalQueryClient<TCheckpoint, T> _queryClient;
         /// <summary>
         /// Per-partition state machine. A partition becomes Connecting when the first of the two

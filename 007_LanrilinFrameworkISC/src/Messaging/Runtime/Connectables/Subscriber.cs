@@ -1,6 +1,5 @@
 using System;
 using Lanrilin.Framework.ISC.Messaging.Control;
-using Lanrilin.Framework.ISC.Messaging.Orchestrator;
 using Lanrilin.Framework.ISC.Core;
 using System.Collections.Concurrent;
 using Lanrilin.Framework.Logging;
@@ -20,7 +19,7 @@ namespace Lanrilin.Framework.ISC.Messaging.Runtime.Connectables
     /// Wraps a MultiSubscriber. Events are forwarded through a dedicated dispatcher, and the
     /// wrapper reconnects 3 seconds after an unexpected disconnect until Disconnect is called.
     /// </summary>
-    [Monitorable("Subscriber", "The Subscriber class", MonitorLevelTypes.Technical, "Framework.Subscriber")]
+    [Monitorable("Subscriber", "The Subscriber class", MonitorLevelTypes.Framework, "Framework.Subscriber")]
     public class Subscriber<T> : IConnectable, IDisposable 
         where T : class, ISerializable {
 
@@ -34,15 +33,15 @@ namespace Lanrilin.Framework.ISC.Messaging.Runtime.Connectables
 
         private MultiSubscriber<T> _subscriber = null;
 
-        [Monitorable("Name", "The service name", MonitorLevelTypes.Technical, "Framework.Subscriber.Name")]
+        [Monitorable("Name", "The service name", MonitorLevelTypes.Framework, "Framework.Subscriber.Name")]
         public string Name { get; private set; }
 
-        [Monitorable("ServiceInformation", "The service information", MonitorLevelTypes.Technical, "Framework.Subscriber.ServiceInformation")]
+        [Monitorable("ServiceInformation", "The service information", MonitorLevelTypes.Framework, "Framework.Subscriber.ServiceInformation")]
         public ServiceInformation Information { get { return _subscriber == null ? null : _subscriber.Information; } }
 
         internal ThreadingInformation Threading { get { return _subscriber == null ? null : _subscriber.Threading; } }
 
-        [Monitorable("Status", "The subscriber's status", MonitorLevelTypes.Technical, "Framework.Subscriber.Status")]
+        [Monitorable("Status", "The subscriber's status", MonitorLevelTypes.Framework, "Framework.Subscriber.Status")]
         public Status<ConnectableStatus> Status {
             get;
             private set;
@@ -51,7 +50,7 @@ namespace Lanrilin.Framework.ISC.Messaging.Runtime.Connectables
         public ControlledConnectable Control { get { return _subscriber == null ? null : _subscriber.Control; } }
 
 
-        [Monitorable("Statistics", "The subscriber's statistics", MonitorLevelTypes.Technical, "Framework.Subscriber.Statistics")]
+        [Monitorable("Statistics", "The subscriber's statistics", MonitorLevelTypes.Framework, "Framework.Subscriber.Statistics")]
         public SubscriberStatistics Statistics {
             get;
             private set;

@@ -1,3 +1,4 @@
+using Lanrilin.Framework.ISC.Core;
 using Lanrilin.Framework.ISC.Core.Threading;
 using Lanrilin.Framework.ISC.Data;
 using Lanrilin.Framework.ISC.Messaging.Control;

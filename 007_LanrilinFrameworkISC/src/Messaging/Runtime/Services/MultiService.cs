@@ -1,4 +1,4 @@
-using Lanrilin.Framework.ISC.Core.Configuration.Application;
+using static Lanrilin.Framework.ISC.Core.Configuration.Application;
 using Lanrilin.Framework.ISC.Core.Threading;
 using Lanrilin.Framework.ISC.Core;
 using Lanrilin.Framework.ISC.Data.Structure;

@@ -8,7 +8,6 @@ using Lanrilin.Framework.ISC.Messaging.Runtime.Services.Statistics;
 using Lanrilin.Framework.Monitoring;
 using Lanrilin.Framework.Monitoring.Exposers;
 using Lanrilin.Framework.Configuration;
-using Lanrilin.Framework.Configuration.Xml;
 using Lanrilin.Framework.Logging;
 
 namespace Lanrilin.Framework.ISC.Messaging.Runtime.Services
@@ -17,7 +16,7 @@ namespace Lanrilin.Framework.ISC.Messaging.Runtime.Services
     /// Public query endpoint: wraps a MultiExecutor, turns its requests into Query objects,
     /// forwards events on its own dispatcher and keeps statistics.
     /// </summary>
-    [Monitorable("QueryService", "The QueryService class", MonitorLevelTypes.Normal, "Framework.QueryService")]
+    [Monitorable("QueryService", "The QueryService class", MonitorLevelTypes.Framework, "Framework.QueryService")]
     public class QueryService<TQuery, T> : IService, IDisposable
         where T : class, ISerializable
         where TQuery : class, ISerializable, new()
@@ -120,18 +119,18 @@ namespace Lanrilin.Framework.ISC.Messaging.Runtime.Services
         /// </summary>
         internal ThreadingInformation Threading { get { return _executor == null ? null : _executor.Threading; } }
 
-        [Monitorable("Name", "The service unique name", MonitorLevelTypes.Normal, "Framework.QueryService.ServiceName")]
+        [Monitorable("Name", "The service unique name", MonitorLevelTypes.Framework, "Framework.QueryService.ServiceName")]
         public string Name { get; private set; }
 
-        [Monitorable("ServiceInformation", "The service information", MonitorLevelTypes.Normal, "Framework.QueryService.ServiceInformation")]
+        [Monitorable("ServiceInformation", "The service information", MonitorLevelTypes.Framework, "Framework.QueryService.ServiceInformation")]
         public ServiceInformation Information { get { return _executor == null ? null : _executor.Information; } }
 
-        [Monitorable("Status", "The service status", MonitorLevelTypes.Normal, "Framework.QueryService.Status")]
+        [Monitorable("Status", "The service status", MonitorLevelTypes.Framework, "Framework.QueryService.Status")]
         public Status<ServiceStatus> Status { get; private set; }
 
         public ControlledService Control { get { return _executor == null ? null : _executor.Control; } }
 
-        [Monitorable("Statistics", "The query service's statistics", MonitorLevelTypes.Normal, "Framework.QueryService.Statistics")]
+        [Monitorable("Statistics", "The query service's statistics", MonitorLevelTypes.Framework, "Framework.QueryService.Statistics")]
         public QueryServiceStatistics Statistics { get; private set; }
 
         public event EventHandler<CancelPartitionedEventArgs<EndpointAddress>> AcceptingConnection;

@@ -1,0 +1,28 @@
+using Lanrilin.Framework.ISC.Core;
+
+namespace Lanrilin.Framework.ISC.Messaging.Runtime
+{
+	/// <summary>
+	/// What a running service tells about itself in probes and registrations.
+	/// </summary>
+	public class ServiceRuntimeInformation : ISerializable
+	{
+		public int Workload { get; set; }
+
+		public void Deserialize(byte[] stream)
+		{
+			var index = 0;
+			Workload = ISCContext.Serializer.DeserializeInt(stream, ref index);
+		}
+
+		public byte[] Serialize()
+		{
+			return ISCContext.Serializer.Serialize(Workload);
+		}
+
+		public object Clone()
+		{
+			return MemberwiseClone();
+		}
+	}
+}
