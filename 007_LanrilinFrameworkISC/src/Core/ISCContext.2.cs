@@ -128,7 +128,10 @@ namespace Lanrilin.Framework.ISC.Core
 				{
 					if (!loggerCreated)
 					{
-						Logger.Create(Application.ApplicationConfiguration);
+						// A host that logs through the same Logger (the desk) may have created it
+						// already; Create then refuses, and ISC logs through the host's logger.
+						try { Logger.Create(Application.ApplicationConfiguration); }
+						catch (LoggerException) { }
 						loggerCreated = true;
 					}
 				}
@@ -188,6 +191,7 @@ namespace Lanrilin.Framework.ISC.Core
 					Serializer = null;
 					// Logging is released near the end, so earlier release steps can still log.
 					Logger.ReleaseAll();
+					loggerCreated = false;
 
 					if (_serviceLocator != null)
 						_serviceLocator.Dispose();

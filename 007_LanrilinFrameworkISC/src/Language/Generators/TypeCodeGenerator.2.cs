@@ -26,9 +26,9 @@ namespace Lanrilin.Framework.ISC.Language.Generators
 
 				code.Add(new CodeConditionStatement(
 					new CodeBinaryOperatorExpression(fromField, CodeBinaryOperatorType.IdentityEquality, new CodePrimitiveExpression(null)),
-					new CodeStatement[] { Append(stream, serializer, "Serialize", new CodePrimitiveExpression((byte)2)) },
+					new CodeStatement[] { Append(stream, serializer, "Serialize", new CodeCastExpression(typeof(byte), new CodePrimitiveExpression(2))) },
 					new CodeStatement[] {
-						Append(stream, serializer, "Serialize", new CodePrimitiveExpression((byte)1)),
+						Append(stream, serializer, "Serialize", new CodeCastExpression(typeof(byte), new CodePrimitiveExpression(1))),
 						Append(stream, serializer, "Serialize", new CodePropertyReferenceExpression(fromField, "Length")),
 						itStatement }));
 			}

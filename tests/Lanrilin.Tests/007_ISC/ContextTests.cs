@@ -1,0 +1,48 @@
+using System.Linq;
+using Lanrilin.Framework.ISC.Core;
+using Lanrilin.Framework.ISC.Core.Configuration;
+using Lanrilin.Framework.ISC.Data.Types;
+using Lanrilin.Framework.Logging;
+using Xunit;
+
+namespace Lanrilin.Tests.Isc
+{
+    public class ContextTests
+    {
+        [Fact]
+        public void InitializesFromTheSettingsFolderAndReleasesMoreThanOnce()
+        {
+            for (var round = 0; round < 2; round++)
+            {
+                Settings.Directory = IscTest.Folder;
+                ISCContext.Initialize();
+                Assert.True(ISCContext.Initialized);
+                Assert.Equal("Test", ISCContext.Application.Parameters["Site"]);
+                // Both files of Repository/: shapes.isc and common.isc, which it imports.
+                Assert.Equal(new[] { "Lanrilin.Tests.Isc.Point", "Lanrilin.Tests.Isc.Shape" }, ISCContext.Repository.MessageTypes.Keys.OrderBy(k => k));
+                Assert.IsType<ServiceMessagesetType>(ISCContext.Repository.GetServiceType("Lanrilin.Tests.Isc.Shapes"));
+                ISCContext.Release();
+                Assert.False(ISCContext.Initialized);
+                Assert.Empty(ISCContext.Repository.MessageTypes);
+            }
+        }
+
+        [Fact]
+        public void InitializesInAHostThatHasCreatedTheLogger()
+        {
+            Logger.ReleaseAll();
+            LoggingFixture.Ensure();
+            Logger.Get("Host").WriteInfo("the host logs before ISC starts");
+            Settings.Directory = IscTest.Folder;
+            ISCContext.Initialize();
+            try
+            {
+                Assert.True(ISCContext.Initialized);
+            }
+            finally
+            {
+                ISCContext.Release();
+            }
+        }
+    }
+}
