@@ -2,7 +2,6 @@ using System.Threading.Tasks;
 using Lanrilin.Common.Data;
 using Lanrilin.Common.Logging;
 using Lanrilin.Common.Messaging.Channel;
-using Lanrilin.Common.Messaging.Connection;
 using Lanrilin.Common.Messaging.Consumer;
 using Lanrilin.Common.Utilities.Serializer;
 using RabbitMQ.Client;
