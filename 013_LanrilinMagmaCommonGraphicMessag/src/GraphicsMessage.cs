@@ -12,7 +12,8 @@ namespace Lanrilin.Magma.Common.GraphicMessage
         /// Messages that never set Version get v1, since GraphicsMessage initializes it so.
         /// </summary>
         v1 = 1,
-        v2 = 2
+        v2 = 2,
+        v2022_4 = 3
     }
 
     /// <summary>

@@ -96,15 +96,15 @@ namespace Lanrilin.Magma.Football.Navigation {
                 case GraphicServerCommand.Play:
                     commandWasOverridden = RunScriptCommand(server, s_CommandPlay.Value, ref graphicCommandDesc, out serializedCommand);
                     break;
-                case GraphicServerCommand.Next:
+                case GraphicServerCommand.Continue:
                     commandWasOverridden = RunScriptCommand(server, s_CommandNext.Value, ref graphicCommandDesc, out serializedCommand);
                     break;
-                case GraphicServerCommand.Out:
+                case GraphicServerCommand.Stop:
                     commandWasOverridden = RunScriptCommand(server, s_CommandOut.Value, ref graphicCommandDesc, out serializedCommand);
                     break;
                 case GraphicServerCommand.Clear:
-                // Clear and AllClear both map to the single configured clear script.
-                case GraphicServerCommand.AllClear:
+                // Clear and ClearAll both map to the single configured clear script.
+                case GraphicServerCommand.ClearAll:
                     commandWasOverridden = RunScriptCommand(server, s_CommandClear.Value, ref graphicCommandDesc, out serializedCommand);
                     break;
             }
@@ -354,7 +354,7 @@ namespace Lanrilin.Magma.Football.Navigation {
 
             // Viz commands are separated by NUL characters, which are turned into newlines so the
             // file reads line by line.
-            if (engine == GraphicServer.EngineType.Viz)
+            if (engine == GraphicServer.EngineType.VIZ_ENGINE)
                 return ConvertForVizEngine();
 
             return command;

@@ -295,14 +295,14 @@ namespace Lanrilin.Magma.Football.Navigation
         }
 
         /// <summary>
-        /// Only Vizrt or Exodus servers are used for layer detection. The first match in list order
+        /// Only Viz Engine or Exodus servers are used for layer detection. The first match in list order
         /// is returned.
         /// </summary>
         private GraphicServer GetServerForLayerDetection()
         {
             foreach (var s in this.m_appContext.GetGraphicServers())
             {
-                if (s != null && (s.Engine == GraphicServer.EngineType.Vizrt || s.Engine == GraphicServer.EngineType.Exodus))
+                if (s != null && (s.Engine == GraphicServer.EngineType.VIZ_ENGINE || s.Engine == GraphicServer.EngineType.Exodus))
                 {
                     return s;
                 }

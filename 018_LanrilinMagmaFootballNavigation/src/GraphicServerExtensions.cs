@@ -36,9 +36,9 @@ namespace Lanrilin.Magma.Football.Navigation
             {
                 case GraphicServer.EngineType.Exodus:
                     return theAnchorExodusEngineType;
-                case GraphicServer.EngineType.Vizrt:
+                case GraphicServer.EngineType.VIZ_ENGINE:
                     return theAnchorVizrtEngineType;
-                case GraphicServer.EngineType.Trio:
+                case GraphicServer.EngineType.VIZ_TRIO:
                     return theAnchorTrioEngineType;
             }
 

@@ -6,6 +6,8 @@ namespace Lanrilin.Magma.Playout.Core
     public enum TransformTypes
     {
         XSL = 0,
-        JS = 1
+        JS = 1,
+        Normal = 2,
+        SinglePage = 3
     }
 }

@@ -434,16 +434,16 @@ namespace Lanrilin.Magma.Playout.Windows
             }
 
             NavigationViewModel.ProductionViewModel.Clear(layerViewModel, channel);
-            // MultiLayer clears one layer and channel. SingleLayer clears the active graphic on
+            // FLEXY clears one layer and channel. FIRM clears the active graphic on
             // all channels and ignores the tag. Any other mode sends nothing, but the local clear
             // and the LastGraphicOnAir reset still happen.
-            if(NavigationViewModel.ProductionViewModel.ProductionWorkflow == ProductionWorkflowMode.MultiLayer)
+            if(NavigationViewModel.ProductionViewModel.ProductionWorkflow == ProductionWorkflowMode.FLEXY)
             {
                 SendGraphicServerCommand(GraphicServerCommand.Clear, sLayerLabel: layerViewModel.Label, sChannelLabel: channel);
             }
-            else if (NavigationViewModel.ProductionViewModel.ProductionWorkflow == ProductionWorkflowMode.SingleLayer)
+            else if (NavigationViewModel.ProductionViewModel.ProductionWorkflow == ProductionWorkflowMode.FIRM)
             {
-                SendGraphicServerCommand(GraphicServerCommand.ActiveGraphicClearAllChannels, sLayerLabel: layerViewModel.Label);
+                SendGraphicServerCommand(GraphicServerCommand.ClearAll, sLayerLabel: layerViewModel.Label);
             }
             // Setting null makes the navigation panel show "..." and "----".
             LastGraphicOnAir = null;
@@ -1799,10 +1799,10 @@ namespace Lanrilin.Magma.Playout.Windows
         /// <param name="sChannelLabel">The channel label as used when talking to the underlying graphic engine. Can be null.</param>
         public void SendGraphicServerCommand(GraphicServerCommand cmdToSend, string sLayerLabel = null, string sChannelLabel = null, params object[] parameters)
         {
-			// The Before event fires once per call, ahead of any server. The After event below
+			// The Prepare event fires once per call, ahead of any server. The Done event below
 			// fires once per enabled and connected server, so a listener can see zero, one or
-			// several After events for one Before.
-			m_appContext.RaiseApplicationEvent(this, ApplicationEventArgs.FromGraphicServerCommand(cmdToSend, ApplicationEventStep.Before));
+			// several Done events for one Prepare.
+			m_appContext.RaiseApplicationEvent(this, ApplicationEventArgs.FromGraphicServerCommand(cmdToSend, ApplicationEventStep.Prepare));
 
             // Overriders are discovered again on every call, so a singleton registered after
             // startup takes part in the next command.
@@ -1819,7 +1819,7 @@ namespace Lanrilin.Magma.Playout.Windows
                 if (aServer != null && aServer.Enabled && aServer.Connected)
                 {
                     ProcessCommand(aServer, ref cmdDesc, overriders);
-					m_appContext.RaiseApplicationEvent(this, ApplicationEventArgs.FromGraphicServerCommand(cmdToSend, ApplicationEventStep.After, aServer));
+					m_appContext.RaiseApplicationEvent(this, ApplicationEventArgs.FromGraphicServerCommand(cmdToSend, ApplicationEventStep.Done, aServer));
                 }
             }
 
@@ -2064,11 +2064,11 @@ namespace Lanrilin.Magma.Playout.Windows
                     var engineType = (GraphicServer.EngineType)Enum.Parse(typeof(GraphicServer.EngineType), type);
                     var connection = anyCfg.Attribute("connection").Value;
                     var enabled = bool.Parse(anyCfg.Attribute("enabled").Value);
-                    var serviceType = GraphicServer.ServiceType.Output;
+                    var serviceType = GraphicServer.ServiceType.PROD;
                     if (anyCfg.Attribute("service") != null)
                     {
-                        // A failed parse sets serviceType to the enum's default value, which need
-                        // not be Output. A missing attribute keeps Output.
+                        // A failed parse sets serviceType to the enum's default value, PROD, which
+                        // is also what a missing attribute keeps.
                         Enum.TryParse(anyCfg.Attribute("service").Value, out serviceType);
                     }
 
@@ -2332,9 +2332,9 @@ namespace Lanrilin.Magma.Playout.Windows
             if (graphic == null)
                 return;
 
-            // Get graphic server of type Service.
+            // Get graphic server of type EDIT.
             GraphicServer graphicServer = 
-                GraphicServers.FirstOrDefault(server => server.Service == GraphicServer.ServiceType.Service);
+                GraphicServers.FirstOrDefault(server => server.Service == GraphicServer.ServiceType.EDIT);
             if (graphicServer == null)
                 return;
 
@@ -2351,7 +2351,7 @@ namespace Lanrilin.Magma.Playout.Windows
 
             // NOTE: the two functions are dealing with D3µ edit server...
 
-            if (graphicServer.Engine == GraphicServer.EngineType.D3u)
+            if (graphicServer.Engine == GraphicServer.EngineType.D3U)
                 UpdateCommandForD3uEditServer(graphic, graphicServer);
         }
 
@@ -2363,12 +2363,12 @@ namespace Lanrilin.Magma.Playout.Windows
         {
             var aWpfNavigationPlugin = FindNavigation(graphic);
 
-            ApplicationLifecycle.ApplicationContext.RaiseApplicationEvent(this, ApplicationEventArgs.FromGraphicServerOnAir(graphic, ApplicationEventStep.Before));
+            ApplicationLifecycle.ApplicationContext.RaiseApplicationEvent(this, ApplicationEventArgs.FromGraphicServerOnAir(graphic, ApplicationEventStep.Prepare));
             foreach (GraphicServer aServer in GraphicServers)
             {
-                // Only Output servers take on-air data. A graphic with a Destination list goes
+                // Only PROD servers take on-air data. A graphic with a Destination list goes
                 // only to servers named in it, unless the list contains "All". A null Destination
-                // sends to every Output server.
+                // sends to every PROD server.
                 if (ShouldSkipSendOnAir(graphic, aServer))
                     continue;
 
@@ -2394,7 +2394,7 @@ namespace Lanrilin.Magma.Playout.Windows
                 // Save last graphic on air
                 this.LastGraphicOnAir = graphic;
 
-                ApplicationLifecycle.ApplicationContext.RaiseApplicationEvent(this, ApplicationEventArgs.FromGraphicServerOnAir(graphic, ApplicationEventStep.After, aServer));
+                ApplicationLifecycle.ApplicationContext.RaiseApplicationEvent(this, ApplicationEventArgs.FromGraphicServerOnAir(graphic, ApplicationEventStep.Done, aServer));
             }
         }
 
@@ -2403,9 +2403,9 @@ namespace Lanrilin.Magma.Playout.Windows
         /// </summary>
         public void SendToEdit(Graphic graphic)
         {
-            // Editing needs an enabled Service server. Without one the call returns before the tab
+            // Editing needs an enabled EDIT server. Without one the call returns before the tab
             // changes.
-            var aServer = GraphicServers.FirstOrDefault(s => (s.Service == GraphicServer.ServiceType.Service) && s.Enabled);
+            var aServer = GraphicServers.FirstOrDefault(s => (s.Service == GraphicServer.ServiceType.EDIT) && s.Enabled);
             if (aServer == null)
                 return;
 
@@ -2585,18 +2585,18 @@ namespace Lanrilin.Magma.Playout.Windows
             // For D3u servers the command text is first rewritten from the graphic's layer/channel
             // data. After sending, the graphic data is read back from the final text, so both stay
             // aligned.
-            if (server.Engine == GraphicServer.EngineType.D3u)
+            if (server.Engine == GraphicServer.EngineType.D3U)
                 someData = LayerChannelManager.UpdateCommandFromGraphicData(graphic, someData);
 
             server.Send(someData);
 
-            if (server.Engine == GraphicServer.EngineType.D3u)
+            if (server.Engine == GraphicServer.EngineType.D3U)
                 LayerChannelManager.UpdateGraphicDataFromCommand(graphic, someData);
         }
 
         private static bool ShouldSkipSendOnAir(Graphic graphic, GraphicServer aServer)
         {
-            if (graphic == null || aServer == null || aServer.Service != GraphicServer.ServiceType.Output)
+            if (graphic == null || aServer == null || aServer.Service != GraphicServer.ServiceType.PROD)
                 return true;
 
             return graphic.Destination != null && !graphic.Destination.Contains("All") &&

@@ -143,17 +143,17 @@ namespace Lanrilin.Magma.PlugIns.OnAirPanel
 				var isConnected = false;
 				var value = false;
 				var needSend = (sender as IServerComm);
-				if (needSend.ConnectionStatus == ConnectionStatusType.Connected)
+				if (needSend.ConnectionStatus == ConnectionStatusType.CONNECTED)
 				{
 					isConnected = true;
 					value = true;
 				}
-				else if (needSend.ConnectionStatus == ConnectionStatusType.ConnectionFailed)
+				else if (needSend.ConnectionStatus == ConnectionStatusType.DISCONNECTED)
 				{
 					isConnected = true;
 					value = false;
 				}
-				// Only Connected (true) and ConnectionFailed (false) reach the page; any other
+				// Only CONNECTED (true) and DISCONNECTED (false) reach the page; any other
 				// status is dropped.
 				if (!isConnected) return;
 				var serverName = GetServerNameByConnectionString(needSend.Connection);

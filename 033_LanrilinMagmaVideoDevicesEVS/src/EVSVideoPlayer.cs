@@ -48,9 +48,9 @@ public class EVSVideoPlayer : IVideoPlayer, IVideoRecorder, IVideoProxy, IVideoT
     {
             // VISIBLE
             //	"." = 0 = BIT not defined
-            new StatusMapping{DataPosition = 1, BitMask = 0x04, BitValue = 0x04, Status = VideoDeviceStatus.Stop},
-            new StatusMapping{DataPosition = 1, BitMask = 0x01, BitValue = 0x01, Status = VideoDeviceStatus.Play},
-            new StatusMapping{DataPosition = 1, BitMask = 0x02, BitValue = 0x02, Status = VideoDeviceStatus.Record},
+            new StatusMapping{DataPosition = 1, BitMask = 0x04, BitValue = 0x04, Status = VideoDeviceStatus.Stopped},
+            new StatusMapping{DataPosition = 1, BitMask = 0x01, BitValue = 0x01, Status = VideoDeviceStatus.Playing},
+            new StatusMapping{DataPosition = 1, BitMask = 0x02, BitValue = 0x02, Status = VideoDeviceStatus.Recording},
             new StatusMapping{DataPosition = 1, BitMask = 0x08, BitValue = 0x08, Status = VideoDeviceStatus.Eject},
             new StatusMapping{DataPosition = 1, BitMask = 0x14, BitValue = 0x10, Status = VideoDeviceStatus.FastForward},
             new StatusMapping{DataPosition = 0, BitMask = 0x14, BitValue = 0x14, Status = VideoDeviceStatus.Rewind},

@@ -752,9 +752,9 @@ namespace Lanrilin.Magma.Playout.Controls.Navigation
 
         private void UpdateAvailableServers(IEnumerable<Graphic> addedGraphics = null)
         {
-            // Only servers with the Direct service type count as destinations.
+            // Only servers with the PROD service type count as destinations.
             var servers = ApplicationContext.GetGraphicServers()
-                .Where(server => server.Service == GraphicServer.ServiceType.Direct)
+                .Where(server => server.Service == GraphicServer.ServiceType.PROD)
                 .Select(server => server.Name)
                 .ToList();
 

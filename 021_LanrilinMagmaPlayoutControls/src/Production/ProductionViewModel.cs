@@ -198,12 +198,12 @@ namespace Lanrilin.Magma.Playout.Controls.Production
 
             bool removeFromPreview = false;
             bool removeFromProgram = false;
-            if (ProductionWorkflow == ProductionWorkflowMode.Firm)
+            if (ProductionWorkflow == ProductionWorkflowMode.FIRM)
             {
                 removeFromPreview = true;
                 removeFromProgram = true;
             }
-            else if (ProductionWorkflow == ProductionWorkflowMode.Flexy)
+            else if (ProductionWorkflow == ProductionWorkflowMode.FLEXY)
             {
                 var lay = layer.Layer;
                 removeFromPreview = (lay.Preview != null && string.Equals(lay.Preview.Label, channelLabel, StringComparison.InvariantCulture));
@@ -288,12 +288,12 @@ namespace Lanrilin.Magma.Playout.Controls.Production
                     vmLayer.ProgramGraphic = (Graphic)graphic.Clone();
                     vmLayer.ProgramGraphic.PropertyChanged += GraphicPropertyChanged;
 
-                    if (ProductionWorkflow == ProductionWorkflowMode.Firm)
+                    if (ProductionWorkflow == ProductionWorkflowMode.FIRM)
                     {
                         // sync expand/collapse
                         vmLayer.ProgramGraphic.IsIn = vmLayer.IsMixerOpen;
                     }
-                    else if (ProductionWorkflow == ProductionWorkflowMode.Flexy)
+                    else if (ProductionWorkflow == ProductionWorkflowMode.FLEXY)
                     {
                         // direct to program
                         // force in (and inpreview)
@@ -313,7 +313,7 @@ namespace Lanrilin.Magma.Playout.Controls.Production
                     vmLayer.PreviewGraphic = (Graphic)graphic.Clone();
                     vmLayer.PreviewGraphic.PropertyChanged += GraphicPropertyChanged;
 
-                    if (ProductionWorkflow == ProductionWorkflowMode.Firm)
+                    if (ProductionWorkflow == ProductionWorkflowMode.FIRM)
                     {
                         // sync expand/collapse
                         vmLayer.PreviewGraphic.IsIn = vmLayer.IsMixerOpen;
@@ -437,14 +437,14 @@ namespace Lanrilin.Magma.Playout.Controls.Production
             var lay = GetGraphicLayer(graphic);
             switch (ProductionWorkflow)
             {
-                case ProductionWorkflowMode.Firm:
+                case ProductionWorkflowMode.FIRM:
                     if (graphic.IsIn)
                     {
                         // graphic mix from preview to program by isin
                         var vmLay = Layers.FirstOrDefault(l => l.PreviewGraphic == graphic);
                         if (vmLay != null)
                         {
-                            // In Firm mode the same instance sits in both slots. Preview is
+                            // In FIRM mode the same instance sits in both slots. Preview is
                             // unsubscribed so that a single IsIn event is not handled twice.
                             lay.ProgramGraphic = lay.PreviewGraphic;
                             if (lay.ProgramGraphic != null)
@@ -464,7 +464,7 @@ namespace Lanrilin.Magma.Playout.Controls.Production
                     }
                     else
                     {
-                        // Going out in Firm mode empties program and resubscribes the preview
+                        // Going out in FIRM mode empties program and resubscribes the preview
                         // graphic, which still holds the same instance.
                         var vmLay = Layers.FirstOrDefault(l => l.ProgramGraphic == graphic);
                         if (vmLay != null)
@@ -487,7 +487,7 @@ namespace Lanrilin.Magma.Playout.Controls.Production
                     }
 
                     break;
-                case ProductionWorkflowMode.Flexy:
+                case ProductionWorkflowMode.FLEXY:
 
                     if (graphic.IsIn)
                     {

@@ -1,4 +1,3 @@
-using Lanrilin.Magma.Playout.Core.Entities;
 
 namespace Lanrilin.Magma.Playout.Core.GraphicServers {
     public struct GraphicCommandDesc {

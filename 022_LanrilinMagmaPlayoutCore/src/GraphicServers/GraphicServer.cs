@@ -21,12 +21,16 @@ namespace Lanrilin.Magma.Playout.Core.GraphicServers
         {
             D3U,
             VIZ_ENGINE,
-            VIZ_TRIO
+            VIZ_TRIO,
+            MOS,
+            Exodus,
+            None
         }
         public enum ServiceType
         {
             PROD,
-            EDIT
+            EDIT,
+            Preview
         }
 
         private string s_name;

@@ -25,6 +25,8 @@ namespace Lanrilin.Magma.Playout.Core.GraphicServers
         EditorContinue = 16,
         EditorStop = 17,
         EditorClearAll = 18,
-        ClearAll = 19
+        ClearAll = 19,
+        PlayNext = 20,
+        Cut = 21
     }
 }

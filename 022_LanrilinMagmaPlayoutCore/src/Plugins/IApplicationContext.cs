@@ -10,7 +10,6 @@ namespace Lanrilin.Magma.Playout.Core.Plugins
 
 	using ComponentModel.Factory;
 	using GraphicServers;
-	using GraphicServers.Messages;
 	using VideoDevices;
 
 	/// <summary>

@@ -42,7 +42,7 @@ namespace Lanrilin.Magma.Playout.Core.Preferences {
                 if (value == null) {
                     element.SetAttributeValue("isNull", "True");
                 } else
-                    element.Value = value.ConvertToString();
+                    element.Value = value.ConvertToString(null);
                 // The whole file is rewritten on every Save.
                 m_XmlDoc.Save(m_Filename);
             }

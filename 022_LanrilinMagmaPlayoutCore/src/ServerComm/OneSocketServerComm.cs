@@ -15,7 +15,7 @@ namespace Lanrilin.Magma.Playout.Core.ServerComm
         public ConnectionStatusType ConnectionStatus
         {
             // The status comes straight from the socket; there is no cached copy.
-            get { return _oneSocket.ConnectionStatus; }
+            get { return (ConnectionStatusType)_oneSocket.ConnectionStatus; }
         }
 
         public string Connection

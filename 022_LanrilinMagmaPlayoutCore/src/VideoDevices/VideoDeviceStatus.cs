@@ -44,6 +44,26 @@ namespace Lanrilin.Magma.Playout.Core.VideoDevices
         /// <summary>
         /// Recorder is recording into video.
         /// </summary>
-        Recording
+        Recording,
+
+        /// <summary>
+        /// Video is stopped.
+        /// </summary>
+        Stopped,
+
+        /// <summary>
+        /// Media is ejected.
+        /// </summary>
+        Eject,
+
+        /// <summary>
+        /// Status not known yet.
+        /// </summary>
+        Unknown,
+
+        /// <summary>
+        /// Recorder is idle.
+        /// </summary>
+        Idle
     }
 }

@@ -65,6 +65,7 @@ namespace Lanrilin.Magma.Playout.Core.GraphicServers.Implementations
                 switch (command)
                 {
                     case GraphicServerCommand.Play:
+                    case GraphicServerCommand.PlayNext:
                         magmaCommand = CreateMagmaEngineCommand(channel, layer, "SceneMixIn");
                         break;
 
@@ -78,6 +79,7 @@ namespace Lanrilin.Magma.Playout.Core.GraphicServers.Implementations
                         break;
 
                     case GraphicServerCommand.Clear:
+                    case GraphicServerCommand.Cut:
                         magmaCommand = CreateMagmaEngineCommand(channel, layer, "SceneClear");
                         break;
 

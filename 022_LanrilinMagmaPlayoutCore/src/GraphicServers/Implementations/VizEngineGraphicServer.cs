@@ -27,6 +27,7 @@ namespace Lanrilin.Magma.Playout.Core.GraphicServers.Implementations
             switch (command)
             {
 				case GraphicServerCommand.Play:
+				case GraphicServerCommand.PlayNext:
 					// Play and Continue send the same stage command.
 					return "-1 RENDERER*STAGE CONTINUE";
 
@@ -37,6 +38,7 @@ namespace Lanrilin.Magma.Playout.Core.GraphicServers.Implementations
 					return "-1 RENDERER*BACK_LAYER SET_OBJECT";
 
 				case GraphicServerCommand.Clear:
+				case GraphicServerCommand.Cut:
 					return "-1 RENDERER SET_OBJECT";
 
                 case GraphicServerCommand.Custom:

@@ -25,12 +25,14 @@ namespace Lanrilin.Magma.Playout.Core.GraphicServers.Implementations
             switch (command)
             {
                 case GraphicServerCommand.Play:
+                case GraphicServerCommand.PlayNext:
                     return "page:take";
 
                 case GraphicServerCommand.Continue:
                     return "page:continue";
 
                 case GraphicServerCommand.Clear:
+                case GraphicServerCommand.Cut:
                     return "page:takeout";
 
                 case GraphicServerCommand.Custom:
