@@ -1,0 +1,138 @@
+// Stands in for the remote content web service on 127.0.0.1: answers the routes RemoteContentStorage calls,
+// api/folders/{root}/{path} (GET [?skipcontent=true], PUT, DELETE) and api/content/{root}/{path} (GET [?raw=true],
+// PUT, DELETE), with DataContract XML, keeping each root in a folder through a FileSystemContentStorage.
+// Run: mono ContentService.exe [port [root=folder[:ContentType] ...]]
+using System;
+using System.IO;
+using System.Linq;
+using System.Net;
+using System.Net.Sockets;
+using System.Runtime.Serialization;
+using System.Threading;
+using Lanrilin.Magma.Playout.Core.ContentManagement;
+using Lanrilin.Magma.Playout.Core.ContentManagement.Storages;
+using Lanrilin.Magma.Playout.Core.ContentManagement.Storages.RemoteResponses;
+
+namespace ContentService
+{
+    public class ContentServiceStandIn : IDisposable
+    {
+        public const int DefaultPort = 54111;
+
+        private readonly HttpListener m_Http = new HttpListener();
+        private readonly ContentStorageRoot m_Roots = new ContentStorageRoot();
+
+        public string Url { get; }
+        public Action<string> Trace { get; set; } = s => { };
+
+        /// <summary>Port 0 takes a free port.</summary>
+        public ContentServiceStandIn(int port = DefaultPort)
+        {
+            if (port == 0)
+            {
+                var probe = new TcpListener(IPAddress.Loopback, 0);
+                probe.Start();
+                port = ((IPEndPoint)probe.LocalEndpoint).Port;
+                probe.Stop();
+            }
+            Url = "http://127.0.0.1:" + port + "/";
+            m_Http.Prefixes.Add(Url);
+            m_Http.Start();
+            new Thread(() =>
+            {
+                try
+                {
+                    while (true)
+                        Answer(m_Http.GetContext());
+                }
+                catch (Exception) { }
+            }) { IsBackground = true }.Start();
+        }
+
+        public void AddRoot(string root, string folder, ContentType contentType)
+        {
+            m_Roots.AddRoot(root, new FileSystemContentStorage(folder, contentType));
+        }
+
+        private void Answer(HttpListenerContext ctx)
+        {
+            var request = ctx.Request;
+            Trace(request.HttpMethod + " " + request.RawUrl);
+            try
+            {
+                // /api/{folders|content}/{root}/{path}
+                string[] parts = request.Url.AbsolutePath.Split(new[] { '/' }, 5);
+                string kind = parts[2], root = parts[3];
+                string path = parts.Length > 4 ? Uri.UnescapeDataString(parts[4]) : "";
+                IContentStorage storage = m_Roots.GetRoot(root);
+                string url = Url + "api/content/" + root + "/";
+                if (storage == null)
+                    ctx.Response.StatusCode = 404;
+                else if (kind == "folders" && request.HttpMethod == "GET")
+                {
+                    var folder = new RemoteFolderMetadataResponse { SupportedContentType = storage.SupportedContentType };
+                    if (request.QueryString["skipcontent"] != "true")
+                    {
+                        folder.SubFolders = storage.ListFolders(path).Result.Select(m => new RemoteContentMetadataResponse(m, url + ContentStorageRoot.CombinePath(path, m.ResourceName))).ToList();
+                        folder.Contents = storage.ListContent(path).Result.Select(m => new RemoteContentMetadataResponse(m, url + ContentStorageRoot.CombinePath(path, m.ResourceName))).ToList();
+                    }
+                    Write(ctx, folder);
+                }
+                else if (kind == "folders" && request.HttpMethod == "PUT")
+                    Write(ctx, new RemoteContentMetadataResponse(storage.CreateFolder(path).Result, url + path));
+                else if (kind == "folders" && request.HttpMethod == "DELETE")
+                    Write(ctx, storage.RemoveFolder(path).Result);
+                else if (kind == "content" && request.HttpMethod == "GET")
+                    Write(ctx, storage.ReadContent(path).Result);
+                else if (kind == "content" && request.HttpMethod == "PUT")
+                {
+                    var data = new MemoryStream();
+                    request.InputStream.CopyTo(data);
+                    Write(ctx, new RemoteContentMetadataResponse(storage.WriteContent(path, data.ToArray()).Result, url + path));
+                }
+                else if (kind == "content" && request.HttpMethod == "DELETE")
+                    Write(ctx, storage.RemoveContent(path).Result);
+                else
+                    ctx.Response.StatusCode = 404;
+            }
+            catch (Exception e)
+            {
+                Trace(e.ToString());
+                ctx.Response.StatusCode = 500;
+            }
+            ctx.Response.Close();
+        }
+
+        private static void Write<T>(HttpListenerContext ctx, T value)
+        {
+            var body = new MemoryStream();
+            new DataContractSerializer(typeof(T)).WriteObject(body, value);
+            ctx.Response.ContentType = "application/xml; charset=utf-8";
+            ctx.Response.ContentLength64 = body.Length;
+            body.WriteTo(ctx.Response.OutputStream);
+        }
+
+        public void Dispose()
+        {
+            m_Http.Close();
+        }
+
+        public static void Main(string[] args)
+        {
+            using (var service = new ContentServiceStandIn(args.Length > 0 ? int.Parse(args[0]) : DefaultPort))
+            {
+                service.Trace = Console.WriteLine;
+                foreach (var root in args.Skip(1))
+                {
+                    // root=folder[:ContentType]
+                    string[] nameAndFolder = root.Split(new[] { '=' }, 2);
+                    string[] folderAndType = nameAndFolder[1].Split(':');
+                    service.AddRoot(nameAndFolder[0], folderAndType[0],
+                        folderAndType.Length > 1 ? (ContentType)Enum.Parse(typeof(ContentType), folderAndType[1]) : ContentType.Blob);
+                }
+                Console.WriteLine("Content service stand-in on {0}", service.Url);
+                Thread.Sleep(Timeout.Infinite);
+            }
+        }
+    }
+}
