@@ -13,6 +13,7 @@ using System.Text;
 using System.Text.RegularExpressions;
 using System.Threading.Tasks;
 using Lanrilin.Gfx.Anchor.Agent.FileRepository;
+using Lanrilin.Common.Utilities;
 using Lanrilin.Common.Utilities.Configurations;
 using System.Net.Http;
 using Lanrilin.Common.Utilities.Extensions;
@@ -280,9 +281,9 @@ namespace Lanrilin.Gfx.Anchor.Agent
                 Type = SampleType.Json
             };
 
-            // The sample endpoint is fixed; project name and control id are inserted without URL
-            // escaping.
-            var url = string.Format(@"https://anchorlive.example:61111/public/sample/{0}/{1}", ProjectName, control.ControlId);
+            // The sample endpoint is under the app setting AnchorLiveUrl; project name and control id
+            // are inserted without URL escaping.
+            var url = string.Format(@"{2}public/sample/{0}/{1}", ProjectName, control.ControlId, AppSettings.Get("AnchorLiveUrl", "https://anchorlive.example:61111/"));
             using (var client = new HttpClient())
             {
                 var stringContent = new StringContent(JsonConvert.SerializeObject(sample), Encoding.UTF8, "application/json");

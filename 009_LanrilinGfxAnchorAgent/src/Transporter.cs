@@ -5,6 +5,7 @@ using System.Linq;
 using System.Net.Http;
 using System.Text;
 using System.Threading.Tasks;
+using Lanrilin.Common.Utilities;
 using Lanrilin.Gfx.Anchor.Agent.FileRepository;
 using Lanrilin.Gfx.Anchor.Data.Model;
 using Lanrilin.Gfx.Anchor.Data.Repository;
@@ -223,12 +224,12 @@ namespace Lanrilin.Gfx.Anchor.Agent
 
 
         /// <summary>
-        /// Builds a fresh client per call and prefixes the fixed service base address, so url must
-        /// be a relative route without a leading slash.
+        /// Builds a fresh client per call and prefixes the service base address (app setting
+        /// AnchorServiceUrl), so url must be a relative route without a leading slash.
         /// </summary>
         private async Task<T> WebGet<T>(string url)
         {
-            url = "https://graphics-service.example:61111/" + url;
+            url = AppSettings.Get("AnchorServiceUrl", "https://graphics-service.example:61111/") + url;
             using (var httpClient = new HttpClient())
             {
                 // The status code is not checked; an error body is passed to the JSON deserializer
