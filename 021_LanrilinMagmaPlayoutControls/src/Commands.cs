@@ -3,9 +3,8 @@ using System.Windows.Input;
 
 namespace Lanrilin.Magma.Playout.Controls{
     /// <summary>
-    /// Shared graphics, server, rundown, editor and call-up commands. Every property has a private
-    /// setter, and this file assigns none of them, so each stays null until something in this class
-    /// sets it.
+    /// Shared graphics, server, rundown, editor and call-up commands. The static constructor creates
+    /// each one with its property name as Name, the key by which the shell dispatches it.
     /// </summary>
     public class Commands{
         /// <summary>
@@ -79,5 +78,111 @@ namespace Lanrilin.Magma.Playout.Controls{
         public static RoutedUICommand VideoSync { get; private set; }
         public static RoutedUICommand VideoSyncRestore { get; private set; }
         public static RoutedUICommand VideoSyncReset { get; private set; }
+
+        static Commands()
+        {
+            ShowDataNavigation = new RoutedUICommand("Show Data Navigation", "ShowDataNavigation", typeof(Commands));
+            OnAir = new RoutedUICommand("On Air", "OnAir", typeof(Commands));
+            Clear = new RoutedUICommand("Clear", "Clear", typeof(Commands));
+            ClearBack = new RoutedUICommand("Clear Back", "ClearBack", typeof(Commands));
+            Play = new RoutedUICommand("Play", "Play", typeof(Commands));
+            Continue = new RoutedUICommand("Continue", "Continue", typeof(Commands));
+            Stop = new RoutedUICommand("Stop", "Stop", typeof(Commands));
+            EnableServer = new RoutedUICommand("Enable Server", "EnableServer", typeof(Commands));
+            DisableServer = new RoutedUICommand("Disable Server", "DisableServer", typeof(Commands));
+            ToggleServer = new RoutedUICommand("Toggle Server", "ToggleServer", typeof(Commands));
+            EditServer = new RoutedUICommand("Edit Server", "EditServer", typeof(Commands));
+            DeleteServer = new RoutedUICommand("Delete Server", "DeleteServer", typeof(Commands));
+            RefreshGraphic = new RoutedUICommand("Refresh Graphic", "RefreshGraphic", typeof(Commands));
+            Background = new RoutedUICommand("Background", "Background", typeof(Commands));
+            ClearBackground = new RoutedUICommand("Clear Background", "ClearBackground", typeof(Commands));
+            RefreshAllGraphics = new RoutedUICommand("Refresh All Graphics", "RefreshAllGraphics", typeof(Commands));
+            MoveToNewGroup = new RoutedUICommand("Move to New Group", "MoveToNewGroup", typeof(Commands));
+            RenameGroup = new RoutedUICommand("Rename Group", "RenameGroup", typeof(Commands));
+            TogglePlayerPanel = new RoutedUICommand("Toggle Player Panel", "TogglePlayerPanel", typeof(Commands));
+            ToggleProductionPanel = new RoutedUICommand("Toggle Production Panel", "ToggleProductionPanel", typeof(Commands));
+            ToggleRundownPanel = new RoutedUICommand("Toggle Rundown Panel", "ToggleRundownPanel", typeof(Commands));
+            ToggleTemplatesPanel = new RoutedUICommand("Toggle Templates Panel", "ToggleTemplatesPanel", typeof(Commands));
+            RundownPlay = new RoutedUICommand("Play Rundown", "RundownPlay", typeof(Commands));
+            RundownStop = new RoutedUICommand("Stop Rundown", "RundownStop", typeof(Commands));
+            RundownJump = new RoutedUICommand("Jump To", "RundownJump", typeof(Commands));
+            RundownLoop = new RoutedUICommand("Loop Rundown", "RundownLoop", typeof(Commands));
+            RundownRec = new RoutedUICommand("Record Rundown", "RundownRec", typeof(Commands));
+            RundownItemMoveUp = new RoutedUICommand("Move Up", "RundownItemMoveUp", typeof(Commands));
+            RundownItemMoveDown = new RoutedUICommand("Move Down", "RundownItemMoveDown", typeof(Commands));
+            EditorLoad = new RoutedUICommand("Load in Editor", "EditorLoad", typeof(Commands));
+            EditorClear = new RoutedUICommand("Clear Editor", "EditorClear", typeof(Commands));
+            EditorPlay = new RoutedUICommand("Play in Editor", "EditorPlay", typeof(Commands));
+            EditorContinue = new RoutedUICommand("Continue in Editor", "EditorContinue", typeof(Commands));
+            EditorStop = new RoutedUICommand("Stop in Editor", "EditorStop", typeof(Commands));
+            CallUpCodeDigit0 = new RoutedUICommand("Call-up Code Digit 0", "CallUpCodeDigit0", typeof(Commands));
+            CallUpCodeDigit1 = new RoutedUICommand("Call-up Code Digit 1", "CallUpCodeDigit1", typeof(Commands));
+            CallUpCodeDigit2 = new RoutedUICommand("Call-up Code Digit 2", "CallUpCodeDigit2", typeof(Commands));
+            CallUpCodeDigit3 = new RoutedUICommand("Call-up Code Digit 3", "CallUpCodeDigit3", typeof(Commands));
+            CallUpCodeDigit4 = new RoutedUICommand("Call-up Code Digit 4", "CallUpCodeDigit4", typeof(Commands));
+            CallUpCodeDigit5 = new RoutedUICommand("Call-up Code Digit 5", "CallUpCodeDigit5", typeof(Commands));
+            CallUpCodeDigit6 = new RoutedUICommand("Call-up Code Digit 6", "CallUpCodeDigit6", typeof(Commands));
+            CallUpCodeDigit7 = new RoutedUICommand("Call-up Code Digit 7", "CallUpCodeDigit7", typeof(Commands));
+            CallUpCodeDigit8 = new RoutedUICommand("Call-up Code Digit 8", "CallUpCodeDigit8", typeof(Commands));
+            CallUpCodeDigit9 = new RoutedUICommand("Call-up Code Digit 9", "CallUpCodeDigit9", typeof(Commands));
+            CallUpCodeEditInNavigation = new RoutedUICommand("Edit Call-up Code in Navigation", "CallUpCodeEditInNavigation", typeof(Commands));
+            CallUpCodeOnAir = new RoutedUICommand("Call-up Code On Air", "CallUpCodeOnAir", typeof(Commands));
+            VideoSync = new RoutedUICommand("Video Sync", "VideoSync", typeof(Commands));
+            VideoSyncRestore = new RoutedUICommand("Restore Video Sync", "VideoSyncRestore", typeof(Commands));
+            VideoSyncReset = new RoutedUICommand("Reset Video Sync", "VideoSyncReset", typeof(Commands));
+
+            List = new List<RoutedUICommand>()
+            {
+                ShowDataNavigation,
+                OnAir,
+                Clear,
+                ClearBack,
+                Play,
+                Continue,
+                Stop,
+                EnableServer,
+                DisableServer,
+                ToggleServer,
+                EditServer,
+                DeleteServer,
+                RefreshGraphic,
+                Background,
+                ClearBackground,
+                RefreshAllGraphics,
+                MoveToNewGroup,
+                RenameGroup,
+                TogglePlayerPanel,
+                ToggleProductionPanel,
+                ToggleRundownPanel,
+                ToggleTemplatesPanel,
+                RundownPlay,
+                RundownStop,
+                RundownJump,
+                RundownLoop,
+                RundownRec,
+                RundownItemMoveUp,
+                RundownItemMoveDown,
+                EditorLoad,
+                EditorClear,
+                EditorPlay,
+                EditorContinue,
+                EditorStop,
+                CallUpCodeDigit0,
+                CallUpCodeDigit1,
+                CallUpCodeDigit2,
+                CallUpCodeDigit3,
+                CallUpCodeDigit4,
+                CallUpCodeDigit5,
+                CallUpCodeDigit6,
+                CallUpCodeDigit7,
+                CallUpCodeDigit8,
+                CallUpCodeDigit9,
+                CallUpCodeEditInNavigation,
+                CallUpCodeOnAir,
+                VideoSync,
+                VideoSyncRestore,
+                VideoSyncReset
+            };
+        }
     }
 }

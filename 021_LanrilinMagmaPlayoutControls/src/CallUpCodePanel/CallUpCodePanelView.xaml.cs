@@ -90,6 +90,21 @@ namespace Lanrilin.Magma.Playout.Controls.CallUpCodePanel
         }
 
         /// <summary>
+        /// While the panel is disabled the key gestures of the two call-up commands wait in the
+        /// stashes, so the keys reach other commands; enabling gives them back.
+        /// </summary>
+        static void UpdateShortcuts(bool enabled)
+        {
+            if (enabled) {
+                Move(s_gesturesOnAir, Commands.CallUpCodeOnAir.InputGestures);
+                Move(s_gesturesEditInNavigation, Commands.CallUpCodeEditInNavigation.InputGestures);
+            } else {
+                Move(Commands.CallUpCodeOnAir.InputGestures, s_gesturesOnAir);
+                Move(Commands.CallUpCodeEditInNavigation.InputGestures, s_gesturesEditInNavigation);
+            }
+        }
+
+        /// <summary>
         /// Detaching from the previous model stops its Enabled changes from still driving this
         /// view.
         /// </summary>

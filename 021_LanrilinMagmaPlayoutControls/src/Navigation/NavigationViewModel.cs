@@ -121,8 +121,8 @@ namespace Lanrilin.Magma.Playout.Controls.Navigation
         {
             var operation = 
                 clearCache ? 
-                        BrowserNavigationOperation.ReloadFromServer : 
-                        BrowserNavigationOperation.Reload;
+                        BrowserNavigationOperation.Reload : 
+                        BrowserNavigationOperation.Refresh;
 
             OnWebBrowserNavigationRequested(operation);
         }
@@ -746,7 +746,7 @@ namespace Lanrilin.Magma.Playout.Controls.Navigation
             foreach(var g in Rundown.Bucket)
             {
                 // Existing codes are kept; only graphics without a code receive a generated one.
-                g.CallUpCode = g.CallUpCode ?? Rundown.CheckAndGenerateCallUpCode(g);
+                g.CallUpCode = g.CallUpCode ?? Rundown.CheckAndGenerateCallUpCode(g, 1000);
             }
         }
 

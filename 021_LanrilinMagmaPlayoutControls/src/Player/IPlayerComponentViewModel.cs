@@ -1,7 +1,6 @@
 using Lanrilin.Magma.Playout.Core.VideoDevices;
 using MvvmFoundation.Wpf;
 using System;
-using Lanrilin.Framework.Logger;
 using System.Collections.ObjectModel;
 
 namespace Lanrilin.Magma.Playout.Controls.Player

@@ -442,7 +442,8 @@ namespace Lanrilin.Magma.Playout.Controls.Player
                 var vc = this._videoDevice.GetVideoContainer();
                 if (this._videoDevice != null)
                 {
-                    if (vc.BuildVideoList())
+                    // 0 leaves the timeout to the device's own default.
+                    if (vc.BuildVideoList(0))
                     {
                         this._inputAndClipList = vc.GetVideoList().ToList();
                     }

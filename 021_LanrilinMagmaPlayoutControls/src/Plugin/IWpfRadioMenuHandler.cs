@@ -1,4 +1,3 @@
-using Lanrilin.Framework.Logger;
 using System;
 using System.Windows;
 

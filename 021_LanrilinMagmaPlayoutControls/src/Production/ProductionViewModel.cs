@@ -392,7 +392,7 @@ namespace Lanrilin.Magma.Playout.Controls.Production
             }
         }
 
-        private LayerViewModel DefaultLayer => Layers.FirstOrDefault(l => l.IsDefault = true);
+        private LayerViewModel DefaultLayer => Layers.FirstOrDefault(l => l.IsDefault);
 
         private static Logger Log => Logger.Get("Controls");
 

@@ -1,7 +1,6 @@
 using System;
 using System.Windows.Controls;
 using Lanrilin.Magma.Playout.Core;
-using Lanrilin.Framework.Logger;
 
 namespace Lanrilin.Magma.Playout.Core.Plugins
 {
