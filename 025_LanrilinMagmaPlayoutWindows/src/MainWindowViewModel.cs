@@ -1146,7 +1146,7 @@ namespace Lanrilin.Magma.Playout.Windows
                 var navigationController = NavigationViewModel.NavigationController;
 
                 // Try to retrieve the navigation containing the selected graphic
-                var navigation = navigationController.FindNavigationForGraphic(graphic, autoCreate: true);
+                var navigation = navigationController.FindNavigationForGraphic(graphic, logOnNotFound: true);
                 if (navigation != null)
                 {
                     // The edit navigation is not followed.
