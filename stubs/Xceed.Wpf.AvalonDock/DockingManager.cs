@@ -22,10 +22,10 @@ namespace Xceed.Wpf.AvalonDock
             set
             {
                 if (_layout != null)
-                    _layout.Manager = null;
+                    _layout.ManagerOfRoot = null;
                 _layout = value;
                 if (_layout != null)
-                    _layout.Manager = this;
+                    _layout.ManagerOfRoot = this;
                 Refresh();
             }
         }
@@ -37,6 +37,12 @@ namespace Xceed.Wpf.AvalonDock
                 page.Content = null;
             _pages.Clear();
             Content = _layout?.RootPanel == null ? null : Build(_layout.RootPanel);
+        }
+
+        internal void RefreshTitle(LayoutContent content)
+        {
+            foreach (var page in _pages.Where(page => page.Tag == content))
+                page.Header = content.Title;
         }
 
         private UIElement Build(LayoutElement element)

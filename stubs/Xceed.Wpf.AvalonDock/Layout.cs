@@ -16,12 +16,20 @@ namespace Xceed.Wpf.AvalonDock.Layout
 
         internal virtual IEnumerable<LayoutElement> Elements => Enumerable.Empty<LayoutElement>();
 
+        internal DockingManager Manager
+        {
+            get
+            {
+                var element = this;
+                while (element.Parent != null)
+                    element = element.Parent;
+                return (element as LayoutRoot)?.ManagerOfRoot;
+            }
+        }
+
         protected void OnLayoutChanged()
         {
-            var element = this;
-            while (element.Parent != null)
-                element = element.Parent;
-            (element as LayoutRoot)?.Manager?.Refresh();
+            Manager?.Refresh();
         }
     }
 
@@ -51,7 +59,7 @@ namespace Xceed.Wpf.AvalonDock.Layout
     {
         private LayoutPanel _rootPanel;
 
-        internal DockingManager Manager { get; set; }
+        internal DockingManager ManagerOfRoot { get; set; }
 
         public LayoutPanel RootPanel
         {
@@ -109,7 +117,7 @@ namespace Xceed.Wpf.AvalonDock.Layout
         public string Title
         {
             get => _title;
-            set { _title = value; OnLayoutChanged(); }
+            set { _title = value; Manager?.RefreshTitle(this); }
         }
 
         public object Content
