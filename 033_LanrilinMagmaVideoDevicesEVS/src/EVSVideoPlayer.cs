@@ -1236,8 +1236,8 @@ public class EVSVideoPlayer : IVideoPlayer, IVideoRecorder, IVideoProxy, IVideoT
     // --
     private Sony9PinProtocol m_Sony = null;
 
-    private Timecode m_LastTimeCode = null;
-    private Timecode m_LastClipDurationTimeCode = null;
+    private Timecode m_LastTimeCode;
+    private Timecode m_LastClipDurationTimeCode;
 
     private SynchronizationContext m_SynchCtx = null;
 
