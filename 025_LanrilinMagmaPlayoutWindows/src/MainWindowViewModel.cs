@@ -2226,11 +2226,11 @@ namespace Lanrilin.Magma.Playout.Windows
         {
             string message = "None";
 
-            if (e.Button == JogShuttleButton.Jog)
+            if (e.Button == JogShuttleButton.ButtonJog)
             {
                 message = $"Jog {e.JogValue}";
             }
-            else if (e.Button == JogShuttleButton.Shuttle)
+            else if (e.Button == JogShuttleButton.ButtonShuttle)
             {
                 message = $"Shuttle {e.ShuttleValue}";
             }
@@ -2267,13 +2267,13 @@ namespace Lanrilin.Magma.Playout.Windows
                         Window mainWindow = Application.Current.MainWindow;
 
                         // Execute the command with the jogshuttle value             
-                        if (e.Button == JogShuttleButton.Jog)
+                        if (e.Button == JogShuttleButton.ButtonJog)
                         {
                             // The jog and shuttle values are passed as command parameters.
                             // VideoJogExecuted and VideoShuttleExecuted read them as int.
                             command.Execute(e.JogValue, mainWindow);
                         }
-                        else if (e.Button == JogShuttleButton.Shuttle)
+                        else if (e.Button == JogShuttleButton.ButtonShuttle)
                         {
                             command.Execute(e.ShuttleValue, mainWindow);
                         }

@@ -12,7 +12,7 @@ namespace Lanrilin.Magma.Service.Gpio
 	/// Bridges a device to a producer: each status change becomes one message plus a trace line;
 	/// disposing it disposes both the device and the sender it was given.
 	/// </summary>
-	internal class GpioAdapter : BaseGpioReceiver<GpioAdapter> , IDisposable
+	internal class GpioAdapter : BaseGpioReceiver<GpioAdapter> , IGpioReceiver, IDisposable
 	{
 		private IGpioDevice _device;
 		private IGpioProducer _sender;

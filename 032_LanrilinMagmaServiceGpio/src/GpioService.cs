@@ -33,9 +33,10 @@ namespace Lanrilin.Magma.Service.Gpio
 				int port = int.Parse(ConfigurationManager.AppSettings["UpdBroadcastPort"]);
 
 				var device = new LittleRed { Channel = channel, ComPortName = comPortName, IsImpulseMode = useImpulseMode };
-				// Broadcasts to the limited broadcast address, so messages reach only the local
-				// network segment.
-				var sender = new GpioUdpBroadcaster(port, "255.255.255.255"); 
+				// Without a UdpBroadcastAddress setting it broadcasts to the limited broadcast
+				// address, so messages reach only the local network segment.
+				string address = ConfigurationManager.AppSettings["UdpBroadcastAddress"] ?? "255.255.255.255";
+				var sender = new GpioUdpBroadcaster(port, address); 
 				_listener = new GpioAdapter(channel, device, sender);
 				_listener.Start();
 				IsStarted = true;

@@ -1,5 +1,4 @@
 using System;
-using Lanrilin.Magma.Playout.Devices.Common;
 using Lanrilin.Magma.Playout.Devices.Interfaces;
 
 

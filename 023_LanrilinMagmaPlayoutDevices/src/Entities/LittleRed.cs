@@ -79,7 +79,7 @@ namespace Lanrilin.Magma.Playout.Devices.Entities
 			// followed by the number of On.
 			ChannelOutputSend(
 				outputChannelIndex,
-				(newValue == GpioChannelStatus.On) ? OutputCommands.Activate : OutputCommands.Deactivate,
+				(newValue == GpioChannelStatus.On) ? OutputCommands.On : OutputCommands.Off,
 				"O{0}>{1}",
 				outputChannelIndex,
 				(byte)newValue);

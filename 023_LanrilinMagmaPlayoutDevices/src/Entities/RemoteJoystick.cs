@@ -154,8 +154,9 @@ namespace Lanrilin.Magma.Playout.Devices.Entities
         void m_JoyAligned_CollectionChanged(object sender, LocalCollectionChangedEventArgs<JoyMessage> a)
         {
             DevicesHelper.Log(TraceEventType.Verbose, "RemoteJoystick", "CollectionChanged: op={0}", a.Operation);
-            // Refresh operations are skipped, so only individual item changes raise events.
-            if (a.Operation != LocalCollectionOperations.Refresh)
+            // Reset operations (the whole set refreshed) are skipped, so only individual item changes
+            // raise events.
+            if (a.Operation != LocalCollectionOperations.Reset)
             {
                 if (JoystickStatusChanged != null)
                 {

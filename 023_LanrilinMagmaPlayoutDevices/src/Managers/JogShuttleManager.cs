@@ -18,7 +18,7 @@ namespace Lanrilin.Magma.Playout.Devices.Managers
             try
             {
                 js = new JogShuttle(JogShuttleDeviceIndex.Primary);
-                if (js.IsDeviceAvailable() == JogShuttleStatus.Success)
+                if (js.IsDeviceAvailable() == JogShuttleStartResult.Ok)
                 {
                     results.Add(js);
                 }
@@ -30,7 +30,7 @@ namespace Lanrilin.Magma.Playout.Devices.Managers
             try
             {
                 js = new JogShuttle(JogShuttleDeviceIndex.Secondary);
-                if (js.IsDeviceAvailable() == JogShuttleStatus.Success)
+                if (js.IsDeviceAvailable() == JogShuttleStartResult.Ok)
                 {
                     results.Add(js);
                 }

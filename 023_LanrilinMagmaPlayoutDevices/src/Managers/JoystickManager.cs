@@ -1,4 +1,3 @@
-using JoyRemoterClient;
 using System;
 using Lanrilin.Magma.Playout.Devices.Entities;
 using Lanrilin.Magma.Playout.Devices.Interfaces;
