@@ -7,7 +7,6 @@ using Lanrilin.Magma.Playout.Core.GraphicServers;
 using Lanrilin.Magma.Playout.Core.Plugins;
 using Lanrilin.Magma.Playout.Core.VideoDevices;
 using Lanrilin.Magma.Playout.Devices;
-using Lanrilin.Magma.Playout.Windows.Common;
 using MvvmFoundation.Wpf;
 using System;
 using System.Collections.Generic;

@@ -12,7 +12,6 @@ using Lanrilin.Magma.Playout.Controls.Navigation;
 using Lanrilin.Magma.Playout.Controls.Plugin;
 using Lanrilin.Magma.Playout.Core;
 using Lanrilin.Magma.Playout.Core.Plugins;
-using Lanrilin.Magma.Playout.Core.Factory;
 using Lanrilin.Magma.Playout.Controls.Player;
 using Lanrilin.Magma.Playout.Controls.Production;
 using Xceed.Wpf.Toolkit;
@@ -367,8 +366,8 @@ namespace Lanrilin.Magma.Playout.Windows
 		/// <summary>
 		/// With afterLoad false, anchorables are created for first-time display; with afterLoad
 		/// true, after a saved layout is loaded, each plugin is re-added against that layout. The
-		/// ON AIR plugin goes into the dedicated on-air dock only in Internal mode and on the first
-		/// pass, and it is treated as a normal preview anchorable only in External mode.
+		/// ON AIR plugin goes into the dedicated on-air dock only in Discovery mode and on the first
+		/// pass, and it is treated as a normal preview anchorable only in Static mode.
 		/// </summary>
 		private void BindPreviewPlugins(bool afterLoad = false)
 		{
@@ -382,10 +381,10 @@ namespace Lanrilin.Magma.Playout.Windows
 					var joViewModel = m_navigationView.DataContext as NavigationViewModel;
 					
 					// OnAir content has to be loaded inside dedicated OnAir docking
-					if(afterLoad == false && joViewModel.ProductionViewModel.OnAirPanelMode == ProductionViewModel.OnAirPanelType.Internal)
+					if(afterLoad == false && joViewModel.ProductionViewModel.OnAirPanelMode == ProductionViewModel.OnAirPanelType.Discovery)
 						m_navigationView.ReplaceOnAirPanel(wpfPreviewPlugin);
 				
-					if (joViewModel.ProductionViewModel.OnAirPanelMode != ProductionViewModel.OnAirPanelType.External)
+					if (joViewModel.ProductionViewModel.OnAirPanelMode != ProductionViewModel.OnAirPanelType.Static)
 						continue;
 				}
 

@@ -23,11 +23,11 @@ namespace Lanrilin.Magma.Playout.Core.Plugins {
 
         public Dictionary<string, object> Properties = new Dictionary<string, object>();
 
-        public static ApplicationEventArgs FromGraphicServerCommand(GraphicServerCommand command, ApplicationEventStep step, GraphicServer server) {
+        public static ApplicationEventArgs FromGraphicServerCommand(GraphicServerCommand command, ApplicationEventStep step, GraphicServer server = null) {
             return new ApplicationEventArgs() { EventType = ApplicationEventType.GraphicServerCommand, EventStep = step, EventSubType = command.ToString(), GraphicServer = server };
         }
 
-        public static ApplicationEventArgs FromGraphicServerOnAir(Graphic gfx, ApplicationEventStep step, GraphicServer server) {
+        public static ApplicationEventArgs FromGraphicServerOnAir(Graphic gfx, ApplicationEventStep step, GraphicServer server = null) {
             return new ApplicationEventArgs() { Graphic = gfx, EventType = ApplicationEventType.GraphicOnAir, EventStep = step, GraphicServer = server };
         }
 
