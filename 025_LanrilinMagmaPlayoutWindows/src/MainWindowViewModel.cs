@@ -2644,6 +2644,16 @@ namespace Lanrilin.Magma.Playout.Windows
             _loadTransform(m_engines);
         }
 
+        /// <summary>
+        /// Called when the OpenAnchor command has executed: handed on by name, as the window hands
+        /// commands to this view model, to every plugin with a public OpenAnchorExecuted.
+        /// </summary>
+        public void OpenAnchorExecuted(object sender, ExecutedRoutedEventArgs e)
+        {
+            foreach (IPlugin aPlugin in ApplicationLifecycle.Factory.DiscoverSingletons<IPlugin>())
+                aPlugin.GetType().GetMethod("OpenAnchorExecuted")?.Invoke(aPlugin, new object[] { sender, e });
+        }
+
 
         #endregion
         #endregion
