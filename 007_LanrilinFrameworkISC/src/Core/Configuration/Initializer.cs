@@ -107,10 +107,8 @@ namespace Lanrilin.Framework.ISC.Core.Configuration
                         // Replace swaps every occurrence of the extension text, not only the last
                         // one. For example, ISC.Tcp.dll becomes ISC.Tcp.ProviderFactory.
                         var providerFactoryName = pluginDlls[0].Replace(Path.GetExtension(pluginDlls[0]), ".") + "ProviderFactory";
-                        // Only a backslash is treated as a separator here, so on another platform
-                        // the directory part stays in the name.
-                        if (!(providerFactoryName.IndexOf('\\') < 0))
-                            providerFactoryName = providerFactoryName.Substring(providerFactoryName.LastIndexOf('\\') + 1);
+                        if (!(providerFactoryName.IndexOf(Path.DirectorySeparatorChar) < 0))
+                            providerFactoryName = providerFactoryName.Substring(providerFactoryName.LastIndexOf(Path.DirectorySeparatorChar) + 1);
 
                         var plconf = Application.PluginConfiguration.Create(type, plugin, pluginDlls[0], providerFactoryName, pluginConfiguration);
 

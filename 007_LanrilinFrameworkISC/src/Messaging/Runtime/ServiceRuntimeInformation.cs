@@ -3,9 +3,10 @@ using Lanrilin.Framework.ISC.Core;
 namespace Lanrilin.Framework.ISC.Messaging.Runtime
 {
 	/// <summary>
-	/// What a running service tells about itself in probes and registrations.
+	/// What a running service tells about itself in probes and registrations; the least loaded
+	/// comes first.
 	/// </summary>
-	public class ServiceRuntimeInformation : ISerializable
+	public class ServiceRuntimeInformation : ISerializable, System.IComparable
 	{
 		public int Workload { get; set; }
 
@@ -23,6 +24,12 @@ namespace Lanrilin.Framework.ISC.Messaging.Runtime
 		public object Clone()
 		{
 			return MemberwiseClone();
+		}
+
+		public int CompareTo(object other)
+		{
+			var o = other as ServiceRuntimeInformation;
+			return o == null ? 1 : Workload.CompareTo(o.Workload);
 		}
 	}
 }

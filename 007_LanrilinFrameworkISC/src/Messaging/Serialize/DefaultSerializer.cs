@@ -39,9 +39,16 @@ namespace Lanrilin.Framework.ISC.Messaging.Serialize
 			return Serialize(SerializationHelper.TypeToShort(value));
 		}
 
+		/// <summary>
+		/// An object is counted bytes; an array of a handled type (string[] and the like) is
+		/// written as SerializeArray writes it.
+		/// </summary>
 		public byte[] Serialize<T>(T value) where T : class
 		{
-			return value == null ? Serialize(-1) : Counted(((ISerializable)value).Serialize());
+			if (value == null)
+				return Serialize(-1);
+			var serializable = value as ISerializable;
+			return serializable != null ? Counted(serializable.Serialize()) : Serialize(value, typeof(T));
 		}
 
 		public byte[] SerializeArray<T>(T[] value)
