@@ -1,0 +1,55 @@
+using System;
+
+namespace ISC.Messaging.Tcp
+{
+    /// <summary>
+    /// What a data frame carries. Control commands travel apart, as the transport's own control
+    /// frames (IConnectedEndpoint.SendCommand).
+    /// </summary>
+    internal enum EnvelopeKind : byte
+    {
+        /// <summary>Client to publisher: send me the published messages.</summary>
+        Subscribe = 1,
+        /// <summary>Publisher to subscriber: one published message.</summary>
+        Message = 2,
+        /// <summary>Requester to executor: a request, by id.</summary>
+        Request = 3,
+        /// <summary>Executor to requester: a reply to the request id, more to follow.</summary>
+        Reply = 4,
+        /// <summary>Executor to requester: the last reply to the request id.</summary>
+        LastReply = 5,
+        /// <summary>Executor to requester: a RemoteException ends the request id.</summary>
+        Exception = 6,
+        /// <summary>Requester to executor: the request id is given up.</summary>
+        Abort = 7
+    }
+
+    /// <summary>
+    /// A data frame: the kind (1 byte), the request id (8 bytes, 0 when none) and the body, the
+    /// serialized message. The transport frames each one (type and length) on the stream.
+    /// </summary>
+    internal static class Envelope
+    {
+        private const int HeaderSize = 9;
+
+        internal static byte[] Pack(EnvelopeKind kind, long id, byte[] body)
+        {
+            var frame = new byte[HeaderSize + (body == null ? 0 : body.Length)];
+            frame[0] = (byte)kind;
+            BitConverter.GetBytes(id).CopyTo(frame, 1);
+            if (body != null)
+                body.CopyTo(frame, HeaderSize);
+            return frame;
+        }
+
+        internal static EnvelopeKind Unpack(byte[] frame, out long id, out byte[] body)
+        {
+            if (frame.Length < HeaderSize)
+                throw new FormatException(string.Format("Frame of {0} bytes is shorter than its header", frame.Length));
+            id = BitConverter.ToInt64(frame, 1);
+            body = new byte[frame.Length - HeaderSize];
+            Array.Copy(frame, HeaderSize, body, 0, body.Length);
+            return (EnvelopeKind)frame[0];
+        }
+    }
+}
