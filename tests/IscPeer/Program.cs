@@ -1,0 +1,164 @@
+using System;
+using System.Threading;
+using Lanrilin.Framework.ISC.Core;
+using Lanrilin.Framework.ISC.Core.Configuration;
+using Lanrilin.Framework.ISC.Data;
+using Lanrilin.Framework.ISC.Messaging.Control;
+using Lanrilin.Framework.ISC.Messaging.Runtime;
+using Lanrilin.Framework.ISC.Messaging.Runtime.Connectables;
+using Lanrilin.Framework.ISC.Messaging.Runtime.Services;
+
+namespace IscPeer
+{
+    /// <summary>
+    /// An ISC process for the tests and the README: IscPeer role[,role...] [settings folder]
+    /// (default: its own folder). It prints what happens, one line each, and runs until killed.
+    /// Roles: publish, subscribe (the Shape messages of shapes.isc on subject ShapeNews),
+    /// execute (Resize: a Shape in, a Point out; the shape "boom" gets an exception), query
+    /// (FindShape: x shapes, then the ending y: 0 end, 1 end with a shape, 2 discard and end,
+    /// 3 failed end), silent (a publisher on Silent that leaves probes unanswered).
+    /// </summary>
+    public static class Program
+    {
+        public static int Main(string[] args)
+        {
+            if (args.Length > 1)
+                Settings.Directory = args[1];
+            ISCContext.Initialize();
+            var shape = ISCContext.Repository.GetMessageType("Lanrilin.Tests.Isc.Shape");
+            var point = ISCContext.Repository.GetMessageType("Lanrilin.Tests.Isc.Point");
+            Publisher<Message> publisher = null;
+            foreach (var role in args[0].Split(','))
+            {
+                switch (role)
+                {
+                    case "publish":
+                        publisher = new Publisher<Message>("Tests", "ShapeNews");
+                        Watch("ShapeNews", publisher.Control, true);
+                        publisher.Start();
+                        break;
+                    case "subscribe":
+                        var subscriber = new Subscriber<Message>("Tests", "ShapeNews", null, new Message(shape), null, null);
+                        subscriber.Message += (s, e) => Print("received {0}", e.Data["name"].GetString());
+                        subscriber.Connected += (s, e) => Print("connected");
+                        subscriber.Disconnected += (s, e) => Print("disconnected");
+                        subscriber.Connect();
+                        break;
+                    case "execute":
+                        var executor = new Executor<Message, Message>("Tests", "Resize", new Message(shape));
+                        Watch("Resize", executor.Control, true);
+                        executor.RequestReceived += (s, e) =>
+                        {
+                            var name = e.Data.RequestReceived["name"].GetString();
+                            if (name == "boom")
+                                e.Data.Reply(new RemoteException(new Exception("cannot resize " + name)));
+                            else
+                                e.Data.Reply(Point(point, name.Length, 2 * name.Length));
+                        };
+                        executor.Start();
+                        break;
+                    case "query":
+                        var service = new QueryService<PointQuery, Message>("Tests", "FindShape");
+                        Watch("FindShape", service.Control, true);
+                        service.QueryReceived += (s, e) => Answer(e.Data, shape);
+                        service.Start();
+                        break;
+                    case "silent":
+                        var silent = new Publisher<Message>("Tests", "Silent");
+                        Watch("Silent", silent.Control, false);
+                        silent.Start();
+                        break;
+                }
+            }
+            Print("ready");
+            for (var n = 1; ; n++)
+            {
+                Thread.Sleep(500);
+                if (publisher == null)
+                    continue;
+                publisher.Send(Shape(shape, "shape " + n));
+                Print("sent shape {0}", n);
+            }
+        }
+
+        /// <summary>
+        /// The query's input: a Point of shapes.isc (a query type is made with new()).
+        /// </summary>
+        public class PointQuery : Message, ICloneable
+        {
+            public PointQuery()
+                : base(ISCContext.Repository.GetMessageType("Lanrilin.Tests.Isc.Point"))
+            {
+            }
+
+            public new object Clone()
+            {
+                var query = new PointQuery();
+                query.FromMessage(this);
+                return query;
+            }
+        }
+
+        public static Message Shape(Lanrilin.Framework.ISC.Data.Types.MessageType type, string name)
+        {
+            var shape = new Message(type);
+            shape["name"].SetString(name);
+            return shape;
+        }
+
+        public static Message Point(Lanrilin.Framework.ISC.Data.Types.MessageType type, int x, int y)
+        {
+            var point = new Message(type);
+            point["x"].SetInt(x);
+            point["y"].SetInt(y);
+            return point;
+        }
+
+        private static void Answer(QueryService<PointQuery, Message>.Query query, Lanrilin.Framework.ISC.Data.Types.MessageType shape)
+        {
+            var count = query.RequestedQuery["x"].GetInt();
+            for (var i = 0; i < count; i++)
+                query.SendItem(Shape(shape, "shape " + i));
+            switch (query.RequestedQuery["y"].GetInt())
+            {
+                case 0:
+                    query.SendEnd();
+                    break;
+                case 1:
+                    query.SendEnd(Shape(shape, "last"));
+                    break;
+                case 2:
+                    query.SendDiscard();
+                    query.SendEnd();
+                    break;
+                default:
+                    query.SendFailedEnd();
+                    break;
+            }
+        }
+
+        /// <summary>
+        /// Prints the control events of a service; with answer, probes get a workload of 7.
+        /// </summary>
+        private static void Watch(string name, ControlledService control, bool answer)
+        {
+            control.Activating += (s, e) => Print("{0} activating", name);
+            control.Activated += (s, e) => Print("{0} activated", name);
+            control.Deactivating += (s, e) => Print("{0} deactivating", name);
+            control.Deactivated += (s, e) => Print("{0} deactivated", name);
+            control.Shutdown += (s, e) => Print("{0} shutdown", name);
+            control.Probed += (s, e) =>
+            {
+                if (answer)
+                    e.Source.SendCommand(new ProbeRsp(e.Data, new ServiceRuntimeInformation { Workload = 7 }).ToControlMessage());
+                Print("{0} probed", name);
+            };
+        }
+
+        private static void Print(string format, params object[] args)
+        {
+            Console.WriteLine(format, args);
+            Console.Out.Flush();
+        }
+    }
+}
