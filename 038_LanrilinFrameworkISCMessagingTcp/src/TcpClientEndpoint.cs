@@ -108,16 +108,16 @@ namespace ISC.Messaging.Tcp
         private void HandleConnected(IConnectedEndpoint connection)
         {
             IClientConnectionManager failed = null;
+            bool closed;
             lock (_sync)
             {
+                closed = _closed;
                 if (connection == null)
                 {
                     failed = _manager;
                     _manager = null;
                 }
-                else if (_closed)
-                    failed = _manager;
-                else
+                else if (!closed)
                     _connection = connection;
             }
             if (connection == null)
@@ -125,11 +125,13 @@ namespace ISC.Messaging.Tcp
                 if (failed != null)
                     failed.Close();
                 _logger.WriteDebug("Connection to {0} failed", _endpoint.Address);
-                EventForwarder.Fire(ConnectionFailed, this, new MessagingEventArgs<Exception>(new ConnectionFailedException()));
+                if (!closed)
+                    EventForwarder.Fire(ConnectionFailed, this, new MessagingEventArgs<Exception>(new ConnectionFailedException()));
                 return;
             }
-            if (failed != null)
+            if (closed)
             {
+                // disconnected while connecting
                 connection.Close();
                 return;
             }
