@@ -1,4 +1,5 @@
 using System;
+using Lanrilin.Framework.ISC.Messaging;
 
 namespace ISC.Messaging.Tcp
 {
@@ -8,20 +9,22 @@ namespace ISC.Messaging.Tcp
     /// </summary>
     internal enum EnvelopeKind : byte
     {
+        /// <summary>Server to client: the connection is accepted (the client is connected).</summary>
+        Accepted = 1,
         /// <summary>Client to publisher: send me the published messages.</summary>
-        Subscribe = 1,
+        Subscribe = 2,
         /// <summary>Publisher to subscriber: one published message.</summary>
-        Message = 2,
+        Message = 3,
         /// <summary>Requester to executor: a request, by id.</summary>
-        Request = 3,
+        Request = 4,
         /// <summary>Executor to requester: a reply to the request id, more to follow.</summary>
-        Reply = 4,
+        Reply = 5,
         /// <summary>Executor to requester: the last reply to the request id.</summary>
-        LastReply = 5,
+        LastReply = 6,
         /// <summary>Executor to requester: a RemoteException ends the request id.</summary>
-        Exception = 6,
+        Exception = 7,
         /// <summary>Requester to executor: the request id is given up.</summary>
-        Abort = 7
+        Abort = 8
     }
 
     /// <summary>
@@ -31,6 +34,17 @@ namespace ISC.Messaging.Tcp
     internal static class Envelope
     {
         private const int HeaderSize = 9;
+
+        /// <summary>
+        /// Where an endpoint is reached: every service on one address shares its port, each at the
+        /// path made of its identifier ("scope/subject[.partition]/interfaces"), which the clients
+        /// of that service (and partition) carry too. A SmartLink address (ip:port#path) is taken
+        /// as it is.
+        /// </summary>
+        internal static string TransportAddress(EndpointAddress endpoint)
+        {
+            return endpoint.Address.Contains("#") ? endpoint.Address : endpoint.Address + "/" + Uri.EscapeDataString(endpoint.Identifier ?? "");
+        }
 
         internal static byte[] Pack(EnvelopeKind kind, long id, byte[] body)
         {

@@ -9,9 +9,12 @@ using Lanrilin.Framework.Logging;
 namespace ISC.Messaging.Tcp
 {
     /// <summary>
-    /// Client side of an endpoint: one connection to the endpoint address. A lost connection
-    /// raises Disconnected with a ConnectionDroppedException; Disconnect raises nothing. Control
-    /// commands go both ways; a command received has this connection as its Source.
+    /// Client side of an endpoint: one connection to the endpoint address, at the path of this
+    /// client's identifier (the service and partition it wants). It is connected once the server
+    /// accepts it; a connection closed before that failed (ConnectionFailedException), a lost
+    /// connection raises Disconnected with a ConnectionDroppedException, Disconnect raises
+    /// nothing. Control commands go both ways; a command received has this connection as its
+    /// Source.
     /// </summary>
     internal abstract class TcpClientEndpoint : IClient, IControllable
     {
@@ -20,6 +23,8 @@ namespace ISC.Messaging.Tcp
         protected readonly object _sync = new object();
         private readonly IDispatchingContext _dispctx;
         private IClientConnectionManager _manager;
+        private IConnectedEndpoint _opening;
+        private IConnectedEndpoint _accepted;
         private IConnectedEndpoint _connection;
         private bool _closed;
 
@@ -49,7 +54,7 @@ namespace ISC.Messaging.Tcp
                 if (_manager != null)
                     throw new InvalidStatusException(_connection == null ? "Connecting" : "Connected", "Connect");
                 _closed = false;
-                _manager = manager = ConnectionFactory.CreateClient(_endpoint.Address, _dispctx, HandleConnected, HandleDisconnected, HandleRead, _endpoint.Identifier);
+                _manager = manager = ConnectionFactory.CreateClient(Envelope.TransportAddress(_endpoint), _dispctx, HandleConnected, HandleDisconnected, HandleRead, _endpoint.Identifier);
             }
             manager.Start(false);
         }
@@ -62,9 +67,10 @@ namespace ISC.Messaging.Tcp
             {
                 _closed = true;
                 manager = _manager;
-                connection = _connection;
+                connection = _connection ?? _opening;
                 _manager = null;
                 _connection = null;
+                _opening = null;
             }
             if (connection != null)
                 connection.Close();
@@ -107,50 +113,83 @@ namespace ISC.Messaging.Tcp
 
         private void HandleConnected(IConnectedEndpoint connection)
         {
-            IClientConnectionManager failed = null;
-            bool closed;
+            if (connection != null)
+                connection.ControlCommand += (sender, e) => EventForwarder.Fire(ControlCommand, this, e);
+            bool closed, accepted;
             lock (_sync)
             {
                 closed = _closed;
-                if (connection == null)
-                {
-                    failed = _manager;
-                    _manager = null;
-                }
-                else if (!closed)
-                    _connection = connection;
+                if (connection != null && !closed)
+                    _opening = connection;
+                accepted = _accepted == connection;
+                _accepted = null;
             }
             if (connection == null)
-            {
-                if (failed != null)
-                    failed.Close();
-                _logger.WriteDebug("Connection to {0} failed", _endpoint.Address);
-                if (!closed)
-                    EventForwarder.Fire(ConnectionFailed, this, new MessagingEventArgs<Exception>(new ConnectionFailedException()));
-                return;
-            }
-            if (closed)
-            {
+                Failed(closed);
+            else if (closed)
                 // disconnected while connecting
                 connection.Close();
-                return;
+            else if (accepted)
+                HandleAccepted(connection);
+        }
+
+        private void HandleAccepted(IConnectedEndpoint connection)
+        {
+            lock (_sync)
+            {
+                if (_opening != connection)
+                {
+                    // the server was quicker than the transport's connected callback
+                    if (_connection == null && !_closed)
+                        _accepted = connection;
+                    return;
+                }
+                _opening = null;
+                _connection = connection;
             }
-            connection.ControlCommand += (sender, e) => EventForwarder.Fire(ControlCommand, this, e);
             _logger.WriteDebug("Connected to {0}", _endpoint.Address);
             OnConnected(connection);
             EventForwarder.Fire(Connected, this, EventArgs.Empty);
         }
 
-        private void HandleDisconnected(IConnectedEndpoint connection)
+        private void Failed(bool closed)
         {
             IClientConnectionManager manager;
             lock (_sync)
             {
-                if (_connection != connection)
-                    return;
-                _connection = null;
                 manager = _manager;
                 _manager = null;
+            }
+            if (manager != null)
+                manager.Close();
+            _logger.WriteDebug("Connection to {0} failed", _endpoint.Address);
+            if (!closed)
+                EventForwarder.Fire(ConnectionFailed, this, new MessagingEventArgs<Exception>(new ConnectionFailedException()));
+        }
+
+        private void HandleDisconnected(IConnectedEndpoint connection)
+        {
+            IClientConnectionManager manager = null;
+            bool accepted;
+            lock (_sync)
+            {
+                accepted = _connection == connection;
+                if (accepted)
+                {
+                    _connection = null;
+                    manager = _manager;
+                    _manager = null;
+                }
+                else if (_opening == connection)
+                    _opening = null;
+                else
+                    return;
+            }
+            if (!accepted)
+            {
+                // closed by the server before it accepted
+                Failed(false);
+                return;
             }
             if (manager != null)
                 manager.Close();
@@ -166,7 +205,10 @@ namespace ISC.Messaging.Tcp
                 long id;
                 byte[] body;
                 var kind = Envelope.Unpack(frame, out id, out body);
-                OnFrame(kind, id, body);
+                if (kind == EnvelopeKind.Accepted)
+                    HandleAccepted(connection);
+                else
+                    OnFrame(kind, id, body);
             }
             catch (Exception e)
             {

@@ -11,9 +11,10 @@ using Lanrilin.Framework.Logging;
 namespace ISC.Messaging.Tcp
 {
     /// <summary>
-    /// Server side of an endpoint: listens on the endpoint address, asks AcceptingConnection about
-    /// every client, and raises ControlCommand for the control commands any client sends (the
-    /// event's Source is that client's connection, so a reply reaches it alone).
+    /// Server side of an endpoint: listens on the endpoint address (at its identifier's path),
+    /// asks AcceptingConnection about every client and tells the ones it keeps (Accepted), and
+    /// raises ControlCommand for the control commands any client sends (the event's Source is that
+    /// client's connection, so a reply reaches it alone).
     /// </summary>
     internal abstract class TcpServerEndpoint : IServer, IControllable
     {
@@ -36,8 +37,8 @@ namespace ISC.Messaging.Tcp
         }
 
         /// <summary>
-        /// Returns the addresses bound, each as a "tcp" endpoint with this endpoint's identifier;
-        /// a port * becomes the port taken.
+        /// Returns the addresses bound (the port the services on this address share; a port *
+        /// becomes the port taken), each as a "tcp" endpoint with this endpoint's identifier.
         /// </summary>
         public EndpointAddress[] Start()
         {
@@ -46,13 +47,12 @@ namespace ISC.Messaging.Tcp
             {
                 if (_manager != null)
                     throw new InvalidStatusException("Started", "Start");
-                _manager = manager = ConnectionFactory.CreateServer(_endpoint.Address, ProviderFactory.Backlog, _dispctx, HandleConnected, HandleDisconnected, HandleRead, _endpoint.Identifier);
+                _manager = manager = ConnectionFactory.CreateServer(Envelope.TransportAddress(_endpoint), ProviderFactory.Backlog, _dispctx, HandleConnected, HandleDisconnected, HandleRead, _endpoint.Identifier);
             }
             try
             {
-                var bound = manager.Start().SelectMany(a => a.ToEndpointAddress()).ToArray();
-                foreach (var ep in bound)
-                    ep.Identifier = _endpoint.Identifier;
+                var path = new TCPEndpointAddress(_endpoint.Address).Path;
+                var bound = manager.Start().SelectMany(a => a.IPs.Select(ip => new EndpointAddress("tcp", ip + ":" + a.Port + path) { Identifier = _endpoint.Identifier })).ToArray();
                 _logger.WriteDebug("Listening on {0}", string.Join("|", bound.Select(ep => ep.Address)));
                 return bound;
             }
@@ -166,6 +166,7 @@ namespace ISC.Messaging.Tcp
             connection.ControlCommand += (sender, e) => EventForwarder.Fire(ControlCommand, this, e);
             lock (_sync)
                 _connections.Add(connection);
+            connection.Send(Envelope.Pack(EnvelopeKind.Accepted, 0, null));
             _logger.WriteDebug("Accepted connection from {0}", args.Data);
         }
 
