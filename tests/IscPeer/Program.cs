@@ -13,7 +13,8 @@ namespace IscPeer
     /// <summary>
     /// An ISC process for the tests and the README: IscPeer role[,role...] [settings folder]
     /// (default: its own folder). It prints what happens, one line each, and runs until killed.
-    /// Roles: publish, subscribe (the Shape messages of shapes.isc on subject ShapeNews),
+    /// Roles: publish, subscribe (the Shape messages of shapes.isc on subject ShapeNews, partitions
+    /// red (odd) and blue (even)),
     /// execute (Resize: a Shape in, a Point out; the shape "boom" gets an exception), query
     /// (FindShape: x shapes, then the ending y: 0 end, 1 end with a shape, 2 discard and end,
     /// 3 failed end), silent (a publisher on Silent that leaves probes unanswered).
@@ -33,13 +34,13 @@ namespace IscPeer
                 switch (role)
                 {
                     case "publish":
-                        publisher = new Publisher<Message>("Tests", "ShapeNews");
+                        publisher = new Publisher<Message>("Tests", "ShapeNews", new[] { "red", "blue" });
                         Watch("ShapeNews", publisher.Control, true);
                         publisher.Start();
                         break;
                     case "subscribe":
                         var subscriber = new Subscriber<Message>("Tests", "ShapeNews", null, new Message(shape), null, null);
-                        subscriber.Message += (s, e) => Print("received {0}", e.Data["name"].GetString());
+                        subscriber.Message += (s, e) => Print("received {0} ({1})", e.Data["name"].GetString(), e.DataPartition);
                         subscriber.Connected += (s, e) => Print("connected");
                         subscriber.Disconnected += (s, e) => Print("disconnected");
                         subscriber.Connect();
@@ -76,7 +77,7 @@ namespace IscPeer
                 Thread.Sleep(500);
                 if (publisher == null)
                     continue;
-                publisher.Send(Shape(shape, "shape " + n));
+                publisher.Send(n % 2 == 1 ? "red" : "blue", Shape(shape, "shape " + n));
                 Print("sent shape {0}", n);
             }
         }

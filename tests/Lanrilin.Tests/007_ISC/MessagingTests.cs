@@ -58,17 +58,21 @@ namespace Lanrilin.Tests.Isc
         public void SubscriberGetsThePeersMessagesAndReconnectsAfterThePublisherRestarts()
         {
             var names = new BlockingCollection<string>();
-            using (var subscriber = new Subscriber<Message>("Tests", "ShapeNews", null, new Message(_shape), null, null))
+            using (var subscriber = new Subscriber<Message>("Tests", "ShapeNews", new[] { "red" }, new Message(_shape), null, null))
             {
-                subscriber.Message += (s, e) => names.Add(e.Data["name"].GetString());
+                subscriber.Message += (s, e) => names.Add(e.DataPartition + " " + e.Data["name"].GetString());
                 // nothing to connect to yet: it waits for the publisher's registration
                 Assert.False(subscriber.Connect());
                 using (new Peer("publish"))
-                    Take(names, n => n.StartsWith("shape "));
+                {
+                    // the peer sends odd shapes on red, even ones on blue
+                    Assert.Matches("^red shape [0-9]*[13579]$", Take(names, n => true));
+                    Assert.Matches("^red shape [0-9]*[13579]$", Take(names, n => true));
+                }
                 Until(() => subscriber.Status.Current == ConnectableStatus.Waiting);
                 while (names.TryTake(out _)) { }
                 using (new Peer("publish"))
-                    Take(names, n => n.StartsWith("shape "));
+                    Take(names, n => n.StartsWith("red shape "));
             }
         }
 
