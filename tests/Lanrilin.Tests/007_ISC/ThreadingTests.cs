@@ -29,11 +29,11 @@ namespace Lanrilin.Tests.Isc
                 context.AddDispatcher(dispatcher);
                 for (var n = 0; n < 20; n++)
                     dispatcher.Post(new Item { N = n });
-                // Shutdown waits until the queue has been delivered.
+                // Shutdown waits until the queue is empty; the last event taken may still be running.
                 Assert.True(dispatcher.Shutdown(5000));
                 Assert.Throws<ObjectDisposedException>(() => dispatcher.Post(new Item()));
             }
-            Assert.Equal(20, calls.Count);
+            Assert.True(SpinWait.SpinUntil(() => calls.Count == 20, 5000));
             var expected = 0;
             foreach (var call in calls)
             {
