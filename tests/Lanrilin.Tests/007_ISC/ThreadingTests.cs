@@ -29,11 +29,11 @@ namespace Lanrilin.Tests.Isc
                 context.AddDispatcher(dispatcher);
                 for (var n = 0; n < 20; n++)
                     dispatcher.Post(new Item { N = n });
-                // Shutdown waits until the queue is empty; the last event taken may still be running.
+                // Shutdown waits until every posted event has been delivered.
                 Assert.True(dispatcher.Shutdown(5000));
                 Assert.Throws<ObjectDisposedException>(() => dispatcher.Post(new Item()));
             }
-            Assert.True(SpinWait.SpinUntil(() => calls.Count == 20, 5000));
+            Assert.Equal(20, calls.Count);
             var expected = 0;
             foreach (var call in calls)
             {

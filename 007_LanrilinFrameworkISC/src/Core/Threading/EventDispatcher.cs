@@ -95,7 +95,8 @@ namespace Lanrilin.Framework.ISC.Core.Threading
                             {
                                 if (queue.Count == 0)
                                 {
-                                    if (_shutdownEvent != null)
+                                    // An event loaded or running still holds the shutdown waiter.
+                                    if (_shutdownEvent != null && _current == null && !_isDispatching)
                                         _shutdownEvent.Set();
                                     return false;
                                 }
@@ -169,7 +170,7 @@ namespace Lanrilin.Framework.ISC.Core.Threading
 				// in this condition nothing left to read, kill it if needed
 				lock(syncObj)
 				{
-					if (_shutdownEvent != null && queue.Count == 0)
+					if (_shutdownEvent != null && queue.Count == 0 && _current == null && !_isDispatching)
 						_shutdownEvent.Set();
 				}
 
@@ -186,9 +187,9 @@ namespace Lanrilin.Framework.ISC.Core.Threading
 			{
 				if (_shutdownEvent != null)
 					throw new InvalidOperationException("You cannot call Shutdown more than once.");
-				// With an empty queue no event is created and Shutdown disposes at once, returning
-				// true.
-				if (queue.Count>0)
+				// With an empty queue and no event loaded or running, no event is created and
+				// Shutdown disposes at once, returning true.
+				if (queue.Count>0 || _current != null || _isDispatching)
 				_shutdownEvent = new ManualResetEvent(false);
 			}
 			
