@@ -11,14 +11,12 @@ using System.Windows;
 using System.Windows.Input;
 
 using Lanrilin.Framework.Logging;
-using Lanrilin.Framework.Utilities;
 using Lanrilin.Magma.Football.Navigation.Commands;
 using Lanrilin.Magma.Playout.Controls;
 using Lanrilin.Magma.Playout.Controls.Plugin;
 using Lanrilin.Magma.Playout.Core;
 using Lanrilin.Magma.Playout.Core.ComponentModel;
 using Lanrilin.Magma.Playout.Core.GraphicServers;
-using Lanrilin.Magma.Playout.Core.Interface;
 using Lanrilin.Magma.Playout.Core.Plugins;
 
 using Newtonsoft.Json;

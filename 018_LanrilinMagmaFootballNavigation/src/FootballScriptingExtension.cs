@@ -4,18 +4,18 @@ using System.Linq;
 using System.Threading.Tasks;
 using Lanrilin.Framework.Logging;
 using Lanrilin.Gfx.Anchor.Agent;
-using Lanrilin.Gfx.Anchor.Data.InputFields;
 using Lanrilin.Magma.Football.Navigation.Core;
 using Lanrilin.Magma.Football.Navigation.Models;
 using Lanrilin.Magma.Football.Navigation.Commands;
 using Lanrilin.Magma.Playout.Core;
 using Lanrilin.Magma.Playout.Core.ComponentModel;
 using Lanrilin.Magma.Playout.Core.GraphicServers;
+using Lanrilin.Magma.Playout.Core.Plugins;
 using Lanrilin.Magma.Playout.Core.Scripting;
 
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
-using Anchor = Lanrilin.Magma.Football.Navigation.Core.Anchor;
+using Anchor = Lanrilin.Magma.Football.Navigation.Anchor;
 
 namespace Lanrilin.Magma.Football.Navigation
 {

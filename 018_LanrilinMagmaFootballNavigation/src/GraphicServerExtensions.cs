@@ -1,6 +1,5 @@
 using Lanrilin.Framework.Logging;
 using Lanrilin.Gfx.Anchor.Agent;
-using Lanrilin.Gfx.Anchor.Data.InputFields;
 using Lanrilin.Magma.Football.Navigation.Core;
 using Lanrilin.Magma.Football.Navigation.Models;
 using Lanrilin.Magma.Playout.Core;
@@ -12,7 +11,7 @@ using Lanrilin.Magma.Playout.Core.Scripting;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using Lanrilin.Magma.Football.Navigation.Commands;
-using Anchor = Lanrilin.Magma.Football.Navigation.Core.Anchor;
+using Anchor = Lanrilin.Magma.Football.Navigation.Anchor;
 using JsonSerializer = Newtonsoft.Json.JsonSerializer;
 
 namespace Lanrilin.Magma.Football.Navigation

@@ -8,7 +8,11 @@ namespace Lanrilin.OnStage.Graphics.DataPairing.Common
         Upload = 1,
         Save = 2,
         Success = 3,
-        Error = 4
+        Error = 4,
+        // Used by 019 (sent on air, pushed back to be saved); the service's numbers for them are not known: the next
+        // free values.
+        Command = 5,
+        Execute = 6
     }
 
     /// <summary>
