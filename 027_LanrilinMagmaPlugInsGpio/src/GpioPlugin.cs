@@ -70,7 +70,7 @@ namespace Lanrilin.Magma.PlugIns.Gpio
         public void Execute(GpioChannelStatus status)
         {
 			// Any status other than ON, not just OFF, is treated as a cut.
-			var cmd = (status == GpioChannelStatus.ON ? GraphicServerCommand.PlayNext : GraphicServerCommand.Cut);
+			var cmd = (status == GpioChannelStatus.On ? GraphicServerCommand.PlayNext : GraphicServerCommand.Cut);
 
 			// Commands always go to the default layer and channel labels.
 			_appContext?.SendGraphicServerCommand(cmd, LayerChannelManager.GetDefaultLayerLabel(), LayerChannelManager.GetDefaultChannelLabel());

@@ -11,7 +11,6 @@ using System.Windows.Forms.Integration;
 using Lanrilin.Framework.Logging;
 using Lanrilin.Magma.Playout.Controls.Production;
 using Lanrilin.Magma.Playout.Core;
-using Lanrilin.Magma.Playout.Core.Analytics;
 using Lanrilin.Magma.Playout.Core.ComponentModel;
 using Lanrilin.Magma.Playout.Core.Helpers;
 using Lanrilin.Magma.Playout.Core.Plugins;
