@@ -169,7 +169,7 @@ namespace Lanrilin.Magma.PlugIns.OnAirPanel
 	}
 
 	[ComVisible(true)]
-	[Lanrilin.Magma.Playout.Core.ComponentModel.Component]
+	[Lanrilin.Magma.Playout.Core.ComponentModel.Component(ExplicitRegistration = true)]
 	class ExtensionsForWeb : IScriptingExtension
 	{
 		public string ScriptingExtensionId
