@@ -22,6 +22,8 @@ namespace Lanrilin.Tests
                 Logger.Create(new GenericConfiguration(XElement.Parse(
                     "<application><logging><listeners><listener><name>D3XmlTraceListener</name><configuration><init><filespath>" + dir +
                     "</filespath></init></configuration></listener></listeners></logging></application>")));
+                // Taken at once, so that a later Create (the ISC context's) refuses instead of adding the listeners again.
+                Logger.Get("Tests");
             }
         }
     }
