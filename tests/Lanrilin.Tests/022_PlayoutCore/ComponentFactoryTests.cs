@@ -64,7 +64,8 @@ namespace Lanrilin.Tests.PlayoutCore
             Assert.Equal(new[] { "TestPlugin" }, factory.GetAllComponentsImplementingType<IPlugin>());
             factory.RegisterAllAssemblies();
 
-            var plugin = (TestPlugin)factory.DiscoverSingletons<IPlugin>().Single();
+            // Other plug-in assemblies the process has loaded (the desk's, by other tests) are registered too.
+            var plugin = factory.DiscoverSingletons<IPlugin>().OfType<TestPlugin>().Single();
             plugin.OnStartup();
             Assert.Equal(new object[] { "hello", config, 7, "set after", true }, new object[] { plugin.Greeting, plugin.Config, plugin.Count, plugin.Extra, plugin.Started });
             Assert.IsType<Lanrilin.Magma.Playout.Core.Messaging.Storage.MemoryMessageBucketStorage>(factory.CreateComponent<IMessageBucketQueue>("MemoryMessageBucketStorage"));
