@@ -19,7 +19,7 @@ namespace Lanrilin.Tests.AutoExecutor
         /// <summary>
         /// The plug-in, built by the desk's factory, starts the configured program at start-up and ends it at the desk's
         /// exit (no close event is answered and the program has no window, so it is killed). The program is the shell
-        /// from the configured folder (Mono finds only programs on the PATH, not in the working folder as Windows does).
+        /// from the configured folder: Mono looks for it in the current folder and on the PATH, not in that folder.
         /// </summary>
         [Fact]
         public void StartsTheConfiguredProgramAndClosesItAtExit()
