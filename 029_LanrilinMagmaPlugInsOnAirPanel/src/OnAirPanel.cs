@@ -11,7 +11,6 @@ using System.Windows.Forms.Integration;
 using Lanrilin.Framework.Logging;
 using Lanrilin.Magma.Playout.Controls.Production;
 using Lanrilin.Magma.Playout.Core;
-using Lanrilin.Magma.Playout.Core.Analytics;
 using Lanrilin.Magma.Playout.Core.ComponentModel;
 using Lanrilin.Magma.Playout.Core.Helpers;
 using Lanrilin.Magma.Playout.Core.Plugins;
@@ -170,7 +169,7 @@ namespace Lanrilin.Magma.PlugIns.OnAirPanel
 	}
 
 	[ComVisible(true)]
-	[Lanrilin.Magma.Playout.Core.ComponentModel.Component]
+	[Lanrilin.Magma.Playout.Core.ComponentModel.Component(ExplicitRegistration = true)]
 	class ExtensionsForWeb : IScriptingExtension
 	{
 		public string ScriptingExtensionId
