@@ -62,9 +62,8 @@ namespace Lanrilin.Tests.PlayoutCore
             };
             factory.LoadAssemblies(new[] { "Lanrilin.Tests" });
             Assert.Equal(new[] { "TestPlugin" }, factory.GetAllComponentsImplementingType<IPlugin>());
-            factory.RegisterAllAssemblies();
+            factory.RegisterAssembly(typeof(Graphic).Assembly);
 
-            // Other plug-in assemblies the process has loaded (the desk's, by other tests) are registered too.
             var plugin = factory.DiscoverSingletons<IPlugin>().OfType<TestPlugin>().Single();
             plugin.OnStartup();
             Assert.Equal(new object[] { "hello", config, 7, "set after", true }, new object[] { plugin.Greeting, plugin.Config, plugin.Count, plugin.Extra, plugin.Started });
