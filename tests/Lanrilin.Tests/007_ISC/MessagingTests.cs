@@ -34,7 +34,7 @@ namespace Lanrilin.Tests.Isc
             Assert.NotNull(ISCContext.ServiceLocator);
         }
 
-        private static T Take<T>(BlockingCollection<T> items, Func<T, bool> wanted)
+        internal static T Take<T>(BlockingCollection<T> items, Func<T, bool> wanted)
         {
             T item;
             var deadline = DateTime.UtcNow.AddSeconds(20);
@@ -44,7 +44,7 @@ namespace Lanrilin.Tests.Isc
             throw new TimeoutException("nothing wanted came");
         }
 
-        private static void Until(Func<bool> condition)
+        internal static void Until(Func<bool> condition)
         {
             var deadline = DateTime.UtcNow.AddSeconds(20);
             while (!condition())
