@@ -41,14 +41,15 @@ namespace Lanrilin.Framework.ISC.Messaging.Serialize
 
 		/// <summary>
 		/// An object is counted bytes; an array of a handled type (string[] and the like) is
-		/// written as SerializeArray writes it.
+		/// written as SerializeArray writes it, and any other value (a query predicate's value,
+		/// held as an object) as its own type.
 		/// </summary>
 		public byte[] Serialize<T>(T value) where T : class
 		{
 			if (value == null)
 				return Serialize(-1);
 			var serializable = value as ISerializable;
-			return serializable != null ? Counted(serializable.Serialize()) : Serialize(value, typeof(T));
+			return serializable != null ? Counted(serializable.Serialize()) : Serialize(value, value.GetType());
 		}
 
 		public byte[] SerializeArray<T>(T[] value)
