@@ -3,6 +3,10 @@ using System.Threading;
 using Lanrilin.Framework.ISC.Core;
 using Lanrilin.Framework.ISC.Core.Configuration;
 using Lanrilin.Framework.ISC.Data;
+using Lanrilin.Framework.ISC.Data.Collections;
+using Lanrilin.Framework.ISC.Data.Collections.Structure;
+using Lanrilin.Framework.ISC.Data.Types;
+using Lanrilin.Framework.ISC.Messaging;
 using Lanrilin.Framework.ISC.Messaging.Control;
 using Lanrilin.Framework.ISC.Messaging.Runtime;
 using Lanrilin.Framework.ISC.Messaging.Runtime.Connectables;
@@ -17,7 +21,11 @@ namespace IscPeer
     /// red (odd) and blue (even)),
     /// execute (Resize: a Shape in, a Point out; the shape "boom" gets an exception), query
     /// (FindShape: x shapes, then the ending y: 0 end, 1 end with a shape, 2 discard and end,
-    /// 3 failed end), silent (a publisher on Silent that leaves probes unanswered).
+    /// 3 failed end), silent (a publisher on Silent that leaves probes unanswered),
+    /// observe (an observed set of Shapes on subject Shapes, one more shape each step, paused
+    /// from the 10th to the 12th), share (a shared set of Shapes on subject SharedShapes with
+    /// relevance "b", setting the shape "contested" every 10 ms, weight 1, 2, ...), receive (a set
+    /// of Shapes that takes remote commands on subject RemoteShapes; it prints its changes).
     /// </summary>
     public static class Program
     {
@@ -28,7 +36,9 @@ namespace IscPeer
             ISCContext.Initialize();
             var shape = ISCContext.Repository.GetMessageType("Lanrilin.Tests.Isc.Shape");
             var point = ISCContext.Repository.GetMessageType("Lanrilin.Tests.Isc.Point");
+            var shapes = new CollectionDefinition((ServiceMessagesetType)ISCContext.Repository.GetServiceType("Lanrilin.Tests.Isc.Shapes"));
             Publisher<Message> publisher = null;
+            ObservedSet<Message> observed = null;
             foreach (var role in args[0].Split(','))
             {
                 switch (role)
@@ -64,6 +74,28 @@ namespace IscPeer
                         service.QueryReceived += (s, e) => Answer(e.Data, shape);
                         service.Start();
                         break;
+                    case "observe":
+                        observed = new ObservedSet<Message>(shapes, "Tests", "Shapes", null, ServiceBehavior.Exclusive, "memory", null, true, (EndpointAddress[])null);
+                        observed.Start();
+                        break;
+                    case "share":
+                        var shared = new SharedObservedSet<Message>(shapes, "Tests", "SharedShapes", null, "memory", null, true, (EndpointAddress[])null);
+                        shared.Start("b");
+                        new Thread(() =>
+                        {
+                            for (var w = 1; ; w++, Thread.Sleep(10))
+                            {
+                                var contested = Shape(shape, "contested");
+                                contested["weight"].SetNullableDouble(w);
+                                shared.Set(contested);
+                            }
+                        }) { IsBackground = true }.Start();
+                        break;
+                    case "receive":
+                        var owned = new RemotableSet<Message>(shapes, "memory", "Shapes.owned", true, null, null);
+                        owned.CollectionChanged += (s, e) => Print("{0} {1}", e.Operation, (e.NewItem ?? e.OldItem)["name"].GetString());
+                        owned.ActivateReceiver("Tests", "RemoteShapes", null);
+                        break;
                     case "silent":
                         var silent = new Publisher<Message>("Tests", "Silent");
                         Watch("Silent", silent.Control, false);
@@ -75,11 +107,27 @@ namespace IscPeer
             for (var n = 1; ; n++)
             {
                 Thread.Sleep(500);
+                if (observed != null)
+                    Observe(observed, Shape(shape, "shape " + n), n);
                 if (publisher == null)
                     continue;
                 publisher.Send(n % 2 == 1 ? "red" : "blue", Shape(shape, "shape " + n));
                 Print("sent shape {0}", n);
             }
+        }
+
+        /// <summary>
+        /// Shapes 10 and 11 are set while the observed set is paused: its subscribers are
+        /// disconnected and get them when they align again.
+        /// </summary>
+        private static void Observe(ObservedSet<Message> observed, Message shape, int n)
+        {
+            if (n == 10)
+                observed.Pause();
+            if (n == 12)
+                observed.Start();
+            observed.Set(shape);
+            Print("set {0}", shape["name"].GetString());
         }
 
         /// <summary>

@@ -3,6 +3,11 @@ using System.Linq;
 using Lanrilin.Framework.ISC.Core;
 using Lanrilin.Framework.ISC.Data;
 using Lanrilin.Framework.ISC.Data.Collections;
+using Lanrilin.Framework.ISC.Data.Collections.Command;
+using Lanrilin.Framework.ISC.Data.Collections.Remote;
+using Lanrilin.Framework.ISC.Data.Shared;
+using Lanrilin.Framework.ISC.Messaging;
+using Lanrilin.Framework.ISC.Messaging.Runtime.Connectables;
 using Lanrilin.Framework.ISC.Data.Collections.Structure;
 using Lanrilin.Framework.ISC.Data.Types;
 using Xunit;
@@ -55,6 +60,98 @@ namespace Lanrilin.Tests.Isc
                 Assert.Equal(2, set.Count);
                 Assert.Equal("b=2.5", Text(set.GetItem(Shape("b", 0))));
                 Assert.Equal(new[] { "c", "b=2.5" }, set.Query(new CollectionQuery("WHERE name > a ORDER BY name DESC LIMIT 0,9")).Select(Text));
+            }
+        }
+
+        [Fact]
+        public void AlignedSetMirrorsThePeersObservedSetAndAlignsAgainAfterTheLinkReturns()
+        {
+            var events = new BlockingCollection<string>();
+            using (var aligned = new AlignedSet<Message>(_definition, "Tests", "Shapes", null, "memory", null, true))
+            {
+                aligned.SynchronizationEnd += (s, e) => events.Add("aligned");
+                aligned.Disconnected += (s, e) => events.Add("disconnected");
+                aligned.CollectionChanged += (s, e) => events.Add(e.Operation + " " + Text(e.NewItem ?? e.OldItem));
+                // nothing to align with yet: it waits for the peer's registration
+                Assert.False(aligned.Connect());
+                using (new Peer("observe"))
+                {
+                    Take(events, e => e == "aligned");
+                    Take(events, e => e == "Add shape 9");
+                    // the peer pauses its set at shape 10 and starts it again at shape 12
+                    Take(events, e => e == "disconnected");
+                    Assert.False(aligned.Contains(Shape("shape 10", 0)));
+                    Take(events, e => e == "aligned");
+                    Assert.True(aligned.Contains(Shape("shape 10", 0)) && aligned.Contains(Shape("shape 11", 0)));
+                    Take(events, e => e == "Add shape 13");
+                }
+            }
+        }
+
+        [Fact]
+        public void SharedSetsOfTwoWritersResolveAConflictingUpdateForTheMoreRelevant()
+        {
+            var resolved = new BlockingCollection<ConflictResolvedEventArgs<SharedCollectionCommand<Message>>>();
+            var attached = new BlockingCollection<string>();
+            var shared = new SharedObservedSet<Message>(_definition, "Tests", "SharedShapes", null, "memory", null, true, (EndpointAddress[])null);
+            shared.ConflictResolved += (s, e) => resolved.Add(e);
+            shared.SharedAttached += (s, e) => attached.Add(e.Relevance);
+            shared.Start("a");
+            using (new Peer("share"))
+            {
+                Take(attached, r => r == "b");
+                // the peer ("b", more relevant) sets the contested shape every 10 ms: this
+                // writer sets it too until an update of each meets
+                ConflictResolvedEventArgs<SharedCollectionCommand<Message>> conflict;
+                for (var w = -1; !resolved.TryTake(out conflict, 20); w--)
+                {
+                    Assert.True(w > -1000, "no conflict");
+                    shared.Set(Shape("contested", 0, w));
+                }
+                Assert.Equal("b", conflict.Winner.Relevance);
+                Assert.True(conflict.Winner.Signal.Item["weight"].GetNullableDouble() > 0);
+                Assert.True(conflict.Loser.Signal.Item["weight"].GetNullableDouble() < 0);
+            }
+            shared.Shutdown(1000);
+        }
+
+        [Fact]
+        public void RemoteCommandsAreExecutedByThePeersSet()
+        {
+            using (var peer = new Peer("receive"))
+            using (var remote = new CollectionRemote<Message>(_definition, "Tests", "RemoteShapes", null, new Message(_shape)))
+            using (var sync = new CollectionRemoteSynchronizer<Message>(remote, new Synchronizer.Config { TimeoutConnectionMilliseconds = 20000, TimeoutExecuteMilliseconds = 10000, TimeoutDisconnectionMilliseconds = 5000 }))
+            {
+                sync.Connect(20000);
+                sync.Add(Shape("a", 1), 10000);
+                sync.Add(Shape("b", 4), 10000);
+                Assert.True(sync.Update(Shape("b", 4), Shape("b", 4, 2.5), 10000));
+                Assert.True(sync.Remove(Shape("a", 1), 10000));
+                Assert.False(sync.Remove(Shape("a", 1), 10000));
+                peer.Expect("Add a");
+                peer.Expect("Replace b");
+                peer.Expect("Remove a");
+                Assert.Equal(new[] { "b=2.5" }, sync.Query(new CollectionQuery("WHERE name > a ORDER BY name LIMIT 0,9"), 10000).Select(Text));
+            }
+        }
+
+        [Fact]
+        public void DefinitionRepositoryFindsADefinitionOnThePeer()
+        {
+            using (var peer = new Peer("observe"))
+            {
+                // the peer's observed set has started, with its definition registered
+                peer.Expect("set shape 1");
+                var repository = new CollectionDefinitionRepository();
+                CollectionDefinition found = null;
+                // until the peer's repository is known here, only this one answers (nothing)
+                Until(() =>
+                {
+                    var answers = new BlockingCollection<CollectionDefinition>();
+                    repository.RetrieveCollectionDefinition("Tests", "Shapes", null, d => answers.Add(d));
+                    return (found = Take(answers, d => true)) != null;
+                });
+                Assert.True(_definition.Compatible(found));
             }
         }
     }
