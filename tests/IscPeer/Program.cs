@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.Threading;
 using Lanrilin.Framework.ISC.Core;
 using Lanrilin.Framework.ISC.Core.Configuration;
@@ -11,6 +12,7 @@ using Lanrilin.Framework.ISC.Messaging.Control;
 using Lanrilin.Framework.ISC.Messaging.Runtime;
 using Lanrilin.Framework.ISC.Messaging.Runtime.Connectables;
 using Lanrilin.Framework.ISC.Messaging.Runtime.Services;
+using Lanrilin.JoyRemoter;
 
 namespace IscPeer
 {
@@ -25,7 +27,9 @@ namespace IscPeer
     /// observe (an observed set of Shapes on subject Shapes, one more shape each step, paused
     /// from the 10th to the 12th), share (a shared set of Shapes on subject SharedShapes with
     /// relevance "b", setting the shape "contested" every 10 ms, weight 1, 2, ...), receive (a set
-    /// of Shapes that takes remote commands on subject RemoteShapes; it prints its changes).
+    /// of Shapes that takes remote commands on subject RemoteShapes; it prints its changes),
+    /// joy:port1:port2 (a JoyRemoter: the observed set Joy, published on 127.0.0.1:port1 and
+    /// aligned through 127.0.0.1:port2, one joystick message "JoyButton3Pressed$n" each step).
     /// </summary>
     public static class Program
     {
@@ -39,6 +43,7 @@ namespace IscPeer
             var shapes = new CollectionDefinition((ServiceMessagesetType)ISCContext.Repository.GetServiceType("Lanrilin.Tests.Isc.Shapes"));
             Publisher<Message> publisher = null;
             ObservedSet<Message> observed = null;
+            ObservedSet<JoyMessage> joy = null;
             foreach (var role in args[0].Split(','))
             {
                 switch (role)
@@ -96,6 +101,15 @@ namespace IscPeer
                         owned.CollectionChanged += (s, e) => Print("{0} {1}", e.Operation, (e.NewItem ?? e.OldItem)["name"].GetString());
                         owned.ActivateReceiver("Tests", "RemoteShapes", null);
                         break;
+                    case string joyRole when joyRole.StartsWith("joy:"):
+                        var ports = joyRole.Split(':');
+                        joy = new Joy.Observed("Tests", JoyAligned.Subject, null, ServiceBehavior.Exclusive, "memory", null, true, new Dictionary<ServiceInterface, EndpointAddress[]>
+                        {
+                            { ServiceInterface.Publish, new[] { new EndpointAddress("tcp", "127.0.0.1:" + ports[1]) } },
+                            { ServiceInterface.Query, new[] { new EndpointAddress("tcp", "127.0.0.1:" + ports[2]) } },
+                        }, null, null);
+                        joy.Start();
+                        break;
                     case "silent":
                         var silent = new Publisher<Message>("Tests", "Silent");
                         Watch("Silent", silent.Control, false);
@@ -109,6 +123,8 @@ namespace IscPeer
                 Thread.Sleep(500);
                 if (observed != null)
                     Observe(observed, Shape(shape, "shape " + n), n);
+                if (joy != null)
+                    joy.Add(new JoyMessage { Data = "JoyButton3Pressed$" + n, Timestamp = DateTime.UtcNow });
                 if (publisher == null)
                     continue;
                 publisher.Send(n % 2 == 1 ? "red" : "blue", Shape(shape, "shape " + n));

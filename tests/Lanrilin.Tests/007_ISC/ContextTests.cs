@@ -18,8 +18,8 @@ namespace Lanrilin.Tests.Isc
                 ISCContext.Initialize();
                 Assert.True(ISCContext.Initialized);
                 Assert.Equal("Test", ISCContext.Application.Parameters["Site"]);
-                // Both files of Repository/: shapes.isc and common.isc, which it imports.
-                Assert.Equal(new[] { "Lanrilin.Tests.Isc.Point", "Lanrilin.Tests.Isc.Shape" }, ISCContext.Repository.MessageTypes.Keys.OrderBy(k => k));
+                // The files of Repository/: shapes.isc, common.isc, which it imports, and JoyRemoter.isc.
+                Assert.Equal(new[] { "Lanrilin.JoyRemoter.JoyMessage", "Lanrilin.Tests.Isc.Point", "Lanrilin.Tests.Isc.Shape" }, ISCContext.Repository.MessageTypes.Keys.OrderBy(k => k));
                 Assert.IsType<ServiceMessagesetType>(ISCContext.Repository.GetServiceType("Lanrilin.Tests.Isc.Shapes"));
                 ISCContext.Release();
                 Assert.False(ISCContext.Initialized);

@@ -19,10 +19,16 @@ namespace Lanrilin.Tests.Isc
 
         static IscTest()
         {
+            Environment.SetEnvironmentVariable("ISC_LOCATOR_PORT", FreePort().ToString());
+        }
+
+        internal static int FreePort()
+        {
             var listener = new TcpListener(IPAddress.Loopback, 0);
             listener.Start();
-            Environment.SetEnvironmentVariable("ISC_LOCATOR_PORT", ((IPEndPoint)listener.LocalEndpoint).Port.ToString());
+            var port = ((IPEndPoint)listener.LocalEndpoint).Port;
             listener.Stop();
+            return port;
         }
 
         protected IscTest()

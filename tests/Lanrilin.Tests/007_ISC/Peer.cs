@@ -17,7 +17,10 @@ namespace Lanrilin.Tests.Isc
         private readonly BlockingCollection<string> _lines = new BlockingCollection<string>();
         private readonly List<string> _seen = new List<string>();
 
-        public Peer(string roles)
+        /// <summary>
+        /// With a locator port of its own, the peer shares no registrations with this process.
+        /// </summary>
+        public Peer(string roles, string locatorPort = null)
         {
             var exe = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "IscPeer.exe");
             var start = new ProcessStartInfo("mono", string.Format("\"{0}\" {1} \"{2}\"", exe, roles, IscTest.Folder))
@@ -26,7 +29,7 @@ namespace Lanrilin.Tests.Isc
                 RedirectStandardOutput = true,
                 RedirectStandardError = true
             };
-            start.EnvironmentVariables["ISC_LOCATOR_PORT"] = Environment.GetEnvironmentVariable("ISC_LOCATOR_PORT");
+            start.EnvironmentVariables["ISC_LOCATOR_PORT"] = locatorPort ?? Environment.GetEnvironmentVariable("ISC_LOCATOR_PORT");
             _process = Process.Start(start);
             _process.OutputDataReceived += (s, e) => { if (e.Data != null) _lines.Add(e.Data); };
             _process.ErrorDataReceived += (s, e) => { if (e.Data != null) _lines.Add(e.Data); };
