@@ -22,6 +22,9 @@ namespace Lanrilin.Tests
                 Logger.Create(new GenericConfiguration(XElement.Parse(
                     "<application><logging><listeners><listener><name>D3XmlTraceListener</name><configuration><init><filespath>" + dir +
                     "</filespath></init></configuration></listener></listeners></logging></application>")));
+                // Create counts as done once a logger exists: without one, a later Create (ISC's)
+                // would add the same listener again and fail
+                Logger.Get("Tests");
             }
         }
     }
