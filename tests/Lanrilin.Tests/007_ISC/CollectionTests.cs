@@ -60,6 +60,15 @@ namespace Lanrilin.Tests.Isc
                 Assert.Equal(2, set.Count);
                 Assert.Equal("b=2.5", Text(set.GetItem(Shape("b", 0))));
                 Assert.Equal(new[] { "c", "b=2.5" }, set.Query(new CollectionQuery("WHERE name > a ORDER BY name DESC LIMIT 0,9")).Select(Text));
+                // a soft removal keeps the item stored, out of sight
+                Assert.True(set.SoftRemove(Shape("c", 0)));
+                Assert.Equal(new[] { "b=2.5" }, set.Select(Text));
+                Assert.Equal(1, set.Count);
+                // a change that a synchronous handler cancels is not made
+                set.NotificationMode = CollectionNotificationMode.Synchronous;
+                set.CollectionChanging += (s, e) => e.Cancel = true;
+                set.Add(Shape("d", 1));
+                Assert.False(set.Contains(Shape("d", 1)));
             }
         }
 
