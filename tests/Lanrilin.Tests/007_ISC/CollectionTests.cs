@@ -105,10 +105,14 @@ namespace Lanrilin.Tests.Isc
             var shared = new SharedObservedSet<Message>(_definition, "Tests", "SharedShapes", null, "memory", null, true, (EndpointAddress[])null);
             shared.ConflictResolved += (s, e) => resolved.Add(e);
             shared.SharedAttached += (s, e) => attached.Add(e.Relevance);
+            var aligned = new BlockingCollection<string>();
+            shared.AlignmentEnd += (s, e) => aligned.Add(e.EventPartition);
             shared.Start("a");
             using (new Peer("share"))
             {
                 Take(attached, r => r == "b");
+                // once aligned from the peer, so that no alignment conflict (decided by time) comes first
+                Take(aligned, p => p == "b");
                 // the peer ("b", more relevant) sets the contested shape every 10 ms: this
                 // writer sets it too until an update of each meets
                 ConflictResolvedEventArgs<SharedCollectionCommand<Message>> conflict;

@@ -196,13 +196,17 @@ namespace Lanrilin.Framework.ISC.Data.Collections
 				}
 				public void Dispose()
 				{
+					InternalQueryClient<SharedQuery, AlignableItem<T>> client;
 					lock (syncObj)
 					{
-						if (_client != null) _client.Dispose();
+						client = _client;
 						_client = null;
 						if (_deferred != null) _deferred.Clear();
 						_deferred = null;
 					}
+					// Disposed outside the lock, like Stop's Disconnect: the client's Disconnected
+					// handler asks IsAligning, which takes it.
+					if (client != null) client.Dispose();
 				}
 			}
 			internal class Master : IDisposable
