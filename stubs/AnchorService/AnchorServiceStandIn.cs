@@ -7,10 +7,10 @@ using System;
 using System.IO;
 using System.Linq;
 using System.Net;
-using System.Net.Sockets;
 using System.Text;
 using System.Threading;
 using Newtonsoft.Json.Linq;
+using StandIns;
 
 namespace AnchorService
 {
@@ -27,65 +27,37 @@ namespace AnchorService
         /// <summary>Port 0 takes a free port.</summary>
         public AnchorServiceStandIn(int port = DefaultPort, string folder = "anchor")
         {
-            if (port == 0)
-            {
-                var probe = new TcpListener(IPAddress.Loopback, 0);
-                probe.Start();
-                port = ((IPEndPoint)probe.LocalEndpoint).Port;
-                probe.Stop();
-            }
             Folder = Path.GetFullPath(folder);
-            Url = "http://127.0.0.1:" + port + "/";
-            m_Http.Prefixes.Add(Url);
-            m_Http.Start();
-            new Thread(() =>
-            {
-                try
-                {
-                    while (true)
-                        Answer(m_Http.GetContext());
-                }
-                catch (Exception) { }
-            }) { IsBackground = true }.Start();
+            Url = StandIn.Serve(m_Http, port, Answer, s => Trace(s));
         }
 
         private void Answer(HttpListenerContext ctx)
         {
             var request = ctx.Request;
-            Trace(request.HttpMethod + " " + request.RawUrl);
-            try
+            // /{stage}/{route}/{project or id}[/{id}]
+            string[] parts = request.Url.AbsolutePath.Trim('/').Split('/').Select(Uri.UnescapeDataString).ToArray();
+            string stage = parts[0], route = parts.Length > 1 ? parts[1] : "";
+            if (request.HttpMethod == "GET" && route == "form" && parts.Length == 3)
             {
-                // /{stage}/{route}/{project or id}[/{id}]
-                string[] parts = request.Url.AbsolutePath.Trim('/').Split('/').Select(Uri.UnescapeDataString).ToArray();
-                string stage = parts[0], route = parts.Length > 1 ? parts[1] : "";
-                if (request.HttpMethod == "GET" && route == "form" && parts.Length == 3)
-                {
-                    string forms = Path.Combine(Folder, stage, "forms");
-                    var list = new JArray((Directory.Exists(forms) ? Directory.GetFiles(forms, "*.json") : new string[0])
-                        .Select(f => JObject.Parse(File.ReadAllText(f)))
-                        .Where(f => (string)f["Project"] == parts[2]));
-                    Write(ctx, list.ToString());
-                }
-                else if (request.HttpMethod == "GET" && (route == "script" || route == "clearscript") && parts.Length == 3
-                    && File.Exists(Path.Combine(Folder, stage, "scripts", parts[2] + ".json")))
-                    Write(ctx, File.ReadAllText(Path.Combine(Folder, stage, "scripts", parts[2] + ".json")));
-                else if (request.HttpMethod == "POST" && route == "sample" && parts.Length == 4)
-                {
-                    string sample = new StreamReader(request.InputStream, Encoding.UTF8).ReadToEnd();
-                    JObject.Parse(sample);
-                    Directory.CreateDirectory(Path.Combine(Folder, "samples", parts[2]));
-                    File.WriteAllText(Path.Combine(Folder, "samples", parts[2], parts[3] + ".json"), sample);
-                    Write(ctx, "true");
-                }
-                else
-                    ctx.Response.StatusCode = 404;
+                string forms = Path.Combine(Folder, stage, "forms");
+                var list = new JArray((Directory.Exists(forms) ? Directory.GetFiles(forms, "*.json") : new string[0])
+                    .Select(f => JObject.Parse(File.ReadAllText(f)))
+                    .Where(f => (string)f["Project"] == parts[2]));
+                Write(ctx, list.ToString());
             }
-            catch (Exception e)
+            else if (request.HttpMethod == "GET" && (route == "script" || route == "clearscript") && parts.Length == 3
+                && File.Exists(Path.Combine(Folder, stage, "scripts", parts[2] + ".json")))
+                Write(ctx, File.ReadAllText(Path.Combine(Folder, stage, "scripts", parts[2] + ".json")));
+            else if (request.HttpMethod == "POST" && route == "sample" && parts.Length == 4)
             {
-                Trace(e.ToString());
-                ctx.Response.StatusCode = 500;
+                string sample = new StreamReader(request.InputStream, Encoding.UTF8).ReadToEnd();
+                JObject.Parse(sample);
+                Directory.CreateDirectory(Path.Combine(Folder, "samples", parts[2]));
+                File.WriteAllText(Path.Combine(Folder, "samples", parts[2], parts[3] + ".json"), sample);
+                Write(ctx, "true");
             }
-            ctx.Response.Close();
+            else
+                ctx.Response.StatusCode = 404;
         }
 
         private static void Write(HttpListenerContext ctx, string json)

@@ -9,8 +9,8 @@ using System.Collections.Concurrent;
 using System.IO;
 using System.Linq;
 using System.Net;
-using System.Net.Sockets;
 using Lanrilin.OnStage.Graphics.DataPairing.Common;
+using StandIns;
 using Newtonsoft.Json;
 using WebSocketSharp;
 using WebSocketSharp.Server;
@@ -31,14 +31,7 @@ namespace AnchorWebSocket
         /// <summary>Port 0 takes a free port.</summary>
         public AnchorWebSocketStandIn(int port = DefaultPort, params string[] workspaces)
         {
-            if (port == 0)
-            {
-                var probe = new TcpListener(IPAddress.Loopback, 0);
-                probe.Start();
-                port = ((IPEndPoint)probe.LocalEndpoint).Port;
-                probe.Stop();
-            }
-            m_Server = new WebSocketServer(IPAddress.Loopback, port, false);
+            m_Server = new WebSocketServer(IPAddress.Loopback, StandIn.FreePort(port), false);
             foreach (var workspace in workspaces)
                 m_Server.AddWebSocketService("/" + workspace, () => new Desk(this));
             m_Server.Start();

@@ -6,12 +6,12 @@ using System;
 using System.IO;
 using System.Linq;
 using System.Net;
-using System.Net.Sockets;
 using System.Runtime.Serialization;
 using System.Threading;
 using Lanrilin.Magma.Playout.Core.ContentManagement;
 using Lanrilin.Magma.Playout.Core.ContentManagement.Storages;
 using Lanrilin.Magma.Playout.Core.ContentManagement.Storages.RemoteResponses;
+using StandIns;
 
 namespace ContentService
 {
@@ -28,25 +28,7 @@ namespace ContentService
         /// <summary>Port 0 takes a free port.</summary>
         public ContentServiceStandIn(int port = DefaultPort)
         {
-            if (port == 0)
-            {
-                var probe = new TcpListener(IPAddress.Loopback, 0);
-                probe.Start();
-                port = ((IPEndPoint)probe.LocalEndpoint).Port;
-                probe.Stop();
-            }
-            Url = "http://127.0.0.1:" + port + "/";
-            m_Http.Prefixes.Add(Url);
-            m_Http.Start();
-            new Thread(() =>
-            {
-                try
-                {
-                    while (true)
-                        Answer(m_Http.GetContext());
-                }
-                catch (Exception) { }
-            }) { IsBackground = true }.Start();
+            Url = StandIn.Serve(m_Http, port, Answer, s => Trace(s));
         }
 
         public void AddRoot(string root, string folder, ContentType contentType)
@@ -57,59 +39,40 @@ namespace ContentService
         private void Answer(HttpListenerContext ctx)
         {
             var request = ctx.Request;
-            Trace(request.HttpMethod + " " + request.RawUrl);
-            try
+            // /api/{folders|content}/{root}/{path}
+            string[] parts = request.Url.AbsolutePath.Split(new[] { '/' }, 5);
+            string kind = parts[2], root = parts[3];
+            string path = parts.Length > 4 ? Uri.UnescapeDataString(parts[4]) : "";
+            IContentStorage storage = m_Roots.GetRoot(root);
+            string url = Url + "api/content/" + root + "/";
+            if (storage == null)
+                ctx.Response.StatusCode = 404;
+            else if (kind == "folders" && request.HttpMethod == "GET")
             {
-                // /api/{folders|content}/{root}/{path}
-                string[] parts = request.Url.AbsolutePath.Split(new[] { '/' }, 5);
-                string kind = parts[2], root = parts[3];
-                string path = parts.Length > 4 ? Uri.UnescapeDataString(parts[4]) : "";
-                IContentStorage storage = m_Roots.GetRoot(root);
-                string url = Url + "api/content/" + root + "/";
-                if (storage == null)
-                    ctx.Response.StatusCode = 404;
-                else if (kind == "folders" && request.HttpMethod == "GET")
+                var folder = new RemoteFolderMetadataResponse { SupportedContentType = storage.SupportedContentType };
+                if (request.QueryString["skipcontent"] != "true")
                 {
-                    var folder = new RemoteFolderMetadataResponse { SupportedContentType = storage.SupportedContentType };
-                    if (request.QueryString["skipcontent"] != "true")
-                    {
-                        folder.SubFolders = storage.ListFolders(path).Result.Select(m => new RemoteContentMetadataResponse(m, url + ContentStorageRoot.CombinePath(path, m.ResourceName))).ToList();
-                        folder.Contents = storage.ListContent(path).Result.Select(m => new RemoteContentMetadataResponse(m, url + ContentStorageRoot.CombinePath(path, m.ResourceName))).ToList();
-                    }
-                    Write(ctx, folder);
+                    folder.SubFolders = storage.ListFolders(path).Result.Select(m => new RemoteContentMetadataResponse(m, url + ContentStorageRoot.CombinePath(path, m.ResourceName))).ToList();
+                    folder.Contents = storage.ListContent(path).Result.Select(m => new RemoteContentMetadataResponse(m, url + ContentStorageRoot.CombinePath(path, m.ResourceName))).ToList();
                 }
-                else if (kind == "folders" && request.HttpMethod == "PUT")
-                    Write(ctx, new RemoteContentMetadataResponse(storage.CreateFolder(path).Result, url + path));
-                else if (kind == "folders" && request.HttpMethod == "DELETE")
-                    Write(ctx, storage.RemoveFolder(path).Result);
-                else if (kind == "content" && request.HttpMethod == "GET")
-                    Write(ctx, storage.ReadContent(path).Result);
-                else if (kind == "content" && request.HttpMethod == "PUT")
-                {
-                    var data = new MemoryStream();
-                    request.InputStream.CopyTo(data);
-                    Write(ctx, new RemoteContentMetadataResponse(storage.WriteContent(path, data.ToArray()).Result, url + path));
-                }
-                else if (kind == "content" && request.HttpMethod == "DELETE")
-                    Write(ctx, storage.RemoveContent(path).Result);
-                else
-                    ctx.Response.StatusCode = 404;
+                StandIn.WriteXml(ctx, folder);
             }
-            catch (Exception e)
+            else if (kind == "folders" && request.HttpMethod == "PUT")
+                StandIn.WriteXml(ctx, new RemoteContentMetadataResponse(storage.CreateFolder(path).Result, url + path));
+            else if (kind == "folders" && request.HttpMethod == "DELETE")
+                StandIn.WriteXml(ctx, storage.RemoveFolder(path).Result);
+            else if (kind == "content" && request.HttpMethod == "GET")
+                StandIn.WriteXml(ctx, storage.ReadContent(path).Result);
+            else if (kind == "content" && request.HttpMethod == "PUT")
             {
-                Trace(e.ToString());
-                ctx.Response.StatusCode = 500;
+                var data = new MemoryStream();
+                request.InputStream.CopyTo(data);
+                StandIn.WriteXml(ctx, new RemoteContentMetadataResponse(storage.WriteContent(path, data.ToArray()).Result, url + path));
             }
-            ctx.Response.Close();
-        }
-
-        private static void Write<T>(HttpListenerContext ctx, T value)
-        {
-            var body = new MemoryStream();
-            new DataContractSerializer(typeof(T)).WriteObject(body, value);
-            ctx.Response.ContentType = "application/xml; charset=utf-8";
-            ctx.Response.ContentLength64 = body.Length;
-            body.WriteTo(ctx.Response.OutputStream);
+            else if (kind == "content" && request.HttpMethod == "DELETE")
+                StandIn.WriteXml(ctx, storage.RemoveContent(path).Result);
+            else
+                ctx.Response.StatusCode = 404;
         }
 
         public void Dispose()

@@ -9,6 +9,7 @@ using System.Net.Sockets;
 using System.Text;
 using System.Threading;
 using Lanrilin.Magma.Common.RabbitMQ;
+using StandIns;
 
 namespace D3U
 {
@@ -30,15 +31,15 @@ namespace D3U
         /// <summary>Port 0 takes a free port.</summary>
         public D3uStandIn(int port = DefaultPort)
         {
-            m_Listener = new TcpListener(IPAddress.Loopback, port);
-            m_Listener.Start();
-            Run(() =>
+            m_Listener = StandIn.Listen(port, Etx.ToString(), frame =>
             {
-                while (true)
-                {
-                    var client = m_Listener.AcceptTcpClient();
-                    Run(() => Serve(client));
-                }
+                // What comes before STX is dropped; a frame without one is ignored.
+                int start = frame.IndexOf(Stx);
+                if (start < 0)
+                    return null;
+                string command = frame.Substring(start + 1);
+                Record(command);
+                return Stx + command;
             });
         }
 
@@ -61,42 +62,6 @@ namespace D3U
         {
             Trace("command: " + command);
             Received.Add(command);
-        }
-
-        private void Serve(TcpClient client)
-        {
-            using (client)
-            {
-                var stream = client.GetStream();
-                var decoder = Encoding.UTF8.GetDecoder();
-                var text = new StringBuilder();
-                var bytes = new byte[4096];
-                var chars = new char[4096];
-                int n, end;
-                while ((n = stream.Read(bytes, 0, bytes.Length)) > 0)
-                {
-                    text.Append(chars, 0, decoder.GetChars(bytes, 0, n, chars, 0));
-                    while ((end = text.ToString().IndexOf(Etx)) >= 0)
-                    {
-                        string frame = text.ToString(0, end);
-                        text.Remove(0, end + 1);
-                        // A lone ETX is the client's keep-alive.
-                        int start = frame.IndexOf(Stx);
-                        if (start < 0)
-                            continue;
-                        string command = frame.Substring(start + 1);
-                        Record(command);
-                        var answer = Encoding.UTF8.GetBytes(Stx + command + Etx);
-                        stream.Write(answer, 0, answer.Length);
-                    }
-                }
-            }
-        }
-
-        /// <summary>Background thread whose end (listener stopped, peer gone) is silent.</summary>
-        private static void Run(Action body)
-        {
-            new Thread(() => { try { body(); } catch (Exception) { } }) { IsBackground = true }.Start();
         }
 
         public void Dispose()

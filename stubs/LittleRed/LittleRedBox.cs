@@ -12,6 +12,7 @@ using System.IO;
 using System.Text;
 using System.Text.RegularExpressions;
 using System.Threading;
+using StandIns;
 
 namespace LittleRed
 {
@@ -37,8 +38,8 @@ namespace LittleRed
             for (var i = 0; i < 100 && !(File.Exists(port) && File.Exists(port + ".box")); i++)
                 Thread.Sleep(50);
             m_Line = new FileStream(port + ".box", FileMode.Open, FileAccess.ReadWrite, FileShare.ReadWrite, 1);
-            Run(Read);
-            Run(() => { while (!m_Disposed) { if (m_Reporting) Report(); Thread.Sleep(100); } });
+            StandIn.Run(Read);
+            StandIn.Run(() => { while (!m_Disposed) { if (m_Reporting) Report(); Thread.Sleep(100); } });
         }
 
         /// <summary>Input 1 or 2 goes on or off; a reporting box tells the change at once.</summary>
@@ -82,7 +83,7 @@ namespace LittleRed
                 var bit = 1 << (command[1] - '1');
                 SetOutputs(command[3] == '0' ? m_Outputs & ~bit : m_Outputs | bit);
                 if (command[3] == 'P')
-                    Run(() => { Thread.Sleep(200); SetOutputs(m_Outputs & ~bit); });
+                    StandIn.Run(() => { Thread.Sleep(200); SetOutputs(m_Outputs & ~bit); });
             }
         }
 
@@ -108,12 +109,6 @@ namespace LittleRed
                 m_Line.Write(bytes, 0, bytes.Length);
                 m_Line.Flush();
             }
-        }
-
-        /// <summary>Background thread whose end (line closed) is silent.</summary>
-        private static void Run(Action body)
-        {
-            new Thread(() => { try { body(); } catch (Exception) { } }) { IsBackground = true }.Start();
         }
 
         public void Dispose()

@@ -3,14 +3,13 @@
 // with DataContract XML, keeping the buckets in a MemoryMessageBucketStorage.
 // Run: mono MessageBucketService.exe [port]
 using System;
-using System.IO;
 using System.Net;
-using System.Net.Sockets;
 using System.Runtime.Serialization;
 using System.Threading;
 using System.Web;
 using Lanrilin.Magma.Playout.Core.Messaging;
 using Lanrilin.Magma.Playout.Core.Messaging.Storage;
+using StandIns;
 
 namespace MessageBucketService
 {
@@ -27,69 +26,32 @@ namespace MessageBucketService
         /// <summary>Port 0 takes a free port.</summary>
         public MessageBucketServiceStandIn(int port = DefaultPort)
         {
-            if (port == 0)
-            {
-                var probe = new TcpListener(IPAddress.Loopback, 0);
-                probe.Start();
-                port = ((IPEndPoint)probe.LocalEndpoint).Port;
-                probe.Stop();
-            }
-            Url = "http://127.0.0.1:" + port + "/";
-            m_Http.Prefixes.Add(Url);
-            m_Http.Start();
-            new Thread(() =>
-            {
-                try
-                {
-                    while (true)
-                        Answer(m_Http.GetContext());
-                }
-                catch (Exception) { }
-            }) { IsBackground = true }.Start();
+            Url = StandIn.Serve(m_Http, port, Answer, s => Trace(s));
         }
 
         private void Answer(HttpListenerContext ctx)
         {
             var request = ctx.Request;
-            Trace(request.HttpMethod + " " + request.RawUrl);
-            try
+            // /api/messages/{method}/{name}
+            string[] parts = request.Url.AbsolutePath.Split('/');
+            string name = HttpUtility.UrlDecode(parts[4]);
+            string requestorid = request.QueryString["requestorid"];
+            bool failure = request.QueryString["failure"] == "true";
+            switch (parts[3])
             {
-                // /api/messages/{method}/{name}
-                string[] parts = request.Url.AbsolutePath.Split('/');
-                string name = HttpUtility.UrlDecode(parts[4]);
-                string requestorid = request.QueryString["requestorid"];
-                bool failure = request.QueryString["failure"] == "true";
-                switch (parts[3])
-                {
-                    case "Overwrite": m_Buckets.Overwrite(name, Read<MessageBucket>(request)); break;
-                    case "Read": Write(ctx, m_Buckets.Read(name)); break;
-                    case "Queue": m_Buckets.Queue(name, Read<MessageItem>(request)); break;
-                    case "Extract": Write(ctx, m_Buckets.Extract(name, failure, requestorid)); break;
-                    case "Reserve": Write(ctx, m_Buckets.Reserve(name, requestorid)); break;
-                    case "ReadAsBucket": Write(ctx, m_Buckets.ReadAsBucket(name)); break;
-                    default: ctx.Response.StatusCode = 404; break;
-                }
+                case "Overwrite": m_Buckets.Overwrite(name, Read<MessageBucket>(request)); break;
+                case "Read": StandIn.WriteXml(ctx, m_Buckets.Read(name)); break;
+                case "Queue": m_Buckets.Queue(name, Read<MessageItem>(request)); break;
+                case "Extract": StandIn.WriteXml(ctx, m_Buckets.Extract(name, failure, requestorid)); break;
+                case "Reserve": StandIn.WriteXml(ctx, m_Buckets.Reserve(name, requestorid)); break;
+                case "ReadAsBucket": StandIn.WriteXml(ctx, m_Buckets.ReadAsBucket(name)); break;
+                default: ctx.Response.StatusCode = 404; break;
             }
-            catch (Exception e)
-            {
-                Trace(e.ToString());
-                ctx.Response.StatusCode = 500;
-            }
-            ctx.Response.Close();
         }
 
         private static T Read<T>(HttpListenerRequest request)
         {
             return (T)new DataContractSerializer(typeof(T)).ReadObject(request.InputStream);
-        }
-
-        private static void Write<T>(HttpListenerContext ctx, T value)
-        {
-            var body = new MemoryStream();
-            new DataContractSerializer(typeof(T)).WriteObject(body, value);
-            ctx.Response.ContentType = "application/xml; charset=utf-8";
-            ctx.Response.ContentLength64 = body.Length;
-            body.WriteTo(ctx.Response.OutputStream);
         }
 
         public void Dispose()

@@ -8,6 +8,7 @@ using System.Net;
 using System.Net.Sockets;
 using System.Text;
 using System.Threading;
+using StandIns;
 
 namespace VizEngine
 {
@@ -30,15 +31,15 @@ namespace VizEngine
         /// <summary>Port 0 takes a free port; the shared-memory UDP port is the same number as its TCP port.</summary>
         public VizEngineStandIn(int port = DefaultPort, int sharedMemoryPort = DefaultSharedMemoryPort)
         {
-            m_Commands = Listen(port, command =>
+            m_Commands = StandIn.Listen(port, "\0", command =>
             {
                 Trace("command: " + command);
                 Received.Add(command);
                 return command;
             });
-            m_SharedMemoryTcp = Listen(sharedMemoryPort, pair => { Store(pair); return null; });
+            m_SharedMemoryTcp = StandIn.Listen(sharedMemoryPort, "\0", pair => { Store(pair); return null; });
             m_SharedMemoryUdp = new UdpClient(new IPEndPoint(IPAddress.Loopback, SharedMemoryPort));
-            Run(() =>
+            StandIn.Run(() =>
             {
                 var from = new IPEndPoint(IPAddress.Any, 0);
                 while (true)
@@ -54,55 +55,6 @@ namespace VizEngine
                 return;
             Trace("shared memory: " + pair);
             SharedMemory[pair.Substring(0, bar)] = pair.Substring(bar + 1);
-        }
-
-        /// <summary>Accepts clients; each NUL-ended packet goes to onPacket, whose answer (if any) goes back NUL-ended.</summary>
-        private static TcpListener Listen(int port, Func<string, string> onPacket)
-        {
-            var listener = new TcpListener(IPAddress.Loopback, port);
-            listener.Start();
-            Run(() =>
-            {
-                while (true)
-                {
-                    var client = listener.AcceptTcpClient();
-                    Run(() =>
-                    {
-                        using (client)
-                        {
-                            var stream = client.GetStream();
-                            var decoder = Encoding.UTF8.GetDecoder();
-                            var text = new StringBuilder();
-                            var bytes = new byte[4096];
-                            var chars = new char[4096];
-                            int n, end;
-                            while ((n = stream.Read(bytes, 0, bytes.Length)) > 0)
-                            {
-                                text.Append(chars, 0, decoder.GetChars(bytes, 0, n, chars, 0));
-                                while ((end = text.ToString().IndexOf('\0')) >= 0)
-                                {
-                                    string packet = text.ToString(0, end);
-                                    text.Remove(0, end + 1);
-                                    // Empty packets are the client's keep-alives.
-                                    string answer = packet.Length > 0 ? onPacket(packet) : null;
-                                    if (answer != null)
-                                    {
-                                        var data = Encoding.UTF8.GetBytes(answer + "\0");
-                                        stream.Write(data, 0, data.Length);
-                                    }
-                                }
-                            }
-                        }
-                    });
-                }
-            });
-            return listener;
-        }
-
-        /// <summary>Background thread whose end (listener stopped, peer gone) is silent.</summary>
-        private static void Run(Action body)
-        {
-            new Thread(() => { try { body(); } catch (Exception) { } }) { IsBackground = true }.Start();
         }
 
         public void Dispose()

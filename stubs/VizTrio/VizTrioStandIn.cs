@@ -5,8 +5,8 @@ using System;
 using System.Collections.Concurrent;
 using System.Net;
 using System.Net.Sockets;
-using System.Text;
 using System.Threading;
+using StandIns;
 
 namespace VizTrio
 {
@@ -25,51 +25,12 @@ namespace VizTrio
         /// <summary>Port 0 takes a free port.</summary>
         public VizTrioStandIn(int port = DefaultPort)
         {
-            m_Listener = new TcpListener(IPAddress.Loopback, port);
-            m_Listener.Start();
-            Run(() =>
+            m_Listener = StandIn.Listen(port, Delimiter, command =>
             {
-                while (true)
-                {
-                    var client = m_Listener.AcceptTcpClient();
-                    Run(() => Serve(client));
-                }
+                Trace("command: " + command);
+                Received.Add(command);
+                return command;
             });
-        }
-
-        private void Serve(TcpClient client)
-        {
-            using (client)
-            {
-                var stream = client.GetStream();
-                var decoder = Encoding.UTF8.GetDecoder();
-                var text = new StringBuilder();
-                var bytes = new byte[4096];
-                var chars = new char[4096];
-                int n, end;
-                while ((n = stream.Read(bytes, 0, bytes.Length)) > 0)
-                {
-                    text.Append(chars, 0, decoder.GetChars(bytes, 0, n, chars, 0));
-                    while ((end = text.ToString().IndexOf(Delimiter, StringComparison.Ordinal)) >= 0)
-                    {
-                        string command = text.ToString(0, end);
-                        text.Remove(0, end + Delimiter.Length);
-                        // Empty lines are the client's keep-alives.
-                        if (command.Length == 0)
-                            continue;
-                        Trace("command: " + command);
-                        Received.Add(command);
-                        var answer = Encoding.UTF8.GetBytes(command + Delimiter);
-                        stream.Write(answer, 0, answer.Length);
-                    }
-                }
-            }
-        }
-
-        /// <summary>Background thread whose end (listener stopped, peer gone) is silent.</summary>
-        private static void Run(Action body)
-        {
-            new Thread(() => { try { body(); } catch (Exception) { } }) { IsBackground = true }.Start();
         }
 
         public void Dispose()
