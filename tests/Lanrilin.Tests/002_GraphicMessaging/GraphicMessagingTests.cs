@@ -1,5 +1,4 @@
 using System;
-using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.Linq;
 using Lanrilin.Common.Data;
@@ -9,6 +8,7 @@ using Lanrilin.Common.Messaging.Consumer;
 using Lanrilin.Common.Utilities;
 using Lanrilin.Common.Utilities.Configurations;
 using Newtonsoft.Json;
+using static Lanrilin.Tests.Messaging.LanrilinMQServiceTests;
 using Xunit;
 
 namespace Lanrilin.Tests.GraphicMessaging
@@ -18,14 +18,6 @@ namespace Lanrilin.Tests.GraphicMessaging
     /// </summary>
     public class GraphicMessagingTests
     {
-        private class Inbox : IMQConsumer, IMQConsumer<GraphicOutput>
-        {
-            public readonly BlockingCollection<object> Got = new BlockingCollection<object>();
-            public void Consume(MQMessage m) => Got.Add(m);
-            public void Consume(MQMessage<GraphicOutput> m) => Got.Add(m);
-            public M Next<M>() where M : class => Got.TryTake(out var m, 10000) ? (M)m : null;
-        }
-
         private static RabbitMQSettings Settings()
         {
             var s = AppSettings.GetRabbitMqSettings("graphicConnection", "tests");
@@ -37,7 +29,7 @@ namespace Lanrilin.Tests.GraphicMessaging
         public void GraphicCommands_ReachTheConsumerBoundToTheirKeys()
         {
             var s = Settings();
-            var inbox = new Inbox();
+            var inbox = new Inbox<GraphicOutput>();
             // The first overload and PublishRaw keep the host's dots; the second (009's) removes them
             // and takes the adaptor name as its queue tag.
             using (var consumer = new GraphicConsumer(s, new List<string> { "anchor.127.0.0.1.6100.graphic.test", "anchor.127001.6100.vizrt.test" }))
@@ -59,7 +51,7 @@ namespace Lanrilin.Tests.GraphicMessaging
         public void GraphicOutput_ReachesATypedConsumer()
         {
             var s = Settings();
-            var inbox = new Inbox();
+            var inbox = new Inbox<GraphicOutput>();
             using (var consumer = new GraphicOutputConsumer(s, new List<string> { "anchor.*.6100.graphicoutput.test" }))
             using (var publisher = new GraphicOutputPublisher(s))
             {

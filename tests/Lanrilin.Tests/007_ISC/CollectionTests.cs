@@ -133,7 +133,7 @@ namespace Lanrilin.Tests.Isc
         {
             using (var peer = new Peer("receive"))
             using (var remote = new CollectionRemote<Message>(_definition, "Tests", "RemoteShapes", null, new Message(_shape)))
-            using (var sync = new CollectionRemoteSynchronizer<Message>(remote, new Synchronizer.Config { TimeoutConnectionMilliseconds = 20000, TimeoutExecuteMilliseconds = 10000, TimeoutDisconnectionMilliseconds = 5000 }))
+            using (var sync = new CollectionRemoteSynchronizer<Message>(remote, _config))
             {
                 sync.Connect(20000);
                 sync.Add(Shape("a", 1), 10000);

@@ -24,7 +24,7 @@ namespace Lanrilin.Tests.Isc
     {
         private readonly MessageType _shape;
         private readonly MessageType _point;
-        private readonly Synchronizer.Config _config = new Synchronizer.Config { TimeoutConnectionMilliseconds = 20000, TimeoutExecuteMilliseconds = 10000, TimeoutDisconnectionMilliseconds = 5000 };
+        internal static readonly Synchronizer.Config _config = new Synchronizer.Config { TimeoutConnectionMilliseconds = 20000, TimeoutExecuteMilliseconds = 10000, TimeoutDisconnectionMilliseconds = 5000 };
 
         public MessagingTests()
         {

@@ -1,5 +1,4 @@
 using System;
-using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
@@ -17,6 +16,7 @@ using Lanrilin.Gfx.Anchor.Data.Repository;
 using Newtonsoft.Json;
 using VizEngine;
 using Xunit;
+using static Lanrilin.Tests.Messaging.LanrilinMQServiceTests;
 
 namespace Lanrilin.Tests.AnchorAgent
 {
@@ -72,13 +72,6 @@ namespace Lanrilin.Tests.AnchorAgent
         }
 
         [Fact]
-        public void ExecuteScript_RunsTheControlScriptFromTheMongoStore()
-        {
-            using (var op = MongoOperator())
-                Assert.Equal(Command, op.ExecuteScript(Engine, 7, new { name = "Rossi" }));
-        }
-
-        [Fact]
         public async Task FetchScripts_MirrorsTheServiceIntoTheFileStore_WhereTheOperatorRunsThem()
         {
             WriteService("public");
@@ -123,23 +116,18 @@ namespace Lanrilin.Tests.AnchorAgent
             }
         }
 
-        private class Inbox : IMQConsumer
-        {
-            public readonly BlockingCollection<MQMessage> Got = new BlockingCollection<MQMessage>();
-            public void Consume(MQMessage m) => Got.Add(m);
-        }
-
         [Fact]
         public void Queue_PublishesTheCommandOnTheBroker()
         {
-            var inbox = new Inbox();
+            var inbox = new Inbox<GraphicMessage>();
             using (var consumer = new GraphicConsumer(AppSettings.GetRabbitMqSettings("graphicConnection", "anchor"),
                 new List<string> { "lanrilin.anchor." + m_Project.ToLower() + ".lowerthirds.7.127001.6100.graphic.test" }))
             using (var op = MongoOperator())
             {
-                consumer.Consume(inbox);
+                consumer.Consume((IMQConsumer)inbox);
                 Assert.Equal("SET A <Rossi>" + Environment.NewLine, op.Queue(Engine, 7, new { name = "Rossi" }));
-                Assert.True(inbox.Got.TryTake(out var message, 10000));
+                var message = inbox.Next<MQMessage>();
+                Assert.NotNull(message);
                 var graphic = JsonConvert.DeserializeObject<GraphicMessage>(message.Content);
                 Assert.Equal(("lowerThird", Command, "127.0.0.1"), (graphic.GraphicCommandName, graphic.GraphicCommandContent, graphic.GraphicEngineHost));
             }

@@ -102,8 +102,7 @@ namespace Lanrilin.Tests.AnchorLib
                 const string saved = "MagmaFootball/VIZ_ENGINE-JS/Football/LowerThird.js";
                 Assert.True(SpinWait.SpinUntil(() => File.Exists(saved) && File.ReadAllText(saved) == "main()", 10000));
                 Assert.False(File.Exists("MagmaFootball/VIZ_ENGINE-JS/evil.js"));
-                server.Enabled = false;
-                Assert.True(SpinWait.SpinUntil(() => !server.Connected, 10000));
+                PlayoutCore.GraphicServerTests.Disable(server);
             }
         }
 

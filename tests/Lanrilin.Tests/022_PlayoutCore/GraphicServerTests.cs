@@ -39,7 +39,7 @@ namespace Lanrilin.Tests.PlayoutCore
         }
 
         /// <summary>Disabling closes the socket; a Dispose right after it would race the socket's own disconnect callback.</summary>
-        private static void Disable(GraphicServer server)
+        internal static void Disable(GraphicServer server)
         {
             server.Enabled = false;
             Assert.True(SpinWait.SpinUntil(() => !server.Connected, 10000), "still connected");

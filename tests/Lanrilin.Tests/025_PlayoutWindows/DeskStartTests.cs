@@ -23,7 +23,7 @@ namespace Lanrilin.Tests.PlayoutWindows
             var dir = Path.Combine(Path.GetTempPath(), "lanrilin-desk-start");
             if (Directory.Exists(dir))
                 Directory.Delete(dir, true);
-            var xml = XDocument.Load(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "024_MagmaPlayout", "app-config.xml"));
+            var xml = XDocument.Load(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "app-config.xml"));
             xml.Descendants("filespath").Single().Value = dir + "/";
             var config = new GenericConfiguration(xml.Root);
 

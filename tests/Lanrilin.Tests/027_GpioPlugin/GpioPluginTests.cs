@@ -2,8 +2,6 @@ using System;
 using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.Linq;
-using System.Net;
-using System.Net.Sockets;
 using System.Reflection;
 using System.Threading;
 using System.Xml.Linq;
@@ -33,9 +31,7 @@ namespace Lanrilin.Tests.GpioPlugin
         [Fact]
         public void OnPlaysNextAndOffCutsOnTheDesksServers()
         {
-            int port;
-            using (var probe = new UdpClient(new IPEndPoint(IPAddress.Loopback, 0)))
-                port = ((IPEndPoint)probe.Client.LocalEndPoint).Port;
+            int port = ServiceGpio.GpioAdapterTests.FreePort();
             using (var viz = new VizEngineStandIn(0, 0))
             using (var trio = new VizTrioStandIn(0))
             using (var gpio = new GpioUdpBroadcaster(port, "127.0.0.1"))

@@ -11,7 +11,7 @@ namespace Lanrilin.Tests.ServiceGpio
 {
     public class GpioAdapterTests
     {
-        private static int FreePort()
+        internal static int FreePort()
         {
             using (var probe = new UdpClient(new IPEndPoint(IPAddress.Loopback, 0)))
                 return ((IPEndPoint)probe.Client.LocalEndPoint).Port;

@@ -1,8 +1,8 @@
 using System;
 using System.Collections.Generic;
-using System.ComponentModel;
 using System.IO;
 using System.Linq;
+using System.Reflection;
 using System.Threading;
 using System.Threading.Tasks;
 using System.Xml.Linq;
@@ -11,6 +11,7 @@ using Lanrilin.Framework.Logging;
 using Lanrilin.Magma.Playout.Core.ComponentModel.Factory;
 using Lanrilin.Magma.Playout.Core.VideoDevices;
 using Lanrilin.Magma.VideoDevices.EVS;
+using Lanrilin.Magma.Playout.Windows;
 using Xunit;
 
 namespace Lanrilin.Tests.EVS
@@ -55,9 +56,9 @@ namespace Lanrilin.Tests.EVS
                 <parameter name='typedevice' type='System.String' value='playout' />
                 <parameter name='descriptionsFile' type='System.String' value='{clips}' />
               </parameters></videodevice>");
-            // As the desk's ReadParameters (025): each value converted from its type's string form.
-            var parameters = device.Element("parameters").Elements().ToDictionary(p => p.Attribute("name").Value,
-                p => TypeDescriptor.GetConverter(Type.GetType(p.Attribute("type").Value)).ConvertFromString(p.Attribute("value").Value));
+            // Read as the desk (025) reads a video device's parameters.
+            var parameters = ((List<Dictionary<string, object>>)typeof(MainWindowViewModel)
+                .GetMethod("ReadParameters", BindingFlags.NonPublic | BindingFlags.Static).Invoke(null, new object[] { device })).Single();
             var factory = new LifetimeComponentFactory();
             factory.RegisterAssembly(typeof(EVSVideoPlayer).Assembly);
 
