@@ -1,4 +1,5 @@
 using System;
+using Lanrilin.Framework.ISC.Core;
 using Lanrilin.Framework.ISC.Messaging;
 
 namespace ISC.Messaging.Tcp
@@ -61,9 +62,23 @@ namespace ISC.Messaging.Tcp
             if (frame.Length < HeaderSize)
                 throw new FormatException(string.Format("Frame of {0} bytes is shorter than its header", frame.Length));
             id = BitConverter.ToInt64(frame, 1);
-            body = new byte[frame.Length - HeaderSize];
-            Array.Copy(frame, HeaderSize, body, 0, body.Length);
+            body = ISCContext.Serializer.Slice(frame, HeaderSize);
             return (EnvelopeKind)frame[0];
+        }
+
+        /// <summary>A copy of the prototype read from body; a body it cannot read is a MessageMismatchException.</summary>
+        internal static T Read<T>(T prototype, byte[] body) where T : class, ISerializable
+        {
+            var message = (T)prototype.Clone();
+            try
+            {
+                message.Deserialize(body);
+            }
+            catch (Exception e)
+            {
+                throw new MessageMismatchException(typeof(T).Name, e);
+            }
+            return message;
         }
     }
 }

@@ -35,16 +35,15 @@ namespace ISC.Messaging.Tcp
             switch (kind)
             {
                 case EnvelopeKind.Request:
-                    var message = (TRequest)_prototype.Clone();
+                    TRequest message;
                     try
                     {
-                        message.Deserialize(body);
+                        message = Envelope.Read(_prototype, body);
                     }
-                    catch (Exception e)
+                    catch (MessageMismatchException mismatch)
                     {
-                        var mismatch = new MessageMismatchException(typeof(TRequest).Name, e);
                         connection.Send(Envelope.Pack(EnvelopeKind.Exception, id, new RemoteException(mismatch).Serialize()));
-                        throw mismatch;
+                        throw;
                     }
                     var request = new TcpRequest<TRequest, TResponse>(this, connection, id, message);
                     lock (_sync)

@@ -83,15 +83,7 @@ namespace ISC.Messaging.Tcp
                 OnError(exception);
                 return;
             }
-            var response = (TResponse)_prototype.Clone();
-            try
-            {
-                response.Deserialize(body);
-            }
-            catch (Exception e)
-            {
-                throw new MessageMismatchException(typeof(TResponse).Name, e);
-            }
+            var response = Envelope.Read(_prototype, body);
             EventForwarder.Fire(Response, this, new MessagingEventArgs<TResponse>(response, body.Length));
         }
     }

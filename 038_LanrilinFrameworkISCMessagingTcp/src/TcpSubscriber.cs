@@ -33,15 +33,7 @@ namespace ISC.Messaging.Tcp
         {
             if (kind != EnvelopeKind.Message)
                 throw new ISCException("Unexpected {0} frame on subscriber of {1}", kind, _endpoint);
-            var message = (T)_prototype.Clone();
-            try
-            {
-                message.Deserialize(body);
-            }
-            catch (Exception e)
-            {
-                throw new MessageMismatchException(typeof(T).Name, e);
-            }
+            var message = Envelope.Read(_prototype, body);
             EventForwarder.Fire(Message, this, new MessagingEventArgs<T>(message, body.Length));
         }
     }

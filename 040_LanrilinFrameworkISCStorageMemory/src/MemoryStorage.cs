@@ -111,8 +111,11 @@ namespace ISC.Storage.Memory
         public bool Update(T searchItem, T newItem, KeyDefinition key = null)
         {
             var found = Find(searchItem, key);
-            if (found == null)
-                return false;
+            return found != null && Replace(found, newItem);
+        }
+
+        private bool Replace(T found, T newItem)
+        {
             var merged = (T)found.Clone();
             merged.FromStorable(newItem.ToStorable());
             var changing = new LocalCollectionChangingEventArgs<T>(PartitionOf(merged), LocalCollectionOperations.Replace, merged, found);
@@ -130,10 +133,11 @@ namespace ISC.Storage.Memory
 
         public void Set(T searchItem, T item, KeyDefinition key = null)
         {
-            if (Find(searchItem, key) == null)
+            var found = Find(searchItem, key);
+            if (found == null)
                 Add(item);
             else
-                Update(searchItem, item, key);
+                Replace(found, item);
         }
 
         #endregion
