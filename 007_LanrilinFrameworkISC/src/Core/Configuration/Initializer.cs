@@ -107,8 +107,7 @@ namespace Lanrilin.Framework.ISC.Core.Configuration
                         // Replace swaps every occurrence of the extension text, not only the last
                         // one. For example, ISC.Tcp.dll becomes ISC.Tcp.ProviderFactory.
                         var providerFactoryName = pluginDlls[0].Replace(Path.GetExtension(pluginDlls[0]), ".") + "ProviderFactory";
-                        if (!(providerFactoryName.IndexOf(Path.DirectorySeparatorChar) < 0))
-                            providerFactoryName = providerFactoryName.Substring(providerFactoryName.LastIndexOf(Path.DirectorySeparatorChar) + 1);
+                        providerFactoryName = Path.GetFileName(providerFactoryName);
 
                         var plconf = Application.PluginConfiguration.Create(type, plugin, pluginDlls[0], providerFactoryName, pluginConfiguration);
 

@@ -17,7 +17,7 @@ namespace Lanrilin.Framework.ISC.Core.Loaders
 				string assemblyName = pd.AssemblyName;
 				// Strips the folder and a ".dll" ending, for example "lib\\Foo.Bar.dll" becomes
 				// "Foo.Bar", giving a name Type.GetType can resolve.
-				if (assemblyName.IndexOf(System.IO.Path.DirectorySeparatorChar) > -1) assemblyName = assemblyName.Substring(assemblyName.LastIndexOf(System.IO.Path.DirectorySeparatorChar) + 1);
+				assemblyName = System.IO.Path.GetFileName(assemblyName);
 				if (assemblyName.ToLower().EndsWith(".dll")) assemblyName = assemblyName.Substring(0, assemblyName.LastIndexOf("."));
 
 				// c'è una sottigliezza su mono che mi obbliga a utilizzare il testo dell'assembly nell'istanziazione del oggetto

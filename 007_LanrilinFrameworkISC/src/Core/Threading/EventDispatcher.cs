@@ -20,6 +20,9 @@ namespace Lanrilin.Framework.ISC.Core.Threading
 		IDispatchingContext _dispatchingContext= null;
 		ManualResetEvent _shutdownEvent = null;
 
+		/// <summary>No event queued, loaded or running (read under syncObj).</summary>
+		private bool IsIdle => queue.Count == 0 && _current == null && !_isDispatching;
+
         IDispatchingContext IInternalEventDispatcher.DispatchingContext
         {
             set
@@ -96,7 +99,7 @@ namespace Lanrilin.Framework.ISC.Core.Threading
                                 if (queue.Count == 0)
                                 {
                                     // An event loaded or running still holds the shutdown waiter.
-                                    if (_shutdownEvent != null && _current == null && !_isDispatching)
+                                    if (_shutdownEvent != null && IsIdle)
                                         _shutdownEvent.Set();
                                     return false;
                                 }
@@ -170,7 +173,7 @@ namespace Lanrilin.Framework.ISC.Core.Threading
 				// in this condition nothing left to read, kill it if needed
 				lock(syncObj)
 				{
-					if (_shutdownEvent != null && queue.Count == 0 && _current == null && !_isDispatching)
+					if (_shutdownEvent != null && IsIdle)
 						_shutdownEvent.Set();
 				}
 
@@ -189,7 +192,7 @@ namespace Lanrilin.Framework.ISC.Core.Threading
 					throw new InvalidOperationException("You cannot call Shutdown more than once.");
 				// With an empty queue and no event loaded or running, no event is created and
 				// Shutdown disposes at once, returning true.
-				if (queue.Count>0 || _current != null || _isDispatching)
+				if (!IsIdle)
 				_shutdownEvent = new ManualResetEvent(false);
 			}
 			
