@@ -65,10 +65,11 @@ namespace StandIns
         }
 
         /// <summary>
-        /// Accepts TCP clients on 127.0.0.1:port (port 0 takes a free port); each packet ended by end goes to onPacket,
-        /// whose answer (if any) goes back ended by end. Empty packets are the clients' keep-alives.
+        /// Accepts TCP clients on 127.0.0.1:port (port 0 takes a free port); each packet that nextPacket (a packet
+        /// builder of the desk's) cuts from what a client sends goes to onPacket, whose answer (if any) goes back as it
+        /// is. Empty packets are the clients' keep-alives.
         /// </summary>
-        internal static TcpListener Listen(int port, string end, Func<string, string> onPacket)
+        internal static TcpListener Listen(int port, Func<StringBuilder, string> nextPacket, Func<string, string> onPacket)
         {
             var listener = new TcpListener(IPAddress.Loopback, port);
             listener.Start();
@@ -86,18 +87,17 @@ namespace StandIns
                             var text = new StringBuilder();
                             var bytes = new byte[4096];
                             var chars = new char[4096];
-                            int n, at;
+                            int n;
+                            string packet;
                             while ((n = stream.Read(bytes, 0, bytes.Length)) > 0)
                             {
                                 text.Append(chars, 0, decoder.GetChars(bytes, 0, n, chars, 0));
-                                while ((at = text.ToString().IndexOf(end, StringComparison.Ordinal)) >= 0)
+                                while ((packet = nextPacket(text)) != null)
                                 {
-                                    string packet = text.ToString(0, at);
-                                    text.Remove(0, at + end.Length);
                                     string answer = packet.Length > 0 ? onPacket(packet) : null;
                                     if (answer != null)
                                     {
-                                        var data = Encoding.UTF8.GetBytes(answer + end);
+                                        var data = Encoding.UTF8.GetBytes(answer);
                                         stream.Write(data, 0, data.Length);
                                     }
                                 }

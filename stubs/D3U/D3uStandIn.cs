@@ -9,6 +9,7 @@ using System.Net.Sockets;
 using System.Text;
 using System.Threading;
 using Lanrilin.Magma.Common.RabbitMQ;
+using Lanrilin.Magma.Common.SocketLib;
 using StandIns;
 
 namespace D3U
@@ -31,15 +32,10 @@ namespace D3U
         /// <summary>Port 0 takes a free port.</summary>
         public D3uStandIn(int port = DefaultPort)
         {
-            m_Listener = StandIn.Listen(port, Etx.ToString(), frame =>
+            m_Listener = StandIn.Listen(port, new PlainTextPacketBuilder(Etx.ToString(), Stx.ToString()).BuildPacket, command =>
             {
-                // What comes before STX is dropped; a frame without one is ignored.
-                int start = frame.IndexOf(Stx);
-                if (start < 0)
-                    return null;
-                string command = frame.Substring(start + 1);
                 Record(command);
-                return Stx + command;
+                return Stx + command + Etx;
             });
         }
 

@@ -74,11 +74,9 @@ namespace Repository.Mongo
             }
         }
 
-        /// <summary>Saves the entity as it stands (false when none is stored); update definitions need a server to apply.</summary>
-        public bool Update(T entity, params UpdateDefinition<T>[] updates)
+        /// <summary>Saves the entity as it stands (false when none is stored).</summary>
+        public bool Update(T entity)
         {
-            if (updates.Length > 0)
-                throw new NotSupportedException("Update definitions are not applied by this stand-in");
             return Replace(entity);
         }
     }

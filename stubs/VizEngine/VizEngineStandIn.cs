@@ -8,6 +8,7 @@ using System.Net;
 using System.Net.Sockets;
 using System.Text;
 using System.Threading;
+using Lanrilin.Magma.Common.SocketLib;
 using StandIns;
 
 namespace VizEngine
@@ -16,6 +17,8 @@ namespace VizEngine
     {
         public const int DefaultPort = 54100;
         public const int DefaultSharedMemoryPort = 54101;
+
+        private static readonly PlainTextPacketBuilder NulEnded = new PlainTextPacketBuilder("\0");
 
         private readonly TcpListener m_Commands;
         private readonly TcpListener m_SharedMemoryTcp;
@@ -31,13 +34,13 @@ namespace VizEngine
         /// <summary>Port 0 takes a free port; the shared-memory UDP port is the same number as its TCP port.</summary>
         public VizEngineStandIn(int port = DefaultPort, int sharedMemoryPort = DefaultSharedMemoryPort)
         {
-            m_Commands = StandIn.Listen(port, "\0", command =>
+            m_Commands = StandIn.Listen(port, NulEnded.BuildPacket, command =>
             {
                 Trace("command: " + command);
                 Received.Add(command);
-                return command;
+                return command + "\0";
             });
-            m_SharedMemoryTcp = StandIn.Listen(sharedMemoryPort, "\0", pair => { Store(pair); return null; });
+            m_SharedMemoryTcp = StandIn.Listen(sharedMemoryPort, NulEnded.BuildPacket, pair => { Store(pair); return null; });
             m_SharedMemoryUdp = new UdpClient(new IPEndPoint(IPAddress.Loopback, SharedMemoryPort));
             StandIn.Run(() =>
             {

@@ -6,6 +6,7 @@ using System.Collections.Concurrent;
 using System.Net;
 using System.Net.Sockets;
 using System.Threading;
+using Lanrilin.Magma.Common.SocketLib;
 using StandIns;
 
 namespace VizTrio
@@ -25,11 +26,11 @@ namespace VizTrio
         /// <summary>Port 0 takes a free port.</summary>
         public VizTrioStandIn(int port = DefaultPort)
         {
-            m_Listener = StandIn.Listen(port, Delimiter, command =>
+            m_Listener = StandIn.Listen(port, new PlainTextPacketBuilder(Delimiter).BuildPacket, command =>
             {
                 Trace("command: " + command);
                 Received.Add(command);
-                return command;
+                return command + Delimiter;
             });
         }
 
