@@ -1,6 +1,7 @@
 // Shared by the stand-ins in stubs/ (each project that uses it links this file): the listeners on 127.0.0.1 they
-// answer on, and their background threads.
+// answer on, the pseudo-terminal pairs of the serial ones, and their background threads.
 using System;
+using System.Diagnostics;
 using System.IO;
 using System.Net;
 using System.Net.Sockets;
@@ -107,6 +108,24 @@ namespace StandIns
                 }
             });
             return listener;
+        }
+
+        /// <summary>Starts socat with a pseudo-terminal pair linked at port (the program's end) and box (the stand-in's),
+        /// once both links are there.</summary>
+        internal static Process Pty(string port, string box)
+        {
+            var socat = Process.Start(new ProcessStartInfo("socat", $"pty,raw,echo=0,link={port} pty,raw,echo=0,link={box}") { UseShellExecute = false });
+            for (int i = 0; i < 100 && !(File.Exists(port) && File.Exists(box)); i++)
+                Thread.Sleep(50);
+            return socat;
+        }
+
+        /// <summary>Ends a pair that Pty started.</summary>
+        internal static void Stop(Process socat)
+        {
+            if (!socat.HasExited)
+                socat.Kill();
+            socat.WaitForExit();
         }
 
         /// <summary>Background thread whose end (listener stopped, line closed, peer gone) is silent.</summary>

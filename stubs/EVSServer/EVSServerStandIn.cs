@@ -11,6 +11,7 @@ using System.IO;
 using System.Linq;
 using System.Text;
 using System.Threading;
+using StandIns;
 
 namespace EVSServer
 {
@@ -45,9 +46,7 @@ namespace EVSServer
             Directory.CreateDirectory(folder);
             PortName = Path.Combine(folder, "evs");
             string device = Path.Combine(folder, "device");
-            m_Socat = Process.Start(new ProcessStartInfo("socat", $"pty,raw,echo=0,link={PortName} pty,raw,echo=0,link={device}") { UseShellExecute = false });
-            for (int i = 0; i < 100 && !(File.Exists(PortName) && File.Exists(device)); i++)
-                Thread.Sleep(50);
+            m_Socat = StandIn.Pty(PortName, device);
             m_Reader = new FileStream(device, FileMode.Open, FileAccess.Read, FileShare.ReadWrite, 1);
             m_Writer = new FileStream(device, FileMode.Open, FileAccess.Write, FileShare.ReadWrite, 1);
             new Thread(Serve) { IsBackground = true, Name = "EVSServer" }.Start();
@@ -179,9 +178,7 @@ namespace EVSServer
 
         public void Dispose()
         {
-            if (!m_Socat.HasExited)
-                m_Socat.Kill();
-            m_Socat.WaitForExit();
+            StandIn.Stop(m_Socat);
             m_Reader.Dispose();
             m_Writer.Dispose();
         }

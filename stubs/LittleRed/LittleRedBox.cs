@@ -34,9 +34,7 @@ namespace LittleRed
         public LittleRedBox(string port = DefaultPort)
         {
             Port = port;
-            m_Socat = Process.Start(new ProcessStartInfo("socat", $"pty,raw,echo=0,link={port} pty,raw,echo=0,link={port}.box") { UseShellExecute = false });
-            for (var i = 0; i < 100 && !(File.Exists(port) && File.Exists(port + ".box")); i++)
-                Thread.Sleep(50);
+            m_Socat = StandIn.Pty(port, port + ".box");
             m_Line = new FileStream(port + ".box", FileMode.Open, FileAccess.ReadWrite, FileShare.ReadWrite, 1);
             StandIn.Run(Read);
             StandIn.Run(() => { while (!m_Disposed) { if (m_Reporting) Report(); Thread.Sleep(100); } });
@@ -115,9 +113,7 @@ namespace LittleRed
         {
             m_Disposed = true;
             m_Reporting = false;
-            if (!m_Socat.HasExited)
-                m_Socat.Kill();
-            m_Socat.WaitForExit();
+            StandIn.Stop(m_Socat);
             m_Line.Dispose();
             File.Delete(Port);
             File.Delete(Port + ".box");
