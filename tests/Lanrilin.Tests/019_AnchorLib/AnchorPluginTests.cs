@@ -6,14 +6,13 @@ using System.Reflection;
 using System.Threading;
 using System.Xml.Linq;
 using AnchorWebSocket;
-using Lanrilin.Framework.Configuration;
 using Lanrilin.Magma.Playout.Core;
-using Lanrilin.Magma.Playout.Core.ComponentModel.Factory;
-using Lanrilin.Magma.Playout.Core.ComponentModel.Resolvers;
 using Lanrilin.Magma.Playout.Core.GraphicServers;
 using Lanrilin.Magma.Playout.Core.Plugins;
 using Lanrilin.Magma.Playout.Windows;
 using Lanrilin.OnStage.Graphics.DataPairing.Common;
+using Lanrilin.Tests.PlayoutCore;
+using Lanrilin.Tests.PlayoutWindows;
 using Newtonsoft.Json;
 using VizEngine;
 using Xunit;
@@ -21,39 +20,34 @@ using Xunit;
 namespace Lanrilin.Tests.AnchorLib
 {
     /// <summary>
-    /// The plug-in as the desk starts and calls it: built by the factory and started, its link pointed at the stand-in,
-    /// then handed each on-air command through the desk's delegate. 025's application context serves where only the
-    /// configuration is read (set as the desk's start sets it); where the plug-in needs the servers, HostContext.
-    /// Scripts lie under MagmaFootball\ in the working folder.
+    /// The plug-in as the desk starts and calls it: built by the desk's factory and started, its link pointed at the
+    /// stand-in, then handed each on-air command through the desk's delegate; the servers are the desk's, read from the
+    /// configuration (025's Desk). Scripts lie under MagmaFootball\ in the working folder.
     /// </summary>
     public class AnchorPluginTests : IDisposable
     {
         private readonly string m_Dir = Path.Combine(Path.GetTempPath(), "lanrilin-anchorlib-" + Guid.NewGuid().ToString("N"));
         private readonly string m_Cwd = Environment.CurrentDirectory;
-        private static readonly PropertyInfo DeskConfig = typeof(PlayoutApplicationContext).Assembly
-            .GetType("Lanrilin.Magma.Playout.Windows.ApplicationLifecycle").GetProperty("Config", BindingFlags.Static | BindingFlags.NonPublic);
+        private PlayoutApplicationContext m_Context;
 
         public AnchorPluginTests()
         {
             LoggingFixture.Ensure();
+            SampleConfig.Apply();
             Directory.CreateDirectory(Path.Combine(m_Dir, "MagmaFootball", "VIZ_ENGINE-Normal", "Football"));
             Environment.CurrentDirectory = m_Dir;
         }
 
-        private static GenericConfiguration PluginConfig(AnchorWebSocketStandIn anchor)
+        /// <summary>The desk started on the plug-in's config (its link pointed at the stand-in) and the given sections.</summary>
+        private IPlugin Start(AnchorWebSocketStandIn anchor, params XElement[] sections)
         {
             var xml = XDocument.Load(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "app-config.Lanrilin.Magma.Playout.AnchorLib.xml"));
             xml.Root.Element("AnchorLib").Element("Connection").Value = anchor.Url;
-            return new GenericConfiguration(xml.Root);
-        }
-
-        private static IPlugin Start(LifetimeComponentFactory factory, IApplicationContext context)
-        {
-            var resolver = new ConstantsParameterResolver();
-            resolver.Set<IApplicationContext>(context);
-            factory.DefaultParameterResolver = resolver;
-            factory.RegisterAssembly(Assembly.Load("Lanrilin.Magma.Playout.AnchorLib"));
-            var plugin = factory.DiscoverSingletons<IPlugin>().Single();
+            xml.Root.Add(sections);
+            m_Context = Desk.Start(xml);
+            Desk.ReadConfig(m_Context);
+            Desk.Factory.RegisterAssembly(Assembly.Load("Lanrilin.Magma.Playout.AnchorLib"));
+            var plugin = Desk.Factory.DiscoverSingletons<IPlugin>().Single();
             plugin.OnStartup();
             return plugin;
         }
@@ -64,10 +58,8 @@ namespace Lanrilin.Tests.AnchorLib
             File.WriteAllText(@"MagmaFootball\VIZ_ENGINE-Normal\LowerThird.normal", "main()");
             File.WriteAllText(@"MagmaFootball\VIZ_ENGINE-Normal\Football\extensions.js", "lib()");
             using (var anchor = new AnchorWebSocketStandIn(0, "magma"))
-            using (var factory = new LifetimeComponentFactory())
             {
-                DeskConfig.SetValue(null, PluginConfig(anchor));
-                var plugin = Start(factory, new PlayoutApplicationContext());
+                var plugin = Start(anchor);
 
                 var send = (DelegateSendCommandToAnchor)Delegate.CreateDelegate(typeof(DelegateSendCommandToAnchor), plugin, plugin.GetType().GetMethod("SendCommandToAnchor"));
                 send(new[] { "SET A <Rossi>", "{\"Name\":\"Rossi\"}" }, new Graphic { TemplateId = "LowerThird" }, "20", GraphicServer.EngineType.VIZ_ENGINE,
@@ -88,10 +80,11 @@ namespace Lanrilin.Tests.AnchorLib
             Directory.CreateDirectory(Path.Combine("MagmaFootball", "VIZ_ENGINE-JS", "Football"));
             using (var viz = new VizEngineStandIn(0, 0))
             using (var anchor = new AnchorWebSocketStandIn(0, "magma"))
-            using (var factory = new LifetimeComponentFactory())
             {
-                var server = GraphicServer.CreateNew("Viz", "20", GraphicServer.EngineType.VIZ_ENGINE, "tcp://127.0.0.1:" + viz.Port, true, GraphicServer.ServiceType.PROD);
-                Start(factory, new HostContext(PluginConfig(anchor), server));
+                Start(anchor, XElement.Parse(@"<engines><engine type=""VIZ_ENGINE"" enabled=""true"" /></engines>"),
+                    XElement.Parse(@"<languages><language tag=""20"" enabled=""true"" /></languages>"),
+                    XElement.Parse($@"<servers><server description=""Viz"" language=""20"" engine=""VIZ_ENGINE"" connection=""tcp://127.0.0.1:{viz.Port}"" enabled=""true"" /></servers>"));
+                var server = m_Context.GetGraphicServers().Single();
 
                 var command = new GfxCommand { Id = "LowerThird", MainScript = "LowerThird.js" };
                 command.Scripts.Add(new GfxScript { FileName = @"..\evil.js", Content = "evil()" });
@@ -108,7 +101,8 @@ namespace Lanrilin.Tests.AnchorLib
 
         public void Dispose()
         {
-            DeskConfig.SetValue(null, null);
+            Desk.Factory.Dispose();
+            Desk.Set("Config", null);
             Environment.CurrentDirectory = m_Cwd;
             Directory.Delete(m_Dir, true);
         }
