@@ -2,7 +2,7 @@
 // the loaded clip, the transport state, the timecode and the cue marks, and answers from them the packets that
 // 033 sends (transport, jog/shuttle, cue, clip list, load, duration, status, timecode, go-live, record marks,
 // preset, save, name). Unknown commands get NAK 11.12 01, a bad checksum NAK 11.12 04.
-// Timecode replies carry hh mm ss ff, the order 033 reads them in; cue commands carry ff ss mm hh, the order it sends.
+// Timecodes go as frames, seconds, minutes, hours (ff ss mm hh, BCD), both ways.
 // Run: mono EVSServer.exe [folder [clipID=seconds ...]] (prints the controller's port; Enter ends it).
 using System;
 using System.Collections.Generic;
@@ -119,7 +119,7 @@ namespace EVSServer
                     SetTransport(p[2] == 0 ? "stop" : p[1] < 0x20 ? "ff" : "rew", Position);
                     return ack;
                 case 0x2031: // cue up to ff ss mm hh
-                    SetTransport("stop", FromBcd(p[5], p[4], p[3], p[2]));
+                    SetTransport("stop", FromBcd(p[2], p[3], p[4], p[5]));
                     return ack;
                 case 0x2082: // load clip
                     if (!Clips.Any(c => c.Key == text))
@@ -147,7 +147,7 @@ namespace EVSServer
                     return ack;
                 case 0x60a0: // cue in / out: here (60.Ax) or at ff ss mm hh (64.Ax)
                 case 0x60a1:
-                    int mark = data == 4 ? FromBcd(p[5], p[4], p[3], p[2]) : Position;
+                    int mark = data == 4 ? FromBcd(p[2], p[3], p[4], p[5]) : Position;
                     if (p[1] == 0xa0) m_In = mark; else m_Out = mark;
                     return ack;
                 case 0x60a3: // preset clip ID
@@ -167,12 +167,12 @@ namespace EVSServer
         private static byte[] Reply(byte command, string text) =>
             new[] { (byte)(0x70 | text.Length), command }.Concat(Encoding.ASCII.GetBytes(text)).ToArray();
 
-        private static int FromBcd(params byte[] hhmmssff) =>
-            hhmmssff.Select(b => (b >> 4 & 7) * 10 + (b & 15)).Zip(new[] { 3600 * FrameRate, 60 * FrameRate, FrameRate, 1 }, (v, f) => v * f).Sum();
+        private static int FromBcd(params byte[] ffssmmhh) =>
+            ffssmmhh.Select(b => (b >> 4 & 7) * 10 + (b & 15)).Zip(new[] { 1, FrameRate, 60 * FrameRate, 3600 * FrameRate }, (v, f) => v * f).Sum();
 
         private static byte[] ToBcd(int frames)
         {
-            int[] parts = { frames / FrameRate / 3600, frames / FrameRate / 60 % 60, frames / FrameRate % 60, frames % FrameRate };
+            int[] parts = { frames % FrameRate, frames / FrameRate % 60, frames / FrameRate / 60 % 60, frames / FrameRate / 3600 };
             return parts.Select(v => (byte)(v / 10 << 4 | v % 10)).ToArray();
         }
 

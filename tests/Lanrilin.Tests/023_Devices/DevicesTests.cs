@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
@@ -7,7 +8,9 @@ using Lanrilin.Common.Utilities.Threading;
 using Lanrilin.Magma.Playout.Devices;
 using Lanrilin.Magma.Playout.Devices.CustomEventArgs;
 using Lanrilin.Magma.Playout.Devices.Interfaces;
+using Lanrilin.Tests.Isc;
 using LittleRed;
+using MonoSerialPort;
 using Xunit;
 
 namespace Lanrilin.Tests.Devices
@@ -20,13 +23,17 @@ namespace Lanrilin.Tests.Devices
         [Theory]
         [InlineData("littlered", LittleRedSetUp)]
         [InlineData("LittleRed_Old", "RP> R?>0 I?>0 RF>0 RT>0 RU>0 RS>1 SP> RM>1")]
-        public void AGpioBoxWritesItsSetUpAndOutputCommandsToThePort(string type, string setUp)
+        public void AGpioBoxIsSetUpGoesOnAndReportsAnInputChange(string type, string setUp)
         {
+            MonoSerialPortShim.Apply();
             var port = Path.Combine(Path.GetTempPath(), "lanrilin-tests-littlered-" + Guid.NewGuid().ToString("N"));
             using (var box = new LittleRedBox(port))
             using (var manager = DevicesHelper.GetGpioDeviceManager())
             {
                 var gpio = manager.AddDevice(type, port, null);
+                var events = new BlockingCollection<string>();
+                gpio.DeviceStatusChanged += (s, e) => events.Add(e.NewStatus.ToString());
+                gpio.InputChannelStatusChanged += (s, e) => events.Add($"input {e.Wire} {e.NewStatus}");
                 gpio.StartAcquisition();
                 gpio.ChannelOutputSet(2, GpioChannelStatus.On);
                 gpio.ChannelOutputPulse(3);
@@ -37,6 +44,11 @@ namespace Lanrilin.Tests.Devices
                 var expected = setUp.Split(' ');
                 Assert.Equal(expected, commands.Take(expected.Length));
                 Assert.Equal(new[] { "O2>1", "O3>P" }, commands.Where(c => c[0] == 'O'));
+
+                MessagingTests.Take(events, e => e == "On");
+                box.SetInput(1, true);
+                MessagingTests.Take(events, e => e == "input 1 On");
+                Assert.Equal(GpioDeviceStatus.On, gpio.DeviceStatus);
             }
         }
 

@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
@@ -7,17 +8,18 @@ using System.Threading;
 using System.Threading.Tasks;
 using System.Xml.Linq;
 using EVSServer;
-using Lanrilin.Framework.Logging;
 using Lanrilin.Magma.Playout.Core.ComponentModel.Factory;
 using Lanrilin.Magma.Playout.Core.VideoDevices;
 using Lanrilin.Magma.VideoDevices.EVS;
 using Lanrilin.Magma.Playout.Windows;
+using Lanrilin.Tests.Isc;
+using MonoSerialPort;
+using StandIns;
 using Xunit;
 
 namespace Lanrilin.Tests.EVS
 {
-    // Mono never raises SerialPort.DataReceived: these tests drive what runs through SyncSend/SyncRecv.
-    // Its SerialPort.ReceivedBytesThreshold setter throws: MonoSerialPortShim lets the default value 1 pass.
+    // Under Mono, MonoSerialPortShim raises SerialPort.DataReceived and lets ReceivedBytesThreshold's default 1 pass.
     public class EVSTests : IDisposable
     {
         private readonly string m_Dir = Path.Combine(Path.GetTempPath(), "lanrilin-evs-" + Guid.NewGuid().ToString("N"));
@@ -39,7 +41,7 @@ namespace Lanrilin.Tests.EVS
         }
 
         [Fact]
-        public void DeskFactoryCreatesPlayerThatListsAndLoadsClips()
+        public void DeskFactoryCreatesPlayerThatListsLoadsPlaysAndPollsClips()
         {
             string clips = Path.Combine(m_Dir, "clips.xml");
             File.WriteAllText(clips, "<EVSClipDB><EVSClip LSMID='010A/00' Name='Goal' /></EVSClipDB>");
@@ -50,7 +52,7 @@ namespace Lanrilin.Tests.EVS
                 <parameter name='databits' type='System.Int32' value='8' />
                 <parameter name='stopbits' type='System.IO.Ports.StopBits, System' value='One' />
                 <parameter name='framerate' type='System.Int32' value='25' />
-                <parameter name='waitTimeOut' type='System.Int32' value='-1' />
+                <parameter name='waitTimeOut' type='System.Int32' value='40' />
                 <parameter name='scanDBTimeout' type='System.Int32' value='2000' />
                 <parameter name='componentName' type='System.String' value='EVS 1' />
                 <parameter name='typedevice' type='System.String' value='playout' />
@@ -63,6 +65,9 @@ namespace Lanrilin.Tests.EVS
             factory.RegisterAssembly(typeof(EVSVideoPlayer).Assembly);
 
             var player = (EVSVideoPlayer)factory.CreateComponent<IVideoDevice>(device.Attribute("component").Value, parameters, null);
+            var events = new BlockingCollection<string>();
+            player.StatusChanged += (s, e) => events.Add(player.Status.ToString());
+            player.TimeCodeChanged += (s, e) => events.Add(e.TimeCode.Frame.ToString());
             player.Open();
             player.StartOperations();
             try
@@ -74,34 +79,17 @@ namespace Lanrilin.Tests.EVS
                 Assert.Equal("011A/00", player.GetAvailableVideoID());
 
                 player.LoadVideo("111B/01");
-                for (int i = 0; i < 100 && m_Evs.Loaded == null; i++)
-                    Thread.Sleep(20);
+                player.Play();
+                MessagingTests.Take(events, e => e == "Playing");
                 Assert.Equal("111B/01", m_Evs.Loaded);
+                Assert.Equal("play", m_Evs.Transport);
+                player.PauseAtFrame(2362); // 00:01:34:12
+                MessagingTests.Take(events, e => e == "2362");
+                MessagingTests.Take(events, e => e == "Stopped");
             }
             finally
             {
                 player.Close();
-            }
-        }
-
-        [Fact]
-        public void NinePinRepliesAreReadWholeThroughSyncRecv()
-        {
-            var sony = new Sony9PinProtocol(Logger.Get("Tests"), m_Evs.PortName);
-            try
-            {
-                sony.BeginRecv();
-                // Cue to 00:01:34:12 (ff ss mm hh), then status and timecode; the stand-in NAKs a bad checksum.
-                sony.SyncSend(0, 0x24, 0x31, 0x12, 0x34, 0x01, 0x00);
-                Assert.Equal(new byte[] { 0x10, 0x01, 0x11 }, sony.SyncRecv(1000));
-                sony.SyncSend(0, 0x61, 0x20, 0x03);
-                Assert.Equal(new byte[] { 0x73, 0x20, 0x00, 0x04, 0x00, 0x97 }, sony.SyncRecv(1000));
-                sony.SyncSend(0, 0x61, 0x0C, 0x01);
-                Assert.Equal(new byte[] { 0x74, 0x04, 0x00, 0x01, 0x34, 0x12, 0xBF }, sony.SyncRecv(1000));
-            }
-            finally
-            {
-                sony.Close();
             }
         }
 
@@ -119,7 +107,10 @@ namespace Lanrilin.Tests.EVS
             Assert.Equal(new[] { "222B/3 Save" }, XDocument.Load(descriptions).Root.Elements().Select(e => $"{e.Attribute("LSMID").Value} {e.Attribute("Name").Value}"));
             Assert.Equal("Save", new ClipDescriptionDatabase(descriptions, servers, 0, null)["222B/1"]);
 
-            File.WriteAllText(config, $"<EVS><Channel Type='OUT' Name='A' Port='{m_Evs.PortName}' DefaultPlayout='true' SyncTimeOut='-1' LoadDBTimeout='2000' /></EVS>");
+            // A second controller on the proxy port: its commands go on to the server.
+            string proxy = Path.Combine(m_Dir, "proxy");
+            var controller = StandIn.Pty(proxy, proxy + ".controller");
+            File.WriteAllText(config, $"<EVS><Channel Type='OUT' Name='A' Port='{m_Evs.PortName}' ProxyPort='{proxy}' DefaultPlayout='true' SyncTimeOut='-1' LoadDBTimeout='2000' /></EVS>");
             File.WriteAllText(catalogue, "<EVSClipDB><EVSClip LSMID='010A/00' Name='Goal' /></EVSClipDB>");
             var manager = EVSManager.Instance();
             manager.LoadConfiguration(config, catalogue, 1, 0);
@@ -131,10 +122,16 @@ namespace Lanrilin.Tests.EVS
                 Assert.Equal(new[] { "111B/01", "010A/00" }, XDocument.Load(catalogue).Root.Elements().Select(e => e.Attribute("LSMID").Value));
                 manager.SaveConfiguration();
                 Assert.Equal(m_Evs.PortName, XDocument.Load(config).Root.Element("Channel").Attribute("Port").Value);
+
+                File.WriteAllBytes(proxy + ".controller", new byte[] { 0x20, 0x01, 0x21 }); // play
+                for (int i = 0; i < 100 && m_Evs.Transport != "play"; i++)
+                    Thread.Sleep(20);
+                Assert.Equal("play", m_Evs.Transport);
             }
             finally
             {
                 manager.CloseChannels();
+                StandIn.Stop(controller);
             }
         }
 
