@@ -4,7 +4,6 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Reflection;
-using System.Threading;
 using System.Threading.Tasks;
 using System.Xml.Linq;
 using EVSServer;
@@ -124,9 +123,7 @@ namespace Lanrilin.Tests.EVS
                 Assert.Equal(m_Evs.PortName, XDocument.Load(config).Root.Element("Channel").Attribute("Port").Value);
 
                 File.WriteAllBytes(proxy + ".controller", new byte[] { 0x20, 0x01, 0x21 }); // play
-                for (int i = 0; i < 100 && m_Evs.Transport != "play"; i++)
-                    Thread.Sleep(20);
-                Assert.Equal("play", m_Evs.Transport);
+                MessagingTests.Until(() => m_Evs.Transport == "play");
             }
             finally
             {
