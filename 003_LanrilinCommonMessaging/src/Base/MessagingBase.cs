@@ -118,10 +118,10 @@ namespace Lanrilin.Common.Messaging.Base
 
         private IModel CreateChannel(int networkTimeoutSec, string type)
         {
-            // The channel key has no unique part, so a second channel of the same type on one
-            // instance throws on Add.
+            // The channel key ends with the number of channels already held, so each channel on one
+            // instance gets its own key.
             var text = MQSettings.AppKey + "_" + MQSettings.Environment + "_" + MQSettings.ConnectionInstanceTag + "_" +
-                       type;
+                       type + "_" + _channels.Count;
             var model = GetConnection(networkTimeoutSec).CreateModel();
             model.ExchangeDeclare(MQSettings.ExchangeName, MQSettings.ExchangeType, MQSettings.IsExchangeDurable,
                 MQSettings.IsExchangeAutoDelete, null);
