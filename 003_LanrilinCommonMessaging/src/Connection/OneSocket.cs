@@ -23,6 +23,7 @@ namespace Lanrilin.Common.Messaging.Connection
         private readonly Timer m_timerReconnect;
         private Socket m_socket;
         private readonly StringBuilder m_stringBuilder = new StringBuilder();
+        private Decoder m_decoder;
         private readonly AsyncCallback m_callbackConnect;
         private readonly AsyncCallback m_callbackDisconnect;
         private readonly AsyncCallback m_callbackReceive;
@@ -98,6 +99,7 @@ namespace Lanrilin.Common.Messaging.Connection
                 if (ConnectionStatus != ConnectionStatusType.DISCONNECTED)
                     throw new InvalidOperationException("Can't change text encoding if ConnectionStatus is not DISCONNECTED.");
                 m_textEncoding = value;
+                m_decoder = null;
             }
         }
         #endregion
@@ -183,7 +185,11 @@ namespace Lanrilin.Common.Messaging.Connection
                 int bytesReceived = m_socket.EndReceive(asyncResult);
                 if (bytesReceived > 0)
                 {
-                    m_stringBuilder.Append(TextEncoding.GetString(m_buffer, 0, bytesReceived));
+                    if (m_decoder == null)
+                        m_decoder = TextEncoding.GetDecoder();
+                    char[] chars = new char[m_decoder.GetCharCount(m_buffer, 0, bytesReceived)];
+                    int charCount = m_decoder.GetChars(m_buffer, 0, bytesReceived, chars, 0);
+                    m_stringBuilder.Append(chars, 0, charCount);
                     while (true)
                     {
                         string packet = PacketBuilder.BuildPacket(m_stringBuilder);
@@ -194,6 +200,11 @@ namespace Lanrilin.Common.Messaging.Connection
 
                     //Torniamo in modalità ascolto.
                     m_socket.BeginReceive(m_buffer, 0, m_buffer.Length, SocketFlags.None, m_callbackReceive, null);
+                }
+                else
+                {
+                    ConnectionStatus = ConnectionStatusType.DISCONNECTED;
+                    m_socket.Close();
                 }
             }
             catch (Exception e)
@@ -215,11 +226,12 @@ namespace Lanrilin.Common.Messaging.Connection
                     }
                     catch { }
                 }
-                if (!m_socket.Connected)
+                if (ConnectionStatus != ConnectionStatusType.CONNECTING && !m_socket.Connected)
                     DoConnect();
             }
             catch (Exception e)
             {
+                ConnectionStatus = ConnectionStatusType.DISCONNECTED;
                 NotifyAsyncException(e);
             }
         }
@@ -256,6 +268,7 @@ namespace Lanrilin.Common.Messaging.Connection
         {
             ConnectionStatus = ConnectionStatusType.CONNECTING;
             m_stringBuilder.Clear();
+            m_decoder = null;
 
             m_socket = new Socket(AddressFamily.InterNetwork, SocketType.Stream, ProtocolType.Tcp)
             {
