@@ -16,7 +16,7 @@ namespace Lanrilin.Common.Messaging.Connection
         {
             string stringBuilt = stringBuilder.ToString();
             string ret = null;
-            for (int i = 1; i < stringBuilder.Length && ret == null; ++i)
+            for (int i = 1; i <= stringBuilder.Length && ret == null; ++i)
             {
                 if (stringBuilder[i - 1] == '>')
                 {
