@@ -1,3 +1,4 @@
+using System;
 using Lanrilin.Common.Data;
 using Lanrilin.Common.Utilities.Serializer;
 using Newtonsoft.Json;
@@ -14,8 +15,18 @@ namespace Lanrilin.Common.Messaging.Serializer
                 NullValueHandling = NullValueHandling.Include,
                 ContractResolver = new DefaultContractResolver(),
                 MissingMemberHandling = MissingMemberHandling.Ignore,
-                TypeNameHandling = TypeNameHandling.Auto
+                TypeNameHandling = TypeNameHandling.Auto,
+                SerializationBinder = new LanrilinTypesBinder()
             });
+        }
+
+        /// <summary>Embedded type names bind only to non-generic types of the Lanrilin assemblies.</summary>
+        private class LanrilinTypesBinder : DefaultSerializationBinder
+        {
+            public override Type BindToType(string assemblyName, string typeName) =>
+                assemblyName != null && assemblyName.StartsWith("Lanrilin.") && !typeName.Contains("[")
+                    ? base.BindToType(assemblyName, typeName)
+                    : throw new JsonSerializationException("Type not allowed: " + typeName);
         }
     }
 }
