@@ -90,7 +90,11 @@ namespace Lanrilin.Common.Utilities.Extensions
                 }
 
                 if (e != null)
+                {
                     yield return e;
+                    if (stopOnFirst)
+                        yield break;
+                }
             }
         }
 
