@@ -36,12 +36,12 @@ namespace Lanrilin.Common.Utilities.FileDirectoryWatcher
             m_fileSystemWatcher.Changed += OnChange;
             m_fileSystemWatcher.Error += OnError;
             // The timer is created stopped; OnChange starts it on the first pending event.
-            m_timer = new Timer(OnTimeout);
+            m_timer = m_timer ?? new Timer(OnTimeout);
         }
 
         /// <summary>
-        /// Rebuilds the watcher after an error such as a buffer overflow; events raised before the
-        /// rebuild are lost.
+        /// Rebuilds the watcher after an error such as a buffer overflow; events the failing watcher
+        /// dropped are lost, events already pending are still raised.
         /// </summary>
         private void OnError(object source, ErrorEventArgs e)
         {
