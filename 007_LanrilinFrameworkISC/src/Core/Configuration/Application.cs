@@ -152,13 +152,13 @@ namespace Lanrilin.Framework.ISC.Core.Configuration
                 select kvp.Value;
 
             if(configs.ToArray().Length>0)
-                result = configs.ToArray()[0];
+                result = new ServiceConfiguration { Family = configs.First().Family, Endpoints = configs.First().Endpoints };
 
             if (result == null)
                 result = new ServiceConfiguration();
 
-            // The matching entry is changed in place, so overrides also affect every later call
-            // that matches the same entry.
+            // Overrides are applied to a copy of the matching entry, so later calls that match
+            // the same entry are not affected.
             if (overrideEndpoints != null)
                 result.Endpoints = overrideEndpoints;
 
