@@ -107,8 +107,10 @@ namespace Lanrilin.Framework.ISC.Core.ConnectedEndpoint.Direct
 
 			public long size;
 			public long count;
+			private int active = -1;
 			public void Reset()
 			{
+				active = -1;
 				queues[(int)SendPriority.high].Clear();
 				queues[(int)SendPriority.normal].Clear();
 				queues[(int)SendPriority.low].Clear();
@@ -124,7 +126,9 @@ namespace Lanrilin.Framework.ISC.Core.ConnectedEndpoint.Direct
 			public Msg Dequeue()
 			{
 				Msg msg;
-				if (queues[(int)SendPriority.high].Count > 0)
+				if (active >= 0 && queues[active].Count > 0)
+					msg = queues[active].Dequeue();
+				else if (queues[(int)SendPriority.high].Count > 0)
 					msg = queues[(int)SendPriority.high].Dequeue();
 				else if (queues[(int)SendPriority.normal].Count > 0)
 					msg = queues[(int)SendPriority.normal].Dequeue();
@@ -132,17 +136,20 @@ namespace Lanrilin.Framework.ISC.Core.ConnectedEndpoint.Direct
 					msg = queues[(int)SendPriority.low].Dequeue();
 				size -= (long)msg._count;
 				count--;
+				active = -1;
 				return msg;
 			}
 			public Msg Peek()
 			{
 				Msg msg;
-				if (queues[(int)SendPriority.high].Count > 0)
-					msg = queues[(int)SendPriority.high].Peek();
+				if (active >= 0 && queues[active].Count > 0 && queues[active].Peek()._offset > 0)
+					msg = queues[active].Peek();
+				else if (queues[(int)SendPriority.high].Count > 0)
+					msg = queues[active = (int)SendPriority.high].Peek();
 				else if (queues[(int)SendPriority.normal].Count > 0)
-					msg = queues[(int)SendPriority.normal].Peek();
+					msg = queues[active = (int)SendPriority.normal].Peek();
 				else
-					msg = queues[(int)SendPriority.low].Peek();
+					msg = queues[active = (int)SendPriority.low].Peek();
 				return msg;
 			}
 		}
