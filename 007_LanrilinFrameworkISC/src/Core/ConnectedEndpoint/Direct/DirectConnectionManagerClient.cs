@@ -40,6 +40,7 @@ namespace Lanrilin.Framework.ISC.Core.ConnectedEndpoint.Direct
         /// </summary>
         private int remainingConnectionRetries = 10;
         private int retryConnectionInterval = 5000;
+        private volatile int closeGeneration;
         Action<IConnectedEndpoint> onConnected;
         Action<IConnectedEndpoint> onDisconnected;
         Action<IConnectedEndpoint, byte[]> onRead;
@@ -73,6 +74,7 @@ namespace Lanrilin.Framework.ISC.Core.ConnectedEndpoint.Direct
         {
             if (state == epState.uninitialized)
                 return;
+            closeGeneration++;
 
             // Each teardown step is guarded on its own so one failure does not stop the socket
             // from being closed.
@@ -128,6 +130,9 @@ namespace Lanrilin.Framework.ISC.Core.ConnectedEndpoint.Direct
             {
                 throw new ISCException("Start():Invalid object state:{0}", state);
             }
+            try { disp.RemoveDispatcher<EmptyClass>(connectedDefer); }
+            catch { }
+            disp.AddDispatcher<EmptyClass>(connectedDefer);
 
             // Without retry the budget is set to zero, so a failed connect reports null at once.
             if (!useConnectRetry)
@@ -152,7 +157,12 @@ namespace Lanrilin.Framework.ISC.Core.ConnectedEndpoint.Direct
                     {
                         var args = new SocketAsyncEventArgs();
                         args.RemoteEndPoint = target_ip;
-                        sock.ConnectAsync(args);
+                        if (sock.ConnectAsync(args))
+                        {
+                            if(!connectionEventsTraceOff)
+                                logger.WriteDebug("Client Connection to {0} requested and pending", address);
+                            return eps.ToArray();
+                        }
                     }
 
                     eps.AddRange(TCPEndpointAddress.GetFromIP((IPEndPoint)(sock.LocalEndPoint)));
@@ -236,11 +246,13 @@ namespace Lanrilin.Framework.ISC.Core.ConnectedEndpoint.Direct
                     logger.WriteDebug("Retry connection to {0} retry count last {1}", address, remainingConnectionRetries);
                     // The wait runs on a pool thread so the dispatcher is not blocked; the random
                     // delay from 0 up to the interval spreads out reconnects from many clients.
+                    var generation = closeGeneration;
                     Task.Factory.StartNew(() =>
                     {
                         var random = new Random(Environment.TickCount);
                         Thread.Sleep(random.Next(this.retryConnectionInterval));
-                        Start();
+                        if (generation == closeGeneration)
+                            Start();
                     });
                     return;
                 }
