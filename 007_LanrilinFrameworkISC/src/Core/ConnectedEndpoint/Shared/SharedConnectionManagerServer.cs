@@ -345,19 +345,19 @@ namespace Lanrilin.Framework.ISC.Core.ConnectedEndpoint.Shared
         /// </summary>
         private void HandleData(IConnectedEndpoint ep, byte[] data)
         {
-            if (isPendingFinish(ep))
+            lock (queuedData)
             {
-                lock (queuedData)
+                if (isPendingFinish(ep) || queuedData.ContainsKey(ep))
                 {
                     List<byte[]> buffer;
                     if (!queuedData.TryGetValue(ep, out buffer))
                         queuedData[ep] = buffer = new List<byte[]>();
                     buffer.Add(data.ToArray());
                     hasPendingData = true;
+                    return;
                 }
             }
-            else
-                onRead(ep, data);
+            onRead(ep, data);
         }
 
         /// <summary>
