@@ -37,8 +37,8 @@ namespace Lanrilin.Framework.ISC.Core.ConnectedEndpoint.SharedEx {
 
 		public bool Closed {
 			get {
-				// The value is true while at least one session is registered, whatever its status.
-				return _sppSessions.Count > 0;
+				// The value is true once no session is registered, whatever the status of past ones.
+				return _sppSessions.Count == 0;
 			}
 		}
 
@@ -103,10 +103,10 @@ namespace Lanrilin.Framework.ISC.Core.ConnectedEndpoint.SharedEx {
 		void SendOpenSessionRequest(SPPSession s) {
 			_logger.WriteDebug("SendOpenSessionRequest: sending OpenSessionRequest for ClientPath [{0}] ServerPath [{1}] service [{2}]",
 				s.ClientPath, s.ServerPath, s.ExtraData);
-			// Status changes only after Send returns, so a response arriving first still finds the
+			// Status changes before Send, so a response arriving first still finds the
 			// session, which is matched by paths and not by status.
-			_serverEndpoint.Send(new FullSharedProtocol.SPPOpenSessionReq(Environment.MachineName, s.ClientPath, s.ServerPath).Serialize());
 			s.Status = SPPSessionStatus.Connecting;
+			_serverEndpoint.Send(new FullSharedProtocol.SPPOpenSessionReq(Environment.MachineName, s.ClientPath, s.ServerPath).Serialize());
 		}
 
 		public void RemoveSession(string clientPath, string serverPath) {
