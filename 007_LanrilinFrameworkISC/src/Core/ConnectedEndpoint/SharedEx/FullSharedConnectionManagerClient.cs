@@ -80,10 +80,13 @@ namespace Lanrilin.Framework.ISC.Core.ConnectedEndpoint.SharedEx
         {
             get
             {
-                foreach (var item in _allSharedClientEx)
+                lock (_allSharedClientEx)
                 {
-                    if (item.Value.Closed == false)
-                        return false;
+                    foreach (var item in _allSharedClientEx)
+                    {
+                        if (item.Value.Closed == false)
+                            return false;
+                    }
                 }
                 return true;
             }
