@@ -222,10 +222,9 @@ namespace Lanrilin.Framework.ISC.Core.ConnectedEndpoint.SharedEx
 					int num = 0;
 					lock (this._sessionMapper)
 					{
-						// Removes every session of this manager, not only the current one, so
-						// later iterations find nothing left to remove and their close finds no
-						// session.
-						int num2 = this._sessionMapper.RemoveAll((FullSharedServer.SPPSession s) => s.ServerConnectionManager == scm);
+						// Removes only the current session, so later iterations still find their
+						// own sessions to close.
+						int num2 = this._sessionMapper.RemoveAll((FullSharedServer.SPPSession s) => s == current);
 						this._logger.WriteDebug("This should be zero: {0}", new object[]
 						{
 							num2
