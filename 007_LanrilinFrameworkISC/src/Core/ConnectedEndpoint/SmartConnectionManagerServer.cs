@@ -140,18 +140,19 @@ namespace Lanrilin.Framework.ISC.Core.ConnectedEndpoint
 			{
 				if (started)
 				{
-					// The entry is taken out under the lock and delivered outside it, so the
-					// callback never runs while holding queuedData; the loop repeats in case
-					// HandleData queued more for ep in the meantime.
+					// The list is swapped for an empty one under the lock and delivered outside it;
+					// HandleData keeps queuing into the empty entry, which is removed on an empty pass.
 					while (true) 
 					{
                         List<byte[]> qd;
 						lock (queuedData) 
 						{
-							if (queuedData.TryGetValue(ep, out qd)) 
-								queuedData.Remove(ep); 
-							else
+							if (!queuedData.TryGetValue(ep, out qd) || qd.Count == 0)
+							{
+								queuedData.Remove(ep);
 								break;
+							}
+							queuedData[ep] = new List<byte[]>();
 						}
 
 						if (qd != null) 
@@ -286,19 +287,21 @@ namespace Lanrilin.Framework.ISC.Core.ConnectedEndpoint
 				{
 					// While the session is deferred its data is buffered instead of reaching the
 					// application, so nothing is read before acceptance.
-					if (isPendingFinish(ep))
+					bool queued = false;
+					// the registration mechanism with the app is still pending, queue data for waiting situations
+					lock (queuedData)
 					{
-						// the registration mechanism with the app is still pending, queue data for waiting situations
-						lock (queuedData)
+						List<byte[]> qd = null;
+						if (isPendingFinish(ep) || (ep != null && queuedData.TryGetValue(ep, out qd)))
 						{
-							List<byte[]> qd;
-							if (!queuedData.TryGetValue(ep, out qd)) queuedData[ep] = (qd = new List<byte[]>());
+							if (qd == null && !queuedData.TryGetValue(ep, out qd)) queuedData[ep] = (qd = new List<byte[]>());
 							// A copy is stored so the caller may reuse its buffer after this
 							// returns.
 							qd.Add(data.ToArray());
+							queued = true;
 						}
 					}
-					else
+					if (!queued)
 					{
                         if (_onRead != null) _onRead(ep, data); else LogVerbose("Skipping HandleData from ep={0}, _onRead is null, (the manager is disposed)", (ep!=null) ? ep.ToString() : "null");
 					}
