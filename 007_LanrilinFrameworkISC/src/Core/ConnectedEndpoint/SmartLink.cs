@@ -190,8 +190,8 @@ protected virtual void HandleSessionClose(IConnectedEndpoint connectedEndpoint, 
 }
 protected virtual void HandleSessionData(IConnectedEndpoint connectedEndpoint, SmartProtocolBlock block)
 {
-	// The block's remote and local paths are swapped into the lookup because they are named from
-	// the sender's side.
+	// Deserialize has already swapped the block's paths into this side's naming, so they are
+	// looked up as they are.
 	var session = sessions.GetSession(connectedEndpoint, block.RemotePath, block.LocalPath);
 	// Data for an unknown session makes the remote side close its end, so it stops sending on it.
 	if (session == null) {
@@ -657,7 +657,8 @@ public class SmartConnectionManagerClient : SmartConnectionManager<SmartLinkClie
     public override void Close()
     {
 		started = false;
-		connection.UnregisterManager(this);
+		if (connection != null)
+			connection.UnregisterManager(this);
     }
     public override TCPEndpointAddress[] Start()
     {
