@@ -31,6 +31,18 @@ namespace Lanrilin.Framework.ISC.Core.ConnectedEndpoint
         public override void Dispose()
         {
             CloseAndRemoveAllSessions(false, true);
+            IEnumerable<DirectConnectedEndpoint> eps = new List<DirectConnectedEndpoint>();
+            lock (locker)
+            {
+                if (started)
+                {
+                    eps = GetAndClearConnectedDirectEndpoints();
+                    physicalLocalEndpoints = null;
+                    server.Close();
+                    started = false;
+                }
+            }
+            CloseDirectEndpoints(eps);
             server = null;
             base.Dispose();
         }
