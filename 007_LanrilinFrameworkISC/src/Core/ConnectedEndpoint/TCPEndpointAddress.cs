@@ -127,6 +127,13 @@ namespace Lanrilin.Framework.ISC.Core.ConnectedEndpoint
         /// </summary>
         public TCPEndpointAddress DirectBase()
         {
+            if (address == null)
+            {
+                var direct = (TCPEndpointAddress)Clone();
+                direct.path = null;
+                direct.addressType = AddressType.Normal;
+                return direct;
+            }
             if (address.Contains('/'))
                 return new TCPEndpointAddress(address.Substring(0, address.IndexOf('/')));
             else if (address.Contains('#'))
@@ -169,7 +176,7 @@ namespace Lanrilin.Framework.ISC.Core.ConnectedEndpoint
         public bool IsWildIpAddress()
         {
             // Several resolved IPs count as a wildcard in the same way as "*".
-            return ipAddresses.Length > 1 || ipAddresses[0] == IPAddress.Any;
+            return ipAddresses.Length > 1 || (ipAddresses.Length == 1 && IPAddress.Any.Equals(ipAddresses[0]));
         }
 
         public bool IsWildPortAddress()
