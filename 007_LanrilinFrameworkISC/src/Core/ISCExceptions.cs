@@ -180,7 +180,7 @@ namespace Lanrilin.Framework.ISC.Core
 	public class EndpointException : ISCException
 	{
 		public EndpointException(EndpointAddress endpoint, Exception innerException)
-			: base("Unable to create the endpoint {0} on messaging provider {1}", innerException, endpoint.ToString())
+			: base("Unable to create the endpoint {0} on the messaging provider", innerException, endpoint.ToString())
 		{
 		}
 	}
