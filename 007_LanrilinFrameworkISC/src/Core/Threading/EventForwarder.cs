@@ -132,13 +132,13 @@ namespace Lanrilin.Framework.ISC.Core.Threading
 
         internal static void Execute(DispatchedEvent obj)
         {
-            // When Trace is set, Logger and Dispatcher must also be set, or this line throws; only
+            // When Trace and Logger are set, Dispatcher must also be set, or this line throws; only
             // the six-argument constructor sets all three together.
-            if (obj.Trace != null) obj.Logger.WriteDebug("Calling Event Handlers ({0} events still queued): {1}", obj.Dispatcher.EventCount, obj.Trace);
+            if (obj.Trace != null && obj.Logger != null) obj.Logger.WriteDebug("Calling Event Handlers ({0} events still queued): {1}", obj.Dispatcher.EventCount, obj.Trace);
             // The cast throws if Args is not an EventArgs. DynamicInvoke wraps handler exceptions
             // in TargetInvocationException.
             obj.Handler.DynamicInvoke(new object[] { obj.Sender, (EventArgs)obj.Args });
-            if (obj.Trace != null) obj.Logger.WriteDebug("Called Event Handlers: {0}", obj.Trace);
+            if (obj.Trace != null && obj.Logger != null) obj.Logger.WriteDebug("Called Event Handlers: {0}", obj.Trace);
         }
 
         /// <summary>
