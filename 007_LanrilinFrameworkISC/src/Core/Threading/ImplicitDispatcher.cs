@@ -289,6 +289,10 @@ namespace Lanrilin.Framework.ISC.Core.Threading
                     }
                 }
             }
+            catch (OperationCanceledException)
+            {
+                // la cancellazione del token termina il ciclo
+            }
             catch (ThreadAbortException)
             {
                 // finisce e non fa nulla
