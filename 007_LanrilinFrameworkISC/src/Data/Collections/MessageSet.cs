@@ -564,6 +564,8 @@ namespace Lanrilin.Framework.ISC.Data.Collections
 				foreach (var item in source.Storage)
 					Storage.Add(item);
 
+				_removed = GetRemovedItemCount();
+
 				Storage.CollectionChanging += HandleStorageChanging;
 				Storage.CollectionChanged += HandleStorageChanged;
 
