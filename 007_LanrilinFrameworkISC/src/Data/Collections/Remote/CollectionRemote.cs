@@ -138,8 +138,8 @@ namespace Lanrilin.Framework.ISC.Data.Collections.Remote
                 throw new InvalidPartionException(_logger, definition.Partition, "No partition is defined in the collection. No partitions can be specified");
 
 
-            // The definition is dereferenced here without a check, so it must not be null.
-            _partition = definition.Partition;
+            // The definition may be null when no partitions are given.
+            _partition = definition?.Partition;
             locator = locator == null ? ISCContext.ServiceLocator : locator;
             _query = new QueryClient<CollectionCommand<T>, CollectionCommandResponse<T>>(scope, subject,
                 partitions,
@@ -149,7 +149,7 @@ namespace Lanrilin.Framework.ISC.Data.Collections.Remote
 
             // The logger is assigned only after this point; any logging earlier in the constructor
             // would find it null.
-            _logger = Logger.Get(string.Format("Remote [{0}]", definition.Identifier), this);
+            _logger = Logger.Get(string.Format("Remote [{0}]", definition?.Identifier), this);
             // The hash code suffix keeps names distinct for remotes with the same scope, subject
             // and partitions.
             Name = string.Format("Remote [{0}@{1}.{2}]", scope, subject,
