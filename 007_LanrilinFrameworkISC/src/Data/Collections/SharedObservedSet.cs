@@ -778,7 +778,7 @@ namespace Lanrilin.Framework.ISC.Data.Collections
 		}
 		public override bool SoftRemove(T searchItem, KeyDefinition key = null)
 		{
-			return SoftRemove(searchItem, GetNextChangesCount(searchItem, key ?? Definition.PrimaryKey));
+			return SoftRemove(searchItem, GetNextChangesCount(searchItem, key ?? Definition.PrimaryKey), key);
 		}
 		#endregion
 		#region Contains
@@ -921,7 +921,7 @@ namespace Lanrilin.Framework.ISC.Data.Collections
 		#region Set
 		public override void Set(T item, KeyDefinition key = null)
 		{
-			Set(item, item, GetNextChangesCount(item, key ?? Definition.PrimaryKey));
+			Set(item, item, GetNextChangesCount(item, key ?? Definition.PrimaryKey), key);
 		}
 		#endregion
 		#region Update
