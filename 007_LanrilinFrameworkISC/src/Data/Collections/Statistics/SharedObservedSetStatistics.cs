@@ -201,6 +201,7 @@ namespace Lanrilin.Framework.ISC.Data.Collections.Statistics {
                 HasLastAlignmentFalied = new Dictionary<string, bool>();
 
                 // local collection changed                    
+                parent.CollectionChanged -= HandleCollectionChanged;
                 parent.CollectionChanged += HandleCollectionChanged;
 
                 // connecting
