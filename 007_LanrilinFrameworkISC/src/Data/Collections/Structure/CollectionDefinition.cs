@@ -128,14 +128,14 @@ namespace Lanrilin.Framework.ISC.Data.Collections.Structure
                 return false;
 
             // Controllo che le chiavi primaria e secondarie siano uguali
-            if (!PrimaryKey.Equals(other.PrimaryKey))
+            if (PrimaryKey == null ? other.PrimaryKey != null : !PrimaryKey.Equals(other.PrimaryKey))
                 return false;
-            // Once the counts match, the other dictionary's indexer throws KeyNotFoundException if
-            // a name is missing, instead of returning false.
+            // Once the counts match, a name missing from the other dictionary makes the
+            // definitions incompatible.
             if (Indexes.Count != other.Indexes.Count)
                 return false;
             foreach (KeyValuePair<string, KeyDefinition> kvp in Indexes)
-                if (!kvp.Value.Equals(other.Indexes[kvp.Key]))
+                if (!other.Indexes.ContainsKey(kvp.Key) || !kvp.Value.Equals(other.Indexes[kvp.Key]))
                     return false;
             // Controllo che le partizioni siano uguali
             if (Partition == null && other.Partition != null)
@@ -160,13 +160,13 @@ namespace Lanrilin.Framework.ISC.Data.Collections.Structure
             if (Identifier != other.Identifier)
                 return false;
             // Controllo che la chiave primaria sia uguale
-            if (!PrimaryKey.Equals(other.PrimaryKey))
+            if (PrimaryKey == null ? other.PrimaryKey != null : !PrimaryKey.Equals(other.PrimaryKey))
                 return false;
             // Controllo che le chiavi secondarie siano uguali
             if (Indexes.Count != other.Indexes.Count)
                 return false;
             foreach (KeyValuePair<string, KeyDefinition> kvp in Indexes)
-                if (!kvp.Value.Equals(other.Indexes[kvp.Key]))
+                if (!other.Indexes.ContainsKey(kvp.Key) || !kvp.Value.Equals(other.Indexes[kvp.Key]))
                     return false;
             // Controllo che le partizioni siano uguali
             if (Partition == null && other.Partition != null)
