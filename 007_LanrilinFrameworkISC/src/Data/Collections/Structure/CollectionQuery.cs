@@ -211,10 +211,10 @@ namespace Lanrilin.Framework.ISC.Data.Collections.Structure
             /// <summary>
             /// Only the first operator alternatives are tried in order, so "&lt;=" is matched as
             /// "&lt;" followed by "=". Predicates are found by repeated matches with no separator
-            /// word; any text between them, such as AND, is skipped. A closing quote is kept inside
-            /// the value group.
+            /// word; any text between them, such as AND, is skipped. Quotes around the value are
+            /// not part of the value group.
             /// </summary>
-            private static Regex predicateExp = new Regex(@"\s*(?<field>\w+)\s*(?<operator><|<=|==|>=|>)\s*""?(?<value>\w+""?)", RegexOptions.Singleline);
+            private static Regex predicateExp = new Regex(@"\s*(?<field>\w+)\s*(?<operator><|<=|==|>=|>)\s*""?(?<value>\w+)""?", RegexOptions.Singleline);
             private static object syncObj = new object();
 
             public string Field { get; set; }
