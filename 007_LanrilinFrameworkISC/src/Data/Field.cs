@@ -45,13 +45,14 @@ namespace Lanrilin.Framework.ISC.Data
 		public override string ToString()
 		{
 			StringBuilder sb = new StringBuilder(Definition.Name + " = ");
-			if (Definition.Type.IsArray)
+			if (Definition.Type.IsArray && Value != null)
 			{
 				sb.Append("[");
-				// The loop runs to the declared ArrayMaximumSize, not to the array's length. An
-				// array shorter than that size, a null element or a null array makes this throw.
-				for (int i = 0, i_max = int.Parse(Definition.Properties[FieldDefinition.PropertyNames.ArrayMaximumSize]); i < i_max; i++)
-					sb.Append(((i == 0) ? "" : ",") + "'" + ((Object[])Value)[i].ToString() + "'");
+				// The loop runs to the array's length, capped at the declared ArrayMaximumSize. A
+				// null element makes this throw.
+				Array array = (Array)Value;
+				for (int i = 0, i_max = Math.Min(array.Length, int.Parse(Definition.Properties[FieldDefinition.PropertyNames.ArrayMaximumSize])); i < i_max; i++)
+					sb.Append(((i == 0) ? "" : ",") + "'" + array.GetValue(i).ToString() + "'");
 				sb.Append("]");
 			}
 			else

@@ -44,6 +44,16 @@ namespace Lanrilin.Tests.Isc
         }
 
         [Fact]
+        public void AMessageWithArrayFieldsPrints()
+        {
+            var shape = Shape("a", 1);
+            shape["data"].Value = new byte[] { 1, 2 };
+            var text = shape.ToString();
+            Assert.Contains("data = ['1','2']", text);
+            Assert.Contains("corners = null", text);
+        }
+
+        [Fact]
         public void LocalSetKeepsItemsByKeyRaisesChangesAndAnswersQueries()
         {
             using (var set = new RemotableSet<Message>(_definition, "memory", "Shapes.local", true, null, null))
