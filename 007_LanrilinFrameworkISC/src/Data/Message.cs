@@ -258,7 +258,7 @@ namespace Lanrilin.Framework.ISC.Data
 		{
 			// Only the type signatures are compared, so two distinct types whose signatures
 			// collide pass this check.
-			if (_type.Signature != message.MessageType.Signature)
+			if (_type != null && _type.Signature != message.MessageType.Signature)
 				throw new ISCException("Incorrect convertion between type " + _type.Name + " and message type " + message.MessageType.Name);
             _type = message.MessageType;
 			// The old fields are replaced, not merged; fields absent from the source are dropped.
