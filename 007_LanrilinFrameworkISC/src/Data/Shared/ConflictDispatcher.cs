@@ -70,6 +70,11 @@ namespace Lanrilin.Framework.ISC.Data.Shared
 		public void Start()
 		{
 			// Relevance is read here, so a change to it takes effect only at the next Start.
+			if (_dispatcher != null)
+			{
+				_dispatcher.Shutdown(100, true);
+				_dispatcher.Dispose();
+			}
 			_dispatcher = new InternalPublisher<T>(_locator, _scope, _subject, new string[] { Relevance }, ServiceInterface.Publish, ServiceBehavior.Exclusive, _endpoints, _family, _dispctx);
 			_dispatcher.Error += (sender, e) => EventForwarder.Fire(Error, sender, e);
 			_dispatcher.Start();
