@@ -359,7 +359,10 @@ namespace Lanrilin.Framework.ISC.Data.Shared
 				// commands that are deferred until the shared object is ready to be processed
 				// are put back in the pipeline and performed
 				if (Status.Current == ServiceStatus.Inactive)
+				{
 					_deferred.Add(c);
+					return true;
+				}
 			}
 
 			// Create the correct status for the dispatcher
