@@ -104,7 +104,7 @@ namespace Lanrilin.Framework.ISC.Data.Structure
             if (_hashCode != -1) return _hashCode;
             // A unique key on Id ascending hashes the text "1|Id@Ascending".
             var s = new StringBuilder(Unique ? "1" : "0");
-            foreach (Segment fs in Segments) s.Append(String.Format("|{0}@{1}", fs.Field.Name, fs.Order.ToString()));
+            foreach (var t in Segments.Select(fs => String.Format("|{0}@{1}", fs.Field.Name, fs.Order.ToString())).Distinct().OrderBy(t => t, StringComparer.Ordinal)) s.Append(t);
             _hashCode = s.ToString().GetHashCode();
             return _hashCode;
         }
