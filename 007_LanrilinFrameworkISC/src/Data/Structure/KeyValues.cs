@@ -21,10 +21,10 @@ namespace Lanrilin.Framework.ISC.Data.Structure
 
         public override int GetHashCode()
         {
-            // Joins value texts in enumeration order and skips nulls. Values (1, 23) and (12, 3)
+            // Joins value texts in ordinal field-name order and skips nulls. Values (1, 23) and (12, 3)
             // both give "123" and therefore collide.
             var output = new StringBuilder();
-            foreach (var key in this.Keys)
+            foreach (var key in this.Keys.OrderBy(k => k, StringComparer.Ordinal))
             {
                 object val = this[key];
                 if (val != null) output.Append(val.ToString());
