@@ -41,7 +41,7 @@ namespace Lanrilin.Framework.ISC.Data.Structure
         /// </summary>
         public static string GetMostSpecific(string first, string second)
         {
-            if (IsIncluded(first, second)) return first;
+            if (IsIncluded(first, second) && first != "*") return first;
             if (IsIncluded(second, first)) return second;
             return null;
         }
@@ -101,7 +101,7 @@ namespace Lanrilin.Framework.ISC.Data.Structure
             // Shorter names come first, so GetIncluding finds an ancestor before the name itself.
             // A name survives only when nothing shorter includes it. For example, {"a.b", "a",
             // "c"} reduces to {"a", "c"}.
-            var sorted = partitions.OrderBy(e => e.Length).Distinct().ToArray();
+            var sorted = partitions.OrderBy(e => e == "*" ? 0 : 1).ThenBy(e => e.Length).Distinct().ToArray();
             var result = new List<string>();
             for (var i = 0; i < sorted.Length; i++)
             {
@@ -121,7 +121,7 @@ namespace Lanrilin.Framework.ISC.Data.Structure
         public static bool AreEquivalent(this string[] first, string[] second)
         {
             string[] firstR = Reduce(first), secondR = Reduce(second);
-            return firstR.Except(secondR).Count() == 0;
+            return firstR.Except(secondR).Count() == 0 && secondR.Except(firstR).Count() == 0;
         }
 
         /// <summary>
