@@ -71,7 +71,7 @@ namespace Lanrilin.Framework.ISC.Data.Structure
             IComparable c2 = o2 as IComparable;
 
             // enum handling
-            if (o1.GetType().IsEnum || o2.GetType().IsEnum)
+            if (o1 != null && o2 != null && (o1.GetType().IsEnum || o2.GetType().IsEnum))
             {
                 c1 = Convert.ChangeType(o1, typeof(long)) as IComparable;
                 c2 = Convert.ChangeType(o2, typeof(long)) as IComparable;
