@@ -179,14 +179,14 @@ namespace Lanrilin.Framework.ISC.Data.Types
 				MessageType etByName = null;
 				if (!_messageTypes.TryGetValue(messageType.FullName, out etByName))
 					_messageTypes[messageType.FullName] = messageType;
-				else
+				else if (!ReferenceEquals(etByName, messageType))
 					throw new ISCException("Attempt to register different message types with the name {0}", messageType.FullName);
 			}
 		}
 
 		/// <summary>
-		/// Registers enum and nested message fields depth first, then the message itself. Because
-		/// duplicates throw, two fields sharing one enum or message type fail on the second field.
+		/// Registers enum and nested message fields depth first, then the message itself. The same
+		/// instance may be registered again, so two fields sharing one enum or message type succeed.
 		/// </summary>
 		public void RegisterCompleteMessageType(MessageType messageType)
 		{
@@ -223,7 +223,7 @@ namespace Lanrilin.Framework.ISC.Data.Types
 				EnumType etByName = null;
 				if (!_enumTypes.TryGetValue(enumType.FullName, out etByName))
 					_enumTypes[enumType.FullName] = enumType;
-				else
+				else if (!ReferenceEquals(etByName, enumType))
 					throw new ISCException("Attempt to register different enum types with the name {0}", enumType.FullName);
 			}
 		}
