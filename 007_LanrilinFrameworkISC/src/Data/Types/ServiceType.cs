@@ -163,8 +163,8 @@ namespace Lanrilin.Framework.ISC.Data.Types
         }
 
         /// <summary>
-        /// Keys stay null in the constructors that do not take them, and then GetPrimaryKey and
-        /// GetIndexes throw.
+        /// Keys stay null in the constructors that do not take them, and then GetPrimaryKey returns
+        /// null and GetIndexes returns no indexes.
         /// </summary>
         public ServiceDataItem(string name, ServiceItem data, ServiceKeyItem[] keys)
             : base(name)
@@ -209,7 +209,7 @@ namespace Lanrilin.Framework.ISC.Data.Types
         /// </summary>
         public KeyDefinition GetPrimaryKey()
         {
-            for (int i = 0, iMax = Keys.Length; i < iMax; i++)
+            for (int i = 0, iMax = Keys == null ? 0 : Keys.Length; i < iMax; i++)
             {
                 if (Keys[i].Name == KeyDefinition.PrimaryKeyName)
                 {
@@ -235,7 +235,7 @@ namespace Lanrilin.Framework.ISC.Data.Types
         public Dictionary<string, KeyDefinition> GetIndexes()
         {
             Dictionary<string, KeyDefinition> result = new Dictionary<string, KeyDefinition>();
-            for (int i = 0, iMax = Keys.Length; i < iMax; i++)
+            for (int i = 0, iMax = Keys == null ? 0 : Keys.Length; i < iMax; i++)
             {
                 KeyDefinition.Segment[] segments = new KeyDefinition.Segment[Keys[i].Fields.Length];
                 var ks = Keys[i].Fields;

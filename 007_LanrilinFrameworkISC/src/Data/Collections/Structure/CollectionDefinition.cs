@@ -73,9 +73,9 @@ namespace Lanrilin.Framework.ISC.Data.Collections.Structure
             }
             set
             {
-                // Fields must be assigned before the primary key, and a null value throws here.
+                // Fields must be assigned before the primary key; a null key (keyless messageset) is kept.
                 // Constructors and Deserialize set Fields first for this reason.
-                for (int i = 0, len = value.Segments.Count; i < len; i++)
+                for (int i = 0, len = value == null ? 0 : value.Segments.Count; i < len; i++)
                     if (!Fields.ContainsKey(value.Segments[i].Field.Name))
                         throw new InvalidKeyFieldException(value.Segments[i].Field.Name);
                 _primaryKey = value;
