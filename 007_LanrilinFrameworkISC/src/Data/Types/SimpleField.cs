@@ -109,7 +109,7 @@ namespace Lanrilin.Framework.ISC.Data.Types
 		/// (which implies that it itself is non-null).
 		/// This is irrespective of the types involved.
 		/// </summary>
-		public int CompareTo(SimpleField f)
+		virtual public int CompareTo(SimpleField f)
 		{
 			if (base.CompareTo(f) == 0 &&
 				FieldType.Name == f.FieldType.Name &&
@@ -185,9 +185,9 @@ namespace Lanrilin.Framework.ISC.Data.Types
 		/// (which implies that it itself is non-null).
 		/// This is irrespective of the types involved.
 		/// </summary>
-		public int CompareTo(SimpleField f)
+		override public int CompareTo(SimpleField f)
 		{
-			if (!f.FieldType.Equals(FieldType))
+			if (!(f is StringField))
 				return 1;
 
 			if (base.CompareTo(f) == 0 && Length == ((StringField)f).Length)
@@ -229,9 +229,9 @@ namespace Lanrilin.Framework.ISC.Data.Types
 		/// (which implies that it itself is non-null).
 		/// This is irrespective of the types involved.
 		/// </summary>
-		public int CompareTo(SimpleField f)
+		override public int CompareTo(SimpleField f)
 		{
-			if (!f.FieldType.Equals(FieldType))
+			if (!(f is EnumField))
 				return 1;
 
 			// EnumType is compared by reference, not with EnumType.CompareTo.
@@ -290,9 +290,9 @@ namespace Lanrilin.Framework.ISC.Data.Types
 		/// (which implies that it itself is non-null).
 		/// This is irrespective of the types involved.
 		/// </summary>
-		public int CompareTo(SimpleField f)
+		override public int CompareTo(SimpleField f)
 		{
-			if (!f.FieldType.Equals(FieldType))
+			if (!(f is MessageField))
 				return 1;
 
 			if (base.CompareTo(f) == 0 && MessageType.CompareTo(((MessageField)f).MessageType) == 0)
