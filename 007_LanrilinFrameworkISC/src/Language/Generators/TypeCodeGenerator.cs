@@ -225,7 +225,7 @@ namespace Lanrilin.Framework.ISC.Language.Generators
 				CodePropertyReferenceExpression fieldB = new CodePropertyReferenceExpression(other, field.Name);
 
 				// Elements are compared only when both arrays are non-null, after their lengths
-				// match. When only this side is null, the result is false. When both are null, the
+				// match. When only one side is null, the result is false. When both are null, the
 				// field counts as equal.
 				CodeConditionStatement nullChecker = new CodeConditionStatement(
 														new CodeBinaryOperatorExpression(
@@ -289,14 +289,9 @@ namespace Lanrilin.Framework.ISC.Language.Generators
 
 				CodeConditionStatement notBothNullChecker = new CodeConditionStatement(
 																new CodeBinaryOperatorExpression(
-																	new CodeBinaryOperatorExpression(
 																		fieldA,
-																		CodeBinaryOperatorType.IdentityEquality,
-																		new CodePrimitiveExpression(null)),
-																	CodeBinaryOperatorType.BooleanAnd, 
-																	new CodeBinaryOperatorExpression(fieldB,
 																		CodeBinaryOperatorType.IdentityInequality,
-																		new CodePrimitiveExpression(null))),
+																		fieldB),
 																new CodeMethodReturnStatement(new CodePrimitiveExpression(false)));
 				nullChecker.FalseStatements.Add(notBothNullChecker);
 				
@@ -1383,7 +1378,7 @@ namespace Lanrilin.Framework.ISC.Language.Generators
                         else
                         {
 							// Numeric
-                            while (openingP < attr.Length && attr[openingP] != ',')
+                            while (openingP < attr.Length && attr[openingP] != ',' && attr[openingP] != ')')
                                 sb.Append(attr[openingP++]);
 
                             string sbs = sb.ToString();
