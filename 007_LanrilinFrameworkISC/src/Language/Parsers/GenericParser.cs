@@ -217,12 +217,14 @@ namespace Lanrilin.Framework.ISC.Language.Parsers
                 while (i < text.Length && text[i] != '=')
                     key.Append(text[i++]);
 
-                // Skips to the opening quote of the value; with no quote, IndexOf gives -1 and i
-                // becomes 0.
-                i = text.IndexOf('"', i) + 1;
+                // Skips to the opening quote of the value; with no quote, parsing stops.
+                int q = text.IndexOf('"', i);
+                if (q == -1)
+                    break;
+                i = q + 1;
                 // A quote preceded by a backslash is kept in the value; the escape is turned into
                 // a plain quote below.
-                while ((i < text.Length && text[i] != '"') || (text[i] == '"' && text[i - 1] =='\\'))
+                while (i < text.Length && (text[i] != '"' || text[i - 1] == '\\'))
                     value.Append(text[i++]);
 
                 meta.SetMeta(key.ToString().Trim(), value.ToString().Trim().Replace(@"\""", "\""));
@@ -251,7 +253,7 @@ namespace Lanrilin.Framework.ISC.Language.Parsers
         {
             // Counts open braces, starting with the one the block pattern already consumed.
             int c = 1;
-            int i = startIndex;
+            int i = startIndex - 1;
             char[] delim = { '{', '}' };
 
             while (c > 0 && i < text.Length)
