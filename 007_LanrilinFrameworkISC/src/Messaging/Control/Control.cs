@@ -293,9 +293,9 @@ namespace Lanrilin.Framework.ISC.Messaging.Control
                 // back.
                 _probeStatus.Answered = false;
 
-                // Equality, not greater-than: further calls after the limit count past it and send
-                // probes again.
-                if (_probeStatus.Failures == tollerance + 1)
+                // Greater-or-equal: further calls after the limit count past it and keep failing
+                // without sending probes.
+                if (_probeStatus.Failures >= tollerance + 1)
                 {
                     _logger.WriteDebug("Too many failures ({0}) while probing service {1}", _probeStatus.Failures, Registration.Service.Subject);
                     return false;
