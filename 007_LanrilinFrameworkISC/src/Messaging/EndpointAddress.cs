@@ -124,11 +124,13 @@ namespace Lanrilin.Framework.ISC.Messaging {
         }
 
         /// <summary>
-        /// The hash is reference-based, so endpoints that Equals treats as equal can still land in
-        /// different hash buckets.
+        /// The hash is based on provider and address, matching the fields compared by Equals.
         /// </summary>
         public override int GetHashCode() {
-            return base.GetHashCode();
+            unchecked {
+                return ((ProviderName != null ? ProviderName.GetHashCode() : 0) * 397)
+                    ^ (Address != null ? Address.GetHashCode() : 0);
+            }
         }
 
         public override string ToString() {
