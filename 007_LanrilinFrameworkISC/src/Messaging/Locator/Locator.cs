@@ -27,6 +27,9 @@ namespace Lanrilin.Framework.ISC.Messaging.Locator
         /// </summary>
         protected static List<Controller> Controllers = new List<Controller>();
 
+        // Controllers added by this locator; accessed under the Controllers lock.
+        private readonly List<Controller> _ownControllers = new List<Controller>();
+
         #region Static
         public static string InternalScope = "Lanrilin.Framework.Internals";
         public static string Scope = "$System$";
@@ -447,7 +450,10 @@ namespace Lanrilin.Framework.ISC.Messaging.Locator
             {
                 controller = Controllers.FirstOrDefault(s => s.Registration.Equals(registration));
                 if (controller != null)
+                {
                     Controllers.Remove(controller);
+                    _ownControllers.Remove(controller);
+                }
             }
 
             if (controller != null)
@@ -514,6 +520,7 @@ namespace Lanrilin.Framework.ISC.Messaging.Locator
                 lock (Controllers)
                 {
                     Controllers.Add(controller);
+                    _ownControllers.Add(controller);
                 }
                 controller.Connect();
             }
@@ -624,10 +631,11 @@ namespace Lanrilin.Framework.ISC.Messaging.Locator
                 // lock cannot deadlock.
                 lock (Controllers)
                 {
-                    // The controller list is shared across locators, so disposing one locator also
-                    // disposes controllers registered by others.
-                    list = Controllers.ToList();
-                    Controllers.Clear();
+                    // The controller list is shared across locators, so only the controllers
+                    // registered by this locator are removed and disposed.
+                    list = _ownControllers.ToList();
+                    Controllers.RemoveAll(c => list.Contains(c));
+                    _ownControllers.Clear();
                 }
                 foreach (Controller ctrl in list)
                     ctrl.Dispose();
