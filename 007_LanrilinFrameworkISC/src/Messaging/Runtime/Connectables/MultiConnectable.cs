@@ -422,6 +422,8 @@ namespace Lanrilin.Framework.ISC.Messaging.Runtime.Connectables
                     catch (Exception e)
                     {
                         HandleError(c, new MessagingEventArgs<Exception>(new ClientCreateException(Information.Subject, partition, localization.Endpoint, e)));
+                        if (c != null && _channels.Any(ch => ch.Value == c))
+                            Destroy(c);
                     }
                 }
             }
