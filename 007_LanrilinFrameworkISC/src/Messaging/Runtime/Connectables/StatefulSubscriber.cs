@@ -104,6 +104,7 @@ namespace Lanrilin.Framework.ISC.Messaging.Runtime.Connectables
         internal virtual void HandleSubscribed(object sender, PartitionedEventArgs e) {
             lock (syncObj) {
                 if (_eventPartitionStatus.ContainsKey(e.EventPartition) && _eventPartitionStatus[e.EventPartition] == StatefulSubscriberEventStatus.Connecting) {
+                    _eventPartitionStatus[e.EventPartition] = StatefulSubscriberEventStatus.Connected;
                     Status.ChangeStatus(StatefulSubscriberEventStatus.Connected, e.InvolvedPartitions, e.EventPartition);
                     OnConnected(sender, e);
                 } else {
@@ -150,6 +151,7 @@ namespace Lanrilin.Framework.ISC.Messaging.Runtime.Connectables
         internal virtual void HandleQueryConnected(object sender, PartitionedEventArgs e) {
             lock (syncObj) {
                 if (_eventPartitionStatus.ContainsKey(e.EventPartition) && _eventPartitionStatus[e.EventPartition] == StatefulSubscriberEventStatus.Connecting) {
+                    _eventPartitionStatus[e.EventPartition] = StatefulSubscriberEventStatus.Connected;
                     Status.ChangeStatus(StatefulSubscriberEventStatus.Connected, e.InvolvedPartitions, e.EventPartition);
                     OnConnected(sender, e);
                 } else {
@@ -220,7 +222,7 @@ namespace Lanrilin.Framework.ISC.Messaging.Runtime.Connectables
         internal virtual void HandleSynchronzationStart(object sender, CancelPartitionedEventArgs<TCheckpoint> e) {
             // Cancels the start when the partition is not yet Connected, that is, when only one
             // channel is up.
-            e.Cancel &= !(_eventPartitionStatus[e.EventPartition] == StatefulSubscriberEventStatus.Connected);
+            e.Cancel |= !(_eventPartitionStatus[e.EventPartition] == StatefulSubscriberEventStatus.Connected);
             if (e.Cancel)
                 return;
             OnSynchronizationStart(sender, e);
@@ -241,12 +243,13 @@ namespace Lanrilin.Framework.ISC.Messaging.Runtime.Connectables
             StatefulSubscriberEventStatus statusCheck;
             lock (syncObj) {
                 statusCheck = _eventPartitionStatus[message.EventPartition];
+                if (statusCheck == StatefulSubscriberEventStatus.Connecting || statusCheck == StatefulSubscriberEventStatus.Synchronizing)
+                    DeferMessage(message);
             }
             _logger.WriteDebug("Receiving Item on {0} while status is {1}: id {2}", message.EventPartition, statusCheck, message.Tag);
             switch (statusCheck) {
                 case StatefulSubscriberEventStatus.Connecting:
                 case StatefulSubscriberEventStatus.Synchronizing:
-                    DeferMessage(message);
                     break;
                 case StatefulSubscriberEventStatus.Connected:
                 case StatefulSubscriberEventStatus.Disconnecting:
