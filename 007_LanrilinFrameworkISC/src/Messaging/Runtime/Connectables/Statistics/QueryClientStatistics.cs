@@ -45,6 +45,7 @@ namespace Lanrilin.Framework.ISC.Messaging.Runtime.Connectables.Statistics
             lock (syncObj)
             {
                 QuerySentCount++;
+                LastQueryItemCount = 0;
                 LastQuerySendTime = DateTime.UtcNow;
             }
         }
@@ -55,8 +56,7 @@ namespace Lanrilin.Framework.ISC.Messaging.Runtime.Connectables.Statistics
             lock (syncObj)
             {
                 BytesReceived += e.Length;
-                // Counts items since the end of the last query; it is never reset here, so across
-                // queries it keeps growing.
+                // Counts items since the last query was sent; it is reset when a query starts.
                 LastQueryItemCount++;
                 ItemReceivedCount++;
                 LastItemReceiveTime = DateTime.UtcNow;
@@ -70,8 +70,7 @@ namespace Lanrilin.Framework.ISC.Messaging.Runtime.Connectables.Statistics
             {
                 BytesReceived += e.Length;
 
-                // The maximum compares the running item count, which includes items of earlier
-                // queries.
+                // The maximum compares the item count of the query that just ended.
                 if (LastQueryItemCount > MaximumQueryItemCount)
                     MaximumQueryItemCount = LastQueryItemCount;
 
