@@ -169,6 +169,7 @@ namespace Lanrilin.Framework.ISC.Messaging.Runtime.Services
       // The partitions argument is null, so the executor is not limited to a set of partitions.
       _executor = new MultiExecutor<TRequest, TResponse>(registerer, scope, subject, null, prototype, interfaces, behavior, endpoints, family, dispctx);
 
+      _executor.AcceptingConnection += HandleAcceptingConnection;
       _executor.Error += HandleError;
       _executor.Abort += HandleAbort;
       _executor.RequesterDisconnected += HandleRequesterDisconnected;
