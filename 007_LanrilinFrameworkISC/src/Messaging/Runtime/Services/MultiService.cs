@@ -343,7 +343,7 @@ namespace Lanrilin.Framework.ISC.Messaging.Runtime.Services
         }
 
         /// <summary>
-        /// Does nothing if the service is already Inactive. Otherwise it deregisters before
+        /// If the service was never started, it only disposes. Otherwise it deregisters before
         /// stopping the servers, so the locator stops routing to them first. A failing server is
         /// reported and the others still shut down. The object is always disposed afterwards,
         /// outside the lock.
@@ -355,22 +355,24 @@ namespace Lanrilin.Framework.ISC.Messaging.Runtime.Services
 
             lock (syncObj)
             {
-                if (Status.Current == ServiceStatus.Inactive)
-                    return;
-                Status.ChangeStatus(ServiceStatus.Inactive, Information.Partitions);
-                
-                this.Deregister();
-
-                foreach (KeyValuePair<ChannelKey, IServer> pair in _channels)
+                if (Status.Current != ServiceStatus.Inactive || _paused)
                 {
-                    try
+                    Status.ChangeStatus(ServiceStatus.Inactive, Information.Partitions);
+
+                    if (!_paused)
+                        this.Deregister();
+
+                    foreach (KeyValuePair<ChannelKey, IServer> pair in _channels)
                     {
-                        pair.Value.Shutdown(timeout, waitForCompletion);
-                        _logger.WriteDebug("Called Shutdown on {0} endpoint {1}", pair.Key.Partition, String.Join("|", (pair.Key.Endpoints).Select(e => e.ToString())));
-                    }
-                    catch (Exception ex)
-                    {
-                        OnError(this, pair.Key.Partition, new PartialServiceShutdownException(Information.Subject, pair.Key.Partition, pair.Key.Endpoints[0], ex));
+                        try
+                        {
+                            pair.Value.Shutdown(timeout, waitForCompletion);
+                            _logger.WriteDebug("Called Shutdown on {0} endpoint {1}", pair.Key.Partition, String.Join("|", (pair.Key.Endpoints).Select(e => e.ToString())));
+                        }
+                        catch (Exception ex)
+                        {
+                            OnError(this, pair.Key.Partition, new PartialServiceShutdownException(Information.Subject, pair.Key.Partition, pair.Key.Endpoints[0], ex));
+                        }
                     }
                 }
             }
