@@ -34,9 +34,9 @@ namespace Lanrilin.Gfx.Anchor.Agent.FileRepository
 
             if (items == null) { return null; }
 
-            // Throws when no form has that name; with duplicate names the first file enumerated
+            // Returns null when no form has that name; with duplicate names the first file enumerated
             // wins.
-            return items.First(i => i.Name == name);
+            return items.FirstOrDefault(i => i.Name == name);
         }
     }
 }
