@@ -488,6 +488,7 @@ namespace Lanrilin.Gfx.Anchor.Agent
                 // new engine.
                 if (Engine == null || !EnableJavascriptCache)
                 {
+                    Engine?.Dispose();
                     Engine = new V8JsEngine();
                     // An empty script set leaves a fresh engine with nothing defined, so the later
                     // call fails with an unknown function.
