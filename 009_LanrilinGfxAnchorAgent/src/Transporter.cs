@@ -232,14 +232,17 @@ namespace Lanrilin.Gfx.Anchor.Agent
             url = AppSettings.Get("AnchorServiceUrl", "https://graphics-service.example:61111/") + url;
             using (var httpClient = new HttpClient())
             {
-                // The status code is not checked; an error body is passed to the JSON deserializer
-                // like any other response.
+                // A non-success status code throws before the body is read.
                 var response = await httpClient.GetAsync(url);
+                response.EnsureSuccessStatusCode();
                 var stream = await response.Content.ReadAsStreamAsync();
                 var streamText = new StreamReader(stream, Encoding.UTF8).ReadToEnd();
-                // An empty or "null" body yields default(T), which for the form lists would make
-                // the following foreach throw.
+                // An empty or "null" body yields default(T), which is rejected with an exception.
                 var result = JsonConvert.DeserializeObject<T>(streamText);
+                if (result == null)
+                {
+                    throw new InvalidDataException("Empty response from " + url);
+                }
                 return result;
             }
         }
