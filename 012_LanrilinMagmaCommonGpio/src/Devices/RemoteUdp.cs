@@ -40,16 +40,18 @@ namespace Lanrilin.Magma.Common.Gpio.Devices
 
             Task.Factory.StartNew(() =>
             {
-                // The token is checked only here and after each received datagram, so Stop takes
-                // effect only after the next datagram arrives.
+                // The token is checked here and after each received datagram; cancelling also
+                // closes the client, which ends a blocking Receive.
                 ct.ThrowIfCancellationRequested();
 
-                var server = new UdpClient(udpPort);
+                UdpClient server = null;
                 var remoteIp = new IPEndPoint(IPAddress.Any, udpPort);
 
 
                 try
                 {
+                    server = new UdpClient(udpPort);
+                    ct.Register(() => server.Close());
                     var readCycle = true;
                     while (readCycle)
                     {
@@ -83,9 +85,12 @@ namespace Lanrilin.Magma.Common.Gpio.Devices
                 {
                     Trace.TraceError(e.ToString());
                 }
+                catch (ObjectDisposedException)
+                {
+                }
                 finally
                 {
-                    server.Close();
+                    server?.Close();
                 }
             }, _cts.Token);
         }
