@@ -26,6 +26,7 @@ namespace Lanrilin.Magma.Common.Gpio.Producers
             _udpAddress = udpAddress;
             _endpoint = new IPEndPoint(IPAddress.Parse(_udpAddress), _udpPort);
             _client = new UdpClient();
+            _client.EnableBroadcast = true;
         }
 
         public void BroadcastData(GpioMessage datagram)
