@@ -13,6 +13,8 @@ namespace Lanrilin.Magma.Common.RabbitMQ
             protected set;
         } = false;
 
+        private readonly object publishLock = new object();
+
 
 
         public void Start()
@@ -35,12 +37,15 @@ namespace Lanrilin.Magma.Common.RabbitMQ
                 {
                     // Does nothing, with no error, when Start was never called or the object is
                     // disposed.
-                    Channel?.BasicPublish(
-                        exchange: ExchangeName,
-                        routingKey: routingKey,
-                        basicProperties: null,
-                        body: payload
-                        );
+                    lock (publishLock)
+                    {
+                        Channel?.BasicPublish(
+                            exchange: ExchangeName,
+                            routingKey: routingKey,
+                            basicProperties: null,
+                            body: payload
+                            );
+                    }
                 }
                 catch (Exception ex)
                 {
@@ -59,12 +64,15 @@ namespace Lanrilin.Magma.Common.RabbitMQ
                     // through CallbackException, not thrown to the caller.
                     byte[] payload = decoder.GetBytes(message);
 
-                    Channel?.BasicPublish(
-                        exchange: ExchangeName,
-                        routingKey: routingKey,
-                        basicProperties: null,
-                        body: payload
-                        );
+                    lock (publishLock)
+                    {
+                        Channel?.BasicPublish(
+                            exchange: ExchangeName,
+                            routingKey: routingKey,
+                            basicProperties: null,
+                            body: payload
+                            );
+                    }
                 }
                 catch( Exception ex)
                 {
