@@ -15,21 +15,29 @@ namespace Lanrilin.Magma.Common.SocketLib
                 stringBuilder.Length = 0;
                 return null;  //nulla di nuovo
             }
-            if (packet[0] != '{')
+            var start = packet.IndexOf('{');
+            if (start < 0)
             {
                 stringBuilder.Length = 0;
                 return null; //errato
             }
-
-            var nOpen = packet.Length - packet.Replace("{", "").Length;
-            var nClose = packet.Length - packet.Replace("}", "").Length;
-
-            var nDif = nOpen - nClose;
-            Console.WriteLine("[JsonPacketBuilder] Checking command: " + packet);
-            if (nDif == 0)
+            if (start > 0)
             {
-                stringBuilder.Length = 0;
-                return packet; //comant trovato
+                stringBuilder.Remove(0, start);
+                packet = packet.Substring(start);
+            }
+
+            var nDif = 0;
+            Console.WriteLine("[JsonPacketBuilder] Checking command: " + packet);
+            for (var i = 0; i < packet.Length; i++)
+            {
+                if (packet[i] == '{') nDif++;
+                else if (packet[i] == '}') nDif--;
+                if (nDif == 0)
+                {
+                    stringBuilder.Remove(0, i + 1);
+                    return packet.Substring(0, i + 1); //comant trovato
+                }
             }
 
             return null; //non siamo sicuri che sia arrivato tutto il command ...
