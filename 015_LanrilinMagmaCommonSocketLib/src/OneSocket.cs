@@ -336,6 +336,12 @@ namespace Lanrilin.Magma.Common.SocketLib
                         NotifyPacketReceived(packet);
                     }
                 }
+                else
+                {
+                    ConnectionStatus = ConnectionStatusType.CONNECTING;
+                    DisposeSocket();
+                    return;
+                }
             }
             catch (Exception e)
             {
@@ -428,6 +434,7 @@ namespace Lanrilin.Magma.Common.SocketLib
 
             try
             {
+                DisposeSocket();
                 m_socket = new Socket(AddressFamily.InterNetwork, SocketType.Stream, ProtocolType.Tcp);
                 m_socket.Blocking = false;
                 m_socket.BeginConnect(Host, Port, m_callbackConnect, m_socket);
