@@ -23,7 +23,9 @@ namespace Lanrilin.Magma.Common.SocketLib
                 int i = text.IndexOf(m_startDelimiter);
                 if (i == -1)
                 {
-                    stringBuilder.Length = 0;
+                    int keep = m_startDelimiter.Length - 1;
+                    if (text.Length > keep)
+                        stringBuilder.Remove(0, text.Length - keep);
                     return null;
                 }
                 else if (i > 0)
@@ -33,7 +35,7 @@ namespace Lanrilin.Magma.Common.SocketLib
                 }
             }
             int startIndex = m_startDelimiter == null ? 0 : m_startDelimiter.Length;
-            int stopIndex = text.IndexOf(m_stopDelimiter);
+            int stopIndex = text.IndexOf(m_stopDelimiter, startIndex);
             if (stopIndex != -1)
             {
                 packet = text.Substring(startIndex, stopIndex - startIndex);
