@@ -191,7 +191,7 @@ namespace Lanrilin.Magma.Common.XmlLib
                 // lets xsl:include and xsl:import load files relative to the stylesheet.
                 transform.Load(xslReader, XsltSettings.TrustedXslt, new XmlUrlResolver());
             } 
-            catch (Exception ex) { Log.WriteError("trying to load xslt '{0}' from Uri, exception:\n{1}", xsltName, ex);}
+            catch (Exception ex) { Log.WriteError("trying to load xslt '{0}' from Uri, exception:\n{1}", xsltName, ex); return; }
 
             AddInCache(xsltName, xsltURI, transform);
         }

@@ -44,6 +44,18 @@ namespace Lanrilin.Tests.XmlLib
         }
 
         [Fact]
+        public void AStylesheetThatFailedToLoadIsLoadedOnceFixed()
+        {
+            var xslt = new Xslt();
+            var path = Path.Combine(dir, "team.xsl");
+            File.WriteAllText(path, "<xsl:stylesheet version='1.0' xmlns:xsl='http://www.w3.org/1999/XSL/Transform'>");
+            xslt.Load("Team", path);
+            WriteStylesheet("A:");
+            xslt.Load("Team", path);
+            Assert.Equal("A:home", xslt.Transform("team", Path.Combine(dir, "feed.xml")));
+        }
+
+        [Fact]
         public void TransformsAFileFromTheMemoryCacheAndReloadsAChangedStylesheet()
         {
             var xslt = new Xslt(new MemoryCache("xslt-test"));
