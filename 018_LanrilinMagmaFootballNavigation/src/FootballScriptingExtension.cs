@@ -77,7 +77,7 @@ namespace Lanrilin.Magma.Football.Navigation
             {
                 // Only the text "True" turns this on, in any letter case. Anything else, including
                 // a missing value, leaves it off.
-                _refreshDataBeforeOnAir = string.Equals(m_appContext.Config.Get("Football/refreshDataBeforeOnAir").Value, "True", StringComparison.InvariantCultureIgnoreCase);
+                _refreshDataBeforeOnAir = string.Equals(GetConfigValue("Football/refreshDataBeforeOnAir"), "True", StringComparison.InvariantCultureIgnoreCase);
                 // Scripts are fetched only when Anchor has no controls yet, so a repeated startup
                 // does not fetch them again.
                 if (!Anchor.HasControls())
