@@ -96,7 +96,7 @@ namespace Lanrilin.Magma.Playout.AnchorLib
             {
                 Id = graphic.TemplateId,
                 MainScript = filename,
-                Parameters = string.Join(" ", (additionalParameters ?? new Dictionary<string, object>()).Select(x => x.Key + "='" + (string)x.Value + "'").ToArray())
+                Parameters = string.Join(" ", (additionalParameters ?? new Dictionary<string, object>()).Select(x => x.Key + "='" + Convert.ToString(x.Value, System.Globalization.CultureInfo.InvariantCulture) + "'").ToArray())
             };
 
             gfxCommand.Scripts.Add(script);

@@ -63,12 +63,12 @@ namespace Lanrilin.Tests.AnchorLib
 
                 var send = (DelegateSendCommandToAnchor)Delegate.CreateDelegate(typeof(DelegateSendCommandToAnchor), plugin, plugin.GetType().GetMethod("SendCommandToAnchor"));
                 send(new[] { "SET A <Rossi>", "{\"Name\":\"Rossi\"}" }, new Graphic { TemplateId = "LowerThird" }, "20", GraphicServer.EngineType.VIZ_ENGINE,
-                    new Dictionary<string, object> { { "team", "Roma" } }, TransformTypes.Normal);
+                    new Dictionary<string, object> { { "team", "Roma" }, { "round", 3 } }, TransformTypes.Normal);
 
                 Assert.True(anchor.Received.TryTake(out var message, 10000));
                 var command = JsonConvert.DeserializeObject<GfxCommand>(message.Content);
                 Assert.Equal((GfxMessageType.Command, "magma"), (message.Type, message.Workspace));
-                Assert.Equal(("LowerThird", "LowerThird.normal", "team='Roma'", "{\"Name\":\"Rossi\"}"), (command.Id, command.MainScript, command.Parameters, command.Data.Single().Content));
+                Assert.Equal(("LowerThird", "LowerThird.normal", "team='Roma' round='3'", "{\"Name\":\"Rossi\"}"), (command.Id, command.MainScript, command.Parameters, command.Data.Single().Content));
                 Assert.Equal(new[] { "LowerThird.normal", @"\extensions.js" }, command.Scripts.Select(s => s.FileName));
                 Assert.Equal("lib()\nmain()\n", command.GetScriptsCode());
             }
