@@ -42,14 +42,19 @@ namespace Lanrilin.Magma.Playout.AnchorLib
 
         public void Disconnect()
         {
-            ws.Close();
+            ws?.Close();
             ws = null;
         }
 
         public void SendMessage(GfxMessage gfxMessage)
         {
-            // One reconnect attempt is made. If the socket is still not open, the message is
-            // dropped without notice.
+            // Without a socket the message is dropped. Otherwise one reconnect attempt is made.
+            // If the socket is still not open, the message is dropped without notice.
+            if (ws == null)
+            {
+                return;
+            }
+
             if (ws.ReadyState != WebSocketState.Open)
             {
                 ws.Connect();
