@@ -110,20 +110,25 @@ namespace Lanrilin.Magma.Playout.Controls.BucketBox
                     e.Handled = true;
                     return;
                 }
+                // find insertion point
+                Int32 destIndex = viewModel.Bucket.Count;
+                if (destinationTemp.DataContext is Graphic)
+                    destIndex = viewModel.Bucket.IndexOf((Graphic)destinationTemp.DataContext);
+
                 // On a reorder within one list the items are removed here, and Effects is set to
                 // None so DragGraphic does not remove them a second time once DoDragDrop returns.
                 if (sourceList == destinationList)
                 {
                     foreach (Graphic graphic in droppedGraphics)
+                    {
+                        Int32 removedIndex = viewModel.Bucket.IndexOf(graphic);
+                        if (removedIndex >= 0 && removedIndex < destIndex)
+                            destIndex--;
                         viewModel.Bucket.Remove(graphic);
+                    }
 
                     e.Effects = DragDropEffects.None;
                 }
-
-                // find insertion point
-                Int32 destIndex = viewModel.Bucket.Count;
-                if (destinationTemp.DataContext is Graphic)
-                    destIndex = viewModel.Bucket.IndexOf((Graphic)destinationTemp.DataContext);
 
                 // Each item is inserted at the same index in reverse, so the dropped block keeps
                 // its original order, e.g. A,B dropped at 3 gives A at 3 and B at 4.
