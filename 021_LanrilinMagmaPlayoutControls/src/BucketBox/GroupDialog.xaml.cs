@@ -46,6 +46,7 @@ namespace Lanrilin.Magma.Playout.Controls.BucketBox
             if (graphics.Count() == 0)
             {
                 Close();
+                return;
             }
             Owner = Application.Current.MainWindow;
 
