@@ -132,6 +132,7 @@ namespace Lanrilin.Magma.Playout.Controls.BucketBox
         {
             var control = (MultiSelectComboBox)d;
 
+            control.UpdateSelectedItemsFromItemSource();
             control.SelectNodes();
             control.SetText();
         }
