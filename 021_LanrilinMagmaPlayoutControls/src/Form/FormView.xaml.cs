@@ -318,7 +318,15 @@ namespace Lanrilin.Magma.Playout.Controls.Form
 				return false;
 			}
 
-			conversion = (TNumeric)converter.ConvertFromString(s);
+			try
+			{
+				conversion = (TNumeric)converter.ConvertFromString(s);
+			}
+			catch (Exception)
+			{
+				conversion = default;
+				return false;
+			}
 			return true;
 		}
 
