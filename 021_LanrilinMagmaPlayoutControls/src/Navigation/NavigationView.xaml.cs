@@ -349,7 +349,15 @@ namespace Lanrilin.Magma.Playout.Controls.Navigation
 
 			if (browser.IsBrowserInitialized)
 			{
-				browser.GetSourceAsync().ContinueWith(task => { browser.Tag = task.Result; });
+				try
+				{
+					var sourceTask = browser.GetSourceAsync();
+					if (sourceTask.Wait(2000))
+					{
+						browser.Tag = sourceTask.Result;
+					}
+				}
+				catch (Exception) {}
 			}
 
 			return browser.Tag as string;
