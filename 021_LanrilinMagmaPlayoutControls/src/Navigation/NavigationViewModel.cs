@@ -947,9 +947,10 @@ namespace Lanrilin.Magma.Playout.Controls.Navigation
                     // The handlers are detached from the old bucket and attached to the
                     // deserialized one, so events from a discarded bucket are not handled and the
                     // new one is tracked.
+                    var newRundown = Serialization.Create<Bucket>(stream);
                     m_rundown.CollectionChanged -= RundownCollectionChanged;
                     m_rundown.FormDataChanged -= RundownFormDataChanged;
-                    m_rundown = Serialization.Create<Bucket>(stream);
+                    m_rundown = newRundown;
                     m_rundown.CollectionChanged += RundownCollectionChanged;
                     m_rundown.FormDataChanged += RundownFormDataChanged;
                     Rundown.Bucket = m_rundown;
@@ -1100,7 +1101,12 @@ namespace Lanrilin.Magma.Playout.Controls.Navigation
                 enumerator.MoveNext();
                 if (RundownCurrentItem != null)
                     while (enumerator.Current != RundownCurrentItem)
-                        enumerator.MoveNext();
+                        if (!enumerator.MoveNext())
+                        {
+                            enumerator = m_rundown.GetEnumerator();
+                            enumerator.MoveNext();
+                            break;
+                        }
 
                 try
                 {
