@@ -158,11 +158,11 @@ namespace Lanrilin.Magma.Playout.Controls {
         }
 
         /// <summary>
-        /// Only checks that ScriptInvoked has a subscriber, but then calls CanInvokeScriptEvent
-        /// directly, which throws NullReferenceException if that event has no subscriber.
+        /// Returns false when CanInvokeScriptEvent has no subscriber; otherwise returns whatever
+        /// the handler put in e.Result.
         /// </summary>
         public bool CanInvokeScript(Type type) {
-            if (this.ScriptInvoked != null) {
+            if (this.CanInvokeScriptEvent != null) {
                 // Picks the first navigation whose assembly defines the given type; if none does,
                 // Navigation is null and the handler has to deal with that.
                 var navigations = m_navigations.Where(n => n.GetType().Assembly.DefinedTypes.Contains(type)).ToList();
