@@ -123,8 +123,10 @@ namespace Lanrilin.Magma.Playout.Core
                 {
                     try
                     {
-                        // Replacing an item does not attach the new graphic or detach the old one.
+                        // Replacing an item attaches the new graphic and detaches the old one.
+                        m_gfxList[index].PropertyChanged -= GraphicPropertyChanged;
                         m_gfxList[index] = value;
+                        value.PropertyChanged += GraphicPropertyChanged;
                     }
                     catch (ArgumentOutOfRangeException)
                     {
@@ -144,10 +146,12 @@ namespace Lanrilin.Magma.Playout.Core
         }
 
         /// <summary>
-        /// Clearing does not detach the removed graphics, so they keep raising FormDataChanged.
+        /// Clearing detaches the removed graphics, so they no longer raise FormDataChanged.
         /// </summary>
         public void Clear()
         {
+            foreach (Graphic g in m_gfxList)
+                g.PropertyChanged -= GraphicPropertyChanged;
             m_gfxList.Clear();
         }
 
