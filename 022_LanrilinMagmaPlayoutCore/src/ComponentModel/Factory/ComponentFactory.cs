@@ -165,19 +165,21 @@ namespace Lanrilin.Magma.Playout.Core.ComponentModel.Factory
                         // id over the class name.
                         var id      = componentId ?? (string.IsNullOrWhiteSpace(ca.Id) ? t.Name : ca.Id);
 
-                        // Registering the same type again under the same id adds it again. The
-                        // type index then holds a duplicate entry, which causes a duplicate
-                        // instance in CreateAll.
+                        // Registering the same type again under the same id leaves the existing
+                        // registration in place.
                         if (m_RegisteredTypes.ContainsKey(id) && t != m_RegisteredTypes[id].ClassType)
                             if (ca.Override)
                             {
-                                // The replaced type stays in the type index, so lookups by type
-                                // still list its id, which now builds the new type.
+                                // The replaced type is removed from the type index before the new
+                                // type is indexed under the same id.
+                                var replaced = m_RegisteredTypes[id];
+                                foreach (var list in m_RegisteredTypesByType.Values)
+                                    list.RemoveAll(cd => cd == replaced);
                                 RegisterComponentData(new ComponentData(id,t));
                                 Log.WriteInfo("Type {1} unregistered as type {0} with the same id ({2}) has overriden.", t.FullName, m_RegisteredTypes[id].ClassType.FullName, id);
                             } else
                                 Log.WriteInfo("Type {0} not registered as type {1} with the same id ({2}) already exists.", t.FullName, m_RegisteredTypes[id].ClassType.FullName, id);
-                        else
+                        else if (!m_RegisteredTypes.ContainsKey(id))
                             RegisterComponentData(new ComponentData(id, t));
                     }
                 } else
