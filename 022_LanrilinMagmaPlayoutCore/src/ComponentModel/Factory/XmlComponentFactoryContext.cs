@@ -2,6 +2,7 @@ namespace Lanrilin.Magma.Playout.Core.ComponentModel.Factory
 {
     using System;
     using System.Collections.Generic;
+    using System.Linq;
     using System.Xml.Linq;
     using Lanrilin.Magma.Playout.Core.ComponentModel.Parsers;
     using Lanrilin.Magma.Playout.Core.ComponentModel.Resolvers;
@@ -61,8 +62,8 @@ namespace Lanrilin.Magma.Playout.Core.ComponentModel.Factory
             if (constObjects != null) 
                 parser.Add(new DictionaryStringParser("const", constObjects));
             // Without an explicit config key element, "config" XPath lookups run against the root
-            // of the element's own document.
-            parser.Add(new XPathStringParser("config", xConfigKey ?? xe.Document.Root));
+            // of the element's own document or, for a standalone element, of its own tree.
+            parser.Add(new XPathStringParser("config", xConfigKey ?? xe.AncestorsAndSelf().Last()));
                        
             IParameterResolver resolver = null;
             if (knownObjectsByType != null) 
