@@ -44,10 +44,10 @@ namespace Lanrilin.Magma.Playout.Core.GraphicServers.Interpreter
 			static bool EndsWith(ReadOnlySpan<char> word, ReadOnlySpan<char> end, out int index)
 			{
 				index = -1;
-				if (!word.EndsWith(end, StringComparison.InvariantCulture))
+				if (!word.EndsWith(end, StringComparison.Ordinal))
 					return false;
 
-				index = word.IndexOf(end, StringComparison.InvariantCulture);
+				index = word.IndexOf(end, StringComparison.Ordinal);
 				return index != -1;
 			}
 
@@ -105,7 +105,7 @@ namespace Lanrilin.Magma.Playout.Core.GraphicServers.Interpreter
 
 			// With no eol string, the trailing text after the last separator is emitted as a final
 			// token.
-			if (string.IsNullOrEmpty(_eol) && offset != Math.Max(0, totalLength - 1))
+			if (string.IsNullOrEmpty(_eol) && offset < totalLength)
 			{
 				var token = sequence.Slice(offset);
 				AddToken(tokens, token, offset, token.Length);
