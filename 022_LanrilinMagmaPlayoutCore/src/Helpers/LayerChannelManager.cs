@@ -25,8 +25,7 @@ namespace Lanrilin.Magma.Playout.Core.Helpers {
         private readonly List<GraphicsChannelDesc> _channelsDesc = new List<GraphicsChannelDesc>();
 
         /// <summary>
-        /// Stay null until config or discovery fills them; the label lookups dereference them and
-        /// throw if neither has run.
+        /// Stay null until config or discovery fills them; until then the label lookups find nothing.
         /// </summary>
         Dictionary<string, string> _labelToLayer;
         Dictionary<string, string> _labelToChannel;
@@ -96,7 +95,9 @@ namespace Lanrilin.Magma.Playout.Core.Helpers {
 
             // Lookup is by exact, case-sensitive label; a null or empty label returns false before
             // reaching the dictionary.
-            return Instance._labelToLayer.TryGetValue(label, out layer);
+            Dictionary<string, string> labelToLayer = Instance._labelToLayer;
+            layer = null;
+            return labelToLayer != null && labelToLayer.TryGetValue(label, out layer);
         }
         #endregion
 
@@ -121,7 +122,9 @@ namespace Lanrilin.Magma.Playout.Core.Helpers {
                 return false;
             }
 
-            return Instance._labelToChannel.TryGetValue(label, out channel);
+            Dictionary<string, string> labelToChannel = Instance._labelToChannel;
+            channel = null;
+            return labelToChannel != null && labelToChannel.TryGetValue(label, out channel);
         }
         #endregion
 
