@@ -29,8 +29,10 @@ namespace Lanrilin.Magma.Playout.Core.Helpers
 
         public void Dispose()
         {
-            // Item handlers stay attached after disposal; only the collection handler is removed.
+            // Item handlers are detached along with the collection handler.
             Collection.CollectionChanged -= CollectionCollectionChanged;
+            foreach (var item in m_SubscribedObjects.ToArray())
+                Unsubscribe(item);
         }
 
         private void Subscribe(T item)
