@@ -113,7 +113,7 @@ namespace Lanrilin.Magma.Playout.Core.Messaging.Handlers
             using (var ms2 = new MemoryStream())
             {
                 thumb.Save(ms2, targetFormat ?? ImageFormat.Jpeg);
-                return ms2.GetBuffer();
+                return ms2.ToArray();
             }
         }
 
