@@ -99,6 +99,10 @@ namespace Lanrilin.Magma.Playout.Core.ServerComm
         public void Connect()
         {
             ConnectionStatus = ConnectionStatusType.CONNECTING;
+            if (_connectCancellation.IsCancellationRequested)
+            {
+                _connectCancellation = new CancellationTokenSource();
+            }
             // This returns at once; the status moves on from CONNECTING only in the task's
             // continuations or in connection callbacks.
             _connectOperation = AsyncStart();
@@ -110,20 +114,24 @@ namespace Lanrilin.Magma.Playout.Core.ServerComm
             // DISCONNECTING is set before the background teardown below, so it is visible while
             // the consumer and producer are disposed.
             ConnectionStatus = ConnectionStatusType.DISCONNECTING;
+            Task pendingConnect = _connectOperation;
             if (_connectOperation != null && !_connectOperation.IsCompleted)
             {
                 // Se si sta eseguendo una connessione (Task) va interrotta
                 // Ne usciamo chiamando la Cancel che interromperá il task
                 // lanciando successivamente una CancellationException
                 _connectCancellation.Cancel();
-                // Dropping the reference does not wait for the cancelled task. Its continuations
-                // can still run and set the status afterwards.
+                // The teardown below waits for the cancelled task before disposing.
                 _connectOperation = null;
             }
             // Dispose di exchanges: operazione costosa -> lanciato task
             Task.Run(() =>
             {
                 // This runs on a pool thread, so Disconnect returns before DISCONNECTED is set.
+                try { pendingConnect?.Wait(); } catch (AggregateException) { }
+                // A Connect made meanwhile owns the consumer and producer now.
+                if (_connectOperation != null && _connectOperation != pendingConnect)
+                    return;
                 DestroyConsumer();
                 DestroyProducer();
                 ConnectionStatus = ConnectionStatusType.DISCONNECTED;
@@ -406,8 +414,7 @@ namespace Lanrilin.Magma.Playout.Core.ServerComm
         // Task delegate to establish asynchronous connection
         private Task _connectOperation;
         /// <summary>
-        /// This source is created once and never replaced, so after one Disconnect cancels it,
-        /// every later Connect starts already cancelled.
+        /// This source is replaced by Connect once a Disconnect has cancelled it.
         /// </summary>
         private CancellationTokenSource _connectCancellation = new CancellationTokenSource();
         #endregion
@@ -435,12 +442,12 @@ namespace Lanrilin.Magma.Playout.Core.ServerComm
 
         private Task AsyncStart()
         {
+            CancellationToken ct = _connectCancellation.Token;
             var process = Task.Factory.StartNew(() =>
             {
                 //-- Gestione connessione del CONSUMER --//
                 var consumerTask = Task.Factory.StartNew(() =>
                 {
-                    CancellationToken ct = _connectCancellation.Token;
                     ct.ThrowIfCancellationRequested();
                     // Connessione modo naturale (via API AMPQ)
                     InitConsumer();
@@ -465,7 +472,6 @@ namespace Lanrilin.Magma.Playout.Core.ServerComm
                 //-- Gestione connessione del PRODUCER --//
                 var producerTask = Task.Factory.StartNew(() =>
                 {
-                    CancellationToken ct = _connectCancellation.Token;
                     ct.ThrowIfCancellationRequested();
                     // Connessione modo naturale (via API AMPQ)
                     InitProducer();
@@ -495,7 +501,7 @@ namespace Lanrilin.Magma.Playout.Core.ServerComm
                     bool isProducerConnected = _producer != null && _producer.IsConnected;
                     ConnectionStatus = (isConsumerConnected && isProducerConnected) ? ConnectionStatusType.CONNECTED : ConnectionStatusType.DISCONNECTED;
                 }, TaskContinuationOptions.AttachedToParent);
-            }, _connectCancellation.Token);
+            }, ct);
             return process;
         }
         #endregion
