@@ -127,6 +127,7 @@ namespace Lanrilin.Magma.Playout.Devices.Entities
             {
                 _jogShuttlePro.Stop();
                 _jogShuttlePro.JogShuttleEvent -= jogShuttlePro_JogShuttleEvent;
+                _jogShuttlePro.Dispose();
                 _jogShuttlePro = null;
             }
             _isStarted = false;
