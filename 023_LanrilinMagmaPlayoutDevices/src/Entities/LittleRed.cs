@@ -2,6 +2,7 @@ using System;
 using System.Linq;
 using System.Text;
 using System.IO.Ports;
+using System.Globalization;
 using Lanrilin.Common.Utilities.Threading;
 using Lanrilin.Magma.Playout.Devices.Interfaces;
 
@@ -133,9 +134,15 @@ namespace Lanrilin.Magma.Playout.Devices.Entities
 
 		public void StopAcquisition()
 		{
-			// Only leaves remote mode and reports Off; the port and the keep-alive timer stay
-			// active until Dispose.
+			// Leaves remote mode, reports Off and releases the port and the keep-alive timer;
+			// StartAcquisition sets them up again.
+			m_KeepAliveTimer?.Stop();
+			m_KeepAliveTimer?.Dispose();
+			m_KeepAliveTimer = null;
+			m_SerialPort.DataReceived -= serialPort_DataReceived;
+			m_SerialPort.ErrorReceived -= serialPort_ErrorReceived;
 			SendOnSerialPort("RM>0");
+			m_SerialPort.Close();
 			ChangeDeviceStatus(GpioDeviceStatus.Off);
 		}
 
@@ -310,9 +317,9 @@ namespace Lanrilin.Magma.Playout.Devices.Entities
 		{
 			var res = new GpioChannelStatus[arraySize];
 
-			// Only a single decimal digit is accepted, so outputs can report at most 9 (outputs 1
-			// and 4 On); any other character forces a reset.
-			if (!int.TryParse(statusValue.ToString(), out int value))
+			// A single hexadecimal digit is accepted, so every combination of the 4 bits can be
+			// reported; any other character forces a reset.
+			if (!int.TryParse(statusValue.ToString(), NumberStyles.HexNumber, CultureInfo.InvariantCulture, out int value))
 			{
 				return null;
 			}

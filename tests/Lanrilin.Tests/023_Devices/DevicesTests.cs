@@ -53,6 +53,25 @@ namespace Lanrilin.Tests.Devices
         }
 
         [Fact]
+        public void LittleRedReportsOutputsTwoAndFourOnTogether()
+        {
+            MonoSerialPortShim.Apply();
+            var port = Path.Combine(Path.GetTempPath(), "lanrilin-tests-littlered-" + Guid.NewGuid().ToString("N"));
+            using (var box = new LittleRedBox(port))
+            using (var manager = DevicesHelper.GetGpioDeviceManager())
+            {
+                var gpio = manager.AddDevice("littlered", port, null);
+                var events = new BlockingCollection<string>();
+                gpio.OutputChannelStatusChanged += (s, e) => events.Add($"output {e.Wire} {e.NewStatus}");
+                gpio.StartAcquisition();
+                gpio.ChannelOutputSet(2, GpioChannelStatus.On);
+                gpio.ChannelOutputSet(4, GpioChannelStatus.On); // the box reports outputs 2 and 4 as 'A'
+                MessagingTests.Take(events, e => e == "output 4 On");
+                Assert.Equal(GpioDeviceStatus.On, gpio.DeviceStatus);
+            }
+        }
+
+        [Fact]
         public void WithoutTheVendorDllNoJogShuttleIsAvailable()
         {
             Assert.Empty(DevicesHelper.GetJogShuttleManager().GetAvailableDevices());
