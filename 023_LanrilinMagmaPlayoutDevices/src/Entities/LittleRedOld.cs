@@ -626,7 +626,7 @@ namespace Lanrilin.Magma.Playout.Devices.Entities
             {
                 trace(cmdInfo.Command + " --- >>  OK <<");
 
-                if (cmdInfo.RaiseCommandCompleted)
+                if (cmdInfo.RaiseCommandCompleted || cmdInfo.Command == "RM>1" || cmdInfo.Command == "RM>0")
                 {
 
                     // Reporting commands change the device status instead of raising
