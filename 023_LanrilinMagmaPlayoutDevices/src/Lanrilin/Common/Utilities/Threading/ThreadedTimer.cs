@@ -184,22 +184,24 @@ namespace Lanrilin.Common.Utilities.Threading
             if (internalThread != null)
             {
                 bool join = false;
+                Thread thread = internalThread;
                 lock (lockObject)
                 {
                     if (internalThread != null)
                     {
                         // A thread cannot join itself; when Dispose runs inside an Elapsed handler
                         // the join is skipped and the loop ends on its own through disposeEvent.
-                        if (Thread.CurrentThread.ManagedThreadId != internalThread.ManagedThreadId) join = true;
+                        thread = internalThread;
+                        if (Thread.CurrentThread.ManagedThreadId != thread.ManagedThreadId) join = true;
                     }
                 }
 
                 if (join)
                 {
-                    if (!internalThread.Join(timeout)) //join current thread to the ThreadedTimer thread
+                    if (!thread.Join(timeout)) //join current thread to the ThreadedTimer thread
                     {
                         //killing the thread abruptly
-                        internalThread.Abort();
+                        thread.Abort();
                     }
                 }
             }
