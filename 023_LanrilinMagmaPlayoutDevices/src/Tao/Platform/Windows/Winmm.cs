@@ -286,7 +286,7 @@ namespace Tao.Platform.Windows
 
         [DllImport(WINMM_NATIVE_LIBRARY, CallingConvention = CALLING_CONVENTION, EntryPoint = "joyConfigChanged")]
         [SuppressUnmanagedCodeSecurity]
-        public static extern Int32 joyConfigChanged(Int64 dwFlags);
+        public static extern Int32 joyConfigChanged(Int32 dwFlags);
 
 
 
