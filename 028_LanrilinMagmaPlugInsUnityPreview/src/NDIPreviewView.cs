@@ -159,12 +159,17 @@ namespace Lanrilin.Magma.PlugIns.UnityPreview
                 process = new Process();
                 process.StartInfo.FileName = processPath;
                 process.Start();
-                // Waits at most 2000 ms; the loop below then polls every 100 ms with no upper
-                // bound until the process reports a main window.
+                // Waits at most 2000 ms; the loop below then polls every 100 ms until the process
+                // reports a main window, exits, or 30 s pass.
                 process.WaitForInputIdle(2000);
                 var h = process.MainWindowHandle;
+                var deadline = DateTime.UtcNow.AddSeconds(30);
                 while (process.MainWindowHandle == IntPtr.Zero)
                 {
+                    if (process.HasExited || DateTime.UtcNow > deadline)
+                    {
+                        throw new InvalidOperationException("Process exited or created no main window.");
+                    }
                     Thread.Sleep(100);
                 }
 
