@@ -164,7 +164,17 @@ namespace Lanrilin.Magma.Service.Gpio
 
 		public void TraceForwarded(string sForwarded)
 		{
-			if (TraceIncomingFromMono(sForwarded))
+			bool bHandled;
+			try
+			{
+				bHandled = TraceIncomingFromMono(sForwarded);
+			}
+			catch (ArgumentOutOfRangeException)
+			{
+				// Not in the expected layout; written raw below.
+				bHandled = false;
+			}
+			if (bHandled)
 			{
 				return;
 			}
@@ -188,7 +198,7 @@ namespace Lanrilin.Magma.Service.Gpio
 		private bool TraceIncomingFromMono(string sMessage)
 		{
 			// Expects a ".dll <level> : <granularity> : <text>" layout; a message missing a marker
-			// makes Substring throw, which the caller's catch does not cover.
+			// makes Substring throw, and the caller then writes the message raw.
 			int nPosA = sMessage.IndexOf(".dll ") + 5;
 			int nPosB = sMessage.LastIndexOf('\\', nPosA) + 1; ;
 			string sClass = sMessage.Substring(nPosB, nPosA - nPosB);
@@ -202,7 +212,7 @@ namespace Lanrilin.Magma.Service.Gpio
 			sMessage = sMessage.Substring(nPosB);
 
 			bool bRet = false;
-			// Every branch returns true, so the raw write in TraceForwarded never runs.
+			// Every branch returns true, so the raw write in TraceForwarded runs only when parsing fails.
 			switch (sLevel)
 			{
 				case "Error":
