@@ -127,7 +127,7 @@ namespace Lanrilin.Magma.VideoDevices.EVS
 				string port = channel.COMPort;
 				string proxyPort = channel.COMProxyPort;
 
-				evsChannelsXML += String.Format("<Channel Type=\"{0}\" Name=\"{1}\" Port=\"{2}\" ProxyPort=\"{3}\" DefaultPlayout=\"{4}\" DefaultRecord=\"{5}\" SyncTimeOut=\"{6}\" LoadDBTimeout=\"{7}\" SyncSendTimeout=\"{8}\" UseTimeCodeOffset=\"{9}\" />", type, name, port, proxyPort, channel.DefaultPlayout.ToString(), channel.DefaultRecord.ToString(), channel.SyncTimeout.ToString(), channel.LoadDBTimeout.ToString(), channel.SyncSendTimeout.ToString(), channel.UseTimeCodeOffset.ToString() );
+				evsChannelsXML += String.Format("<Channel Type=\"{0}\" Name=\"{1}\" Port=\"{2}\" ProxyPort=\"{3}\" DefaultPlayout=\"{4}\" DefaultRecord=\"{5}\" SyncTimeOut=\"{6}\" LoadDBTimeout=\"{7}\" SyncSendTimeout=\"{8}\" UseTimeCodeOffset=\"{9}\" FileTimeCodeWrite=\"{10}\" FileTimeCodeRead=\"{11}\" />", type, name, port, proxyPort, channel.DefaultPlayout.ToString(), channel.DefaultRecord.ToString(), channel.SyncTimeout.ToString(), channel.LoadDBTimeout.ToString(), channel.SyncSendTimeout.ToString(), channel.UseTimeCodeOffset.ToString(), SecurityElement.Escape(channel.FileTimeCodeWrite), SecurityElement.Escape(channel.FileTimeCodeRead) );
 			}
 
 			evsChannelsXML += "</EVS>";
