@@ -126,10 +126,10 @@ public class EVSVideoPlayer : IVideoPlayer, IVideoRecorder, IVideoProxy, IVideoT
     {
         get
         {
-            // The stored timecode already has the offset added when offsetting is on, so this adds
-            // it a second time.
+            // The stored timecode already has the offset added when offsetting is on, so this
+            // removes it.
             if (m_bUseTimeCodeOffset)
-                return (m_LastTimeCode.AddFrames(m_TimeOffset)).Frame;
+                return (m_LastTimeCode.AddFrames(-m_TimeOffset)).Frame;
             else
                 return m_LastTimeCode.Frame;
         }
@@ -294,9 +294,10 @@ public class EVSVideoPlayer : IVideoPlayer, IVideoRecorder, IVideoProxy, IVideoT
     public void PauseAtFrame(long frame)
     {
         long lFrame = 0;
-        // The caller's frame is in offset time, so the offset is removed before it is sent to the
-        // device. This is the reverse of the offset that is added to incoming timecode.
-        lFrame = frame - m_TimeOffset;
+        // When offsetting is on, the caller's frame is in offset time, so the offset is removed
+        // before it is sent to the device. This is the reverse of the offset that is added to
+        // incoming timecode.
+        lFrame = m_bUseTimeCodeOffset ? frame - m_TimeOffset : frame;
 
         log.WriteDebug("Sending PauseAtFrame command, Frame={0}, Original={1}, Offset={2}", lFrame, frame, m_TimeOffset);
 
@@ -411,7 +412,7 @@ public class EVSVideoPlayer : IVideoPlayer, IVideoRecorder, IVideoProxy, IVideoT
         int tStart = Environment.TickCount;
 
         // This flag stops the run loop's timecode and status polling until the end-of-list reply
-        // clears it in the packet handler.
+        // clears it in the packet handler or the wait below ends.
         m_isBuildClipDB = true;
         m_LSMIDDataBase.ClearAllLSMID();
 
@@ -421,6 +422,7 @@ public class EVSVideoPlayer : IVideoPlayer, IVideoRecorder, IVideoProxy, IVideoT
         // exclusive scan in the run loop. A Set left over from an earlier scan would let this wait
         // return at once.
         bool completed = m_buildClipDBSyncEvent.WaitOne(millisecondsTimeout);
+        m_isBuildClipDB = false;
 
         // log information
         if (completed)
@@ -789,14 +791,17 @@ public class EVSVideoPlayer : IVideoPlayer, IVideoRecorder, IVideoProxy, IVideoT
                     if (FileTimeCodeRead != null)
                     {
                         // A replay file feeds its lines back through the packet handler as if they
-                        // came from the device. At end of file ReadLine returns null and GetBytes
-                        // throws.
+                        // came from the device. At end of file ReadLine returns null and nothing
+                        // is fed.
                         string sLine = FileTimeCodeRead.ReadLine();
-                        byte[] bArr = new ASCIIEncoding().GetBytes(sLine);
-                        Sony9PinProtocol.SerialBufferEventArgs args = new Sony9PinProtocol.SerialBufferEventArgs();
-                        args.Buffer = bArr;
-                        args.Count = sLine.Length;
-                        m_Sony_OnPacketReceived(this, args);
+                        if (sLine != null)
+                        {
+                            byte[] bArr = new ASCIIEncoding().GetBytes(sLine);
+                            Sony9PinProtocol.SerialBufferEventArgs args = new Sony9PinProtocol.SerialBufferEventArgs();
+                            args.Buffer = bArr;
+                            args.Count = sLine.Length;
+                            m_Sony_OnPacketReceived(this, args);
+                        }
                     }
                     if (!m_isBuildClipDB)
                     {

@@ -82,6 +82,7 @@ namespace Lanrilin.Tests.EVS
                 MessagingTests.Take(events, e => e == "Playing");
                 Assert.Equal("111B/01", m_Evs.Loaded);
                 Assert.Equal("play", m_Evs.Transport);
+                player.TimeOffset = 100; // offsetting is off, so the device still goes to 2362
                 player.PauseAtFrame(2362); // 00:01:34:12
                 MessagingTests.Take(events, e => e == "2362");
                 MessagingTests.Take(events, e => e == "Stopped");
