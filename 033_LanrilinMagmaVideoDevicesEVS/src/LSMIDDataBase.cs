@@ -57,9 +57,9 @@ namespace Lanrilin.Magma.VideoDevices.EVS
 				for (int ci = 0; ci <= 999; ci++)
 				{
 					string lsmidToTest = string.Format("{0}{1}/00", ci.ToString("000"), listUL[ul]);
-					// Candidates whose second character is '0', meaning numbers 000 to 099, are
+					// Candidates whose first character is '0', meaning numbers 000 to 099, are
 					// never handed out; the first candidate tried is 100A/00.
-					if (lsmidToTest.ToCharArray()[1] != '0')
+					if (lsmidToTest.ToCharArray()[0] != '0')
 					{
 						if (ExistsLSMID(lsmidToTest) == false)
 						{

@@ -75,7 +75,7 @@ namespace Lanrilin.Tests.EVS
                 Assert.True(player.IsActivePlayer());
                 Assert.True(player.BuildVideoListExclusive(0));
                 Assert.Equal(new[] { "010A/00 Goal 00", "111B/01  01" }, player.GetVideoList().Select(c => $"{c.VideoID} {c.VideoDescription} {c.VideoFolderID}"));
-                Assert.Equal("011A/00", player.GetAvailableVideoID());
+                Assert.Equal("100A/00", player.GetAvailableVideoID());
 
                 player.LoadVideo("111B/01");
                 player.Play();
