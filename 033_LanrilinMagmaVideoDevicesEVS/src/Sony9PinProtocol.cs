@@ -114,7 +114,7 @@ namespace Lanrilin.Magma.VideoDevices.EVS
             {
                 int bytesread = m_Port.Read( m_Buffer, m_Count, m_Port.BytesToRead );
 
-                if ( bytesread > 0 )
+                if ( bytesread > 0 || m_Count >= ( m_Buffer[0] & 0x0f ) + 3 )
                 {
                     m_Count += bytesread;
 
@@ -150,6 +150,7 @@ namespace Lanrilin.Magma.VideoDevices.EVS
                             // Returns after the first packet attempt, good or bad, so a checksum
                             // failure yields null without waiting for more data.
                             done = true;
+                            loop = false;
                         }
                         else
                         {
