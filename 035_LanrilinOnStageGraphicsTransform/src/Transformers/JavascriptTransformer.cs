@@ -178,6 +178,7 @@ namespace Lanrilin.OnStage.Graphics.Transformer.Transformers
 		public TOutput RunScript(TInput input, Dictionary<string, object> parameters)
 		{
 			TOutput result = default(TOutput);
+			this.TransformerException = null;
 			try
 			{
 				if (this.script == null || ReloadTransformer)
@@ -251,6 +252,16 @@ namespace Lanrilin.OnStage.Graphics.Transformer.Transformers
 				if (!compile)
 				{
 					return default(TOutput);
+				}
+				bool reload = ReloadTransformer;
+				ReloadTransformer = false;
+				try
+				{
+					return RunScript(input, parameters);
+				}
+				finally
+				{
+					ReloadTransformer = reload;
 				}
 			}
 			TOutput result = RunScript(input, parameters);
