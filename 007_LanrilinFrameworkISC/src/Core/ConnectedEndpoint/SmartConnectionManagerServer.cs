@@ -71,7 +71,8 @@ namespace Lanrilin.Framework.ISC.Core.ConnectedEndpoint
 			// Cleared before unregistering so handlers running concurrently stop acting on this
 			// manager.
 			started = false;
-			connection.UnregisterManager(this);
+			if (connection != null)
+				connection.UnregisterManager(this);
         }
 
         public override TCPEndpointAddress[] Start()
