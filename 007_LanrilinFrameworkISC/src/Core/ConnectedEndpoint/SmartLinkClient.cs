@@ -43,6 +43,18 @@ namespace Lanrilin.Framework.ISC.Core.ConnectedEndpoint
 		{
 			// base Close
 			CloseAndRemoveAllSessions(false, true);
+			IEnumerable<DirectConnectedEndpoint> eps = new List<DirectConnectedEndpoint>();
+			lock (locker)
+			{
+				if (started)
+				{
+					eps = GetAndClearConnectedDirectEndpoints();
+					physicalLocalEndpoints = null;
+					client.Close();
+					started = false;
+				}
+			}
+			CloseDirectEndpoints(eps);
 
 			// unregister client direct connection
 			client = null;
