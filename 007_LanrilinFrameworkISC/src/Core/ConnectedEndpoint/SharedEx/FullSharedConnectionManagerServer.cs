@@ -134,11 +134,11 @@ namespace Lanrilin.Framework.ISC.Core.ConnectedEndpoint.SharedEx
             var ep = _bridgeEnpoints.FirstOrDefault(b => b.ClientPath == clientPath && b.ServerPath == serverPath);
             if (ep != null)
             {
-                if (isConnectionPendingFinish(ep))
+                lock (queuedData)
                 {
-                    _logger.WriteDebug("OnReadData: queuing data for a pending connection for ClientPath [{0}] ServerPath [{1}] service [{2}]", clientPath, serverPath, ExtraData);
-                    lock (queuedData)
+                    if (isConnectionPendingFinish(ep) || queuedData.ContainsKey(ep))
                     {
+                        _logger.WriteDebug("OnReadData: queuing data for a pending connection for ClientPath [{0}] ServerPath [{1}] service [{2}]", clientPath, serverPath, ExtraData);
                         List<byte[]> dq;
                         if (!queuedData.TryGetValue(ep, out dq))
                         {
@@ -150,12 +150,10 @@ namespace Lanrilin.Framework.ISC.Core.ConnectedEndpoint.SharedEx
                         dq.Add(data.ToArray());
 
                         hasPendingData = true;
+                        return;
                     }
                 }
-                else
-                {
-                    _onRead(ep, data);
-                }
+                _onRead(ep, data);
 
             }
             else
