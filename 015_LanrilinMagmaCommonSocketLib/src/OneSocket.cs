@@ -99,6 +99,7 @@ namespace Lanrilin.Magma.Common.SocketLib
         private byte[] m_buffer = new byte[BUFFER_SIZE];
 
         private StringBuilder m_stringBuilder = new StringBuilder();
+        private Decoder m_decoder;
 
         private AsyncCallback m_callbackConnect;
         private AsyncCallback m_callbackDisconnect;
@@ -119,6 +120,7 @@ namespace Lanrilin.Magma.Common.SocketLib
                     throw new InvalidOperationException("Can't change text encoding if ConnectionStatus is not DISCONNECTED.");
                 }
                 m_textEncoding = value;
+                m_decoder = null;
             }
         }
 
@@ -308,7 +310,10 @@ namespace Lanrilin.Magma.Common.SocketLib
                 int receivedBytes = m_socket.EndReceive(asyncResult);
                 if (receivedBytes > 0)
                 {
-                    string text = m_textEncoding.GetString(m_buffer, 0, receivedBytes);
+                    if (m_decoder == null)
+                        m_decoder = m_textEncoding.GetDecoder();
+                    char[] chars = new char[m_decoder.GetCharCount(m_buffer, 0, receivedBytes)];
+                    string text = new string(chars, 0, m_decoder.GetChars(m_buffer, 0, receivedBytes, chars, 0));
 
                     m_stringBuilder.Append(text);
                     for (int nTimes = 0; nTimes < 1000; nTimes++)
@@ -431,6 +436,7 @@ namespace Lanrilin.Magma.Common.SocketLib
             ConnectionStatus = ConnectionStatusType.CONNECTING;
             m_stringBuilder.Length = 0;
             m_stringBuilder.Capacity = 0;
+            m_decoder = null;
 
             try
             {

@@ -59,6 +59,29 @@ namespace Lanrilin.Tests.PlayoutCore
         }
 
         [Fact]
+        public void OneSocketJoinsACharacterSplitAcrossTwoReads()
+        {
+            var listener = new System.Net.Sockets.TcpListener(System.Net.IPAddress.Loopback, 0);
+            listener.Start();
+            var got = new BlockingCollection<string>();
+            using (var socket = new Lanrilin.Magma.Common.SocketLib.OneSocket { Host = "127.0.0.1", Port = ((System.Net.IPEndPoint)listener.LocalEndpoint).Port,
+                TextEncoding = System.Text.Encoding.UTF8, PacketBuilder = new Lanrilin.Magma.Common.SocketLib.PlainTextPacketBuilder("\n") })
+            {
+                socket.PacketReceived += (s, p) => got.Add(p);
+                socket.Connect();
+                using (var peer = listener.AcceptTcpClient())
+                {
+                    peer.GetStream().Write(new byte[] { 0xC3 }, 0, 1);
+                    Thread.Sleep(300);
+                    peer.GetStream().Write(new byte[] { 0xA9, (byte)'\n' }, 0, 2);
+                    Assert.True(got.TryTake(out string packet, 5000));
+                    Assert.Equal("\u00e9", packet);
+                }
+            }
+            listener.Stop();
+        }
+
+        [Fact]
         public void VizTrioGetsItsCommandsOverTcp()
         {
             using (var trio = new VizTrioStandIn(0))
