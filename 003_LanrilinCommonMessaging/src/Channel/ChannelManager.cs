@@ -28,6 +28,8 @@ namespace Lanrilin.Common.Messaging.Channel
 
         public IModel _channel;
 
+        private readonly object _publishLock = new object();
+
         internal ChannelManager(IModel channel, string appKey)
         {
             _channel = channel;
@@ -342,20 +344,23 @@ namespace Lanrilin.Common.Messaging.Channel
             object message)
         {
             var body = LanrilinMQService.DefaultAdapter.SerializeBytes(message);
-            try
+            lock (_publishLock)
             {
-                _channel.BasicPublish(exchange, routingKey, basicProperties, body);
-            }
-            catch (Exception custom)
-            {
-                // Retries once, only when the channel closed and recovered within the wait;
-                // otherwise the original exception is rethrown.
-                if (!_channel.IsOpen && ConnectOrTimeout())
-                    _channel.BasicPublish(exchange, routingKey, basicProperties, body);
-                else
+                try
                 {
-                    Log.Fatal("Unexpected error occured while publishing the message {@Custom }", custom);
-                    throw;
+                    _channel.BasicPublish(exchange, routingKey, basicProperties, body);
+                }
+                catch (Exception custom)
+                {
+                    // Retries once, only when the channel closed and recovered within the wait;
+                    // otherwise the original exception is rethrown.
+                    if (!_channel.IsOpen && ConnectOrTimeout())
+                        _channel.BasicPublish(exchange, routingKey, basicProperties, body);
+                    else
+                    {
+                        Log.Fatal("Unexpected error occured while publishing the message {@Custom }", custom);
+                        throw;
+                    }
                 }
             }
         }
