@@ -25,7 +25,7 @@ namespace Lanrilin.Common.Messaging.Connection
             if (m_startDelimiter == null || stringBuilt.StartsWith(m_startDelimiter))
             {
                 int startDelimiterLength = m_startDelimiter == null ? 0 : m_startDelimiter.Length;
-                int stopDelimiterPos = stringBuilt.IndexOf(m_stopDelimiter);
+                int stopDelimiterPos = stringBuilt.IndexOf(m_stopDelimiter, startDelimiterLength);
                 if (stopDelimiterPos != -1)
                 {
                     ret = stringBuilt.Substring(startDelimiterLength, stopDelimiterPos - startDelimiterLength);
