@@ -97,6 +97,7 @@ namespace Lanrilin.Framework.ISC.Data.Collections.Statistics {
                 LastSynchronizationPeriod = new Period();
                         
                 // local collection changed                    
+                parent.CollectionChanged -= HandleCollectionChanged;
                 parent.CollectionChanged += HandleCollectionChanged;
 
                 // connecting
