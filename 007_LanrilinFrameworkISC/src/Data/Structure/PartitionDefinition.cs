@@ -42,12 +42,11 @@ namespace Lanrilin.Framework.ISC.Data.Structure
         }
 
         /// <summary>
-        /// The hash is taken from the ordered names, so [a b] and [b a] are equal but hash
-        /// differently. Do not use this type as a dictionary key unless the field order is fixed.
+        /// The hash is taken from the sorted distinct names, so [a b] and [b a] hash alike.
         /// </summary>
         public override int GetHashCode()
         {
-            return ToString().GetHashCode();
+            return string.Join(" ", Fields.Select(f => f.Name).Distinct().OrderBy(n => n, StringComparer.Ordinal)).GetHashCode();
         }
 
         public override string ToString()
