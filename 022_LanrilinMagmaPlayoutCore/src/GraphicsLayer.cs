@@ -1,52 +1,90 @@
-using System.Threading;
+using MvvmFoundation.Wpf;
 
 namespace Lanrilin.Magma.Playout.Core
 {
     /// <summary>
-    /// Works like GraphicsChannelId but has its own counter, so a layer and a channel may have the
-    /// same number.
+    /// Observable wrapper around a layer description plus its preview and program channels; every
+    /// setter except Id raises PropertyChanged with no equality check, so assigning the same value
+    /// still notifies bindings.
     /// </summary>
-    public struct GraphicsLayerId
+    public class GraphicsLayer : ObservableObject, IGraphicsLayer
     {
-        static int _idCounter = 0;
-        const int theInvalidValue = -1;
+        readonly GraphicsLayerId _id;
+        string _name;
+        string _label;
+        string _description;
+        GraphicsChannel _preview;
+        GraphicsChannel _program;
 
-        public static readonly GraphicsLayerId invalid = new GraphicsLayerId(theInvalidValue);
-        readonly int id;
-
-        GraphicsLayerId(int id)
-        {
-            this.id = id;
-        }
-
-        public bool IsValid()
-        {
-            return id != theInvalidValue;
-        }
-
-        public static GraphicsLayerId New()
-        {
-            return new GraphicsLayerId(Interlocked.Increment(ref _idCounter));
-        }
-    }
-
-    public struct GraphicsLayerDesc
-    {
-        public readonly GraphicsLayerId id;
-        public readonly string label;
-        public readonly string name;
-        public readonly string description;
 
         /// <summary>
-        /// The parameter order is name, then label; the fields are declared label first, so pass
-        /// arguments by position with care.
+        /// Copies the description fields once; later edits to desc do not reach this layer, and the
+        /// channels are stored as passed, including null.
         /// </summary>
-        public GraphicsLayerDesc(GraphicsLayerId id, string name, string label, string description)
+        public GraphicsLayer(GraphicsLayerDesc desc, GraphicsChannel preview, GraphicsChannel program)
         {
-            this.id = id;
-            this.label = label;
-            this.name = name;
-            this.description = description;
+            _id = desc.id;
+            _name = desc.name;
+            _label = desc.label;
+            _description = desc.description;
+            _preview = preview;
+            _program = program;
+        }
+
+
+        public GraphicsLayerId Id
+        {
+            get { return _id; }
+        }
+
+        public string Name
+        {
+            get { return _name; }
+            set
+            {
+                _name = value;
+                RaisePropertyChanged("Name");
+            }
+        }
+
+        public string Label
+        {
+            get { return _label; }
+            set
+            {
+                _label = value;
+                RaisePropertyChanged("Label");
+            }
+        }
+
+        public string Description
+        {
+            get { return _description; }
+            set
+            {
+                _description = value;
+                RaisePropertyChanged("Description");
+            }
+        }
+
+        public GraphicsChannel Preview
+        {
+            get { return _preview; }
+            set
+            {
+                _preview = value;
+                RaisePropertyChanged("Preview");
+            }
+        }
+
+        public GraphicsChannel Program
+        {
+            get { return _program; }
+            set
+            {
+                _program = value;
+                RaisePropertyChanged("Program");
+            }
         }
     }
 }

@@ -1,151 +1,92 @@
-using System;
 using Lanrilin.Magma.Common.Timecode;
-using Lanrilin.Magma.Playout.Core.VideoDevices;
 
 namespace Lanrilin.Magma.Playout.Core.VideoDevices
 {
     /// <summary>
-    /// Carries the id of a video added to a device.
+    /// Defines an object capable of acquiring the status of a playback video device.
     /// </summary>
-    public class VideoAddedEventArgs : EventArgs
+    public interface IVideoPlayer : IVideoPlayerBasic
     {
-        public string VideoID { get; private set; }
-
-        public VideoAddedEventArgs(string videoID)
-        {
-            VideoID = videoID;
-        }
-    }
-
-    public class TimeCodeChangedEventArgs : EventArgs
-    {
-        public Timecode TimeCode { get; private set; }
-
-        public TimeCodeChangedEventArgs(Timecode timeCode)
-        {
-            TimeCode = timeCode;
-        }
-    }
-
-    public class VideoLoadedArgs : EventArgs
-    {
-        public string VideoID { get; private set; }
-
-        public VideoLoadedArgs(string videoID)
-        {
-            VideoID = videoID;
-        }
-    }
-
-    /// <summary>
-    /// A missing short name falls back to the id, and a missing folder id becomes an empty string,
-    /// so neither is null after construction.
-    /// </summary>
-    public class VideoClip
-    {
-        public VideoClip(string videoID, string videoDescription, bool isLive, string videoShortName = null, string videoFolderID = null)
-        {
-            if (videoShortName == null)
-                videoShortName = videoID;
-
-            if (videoFolderID == null)
-                videoFolderID = String.Empty;
-
-            VideoID = videoID;
-            VideoDescription = videoDescription;
-            IsLive = isLive;
-
-            VideoShortName = videoShortName;
-            VideoFolderID = videoFolderID;
-        }
-
-        public string VideoID { get; set; }
-        public bool IsLive { get; set; }
-        public string VideoShortName { get; set; }
-        public string VideoDescription { get; set; }
-        public string VideoFolderID { get; set; }
-
+        #region Properties
+        /// <summary>
+        /// Gets the player timecode.
+        /// </summary>
+        /// <value>The player timecode.</value>
+        Timecode PlayerTimecode { get; }
 
         /// <summary>
-        /// Shows the id, so lists bound to clips display the id rather than the description.
+        /// Gets the duration.
         /// </summary>
-        public override string ToString()
-        {
-            return VideoID;
-        }
-
-    }
-
-    public static class VideoExtensionMethods
-    {
-        /// <summary>
-        /// Builds a new generator from the player's current frame rate and drop-frame setting on
-        /// each call; it does not track later changes.
-        /// </summary>
-        public static TimecodeGenerator GetTimecodeGenerator(this IVideoPlayer me)
-        {
-            var tcGenerator = new TimecodeGenerator(me.FrameRate, me.HasDropFrames);
-            return tcGenerator;
-        }
+        /// <value>The duration.</value>
+        Timecode Duration { get; }
 
         /// <summary>
-        /// The Get methods return null when the device does not implement the interface.
+        /// Gets the frame rate.
         /// </summary>
-        public static IVideoPlayerBasic GetVideoPlayerBasic(this IVideoDevice me)
-        {
-            return me as IVideoPlayerBasic;
-        }
+        /// <value>The frame rate.</value>
+        int FrameRate { get; }
 
-
-        public static IVideoPlayer GetVideoPlayer(this IVideoDevice me)
-        {
-            return me as IVideoPlayer;
-        }
         /// <summary>
-        /// Implementing IVideoPlayer alone is not enough; the player must also report itself
-        /// active.
+        /// Gets a value indicating whether has drop frames.
         /// </summary>
-        public static bool IsVideoPlayer(this IVideoDevice me)
-        {
-            if (!(me is IVideoPlayer))
-            {
-                return false;
-            }
-            IVideoPlayer player = (IVideoPlayer)me;
-            return player.IsActivePlayer();
-        }
+        /// <value><c>true</c> if has drop frames; otherwise, <c>false</c>.</value>
+        bool HasDropFrames { get; }
+        #endregion
 
-        public static IVideoRecorder GetVideoRecorder(this IVideoDevice me)
-        {
-            return me as IVideoRecorder;
-        }
+        #region Events
         /// <summary>
-        /// Same rule as IsVideoPlayer: the recorder must report itself active.
+        /// Occurs when timeCode object has changed.
         /// </summary>
-        public static bool IsVideoRecorder(this IVideoDevice me)
-        {
-            if (!(me is IVideoRecorder))
-            {
-                return false;
-            }
-            IVideoRecorder player = (IVideoRecorder)me;
-            return player.IsActiveRecorder();
-        }
+        event VideoEventHandler<TimeCodeChangedEventArgs> TimeCodeChanged;
+        /// <summary>
+        /// Occurs when [duration changed].
+        /// </summary>
+        event VideoEventHandler<TimeCodeChangedEventArgs> DurationChanged;
+        /// <summary>
+        /// Occurs when [video loaded].
+        /// </summary>
+        event VideoEventHandler<VideoLoadedArgs> VideoLoaded;
+        #endregion
 
-
-        public static IVideoProxy GetVideoProxy(this IVideoDevice me)
-        {
-            return me as IVideoProxy;
-        }
-
-        public static IVideoTimeOffset GetVideoTimeOffset(this IVideoDevice me)
-        {
-            return me as IVideoTimeOffset;
-        }
-
-        public static IVideoContainer GetVideoContainer(this IVideoDevice me)
-        {
-            return me as IVideoContainer;
-        }
+        #region Methods
+        /// <summary>
+        /// Sets the speed of the video playing.
+        /// </summary>
+        /// <param name="speedfactor">The new speed factor.</param>
+        void SetPlaySpeed(float speedfactor);
+        /// <summary>
+        /// Plays the video continuously and pauses it at defined frame.
+        /// </summary>
+        /// <param name="frame">The frame to pause at.</param>
+        void PauseAtFrame(long frame);
+        /// <summary>
+        /// Warps into video at current speed shown.
+        /// </summary>
+        void Warp();
+        /// <summary>
+        /// Jogs into the video.
+        /// </summary>
+        /// <param name="speed">The speed.</param>
+        void Jog(int speed);
+        /// <summary>
+        /// Shuttles into the video.
+        /// </summary>
+        /// <param name="speed">The speed.</param>
+        void Shuttle(int speed);
+        /// <summary>
+        /// Jumps to a specific frame.
+        /// </summary>
+        /// <param name="frame">The frame to jump to.</param>
+        void Jump(long frame);
+        /// <summary>
+        /// Puts the TimeCode object relative to PlayOut.
+        /// </summary>
+        void GoLive();
+        /// <summary>
+        /// Determines whether this instance is active player.
+        /// </summary>
+        /// <returns><c>true</c> if this instance is active player; otherwise, <c>false</c>.</returns>
+        bool IsActivePlayer();
+        #endregion
     }
 }

@@ -1,406 +1,263 @@
+using System;
+using Lanrilin.Framework.ISC.Core;
+using Lanrilin.Framework.ISC.Data.Structure;
+using Lanrilin.Framework.ISC.Messaging;
+using System.Collections.Generic;
+
 namespace Lanrilin.Framework.ISC.Data.Types
 {
-	using Lanrilin.Framework.ISC.Core;
-
-	using System;
-	using System.Collections.Generic;
-
-	/// <summary>
-	/// Base for field type descriptors. Name, size and scalar information come from a shared table
-	/// keyed by the concrete subclass.
-	/// </summary>
-	public class MessageFieldType : ICloneable
-	{
-		#region SingletonTypes
-
-		static private SingletonTypes _supportedTypes = null;
-
-		static private object syncObj = new object();
-
-		static MessageFieldType()
-		{
-			lock (syncObj)
-			{
-				if (_supportedTypes == null)
-					_supportedTypes = SingletonTypes.GetInstance();
-			}
-		}
-
-		static internal MessageFieldType GetTypeByName(String name)
-		{
-			return _supportedTypes.GetTypeByName(name);
-		}
-
-		static internal Type GetRealTypeByName(SimpleField f)
-		{
-			return _supportedTypes.GetRealTypeByName(f);
-		}
-
-		static internal Type GetRealTypeByName(SimpleField f, Boolean considerNullable)
-		{
-			return _supportedTypes.GetRealTypeByName(f, considerNullable);
-		}
-		#endregion SingletonTypes
-
-		protected string _name = null;
-
-		/// <summary>
-		/// Recapture the typeName in form of string while compiling the file
-		/// </summary>
-		public string Name
-		{
-			get
-			{
-				if (_name == null)
-					_name = _supportedTypes.GetNameByType(this);
-
-				if (_name == null)
-					throw new ISCException("Unsuported type " + GetType().Name);
-
-				return _name;
-			}
-		}
-
-		/// <summary>
-		/// In bytes
-		/// </summary>
-		public virtual int ByteSize
-		{
-			get
-			{
-				return _supportedTypes.GetSizeByName(Name);
-			}
-		}
-
-		public bool IsScalar
-		{
-			get
-			{
-				// A name missing from the table yields -1, which counts as not scalar.
-				return _supportedTypes.GetScalarByName(Name) == 1;
-			}
-		}
-
-		public virtual bool IsNullable { get; set;}
-
-		#region ICloneable Members
-
-		public Object Clone()
-		{
-			return this.MemberwiseClone();
-		}
-
-		#endregion ICloneable Members
-
-		#region SingletonTypes
-
-		/// <summary>
-		/// Built once in the static constructor of MessageFieldType. GetInstance creates a new
-		/// table on every call.
-		/// </summary>
-		private sealed class SingletonTypes
-		{
-			private Dictionary<string, MessageFieldType> _types = null;
-			private Dictionary<string, int> _sizes = null;
-			private Dictionary<string, bool> _scalars = null;
-			private Dictionary<string, Type> _realtypes = null;
-
-			private SingletonTypes()
-			{
-				_types = new Dictionary<string, MessageFieldType>();
-				_sizes = new Dictionary<string, int>();
-				_scalars = new Dictionary<string, bool>();
-				_realtypes = new Dictionary<string, Type>();
-
-				_types["byte"] = new MessageFieldByte();
-				_sizes["byte"] = sizeof(Byte);
-				_scalars["byte"] = true;
-				_realtypes["byte"] = typeof(Byte);
-
-				_types["bool"] = new MessageFieldBoolean();
-				_sizes["bool"] = sizeof(Boolean);
-				_scalars["bool"] = true;
-				_realtypes["bool"] = typeof(Boolean);
-
-				_types["short"] = new MessageFieldShort();
-				_sizes["short"] = sizeof(Int16);
-				_scalars["short"] = true;
-				_realtypes["short"] = typeof(Int16);
-
-				_types["int"] = new MessageFieldInt();
-				_sizes["int"] = sizeof(Int32);
-				_scalars["int"] = true;
-				_realtypes["int"] = typeof(Int32);
-
-				_types["long"] = new MessageFieldLong();
-				_sizes["long"] = sizeof(Int64);
-				_scalars["long"] = true;
-				_realtypes["long"] = typeof(Int64);
-
-				_types["float"] = new MessageFieldFloat();
-				_sizes["float"] = sizeof(Single);
-				_scalars["float"] = true;
-				_realtypes["float"] = typeof(Single);
-
-				_types["double"] = new MessageFieldDouble();
-				_sizes["double"] = sizeof(Double);
-				_scalars["double"] = true;
-				_realtypes["double"] = typeof(Double);
-
-				_types["char"] = new MessageFieldChar();
-				_sizes["char"] = sizeof(Char);
-				_scalars["char"] = true;
-				_realtypes["char"] = typeof(Char);
-
-				_types["time"] = new MessageFieldTime();
-				// Time and date travel as 4-byte ints, and datetime as 8 bytes, though its runtime
-				// type is DateTime.
-				_sizes["time"] = sizeof(Int32);
-				_scalars["time"] = true;
-				_realtypes["time"] = typeof(Int32);
-
-				_types["date"] = new MessageFieldDate();
-				_sizes["date"] = sizeof(Int32);
-				_scalars["date"] = true;
-				_realtypes["date"] = typeof(Int32);
-
-				_types["datetime"] = new MessageFieldDateTime();
-				_sizes["datetime"] = sizeof(Int64);
-				_scalars["datetime"] = true;
-				_realtypes["datetime"] = typeof(DateTime);
-
-				_types["string"] = new MessageFieldString();
-				// Per character. StringField multiplies this by its Length.
-				_sizes["string"] = sizeof(Char); //minimum size
-				_scalars["string"] = false;
-				_realtypes["string"] = typeof(String);
-
-				// A prototype with a null EnumType. Clones of it crash in ByteSize until EnumType
-				// is set.
-				_types["enum"] = new MessageFieldEnum(null);
-				_sizes["enum"] = 0; //depends
-				_scalars["enum"] = false;
-				_realtypes["enum"] = null; //depends
-
-				_types["message"] = new MessageFieldMessage(null);
-				_sizes["message"] = 0; //depends
-				_scalars["message"] = false;
-				_realtypes["message"] = typeof(IMessage);
-			}
-
-			internal static SingletonTypes GetInstance()
-			{
-				return new SingletonTypes();
-			}
-
-			/// <summary>
-			/// Returns a clone, so per-field changes such as IsNullable do not alter the shared
-			/// prototype. Unknown names give null.
-			/// </summary>
-			internal MessageFieldType GetTypeByName(String name)
-			{
-				MessageFieldType ret = null;
-				if (_types.TryGetValue(name, out ret))
-					return (MessageFieldType)ret.Clone();
-				else
-					return null;
-			}
-
-			/// <summary>
-			/// Applies enum underlying type, then Nullable, then array. Example: a nullable enum
-			/// array over long gives long?[].
-			/// </summary>
-			internal Type GetRealTypeByName(SimpleField f)
-			{
-				Type realType = null;
-				if (!_realtypes.TryGetValue(f.FieldType.Name, out realType))
-					return null;
-
-				if (f is EnumField)
-					realType = ((EnumField)f).EnumType.Type;
-				// An "enum" field that is not an EnumField keeps the null realType, and
-				// MakeGenericType then throws.
-				if (f.FieldType.IsNullable)
-					realType = typeof(Nullable<>).MakeGenericType(new Type[] { realType });
-				if (f.IsArray)
-					realType = realType.MakeArrayType();
-
-				return realType;
-			}
-
-			internal Type GetRealTypeByName(SimpleField f, Boolean considerNullable)
-			{
-				Type realType = null;
-				if (!_realtypes.TryGetValue(f.FieldType.Name, out realType))
-					return null;
-
-				if (f is EnumField)
-					realType = ((EnumField)f).EnumType.Type;
-				// Uses the non-short-circuit &, which gives the same result as && for bools. Array
-				// shape is never applied in this overload.
-				if (f.FieldType.IsNullable & considerNullable)
-					realType = typeof(Nullable<>).MakeGenericType(new Type[] { realType });
-
-				return realType;
-			}
-
-			internal string GetNameByType(MessageFieldType value)
-			{
-				foreach (var key in _types.Keys)
-					if (_types[key].GetType().Equals(value.GetType()))
-						return key;
-
-				return null;
-			}
-
-			internal int GetSizeByName(string name)
-			{
-				var value = -1;
-				if (!_sizes.TryGetValue(name, out value))
-					return -1; //probably unknown size for arrays and custom type
-				else
-					return value;
-			}
-
-			internal int GetScalarByName(string name)
-			{
-				bool value = false;
-				if (_scalars.TryGetValue(name, out value))
-					return value ? 1 : 0;
-				else
-					return -1;
-			}
-		}
-
-		#endregion SingletonTypes
-	}
-
-	public class MessageFieldByte : MessageFieldType
-	{
-	}
-
-	public class MessageFieldBoolean : MessageFieldType
-	{
-	}
-
-	public class MessageFieldShort : MessageFieldType
-	{
-	}
-
-	public class MessageFieldInt : MessageFieldType
-	{
-	}
-
-	public class MessageFieldLong : MessageFieldType
-	{
-	}
-
-	public class MessageFieldFloat : MessageFieldType
-	{
-	}
-
-	public class MessageFieldDouble : MessageFieldType
-	{
-	}
-
-	public class MessageFieldChar : MessageFieldType
-	{
-	}
-
-	public class MessageFieldTime : MessageFieldType
-	{
-	}
-
-	public class MessageFieldDate : MessageFieldType
-	{
-	}
-
-	public class MessageFieldDateTime : MessageFieldType
-	{
-	}
-
-	public class MessageFieldString : MessageFieldType
-	{
-		/// <summary>
-		/// Strings may never be marked nullable. Setting true throws, while false is accepted.
-		/// </summary>
-		public override bool IsNullable
-		{
-			get
-			{
-				return base.IsNullable;
-			}
-			set
-			{
-				if (value)
-					throw new ISCException("Cannot declare string field " + _name + " as nullable");
-				base.IsNullable = value;
-			}
-		}
-	}
-
-	public class MessageFieldEnum : MessageFieldType
-	{
-		public EnumType EnumType
-		{
-			get;
-			set;
-		}
-
-		public MessageFieldEnum(EnumType et)
-		{
-			EnumType = et;
-		}
-
-		static public MessageFieldEnum FromDictionary(string etName)
-		{
-			return new MessageFieldEnum(ISCContext.Repository.GetEnumType(etName));
-		}
-
-		/// <summary>
-		/// In bytes
-		/// </summary>
-		public override int ByteSize
-		{
-			// Any underlying type other than int counts as 8 bytes, so enums over short or byte
-			// are still sized as 8.
-			get
-			{
-				return (EnumType.Type == typeof(int)) ? sizeof(int) : sizeof(long);
-			}
-		}
-	}
-
-	public class MessageFieldMessage : MessageFieldType
-	{
-		public MessageType MessageType
-		{
-			get;
-			set;
-		}
-
-		public MessageFieldMessage(MessageType mt)
-		{
-			MessageType = mt;
-		}
-
-		static public MessageFieldMessage FromDictionary(string name)
-		{
-			return new MessageFieldMessage(ISCContext.Repository.GetMessageType(name));
-		}
-
-		public override bool IsNullable
-		{
-			get
-			{
-				return base.IsNullable;
-			}
-			set
-			{
-				if (value)
-					throw new ISCException("Cannot declare message field " + _name + " as nullable");
-				base.IsNullable = value;
-			}
-		}
-	}
+    /// <summary>
+    /// Describes one message: its name, optional namespace and ordered list of fields. Field order
+    /// matters, because both comparison and the byte layout follow it.
+    /// </summary>
+    public class MessageType : BaseType, IComparable<MessageType>, IFieldsDefiner, ISerializable, ICloneable
+    {
+        public SimpleField[] Fields { get; set; }
+        public string Namespace { get; set; }
+
+        /// <summary>
+        /// Hides the base FullName, so a caller holding a BaseType reference gets the base value,
+        /// not this namespaced one.
+        /// </summary>
+        public new string FullName
+        {
+            get { return String.IsNullOrEmpty(Namespace) ? Name : Namespace + "." + Name; }
+        }
+
+        /// <summary>
+        /// Sum of the field sizes, for example 4 + 8 + 16 = 28. It throws if Fields is null, which
+        /// is the case after the internal constructor until Deserialize runs.
+        /// </summary>
+        public int ByteSize
+        {
+            get
+            {
+                int size = 0;
+                for (int i = 0, iMax = Fields.Length; i < iMax; i++)
+                    size += Fields[i].ByteSize;
+                return size;
+            }
+        }
+
+        /// <summary>
+        /// Used as an empty target that Deserialize then fills in.
+        /// </summary>
+        internal MessageType()
+        {
+        }
+
+
+        public MessageType(string name, string ns, SimpleField[] fields, Metadata meta)
+            : base(name, meta)
+        {
+            // Copies the array so that later changes to the caller's array do not alter this type.
+            // The field objects themselves are shared.
+            Fields = (SimpleField[]) fields.Clone();
+            Namespace = ns;
+        }
+
+        /// <summary>
+        /// Takes the first field whose name matches exactly, and throws instead of returning null.
+        /// </summary>
+        public SimpleField GetField(string name)
+        {
+            var res = Array.Find( Fields, f => f.Name == name);
+
+            if (res == null)
+                throw new ArgumentException("Field not found");
+
+            return res;
+        }
+
+        public bool HasField(string name)
+        {
+            var res = Array.Find( Fields, f => f.Name == name);
+            return res != null;
+        }
+
+        /// <summary>
+        /// Reports only equal (0) or different (1) and never gives an ordering. Fields must match
+        /// one by one in the same position.
+        /// </summary>
+        public int CompareTo(MessageType mType)
+        {
+            if (base.CompareTo(mType) != 0)
+                return 1;
+
+            if (Fields == null && mType.Fields == null)
+                return 0;
+
+            if (Fields == null || mType.Fields == null)
+                return 1;
+
+            if (Fields.Length != mType.Fields.Length)
+                return 1;
+
+            for (int i = 0; i < Fields.Length; i++)
+                if (Fields[i].CompareTo(mType.Fields[i]) != 0)
+                    return 1;
+
+            return 0;
+        }
+
+        public override int CompareTo(object obj)
+        {
+            MessageType mType = obj as MessageType;
+
+            if (mType == null)
+                throw new ArgumentException("Incompatible types to compare", "other");
+
+            return CompareTo(mType);
+        }
+
+        public override int Signature
+        {
+            get { return GetSignature(); }
+        }
+
+        #region IFielsDefiner Membri di
+
+        public FieldsDefinition GetFieldsDefinition()
+        {
+            FieldsDefinition result = new FieldsDefinition();
+
+            for (int i = 0, iMax = Fields.Length; i < iMax; i++)
+            {
+                // Nested message fields also carry their MessageType as a definer, so a consumer
+                // can recurse into them.
+                var fdType = MessageFieldType.GetRealTypeByName(Fields[i]);
+                IFieldsDefiner fdDefiner = null;
+
+                if (Fields[i] is MessageField)
+                    fdDefiner = ((MessageField) Fields[i]).MessageType;
+
+                FieldDefinition fd = new FieldDefinition(Fields[i].Name, fdType, fdDefiner);;
+                // String length and array size are stored as text properties.
+                if (Fields[i] is StringField)
+                    fd.Properties.Add(FieldDefinition.PropertyNames.StringMaximumLength, ((StringField) Fields[i]).Length.ToString());
+                if (Fields[i].IsArray)
+                    fd.Properties.Add(FieldDefinition.PropertyNames.ArrayMaximumSize, Fields[i].ArraySize.ToString());
+
+                // Two fields with the same name make the Add call throw.
+                result.Add(Fields[i].Name, fd);
+            }
+
+            result.Definer = this;
+            return result;
+        }
+
+        #endregion
+
+        #region ISerializable Membri di
+
+        /// <summary>
+        /// Reads exactly the layout that Serialize writes, in the same order. Changing either
+        /// method without the other breaks every stored or exchanged stream.
+        /// </summary>
+        public void Deserialize(byte[] stream)
+        {
+            int offset = 0;
+
+            Name = ISCContext.Serializer.DeserializeString(stream, ref offset);
+            Namespace = ISCContext.Serializer.DeserializeString(stream, ref offset);
+
+            int fLen = ISCContext.Serializer.DeserializeInt(stream, ref offset);
+            // Each field takes at least one byte, so a count larger than the bytes left means the
+            // stream is corrupt. This check runs before allocating the array.
+            if (fLen < 0 || fLen > stream.Length - offset)
+                throw new ArgumentException("Invalid field count in serialized message type", "stream");
+            Fields = new SimpleField[fLen];
+            for (int i = 0; i < fLen; i++)
+            {
+                string name = ISCContext.Serializer.DeserializeString(stream, ref offset);
+                string fType = ISCContext.Serializer.DeserializeString(stream, ref offset);
+                bool isNullable = ISCContext.Serializer.DeserializeBoolean(stream, ref offset);
+                int arraySize = ISCContext.Serializer.DeserializeInt(stream, ref offset);
+                bool isArray = ISCContext.Serializer.DeserializeBoolean(stream, ref offset);
+                bool isOptional = ISCContext.Serializer.DeserializeBoolean(stream, ref offset);
+
+                // A field that is not an array always gets size -1, whatever the stream holds.
+                if (!isArray)
+                    arraySize = -1;
+
+                int kind = ISCContext.Serializer.DeserializeInt(stream, ref offset);
+                // The kind tag is 0 for a message, 1 for an enum, 2 for a string and anything else
+                // for a simple type. The nested message and enum types are embedded inline, right
+                // after the tag.
+                if (kind == 0)
+                {
+                       MessageType mType = ISCContext.Serializer.Deserialize<MessageType>(stream, new MessageType(), ref offset);
+                       Fields[i] = new MessageField(name, new MessageFieldMessage(mType), arraySize, isOptional, null);
+                }
+                else if (kind == 1)
+                {
+                       EnumType mType = ISCContext.Serializer.Deserialize<EnumType>(stream, new EnumType(), ref offset);
+                       Fields[i] = new EnumField(name, new MessageFieldEnum(mType ), arraySize, isOptional, null);
+                       Fields[i].FieldType.IsNullable = isNullable;
+                }
+                else if (kind == 2)
+                {
+                    var length = ISCContext.Serializer.DeserializeInt(stream, ref offset);
+                    Fields[i] = new StringField(name, arraySize, length, isOptional, null);
+                }
+                else
+                {
+                    // The type name read earlier matters only for this simple-field case.
+                    Fields[i] = new SimpleField(name, MessageFieldType.GetTypeByName(fType), arraySize, isOptional, null);
+                    Fields[i].FieldType.IsNullable = isNullable;
+                }
+            }
+        }
+
+        public byte[] Serialize()
+        {
+            List<byte> stream = new List<byte>();
+
+            stream.AddRange(ISCContext.Serializer.Serialize(Name));
+            stream.AddRange(ISCContext.Serializer.Serialize(Namespace));
+            stream.AddRange(ISCContext.Serializer.Serialize(Fields.Length));
+            for (int i = 0, iMax = Fields.Length; i < iMax; i++)
+            {
+                stream.AddRange(ISCContext.Serializer.Serialize(Fields[i].Name));
+                stream.AddRange(ISCContext.Serializer.Serialize(Fields[i].FieldType.Name));
+                stream.AddRange(ISCContext.Serializer.Serialize(Fields[i].FieldType.IsNullable));
+                stream.AddRange(ISCContext.Serializer.Serialize(Fields[i].ArraySize));
+                stream.AddRange(ISCContext.Serializer.Serialize(Fields[i].IsArray));
+                stream.AddRange(ISCContext.Serializer.Serialize(Fields[i].IsOptional));
+                
+                // Uses an exact type match, so a subclass of MessageField, EnumField or
+                // StringField is written as kind 3 and its nested data is dropped.
+                if (Fields[i].GetType() == typeof(MessageField))
+                {
+                    stream.AddRange(ISCContext.Serializer.Serialize(0));
+                    stream.AddRange(ISCContext.Serializer.Serialize(((MessageField) Fields[i]).MessageType));
+                }
+                else if (Fields[i].GetType() == typeof(EnumField))
+                {
+                    stream.AddRange(ISCContext.Serializer.Serialize(1));
+                    stream.AddRange(ISCContext.Serializer.Serialize(((EnumField) Fields[i]).EnumType));
+                }
+                else if (Fields[i].GetType() == typeof(StringField))
+                {
+                    stream.AddRange(ISCContext.Serializer.Serialize(2));
+                    stream.AddRange(ISCContext.Serializer.Serialize(((StringField)Fields[i]).Length));
+                }
+                else
+                {
+                    stream.AddRange(ISCContext.Serializer.Serialize(3));
+                }
+            }
+            return stream.ToArray();
+        }
+
+        #endregion
+
+        /// <summary>
+        /// Shallow copy: the clone shares the same Fields array with the original.
+        /// </summary>
+        public object Clone()
+        {
+            return MemberwiseClone();
+        }
+    }
 }
