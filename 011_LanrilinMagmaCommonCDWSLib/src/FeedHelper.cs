@@ -1431,14 +1431,14 @@ namespace Lanrilin.Magma.Common.CDWSLib
 
                     foreach (XElement element in list)
                     {
-                        string rsxls = element.Element(cdns + "MarkTimeUTC").Value;
-                        System.DateTime datetrx = System.DateTime.Parse(rsxls);
+                        string markTimeText = element.Element(cdns + "MarkTimeUTC").Value;
+                        System.DateTime markTime = System.DateTime.Parse(markTimeText);
                         // Only the date part is compared, so two marks on the same day keep the
                         // first one read, not the earlier time.
-                        if (datetrx.Date >= matchDate && datetrx.Date < markDateClosest)
+                        if (markTime.Date >= matchDate && markTime.Date < markDateClosest)
                         {
-                            markDateClosest = datetrx.Date;
-                            markTimeUTC = rsxls;
+                            markDateClosest = markTime.Date;
+                            markTimeUTC = markTimeText;
                         }
                     }
                 }

@@ -17,21 +17,21 @@ namespace Lanrilin.Magma.Common.SocketLib
                     continue;
                 }
 
-                string text1 = text.Substring(0, i);
+                string candidate = text.Substring(0, i);
 
                 XmlDocument xmlDocument = new XmlDocument { XmlResolver = null };
                 try
                 {
-                    xmlDocument.LoadXml(text1);
+                    xmlDocument.LoadXml(candidate);
                 }
                 catch (XmlException)
                 {
-                    text1 = null;
+                    candidate = null;
                 }
 
-                if (text1 != null)
+                if (candidate != null)
                 {
-                    xmlPacket = text1;
+                    xmlPacket = candidate;
                     stringBuilder.Remove(0, i);
                 }
             }

@@ -219,8 +219,8 @@ namespace Lanrilin.Magma.Football.Navigation
 		{
 			bool boolValue;
 			// A missing or unparsable value means production is used.
-			var keepReading = bool.TryParse(FootballNavigation.ApplicationContext.Config.Get(theAnchorUseStagingConfigKey, bool.FalseString).Value, out boolValue);
-			return keepReading && boolValue;
+			var parsed = bool.TryParse(FootballNavigation.ApplicationContext.Config.Get(theAnchorUseStagingConfigKey, bool.FalseString).Value, out boolValue);
+			return parsed && boolValue;
 		}
 
 		private static TimeSpan GetSendDataTimeout()

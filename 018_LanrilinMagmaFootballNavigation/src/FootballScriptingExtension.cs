@@ -227,7 +227,7 @@ namespace Lanrilin.Magma.Football.Navigation
             // rundown nor sent on air.
             try
             {
-                UpdateDestinatiion(graphic, request);
+                DetectLayer(graphic, request);
 
                 FootballNavigation.UpdateGraphicIcon(graphic);
 
@@ -265,7 +265,7 @@ namespace Lanrilin.Magma.Football.Navigation
         /// result on a suitable server. A graphic that already has a layer is left as it is. With
         /// no suitable server, the layer stays null and no error is raised.
         /// </summary>
-        private void UpdateDestinatiion(Graphic graphic, UIRequest request)
+        private void DetectLayer(Graphic graphic, UIRequest request)
         {
             if (graphic == null || request == null)
                 return;

@@ -201,7 +201,7 @@ namespace Lanrilin.Magma.Playout.Controls.BucketBox
                 // DoDragDrop blocks until the drop ends and returns the effect the drop target
                 // chose.
                 effects = DragDrop.DoDragDrop(this.m_listBox, this.m_listBox, effects);
-                System.Windows.Data.CollectionViewSource.GetDefaultView(m_listBox.ItemsSource).Refresh(); // CJL-1728: ensure we refresh the view so groups visually update
+                System.Windows.Data.CollectionViewSource.GetDefaultView(m_listBox.ItemsSource).Refresh(); // refresh the view so groups visually update
 
                 // Only a Move onto another target takes the items out of this bucket; a same-list
                 // drop has already handled it and reports None.

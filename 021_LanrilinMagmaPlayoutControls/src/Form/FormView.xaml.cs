@@ -281,9 +281,9 @@ namespace Lanrilin.Magma.Playout.Controls.Form
 
 		private IntegerUpDown CreateIntegerControl(Graphic graphic, XElement xField, string id)
 		{
-			var valueStr = GetValueOrDefault<int>(graphic, xField, id);
+			var value = GetValueOrDefault<int>(graphic, xField, id);
 
-			IntegerUpDown ret = CreateNumericUpDownControl<int, IntegerUpDown>(valueStr, xField);
+			IntegerUpDown ret = CreateNumericUpDownControl<int, IntegerUpDown>(value, xField);
 
 			ret.Style = Resources["MagmaFormIntegerUpDown"] as Style;
 			ret.ValueChanged += SetIntegerValue;
@@ -292,9 +292,9 @@ namespace Lanrilin.Magma.Playout.Controls.Form
 
 		private DoubleUpDown CreateFloatUpDown(Graphic graphic, XElement xField, string id)
 		{
-			double valueStr = GetValueOrDefault<double>(graphic, xField, id);
+			double value = GetValueOrDefault<double>(graphic, xField, id);
 
-			DoubleUpDown ret = CreateNumericUpDownControl<double, DoubleUpDown>(valueStr, xField);
+			DoubleUpDown ret = CreateNumericUpDownControl<double, DoubleUpDown>(value, xField);
 
 			ret.Style = Resources["MagmaFormDoubleUpDown"] as Style;
 			ret.ValueChanged += SetFloatValue;
@@ -330,21 +330,21 @@ namespace Lanrilin.Magma.Playout.Controls.Form
 			return true;
 		}
 
-		private static string ReadStringAttribute<TNumeric, TControl>(string attribName, ref NumericFieldContext<TNumeric, TControl> _)
+		private static string ReadStringAttribute<TNumeric, TControl>(string attribName, ref NumericFieldContext<TNumeric, TControl> context)
 			where TNumeric : struct, IFormattable, IComparable<TNumeric>
 			where TControl : NumericUpDown<TNumeric?>, new()
 		{
-			return ReadAttribute(_.xField, attribName);
+			return ReadAttribute(context.xField, attribName);
 		}
 
-		private static TNumeric? ReadNumericAttribute<TNumeric, TControl>(string attribName, ref NumericFieldContext<TNumeric, TControl> _)
+		private static TNumeric? ReadNumericAttribute<TNumeric, TControl>(string attribName, ref NumericFieldContext<TNumeric, TControl> context)
 			where TNumeric : struct, IFormattable, IComparable<TNumeric>
 			where TControl : NumericUpDown<TNumeric?>, new()
 		{
-			if (_.xField == null)
+			if (context.xField == null)
 				return null;
 
-			var attribStr = ReadStringAttribute(attribName, ref _);
+			var attribStr = ReadStringAttribute(attribName, ref context);
 			if (string.IsNullOrEmpty(attribStr))
 				return null;
 
@@ -358,7 +358,7 @@ namespace Lanrilin.Magma.Playout.Controls.Form
 			where TNumeric : struct, IFormattable, IComparable<TNumeric>
 			where TControl : NumericUpDown<TNumeric?>, new()
 		{
-			var visitor = new NumericFieldContext<TNumeric, TControl>
+			var context = new NumericFieldContext<TNumeric, TControl>
 			{
 				xField						= xField
 			};
@@ -369,11 +369,11 @@ namespace Lanrilin.Magma.Playout.Controls.Form
 				Value						= value,
 				TextAlignment				= TextAlignment.Left,
 				Watermark					= theWatermarkText,
-				Minimum						= ReadNumericAttribute(theMinAttribute, ref visitor),
-				Maximum						= ReadNumericAttribute(theMaxAttribute, ref visitor),
+				Minimum						= ReadNumericAttribute(theMinAttribute, ref context),
+				Maximum						= ReadNumericAttribute(theMaxAttribute, ref context),
 			};
-			res.Increment					= ReadNumericAttribute(theIncrementAttribute, ref visitor) ?? res.Increment;
-			res.FormatString				= ReadStringAttribute(theFormatAttribute, ref visitor) ?? res.FormatString;
+			res.Increment					= ReadNumericAttribute(theIncrementAttribute, ref context) ?? res.Increment;
+			res.FormatString				= ReadStringAttribute(theFormatAttribute, ref context) ?? res.FormatString;
 			return res;
 		}
 
@@ -483,8 +483,8 @@ namespace Lanrilin.Magma.Playout.Controls.Form
 			// Column headers come only from the fields of the first inner category; later
 			// categories are expected to list their fields in the same order, since cells are
 			// placed by position and not by id.
-			var childrenCategories = xOuterCategory.XPathSelectElements("category[1]/field");
-			foreach (var xOuterField in childrenCategories)
+			var headerFields = xOuterCategory.XPathSelectElements("category[1]/field");
+			foreach (var xOuterField in headerFields)
 			{
 				var lbl = new Label
 				{
@@ -505,8 +505,8 @@ namespace Lanrilin.Magma.Playout.Controls.Form
 
 			// One table row per direct "category" child, the first category included, so it gives
 			// both the column captions and the first data row.
-			var childrenCategories2 = xOuterCategory.XPathSelectElements(theCategoryAttribute);
-			foreach (var xHorizontalCategory in childrenCategories2)
+			var rowCategories = xOuterCategory.XPathSelectElements(theCategoryAttribute);
+			foreach (var xHorizontalCategory in rowCategories)
 			{
 				// Heading
 				var header = new Label

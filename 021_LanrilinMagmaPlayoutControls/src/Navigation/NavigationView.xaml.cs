@@ -84,11 +84,11 @@ namespace Lanrilin.Magma.Playout.Controls.Navigation
 			browserNavigation.m_browserNavigationHost.Child = browserNavigationChild;
 			viewModel.ActiveBrowser = browserNavigationChild;
 
-			bool intioveriteZoom = false;
+			bool zoomRead = false;
 			try
 			{
 				var zoomResult = browserNavigationChild.GetZoomLevelAsync();
-				if (intioveriteZoom = zoomResult.Wait(2000))
+				if (zoomRead = zoomResult.Wait(2000))
 				{
 					var sResultZoom = (int)Math.Round(Math.Pow(1.2, zoomResult.Result)*100);
 					viewModel.WebBrowserZoom = sResultZoom + "%";
@@ -96,7 +96,7 @@ namespace Lanrilin.Magma.Playout.Controls.Navigation
 			}
 			catch (Exception){}
 			
-			if (!intioveriteZoom)
+			if (!zoomRead)
 			{
 				viewModel.WebBrowserZoom = "100%";
 			}

@@ -82,11 +82,11 @@ namespace Lanrilin.Magma.Playout.Controls.Navigation
             {
                 // True only when a navigation was already active and a different one is being set,
                 // so the first assignment from null raises no change notification.
-                var wasNavigationNull = NavigationController.CurrentNavigation != null && NavigationController.CurrentNavigation != value;
+                var isNavigationChanging = NavigationController.CurrentNavigation != null && NavigationController.CurrentNavigation != value;
                     
                 NavigationController.CurrentNavigation = value; 
                      
-                if (wasNavigationNull)
+                if (isNavigationChanging)
                     RaisePropertyChanged("ActiveNavigation");
             }
         }

@@ -770,15 +770,15 @@ namespace Lanrilin.Magma.Playout.Controls.Player
             if (externalTimeUTC.HasValue && vp != null && timeOffsetEngine != null)
             {
                 //compare the player's timecode frame with the timecode generated for the external instant
-                var time = vp.GetTimecodeGenerator();
-                if (time!=null)
+                var generator = vp.GetTimecodeGenerator();
+                if (generator!=null)
                 {
-                    var playerTimecode = time.Generate(externalTimeUTC.Value.TimeOfDay);
+                    var externalTimecode = generator.Generate(externalTimeUTC.Value.TimeOfDay);
 
                     // Only the time of day of the external instant is used, so the date part never
                     // affects the result. For example, with the player at frame 1000 and the
                     // external instant generating frame 990, the offset is 10.
-                    offset = vp.PlayerTimecode.Frame - playerTimecode.Frame;
+                    offset = vp.PlayerTimecode.Frame - externalTimecode.Frame;
                 }
             }
 

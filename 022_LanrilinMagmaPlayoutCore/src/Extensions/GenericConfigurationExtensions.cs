@@ -34,14 +34,14 @@ namespace Lanrilin.Magma.Playout.Core.Extensions
                     return false;
                 }
 
-                var inferredType = TypeDescriptor.GetConverter(typeof(T));
-                if (inferredType.CanConvertFrom(typeof(string)) == false)
+                var converter = TypeDescriptor.GetConverter(typeof(T));
+                if (converter.CanConvertFrom(typeof(string)) == false)
                 {
                     result = defaultValue;
                     return false;
                 }
 
-                result = (T)inferredType.ConvertFromString(value);
+                result = (T)converter.ConvertFromString(value);
                 return true;
             }
             catch

@@ -289,7 +289,7 @@ namespace Lanrilin.Magma.Playout.Core.Helpers {
             // The maps are built only once; a second call keeps the first mapping and does not
             // pick up new labels.
             if (_labelToLayer == null) {
-                HashSet<GraphicsLayerDesc> graphicsLayersIds = new HashSet<GraphicsLayerDesc>();
+                HashSet<GraphicsLayerDesc> layerDescs = new HashSet<GraphicsLayerDesc>();
                 _labelToLayer = new Dictionary<string, string>();
 
                 IEnumerable<XElement> layerNodes = appCfg.Root.XPathSelectElements("layers/layer");
@@ -298,7 +298,7 @@ namespace Lanrilin.Magma.Playout.Core.Helpers {
                         string label = layerNode.ReadAttribute("label");
                         string engineLayer = layerNode.ReadAttribute("engineLayer");
                         string description = layerNode.ReadAttributeOrDefault("description", string.Empty);
-                        graphicsLayersIds.Add(new GraphicsLayerDesc(GraphicsLayerId.New(), engineLayer, label, description));
+                        layerDescs.Add(new GraphicsLayerDesc(GraphicsLayerId.New(), engineLayer, label, description));
                         // A duplicate label throws here and is logged as a warning, but its
                         // description was already added to the set, so the description list can
                         // hold more entries than the map.
@@ -309,7 +309,7 @@ namespace Lanrilin.Magma.Playout.Core.Helpers {
                     // Rebuilt on every iteration; the result is the same as doing it once after
                     // the loop.
                     _layersDesc.Clear();
-                    _layersDesc.AddRange(graphicsLayersIds);
+                    _layersDesc.AddRange(layerDescs);
                 }
 
                 // If the default label is not a configured label, the default layer stays empty.
@@ -322,7 +322,7 @@ namespace Lanrilin.Magma.Playout.Core.Helpers {
 
             #region Labels To Channel
             if (_labelToChannel == null) {
-                HashSet<GraphicsChannelDesc> graphicsChannelIds = new HashSet<GraphicsChannelDesc>();
+                HashSet<GraphicsChannelDesc> channelDescs = new HashSet<GraphicsChannelDesc>();
                 _labelToChannel = new Dictionary<string, string>();
 
                 IEnumerable<XElement> channelNodes = appCfg.Root.XPathSelectElements("channels/channel");
@@ -331,14 +331,14 @@ namespace Lanrilin.Magma.Playout.Core.Helpers {
                         string label = channelNode.ReadAttribute("label");
                         string engineChannel = channelNode.ReadAttribute("engineChannel");
                         string description = channelNode.ReadAttributeOrDefault("description", string.Empty);
-                        graphicsChannelIds.Add(new GraphicsChannelDesc(GraphicsChannelId.New(), engineChannel, label, description));
+                        channelDescs.Add(new GraphicsChannelDesc(GraphicsChannelId.New(), engineChannel, label, description));
                         _labelToChannel.Add(label, engineChannel);
                     } catch (Exception ex) {
                         Log.WriteWarning("Magma Playout.ReadConfig couldn't read attributes of channel node [{0}], exception:\n{1}", channelNode.ToString(), ex.ToString());
                     }
                 }
                 _channelsDesc.Clear();
-                _channelsDesc.AddRange(graphicsChannelIds);
+                _channelsDesc.AddRange(channelDescs);
                 // Unlike the layer section, a missing default attribute throws
                 // NullReferenceException here.
                 string defaultChannelLabel = channelsNode.Attribute("default").Value;

@@ -128,8 +128,8 @@ namespace Lanrilin.Magma.Playout.Core.VideoDevices
             {
                 return false;
             }
-            IVideoRecorder player = (IVideoRecorder)me;
-            return player.IsActiveRecorder();
+            IVideoRecorder recorder = (IVideoRecorder)me;
+            return recorder.IsActiveRecorder();
         }
 
 

@@ -74,8 +74,8 @@ namespace Lanrilin.Magma.Playout.Core.ComponentModel.Factory
                     // failed entries are null and are filtered out.
                     types = rtle.Types;
                 }
-                var ascquery = types.Where(t => t != null);
-                foreach (var t in ascquery)
+                var loadedTypes = types.Where(t => t != null);
+                foreach (var t in loadedTypes)
                     try
                     {
                         var ca = t.GetCustomAttributes(typeof(ComponentAttribute), false).OfType<ComponentAttribute>().FirstOrDefault();
@@ -203,12 +203,12 @@ namespace Lanrilin.Magma.Playout.Core.ComponentModel.Factory
             if (m_RegisteredSingletons.Add(objType))
             {
                 var obj = objGetter();
-                foreach (var ppt in objType.GetInterfaces())
-                    RegisterSingletonType(ppt, obj);
+                foreach (var interfaceType in objType.GetInterfaces())
+                    RegisterSingletonType(interfaceType, obj);
                 // Walks the class and all its base types, including object, so each instance is
                 // reachable by any of them.
-                for (var ppt = objType; ppt != null; ppt = ppt.BaseType)
-                    RegisterSingletonType(ppt, obj);
+                for (var type = objType; type != null; type = type.BaseType)
+                    RegisterSingletonType(type, obj);
             }
         }
 

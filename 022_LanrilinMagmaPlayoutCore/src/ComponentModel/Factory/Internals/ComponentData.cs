@@ -55,10 +55,10 @@ namespace Lanrilin.Magma.Playout.Core.ComponentModel.Factory.Internals
         /// </summary>
         private static IList<ParameterData<ParameterInfo>> CreateParametersList(Type t, ConstructorInfo constructorInfo)
         {
-            ParameterInfo[] pie = constructorInfo.GetParameters();
-            List<ParameterData<ParameterInfo>> ret = new List<ParameterData<ParameterInfo>>(pie.Length);
+            ParameterInfo[] parameters = constructorInfo.GetParameters();
+            List<ParameterData<ParameterInfo>> ret = new List<ParameterData<ParameterInfo>>(parameters.Length);
 
-            foreach (var info in pie)
+            foreach (var info in parameters)
             {
                 ComponentParamAttribute attr = info.GetCustomAttributes(typeof(ComponentParamAttribute), false).FirstOrDefault() as ComponentParamAttribute;
                 if (attr != null)

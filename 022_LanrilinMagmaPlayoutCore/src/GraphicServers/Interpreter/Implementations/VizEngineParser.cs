@@ -55,9 +55,9 @@ namespace Lanrilin.Magma.Playout.Core.GraphicServers.Interpreter.Implementations
 
             // Sentences are parsed only after all lines are split, so a sentence is never parsed
             // on a partial token list.
-            foreach (var Sentence in _sentences)
+            foreach (var sentence in _sentences)
             {
-                Sentence?.Parse();
+                sentence?.Parse();
             }
         }
 
@@ -129,18 +129,18 @@ namespace Lanrilin.Magma.Playout.Core.GraphicServers.Interpreter.Implementations
                 if (Tokens.Count == 0)
                     return;
 
-                var Token = Tokens[0];
-                if (Token.Type != VizEngineCommandTokenType.Identifier)
+                var lhsToken = Tokens[0];
+                if (lhsToken.Type != VizEngineCommandTokenType.Identifier)
                     return;
 
                 // Each word wraps the previous object as its parent, so "RENDERER*X_LAYER" yields
                 // a layer whose parent is the renderer; words that build nothing leave the chain
                 // unchanged.
-                foreach (var token in _lexer.Tokenize(Token.Value))
+                foreach (var token in _lexer.Tokenize(lhsToken.Value))
                 {
-                    var some = BuildObject(token, _lhs);
-                    if (some != null)
-                        _lhs = some;
+                    var built = BuildObject(token, _lhs);
+                    if (built != null)
+                        _lhs = built;
                 }
             }
 
@@ -149,14 +149,14 @@ namespace Lanrilin.Magma.Playout.Core.GraphicServers.Interpreter.Implementations
                 if (Tokens.Count < 2)
                     return;
 
-                var Token = Tokens[1];
-                if (Token.Type != VizEngineCommandTokenType.Verb)
+                var verbToken = Tokens[1];
+                if (verbToken.Type != VizEngineCommandTokenType.Verb)
                     return;
 
                 Func<Verb> verbFactory;
                 // A verb word that is not in the table still gets a verb, UnknownVerb, which
                 // accepts any target but does nothing when run.
-                if (!_verbsFactories.TryGetValue(Token.Value, out verbFactory) || verbFactory == null)
+                if (!_verbsFactories.TryGetValue(verbToken.Value, out verbFactory) || verbFactory == null)
                     _verb = new UnknownVerb();
                 else
                     _verb = verbFactory();
@@ -174,8 +174,8 @@ namespace Lanrilin.Magma.Playout.Core.GraphicServers.Interpreter.Implementations
 
                 for (var i = 2; i < numOfTokens; ++i)
                 {
-                    var Token = Tokens[i];
-                    buffer.Append(Token.Value);
+                    var argToken = Tokens[i];
+                    buffer.Append(argToken.Value);
                     // Tokens are joined with single spaces and no trailing space, e.g. tokens
                     // "a","b","c" give "a b c"; original spacing is not kept.
                     if ((i + 1) < numOfTokens)
