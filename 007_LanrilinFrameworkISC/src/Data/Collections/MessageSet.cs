@@ -29,7 +29,7 @@ namespace Lanrilin.Framework.ISC.Data.Collections
 	/// Later it might be more efficient to share the same storage connection among all message collections
 	/// (and queues) or group them on a number of connections.
 	/// </remarks>
-	[Monitorable("MessageSet", "The MessageSet class", (MonitorLevelTypes)4, "Framework.Collection")]
+	[Monitorable("MessageSet", "The MessageSet class", MonitorLevelTypes.Framework, "Framework.Collection")]
 	public class MessageSet<T> : ILocalCollection<T>, IAlignableCollection<T>
 		where T : class, IMessage, Storage.IStorable, new()
 	{
@@ -851,25 +851,25 @@ namespace Lanrilin.Framework.ISC.Data.Collections
 		/// The collection unique name.
 		/// </summary>
 		/// <value>Constructed string</value>
-		[Monitorable("Name", "The collection's unique name", (MonitorLevelTypes)4, "Framework.Collection.CollectionName")]
+		[Monitorable("Name", "The collection's unique name", MonitorLevelTypes.Framework, "Framework.Collection.CollectionName")]
 		internal string Name { get; private set; }
 		
 		/// <summary>
 		/// The collection's static data.
 		/// </summary>
-		[Monitorable("CollectionInformation", "The collection's information", (MonitorLevelTypes)4, "Framework.Collection.CollectionInformation")]
+		[Monitorable("CollectionInformation", "The collection's information", MonitorLevelTypes.Framework, "Framework.Collection.CollectionInformation")]
 		internal CollectionInformation Collection { get; private set; }
 		
 		/// <summary>
 		/// The collection's threading information.
 		/// </summary>
-		[Monitorable("CollectionThreading", "The collection's threading", (MonitorLevelTypes)4, "Framework.Collection.Threading")]
+		[Monitorable("CollectionThreading", "The collection's threading", MonitorLevelTypes.Framework, "Framework.Collection.Threading")]
 		public virtual ThreadingInformation Threading { get; private set; }
 
 		/// <summary>
 		/// Statistics about the message set's status and activity.
 		/// </summary>
-		[Monitorable("Statistics", "The message set's statistics", (MonitorLevelTypes)4, "Framework.Collection.Statistics")]
+		[Monitorable("Statistics", "The message set's statistics", MonitorLevelTypes.Framework, "Framework.Collection.Statistics")]
 		public MessageSetStatistics<T> Statistics { get; protected set; }
 
 		#endregion
@@ -889,7 +889,7 @@ namespace Lanrilin.Framework.ISC.Data.Collections
 		/// <summary>
 		/// Number of items currently held by the collection
 		/// </summary>
-		[Monitorable("Count", "Number of items in the collection", (MonitorLevelTypes)4, "Framework.Collection.Count")]
+		[Monitorable("Count", "Number of items in the collection", MonitorLevelTypes.Framework, "Framework.Collection.Count")]
 		public virtual int Count
 		{
 			get

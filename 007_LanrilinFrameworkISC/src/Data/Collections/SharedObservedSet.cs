@@ -594,7 +594,7 @@ namespace Lanrilin.Framework.ISC.Data.Collections
 		internal void OnAlignmentEnd(object sender, PartitionedEventArgs e)
 		{
 			// Tag -40 marks an end that reports failure.
-			if (e.Tag == -40L) lock (_peerStatus) { _peerStatus[e.EventPartition] = SharedPeerStatus.ConnectionFailed; }
+			if (e.Tag == (long)QueryCommands.FailedEnd) lock (_peerStatus) { _peerStatus[e.EventPartition] = SharedPeerStatus.ConnectionFailed; }
 			else lock (_peerStatus) { _peerStatus[e.EventPartition] = SharedPeerStatus.Connected; }
 			EventForwarder.Forward(Threading.Dispatcher, AlignmentEnd, sender, e, _logger, "SharedObservedSet.AlignmentEnd");
 		}

@@ -14,7 +14,7 @@ namespace Lanrilin.Framework.ISC.Messaging.Runtime
     /// and interfaces, and the gateway hops between it and the reader. Instances travel as bytes
     /// through Serialize and Deserialize.
     /// </summary>
-    [Monitorable("ServiceInformation", "The ServiceInformation class", (MonitorLevelTypes)4, "Framework.ServiceInformation")]
+    [Monitorable("ServiceInformation", "The ServiceInformation class", MonitorLevelTypes.Framework, "Framework.ServiceInformation")]
     public class ServiceInformation : ISerializable, ICloneable
     { 
         internal IRegisterer Registerer
@@ -23,21 +23,21 @@ namespace Lanrilin.Framework.ISC.Messaging.Runtime
             private set;
         }
 
-        [Monitorable("Scope", "The service visibility scope", (MonitorLevelTypes)4, "Framework.ServiceInformation.Scope")]
+        [Monitorable("Scope", "The service visibility scope", MonitorLevelTypes.Framework, "Framework.ServiceInformation.Scope")]
         public string Scope
         {
             get;
             set;
         }
 
-        [Monitorable("Subject", "The service subject", (MonitorLevelTypes)4, "Framework.ServiceInformation.Subject")]
+        [Monitorable("Subject", "The service subject", MonitorLevelTypes.Framework, "Framework.ServiceInformation.Subject")]
         public string Subject
         {
             get;
             set;
         }
 
-        [Monitorable("Partitions", "The service partitions", (MonitorLevelTypes)4, "Framework.ServiceInformation.Partitions")]
+        [Monitorable("Partitions", "The service partitions", MonitorLevelTypes.Framework, "Framework.ServiceInformation.Partitions")]
         public string[] Partitions
         {
             get;

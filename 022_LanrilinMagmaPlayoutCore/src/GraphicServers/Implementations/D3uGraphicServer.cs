@@ -71,7 +71,7 @@ namespace Lanrilin.Magma.Playout.Core.GraphicServers.Implementations
 
                     case GraphicServerCommand.Continue:                        
                         magmaCommand = CreateMagmaEngineCommand(channel, layer, "SceneEvent");
-                        magmaCommand.Content?.SetEventParameter("animate");
+                        magmaCommand.Content?.SetEventParameter(GraphicsMessageConstants.theAnimateEvent);
                         break;
 
                     case GraphicServerCommand.Stop:
@@ -106,7 +106,7 @@ namespace Lanrilin.Magma.Playout.Core.GraphicServers.Implementations
 
                     case GraphicServerCommand.EditorContinue:
                         magmaCommand = CreateMagmaEngineCommand(channel, layer, "SceneEvent");
-                        magmaCommand.Content?.SetEventParameter("animate");
+                        magmaCommand.Content?.SetEventParameter(GraphicsMessageConstants.theAnimateEvent);
                         break;
 
                     case GraphicServerCommand.EditorStop:

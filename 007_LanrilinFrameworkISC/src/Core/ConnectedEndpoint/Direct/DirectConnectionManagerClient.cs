@@ -171,7 +171,7 @@ namespace Lanrilin.Framework.ISC.Core.ConnectedEndpoint.Direct
                 {
                     // 10035 is WSAEWOULDBLOCK: the non-blocking connect is still in progress, and
                     // completion is reported later through the socket manager.
-                    if (ex.ErrorCode == 10035) // pending
+                    if (ex.ErrorCode == (int)SocketError.WouldBlock) // pending
                     {
                         if(!connectionEventsTraceOff)
                             logger.WriteDebug("Client Connection to {0} requested and pending", address);

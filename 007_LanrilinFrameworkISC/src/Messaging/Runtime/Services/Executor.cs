@@ -16,7 +16,7 @@ namespace Lanrilin.Framework.ISC.Messaging.Runtime.Services
   /// Wraps a MultiExecutor and re-raises its events to callers, routing most of them through a
   /// dispatcher built from the executor's threading context.
   /// </summary>
-  [Monitorable("Executor", "The Executor class", (MonitorLevelTypes)4, "Framework.Executor")]
+  [Monitorable("Executor", "The Executor class", MonitorLevelTypes.Framework, "Framework.Executor")]
   public class Executor<TRequest, TResponse> : IService, IDisposable where TRequest : class, ISerializable where TResponse : class, ISerializable
   {
     #region Fields
@@ -36,21 +36,21 @@ namespace Lanrilin.Framework.ISC.Messaging.Runtime.Services
       get { return _executor == null ? null : _executor.Threading; }
     }
 
-    [Monitorable("Name", "The service name", (MonitorLevelTypes)4, "Framework.Executor.ServiceName")]
+    [Monitorable("Name", "The service name", MonitorLevelTypes.Framework, "Framework.Executor.ServiceName")]
     public string Name
     {
       get;
       private set;
     }
 
-    [Monitorable("ServiceInformation", "The service information", (MonitorLevelTypes)4, "Framework.Executor.ServiceInformation")]
+    [Monitorable("ServiceInformation", "The service information", MonitorLevelTypes.Framework, "Framework.Executor.ServiceInformation")]
     public ServiceInformation Information
     {
       get { return _executor == null ? null : _executor.Information; }
     }
 
 
-    [Monitorable("Status", "The executor's status", (MonitorLevelTypes)4, "Framework.Executor.Status")]
+    [Monitorable("Status", "The executor's status", MonitorLevelTypes.Framework, "Framework.Executor.Status")]
     public Status<ServiceStatus> Status
     {
       get;
@@ -62,7 +62,7 @@ namespace Lanrilin.Framework.ISC.Messaging.Runtime.Services
       get { return _executor == null ? null : _executor.Control; }
     }
 
-    [Monitorable("Statistics", "The executor's statistics", (MonitorLevelTypes)4, "Framework.Executor.Statistics")]
+    [Monitorable("Statistics", "The executor's statistics", MonitorLevelTypes.Framework, "Framework.Executor.Statistics")]
     public ExecutorStatistics Statistics
     {
       get;

@@ -17,7 +17,7 @@ namespace Lanrilin.Framework.ISC.Messaging.Runtime.Services
   /// Partitioned publisher for class T
   /// </summary>
   /// <typeparam name="T">Type of sent class</typeparam>
-  [Monitorable("Publisher", "The Publisher class", (MonitorLevelTypes)4, "Framework.Publisher")]
+  [Monitorable("Publisher", "The Publisher class", MonitorLevelTypes.Framework, "Framework.Publisher")]
   public class Publisher<T> : IService, IDisposable where T : class, ISerializable
   {
     #region Fields
@@ -39,20 +39,20 @@ namespace Lanrilin.Framework.ISC.Messaging.Runtime.Services
       get { return _publisher == null ? null : _publisher.Threading; }
     }
 
-    [Monitorable("Name", "The publisher's service unique name", (MonitorLevelTypes)4, "Framework.Publisher.ServiceName")]
+    [Monitorable("Name", "The publisher's service unique name", MonitorLevelTypes.Framework, "Framework.Publisher.ServiceName")]
     public string Name
     {
       get;
       private set;
     }
 
-    [Monitorable("ServiceInformation", "The publisher's information", (MonitorLevelTypes)4, "Framework.Publisher.ServiceInformation")]
+    [Monitorable("ServiceInformation", "The publisher's information", MonitorLevelTypes.Framework, "Framework.Publisher.ServiceInformation")]
     public ServiceInformation Information
     {
       get { return _publisher == null ? null : _publisher.Information; }
     }
 
-    [Monitorable("Status", "The publisher's status", (MonitorLevelTypes)4, "Framework.Publisher.Status")]
+    [Monitorable("Status", "The publisher's status", MonitorLevelTypes.Framework, "Framework.Publisher.Status")]
     public Status<ServiceStatus> Status
     {
       get;
@@ -64,7 +64,7 @@ namespace Lanrilin.Framework.ISC.Messaging.Runtime.Services
       get { return _publisher == null ? null : _publisher.Control; }
     }
 
-    [Monitorable("Statistics", "The publisher's statistics", (MonitorLevelTypes)4, "Framework.Publisher.Statistics")]
+    [Monitorable("Statistics", "The publisher's statistics", MonitorLevelTypes.Framework, "Framework.Publisher.Statistics")]
     public PublisherStatistics Statistics
     {
       get;

@@ -52,12 +52,12 @@ namespace Lanrilin.Framework.ISC.Messaging.Runtime.Services
             {
                 // A discard is not the last reply, so the stream stays open and the handler stays
                 // hooked.
-                return _context.Reply(default(T), -30, false);
+                return _context.Reply(default(T), (long)QueryCommands.Discard, false);
             }
 
             public bool SendDiscardOnBehalfOfPartition(string partition)
             {
-                return _context.Reply(partition, default(T), -30, false);
+                return _context.Reply(partition, default(T), (long)QueryCommands.Discard, false);
             }
 
             /// <summary>
@@ -77,18 +77,18 @@ namespace Lanrilin.Framework.ISC.Messaging.Runtime.Services
 
             public bool SendEnd()
             {
-                return _context.Reply(default(T), -10, true);
+                return _context.Reply(default(T), (long)QueryCommands.End, true);
             }
 
             public bool SendEnd(T item)
             {
                 // The final item travels under tag -20, not the query id, and closes the stream.
-                return _context.Reply(item, -20, true);
+                return _context.Reply(item, (long)QueryCommands.StatusEnd, true);
             }
 
             public bool SendFailedEnd()
             {
-                return _context.Reply(default(T), -40, true);
+                return _context.Reply(default(T), (long)QueryCommands.FailedEnd, true);
             }
 
             /// <summary>

@@ -31,15 +31,15 @@ namespace Lanrilin.Framework.ISC.Messaging.Runtime.Services
   /// Partitioned publisher for class T
   /// </summary>
   /// <typeparam name="T">Type of sent class</typeparam>
-  [Monitorable("StatefulPublisher", "The StatefulPublisher class", (MonitorLevelTypes)4, "Framework.StatefulPublisher")]
+  [Monitorable("StatefulPublisher", "The StatefulPublisher class", MonitorLevelTypes.Framework, "Framework.StatefulPublisher")]
   internal class StatefulPublisher<TCheckpoint, T> : IService, IDisposable where TCheckpoint : class, ISerializable, new() where T : class, ISerializable
   {
     #region Campi
 
-    [Monitorable("Publisher", "The publisher that sends the messages", (MonitorLevelTypes)4, "Framework.StatefulPublisher.Publisher")]
+    [Monitorable("Publisher", "The publisher that sends the messages", MonitorLevelTypes.Framework, "Framework.StatefulPublisher.Publisher")]
     private InternalPublisher<T> _publisher;
 
-    [Monitorable("QueryService", "The query service used to align", (MonitorLevelTypes)4, "Framework.StatefulPublisher.QueryService")]
+    [Monitorable("QueryService", "The query service used to align", MonitorLevelTypes.Framework, "Framework.StatefulPublisher.QueryService")]
     private InternalQueryService<TCheckpoint, T> _queryService;
     #endregion
 

@@ -55,7 +55,7 @@ namespace Lanrilin.Magma.Playout.Core.GraphicServers.Interpreter.Implementations
         {
             public bool TryDetect(string tokenWord, out VizEngineCommandTokenType value)
             {
-                if (string.Equals(tokenWord, "\0", StringComparison.InvariantCulture))
+                if (string.Equals(tokenWord, theEndOfLine, StringComparison.InvariantCulture))
                     value = VizEngineCommandTokenType.EOL;
                 else
                     value = VizEngineCommandTokenType.Unknown;

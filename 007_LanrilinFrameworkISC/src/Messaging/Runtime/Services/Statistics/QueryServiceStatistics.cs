@@ -87,7 +87,7 @@ namespace Lanrilin.Framework.ISC.Messaging.Runtime.Services.Statistics
                 // Tags -20 and -10 mark the item that ends a query's result stream; the
                 // terminating item itself is included in the count, so two data items plus the end
                 // marker give 3.
-                if (e.Tag == -20L || e.Tag == -10L)
+                if (e.Tag == (long)QueryCommands.StatusEnd || e.Tag == (long)QueryCommands.End)
                 {
                     LastQueryItemCount = _items;
                     if (LastQueryItemCount > MaximumQueryItemCount)
