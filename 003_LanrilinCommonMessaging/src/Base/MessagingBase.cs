@@ -105,10 +105,10 @@ namespace Lanrilin.Common.Messaging.Base
                             ServerName = new Uri(MQSettings.Host).Host,
                             AcceptablePolicyErrors = SslPolicyErrors.None
                         };
-                    var text = Environment.MachineName + "_" + MQSettings.AppKey + "_" +
+                    var connectionName = Environment.MachineName + "_" + MQSettings.AppKey + "_" +
                                MQSettings.ConnectionInstanceTag;
-                    Log.Information("Connection created: " + text);
-                    connection = connectionFactory.CreateConnection(text);
+                    Log.Information("Connection created: " + connectionName);
+                    connection = connectionFactory.CreateConnection(connectionName);
                     Connections.Add(key, connection);
                 }
             }
@@ -120,13 +120,13 @@ namespace Lanrilin.Common.Messaging.Base
         {
             // The channel key ends with the number of channels already held, so each channel on one
             // instance gets its own key.
-            var text = MQSettings.AppKey + "_" + MQSettings.Environment + "_" + MQSettings.ConnectionInstanceTag + "_" +
+            var channelKey = MQSettings.AppKey + "_" + MQSettings.Environment + "_" + MQSettings.ConnectionInstanceTag + "_" +
                        type + "_" + _channels.Count;
             var model = GetConnection(networkTimeoutSec).CreateModel();
             model.ExchangeDeclare(MQSettings.ExchangeName, MQSettings.ExchangeType, MQSettings.IsExchangeDurable,
                 MQSettings.IsExchangeAutoDelete, null);
-            Log.Information("Channel opened: " + text);
-            _channels.Add(text, model);
+            Log.Information("Channel opened: " + channelKey);
+            _channels.Add(channelKey, model);
             return model;
         }
 
@@ -154,10 +154,10 @@ namespace Lanrilin.Common.Messaging.Base
         protected virtual void Dispose(bool isDispose)
         {
             if (!isDispose) return;
-            var list = new List<string>();
+            var keys = new List<string>();
             foreach (var item in _channels)
             {
-                list.Add(item.Key);
+                keys.Add(item.Key);
                 // Every key is collected, closed or not, so the map is emptied after the loop
                 // instead of being changed while it is enumerated.
                 if (item.Value.IsClosed) continue;
@@ -165,7 +165,7 @@ namespace Lanrilin.Common.Messaging.Base
                 Log.Information("Channel closed: " + item.Key);
             }
 
-            foreach (var item2 in list) _channels.Remove(item2);
+            foreach (var key in keys) _channels.Remove(key);
 
             GC.SuppressFinalize(this);
         }

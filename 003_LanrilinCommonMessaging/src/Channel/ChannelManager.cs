@@ -166,9 +166,9 @@ namespace Lanrilin.Common.Messaging.Channel
                 }
                 else
                 {
-                    var exception2 = new AccessDeniedException(ex);
-                    Log.Fatal("Access denied for the Queue: {@Queue} with Error: {@Exception} ", queue, exception2);
-                    throw exception2;
+                    var accessDenied = new AccessDeniedException(ex);
+                    Log.Fatal("Access denied for the Queue: {@Queue} with Error: {@Exception} ", queue, accessDenied);
+                    throw accessDenied;
                 }
             }
         }
@@ -220,9 +220,9 @@ namespace Lanrilin.Common.Messaging.Channel
                 }
                 else
                 {
-                    var exception2 = new AccessDeniedException(ex);
-                    Log.Fatal("Access denied. Queue: " + queue, exception2);
-                    throw exception2;
+                    var accessDenied = new AccessDeniedException(ex);
+                    Log.Fatal("Access denied. Queue: " + queue, accessDenied);
+                    throw accessDenied;
                 }
             }
         }
@@ -234,11 +234,11 @@ namespace Lanrilin.Common.Messaging.Channel
         private bool ConnectOrTimeout()
         {
             Log.Information("Trying to reconnect to RabbitMQ..");
-            var num = 0;
-            while (num < 30 && !_channel.IsOpen)
+            var attempts = 0;
+            while (attempts < 30 && !_channel.IsOpen)
             {
                 Thread.Sleep(100);
-                num++;
+                attempts++;
             }
 
             return _channel.IsOpen;

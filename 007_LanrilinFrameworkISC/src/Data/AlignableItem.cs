@@ -327,8 +327,8 @@ namespace Lanrilin.Framework.ISC.Data
             // Returns null, not an empty set, when there is no content.
             if (_content == null) return null;
             // If the key has no alignment segments, the content builds the values by itself.
-            var segs = key.Segments.Exists(s => AlignmentFieldDefiner.AlignmentFields.Contains(s.Field));
-            if (!segs) return _content.GetKeyValues(key);
+            var hasAlignmentSegments = key.Segments.Exists(s => AlignmentFieldDefiner.AlignmentFields.Contains(s.Field));
+            if (!hasAlignmentSegments) return _content.GetKeyValues(key);
             // The content only knows its own fields, so it is asked for a reduced key containing
             // only the non-alignment segments.
             var ckey1 = new KeyDefinition(key.Name, key.Unique, key.Segments.Where(s => !AlignmentFieldDefiner.AlignmentFields.Contains(s.Field)).ToArray());
@@ -371,8 +371,8 @@ namespace Lanrilin.Framework.ISC.Data
             // With no content, the values are silently ignored.
             if (_content == null) return;
             KeyDefinition key = values.Definition;
-            var segs = key.Segments.Exists(s => AlignmentFieldDefiner.AlignmentFields.Contains(s.Field));
-            if (!segs)
+            var hasAlignmentSegments = key.Segments.Exists(s => AlignmentFieldDefiner.AlignmentFields.Contains(s.Field));
+            if (!hasAlignmentSegments)
             {
                 _content.SetKeyValues(values);
             }

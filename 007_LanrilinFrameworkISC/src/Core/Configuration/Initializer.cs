@@ -145,8 +145,8 @@ namespace Lanrilin.Framework.ISC.Core.Configuration
                     return;
                 }
             }
-            var pluginsCount = Application.FrameworkConfiguration.GetList("plugins/class").Count;
-            for (var cls = 0; cls < pluginsCount; cls++)
+            var classCount = Application.FrameworkConfiguration.GetList("plugins/class").Count;
+            for (var cls = 0; cls < classCount; cls++)
             {
                 // The zero-based index here is passed through GenericConfiguration, whose indexing
                 // rule is not shown in this file.
@@ -155,9 +155,9 @@ namespace Lanrilin.Framework.ISC.Core.Configuration
                 if (!a.Plugins.ContainsKey(clsName))
                     a.Plugins.Add(clsName, new Dictionary<string, Application.PluginConfiguration>());
 
-                var pluginsCount2 = Application.FrameworkConfiguration
+                var pluginCount = Application.FrameworkConfiguration
                                                .GetList("plugins/class[" + cls + "]/plugin").Count;
-                for (var pl = 0; pl < pluginsCount2; pl++)
+                for (var pl = 0; pl < pluginCount; pl++)
                 {
                     var plTag = "plugins/class[" + cls + "]/plugin[" + pl + "]";
                     var plName = Application.FrameworkConfiguration

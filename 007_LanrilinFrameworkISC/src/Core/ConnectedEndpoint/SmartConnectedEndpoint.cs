@@ -424,8 +424,8 @@ namespace Lanrilin.Framework.ISC.Core.ConnectedEndpoint
             {
                 // The handler is copied to a local so a concurrent unsubscribe cannot null it
                 // between the check and the call.
-                var hh = ControlCommand;
-                if (hh != null) hh(this, new ControllableEventArgs<ControlCommand>(this, command));
+                var handler = ControlCommand;
+                if (handler != null) handler(this, new ControllableEventArgs<ControlCommand>(this, command));
             }
             catch (Exception ex)
             {

@@ -35,41 +35,41 @@ namespace Lanrilin.Framework.ISC.Core.ConnectedEndpoint
         {
             try
             {
-                var xx = address.Split(':');
-                if (xx == null || xx.Length != 2)
+                var parts = address.Split(':');
+                if (parts == null || parts.Length != 2)
                     throw new FormatException();
-                string ipPort = xx[0];
+                string hostPart = parts[0];
                 // "*" stands for every local address and is stored as the single entry
                 // IPAddress.Any.
-                if (ipPort == "*")
+                if (hostPart == "*")
                     ipAddresses = new IPAddress[] { IPAddress.Any };
                 else
                 {
                     ipAddresses = new IPAddress[1];
                     // A name that is not an IP literal is resolved by DNS, so this one address can
                     // become several IPs.
-                    if (IPAddress.TryParse(ipPort, out ipAddresses[0]) == false)
+                    if (IPAddress.TryParse(hostPart, out ipAddresses[0]) == false)
                     {
                         IPHostEntry host = null;
-                        host = Dns.GetHostEntry(ipPort);
+                        host = Dns.GetHostEntry(hostPart);
                         if (host != null)
                             ipAddresses = host.AddressList;
                         else
-                            throw new FormatException("Invalid ip address [" + ipPort + "]");
+                            throw new FormatException("Invalid ip address [" + hostPart + "]");
                     }
                 }
                 addressType = AddressType.Normal;
                 path = null;
 
-                var portpath = xx[1];
+                var portpath = parts[1];
 
                 // The path keeps its leading separator, e.g. "host:80/svc/" gives path "/svc" and
                 // port text "80"; a separator straight after the colon is rejected.
-                int index = xx[1].IndexOf('/');
+                int index = parts[1].IndexOf('/');
                 if (index > 0)
                 {
-                    path = xx[1].Substring(index);
-                    portpath = xx[1].Substring(0, index);
+                    path = parts[1].Substring(index);
+                    portpath = parts[1].Substring(0, index);
 
                     if (path[path.Length - 1] == '/')
                         path = path.Substring(0, path.Length - 1);
@@ -80,11 +80,11 @@ namespace Lanrilin.Framework.ISC.Core.ConnectedEndpoint
 
                 // The '#' search runs on the whole port part, so when both separators appear the
                 // '#' form takes over the path and the type.
-                index = xx[1].IndexOf('#');
+                index = parts[1].IndexOf('#');
                 if (index > 0)
                 {
-                    path = xx[1].Substring(index);
-                    portpath = xx[1].Substring(0, index);
+                    path = parts[1].Substring(index);
+                    portpath = parts[1].Substring(0, index);
                     if (path[path.Length - 1] == '#')
                         path = path.Substring(0, path.Length - 1);
                     addressType = AddressType.SharedEx;

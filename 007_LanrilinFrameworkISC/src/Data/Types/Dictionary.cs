@@ -101,8 +101,8 @@ namespace Lanrilin.Framework.ISC.Data.Types
 			lock (syncObj)
 			{
 				var fullname = packageType.FullName;
-				PackageType etByName;
-				if (!_packageTypes.TryGetValue(fullname, out etByName))
+				PackageType existing;
+				if (!_packageTypes.TryGetValue(fullname, out existing))
 					_packageTypes[fullname] = packageType;
 				else
 					throw new ISCException("Attempt to register different package types with the name {0}", fullname);
@@ -140,8 +140,8 @@ namespace Lanrilin.Framework.ISC.Data.Types
 			lock (syncObj)
 			{
 				var fullname = serviceType.FullName;
-				var etByName = default(ServiceType);
-				if (!_serviceTypes.TryGetValue(fullname, out etByName))
+				var existing = default(ServiceType);
+				if (!_serviceTypes.TryGetValue(fullname, out existing))
 					_serviceTypes[fullname] = serviceType;
 				else
 					throw new ISCException("Attempt to register different service types with the name {0}", fullname);
@@ -176,10 +176,10 @@ namespace Lanrilin.Framework.ISC.Data.Types
 		{
 			lock (syncObj)
 			{
-				MessageType etByName = null;
-				if (!_messageTypes.TryGetValue(messageType.FullName, out etByName))
+				MessageType existing = null;
+				if (!_messageTypes.TryGetValue(messageType.FullName, out existing))
 					_messageTypes[messageType.FullName] = messageType;
-				else if (!ReferenceEquals(etByName, messageType))
+				else if (!ReferenceEquals(existing, messageType))
 					throw new ISCException("Attempt to register different message types with the name {0}", messageType.FullName);
 			}
 		}
@@ -220,10 +220,10 @@ namespace Lanrilin.Framework.ISC.Data.Types
 		{
 			lock (syncObj)
 			{
-				EnumType etByName = null;
-				if (!_enumTypes.TryGetValue(enumType.FullName, out etByName))
+				EnumType existing = null;
+				if (!_enumTypes.TryGetValue(enumType.FullName, out existing))
 					_enumTypes[enumType.FullName] = enumType;
-				else if (!ReferenceEquals(etByName, enumType))
+				else if (!ReferenceEquals(existing, enumType))
 					throw new ISCException("Attempt to register different enum types with the name {0}", enumType.FullName);
 			}
 		}

@@ -292,12 +292,12 @@ namespace Lanrilin.Framework.ISC.Core.ConnectedEndpoint.Shared
 
             var dAddress = address.DirectBase();
 
-            var za = dAddress.ToString() + "<d:" + (disp == null ? "default" : disp.GetHashCode().ToString()) + ">";
+            var shareSocketKey = dAddress.ToString() + "<d:" + (disp == null ? "default" : disp.GetHashCode().ToString()) + ">";
             ss = null;
             // Locate the server responsible for this address, or create one
             lock (servers)
-                if (!servers.TryGetValue(za, out ss))
-                    servers[za] = ss = new SharedServer(dAddress, disp, maxBacklog);
+                if (!servers.TryGetValue(shareSocketKey, out ss))
+                    servers[shareSocketKey] = ss = new SharedServer(dAddress, disp, maxBacklog);
 
             this.path = address.Path;
             this.onConnected = onConnected;

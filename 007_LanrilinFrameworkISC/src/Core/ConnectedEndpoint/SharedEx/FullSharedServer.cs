@@ -122,8 +122,8 @@ namespace Lanrilin.Framework.ISC.Core.ConnectedEndpoint.SharedEx
 		        // false.
 		        if (sppSession != null && sppSession.ClientEndpoint.Connected)
 		        {
-		            bool flag = sppSession.ClientEndpoint.Send(new FullSharedProtocol.SPPSessionData(clientPath, serverPath, data).Serialize(), priority); 
-		            if (!flag)
+		            bool sent = sppSession.ClientEndpoint.Send(new FullSharedProtocol.SPPSessionData(clientPath, serverPath, data).Serialize(), priority); 
+		            if (!sent)
 		            {
 		                this._logger.WriteError("SharedEx.SharedServerEx.SendData: send data failed for ClientPath [{0}] ServerPath [{1}] token [{2}]", new object[]
 		                {
@@ -132,7 +132,7 @@ namespace Lanrilin.Framework.ISC.Core.ConnectedEndpoint.SharedEx
 		                    this._tokenGUID.ToString()
 		                });
 		            }
-		            result &= flag;
+		            result &= sent;
 		        }
 		    });
 		    bool result2 = result;
@@ -219,21 +219,21 @@ namespace Lanrilin.Framework.ISC.Core.ConnectedEndpoint.SharedEx
 				try
 				{
 					this.Close(current.ServerConnectionManager, current.ClientPath, current.ServerPath);
-					int num = 0;
+					int sessionsOnEndpoint = 0;
 					lock (this._sessionMapper)
 					{
 						// Removes only the current session, so later iterations still find their
 						// own sessions to close.
-						int num2 = this._sessionMapper.RemoveAll((FullSharedServer.SPPSession s) => s == current);
+						int removed = this._sessionMapper.RemoveAll((FullSharedServer.SPPSession s) => s == current);
 						this._logger.WriteDebug("This should be zero: {0}", new object[]
 						{
-							num2
+							removed
 						});
 						// Counted under the same lock as the removal, so the connection is closed
 						// only when no session of any manager still uses it.
-						num = this._sessionMapper.Count((FullSharedServer.SPPSession s) => s.ClientEndpoint == current.ClientEndpoint);
+						sessionsOnEndpoint = this._sessionMapper.Count((FullSharedServer.SPPSession s) => s.ClientEndpoint == current.ClientEndpoint);
 					}
-					if (num == 0)
+					if (sessionsOnEndpoint == 0)
 					{
 						this._logger.WriteDebug("Now closing the whole endpoint because no sessions use it any longer {0}", new object[]
 						{

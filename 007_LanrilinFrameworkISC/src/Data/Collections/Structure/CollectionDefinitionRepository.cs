@@ -399,8 +399,8 @@ namespace Lanrilin.Framework.ISC.Data.Collections.Structure
                 // we need to replicate the list since, if a server does respond and eventually closes the connection THEN the target list is rebuild
                 // if the first server that connects respond immediately saying "no"
                 // then we might end up 
-                var tHashSet = targets.ToArray();
-                foreach (var t in tHashSet)
+                var targetsSnapshot = targets.ToArray();
+                foreach (var t in targetsSnapshot)
                 {
                     if (!t.Connect())
                         response(t, null, "NO CONNECT");
