@@ -59,8 +59,7 @@ namespace Lanrilin.Common.Messaging.Base
         private void Consume(Action<ILanrilinMQService, string> action, params string[] routingKeys)
         {
             var lanrilinMQService = CreateConsumeService(routingKeys);
-            var arg = ResolveRoutingKeywithDelimiter(routingKeys);
-            action(lanrilinMQService, arg);
+            action(lanrilinMQService, ResolveRoutingKeywithDelimiter(routingKeys));
         }
 
         private LanrilinMQService CreateConsumeService(params string[] routingKeys)

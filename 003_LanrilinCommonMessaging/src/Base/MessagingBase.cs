@@ -50,8 +50,7 @@ namespace Lanrilin.Common.Messaging.Base
 
         protected static string ResolveRoutingKeywithDelimiter(params string[] routingKeys)
         {
-            var result = string.Join(",", routingKeys);
-            return result;
+            return string.Join(",", routingKeys);
         }
 
         public static IBasicProperties GetProperty(IModel channel, bool isPersistent = true)

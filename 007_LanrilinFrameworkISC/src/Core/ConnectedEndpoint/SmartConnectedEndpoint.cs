@@ -108,8 +108,6 @@ namespace Lanrilin.Framework.ISC.Core.ConnectedEndpoint
         /// <param name="disp">Context dove effettuare il dispatching degli eventi</param>
         public SmartConnectedEndpoint(int sessionID, SmartLink link, IDispatchingContext disp, Action<IConnectedEndpoint> onDisconnected, Action<IConnectedEndpoint, byte[]> onRead)
 		{
-            // tempone is assigned here and never read afterwards.
-            var tempone = MessageReceived;
 			this.SessionID = sessionID;
             this.link = link;
             this.disp = disp;

@@ -512,7 +512,7 @@ namespace Lanrilin.Framework.ISC.Core.ConnectedEndpoint
             // Data for a session that is no longer registered is silently dropped.
             SmartSession scommandSession = GetSession(ep);
 			if (scommandSession != null)
-			    ((SmartConnectionManager)scommandSession.ConnectionManager).HandleData(ep, data);
+			    scommandSession.ConnectionManager.HandleData(ep, data);
 		}
         #endregion
 	}

@@ -53,8 +53,7 @@ namespace Lanrilin.Framework.ISC.Core.ConnectedEndpoint
         protected static int GetUniqueID()
         {
             // Starts at 1, so 0 is never a valid session ID.
-            int d = System.Threading.Interlocked.Increment(ref uniqueId);
-            return d;
+            return System.Threading.Interlocked.Increment(ref uniqueId);
         }
 
         protected SmartSession UnsafeGetSession(int ID)
@@ -116,10 +115,7 @@ namespace Lanrilin.Framework.ISC.Core.ConnectedEndpoint
         /// </summary>
         public SmartSession CreateNewEmptySession()
         {
-            int newuniq = GetUniqueID();
-            SmartSession s = new SmartSession(newuniq);
-
-            return s;
+            return new SmartSession(GetUniqueID());
         }
 
         public void Add(SmartSession session)

@@ -306,13 +306,12 @@ namespace Lanrilin.Framework.ISC.Core.ConnectedEndpoint
         /// </summary>
         public bool Equals(TCPEndpointAddress other)
         {
-            TCPEndpointAddress tcpa = (TCPEndpointAddress)other;
-            if (tcpa.ipAddresses.Length != this.ipAddresses.Length)
+            if (other.ipAddresses.Length != this.ipAddresses.Length)
                 return false;
-            for (int i = 0; i < tcpa.ipAddresses.Length; i++)
-                if (!tcpa.ipAddresses[i].Equals(this.ipAddresses[i]))
+            for (int i = 0; i < other.ipAddresses.Length; i++)
+                if (!other.ipAddresses[i].Equals(this.ipAddresses[i]))
                     return false;
-            return tcpa.path == this.path && tcpa.port == this.port;
+            return other.path == this.path && other.port == this.port;
         }
 
         /// <summary>

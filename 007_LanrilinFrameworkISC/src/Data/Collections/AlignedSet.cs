@@ -655,9 +655,7 @@ namespace Lanrilin.Framework.ISC.Data.Collections
             // An explicit connect cancels any pending automatic retry.
             _isAutomaticallyReconnecting = false;
 
-            bool result = _subscriber.Connect();
-
-            return (result);
+            return _subscriber.Connect();
         }
 
         /// <summary>

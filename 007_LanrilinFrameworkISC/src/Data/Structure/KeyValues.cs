@@ -64,8 +64,7 @@ namespace Lanrilin.Framework.ISC.Data.Structure
                 int val = TypeHelper.Compare(this[k], other[k]);
                 if (val != 0)
                 {
-                    var k1 = k;
-                    var o = Definition.Segments.Find(segment => segment.Field.Name == k1).Order;
+                    var o = Definition.Segments.Find(segment => segment.Field.Name == k).Order;
                     // Descending segments flip the sign, e.g. -1 on a descending field returns 1.
                     return val * (o == Types.FieldOrder.Ascending ? 1 : -1);
                 }

@@ -143,19 +143,19 @@ namespace Lanrilin.Framework.ISC.Messaging.Serialize {
 					Deserializations[typeof( float[] )] = ( byte[] stream, ref int index ) => ISCContext.Serializer.DeserializeArray( stream, (float)0, ref index );
 					Deserializations[typeof( double[] )] = ( byte[] stream, ref int index ) => ISCContext.Serializer.DeserializeArray( stream, (double)0, ref index );
 					Deserializations[typeof( char[] )] = ( byte[] stream, ref int index ) => ISCContext.Serializer.DeserializeArray( stream, (char)0, ref index );
-					Deserializations[typeof( DateTime[] )] = ( byte[] stream, ref int index ) => ISCContext.Serializer.DeserializeArray( stream, (DateTime)default( DateTime ), ref index );
+					Deserializations[typeof( DateTime[] )] = ( byte[] stream, ref int index ) => ISCContext.Serializer.DeserializeArray( stream, default( DateTime ), ref index );
 					// The element type is stated explicitly because a bare null would give
 					// inference nothing to work from.
 					Deserializations[typeof( string[] )] = ( byte[] stream, ref int index ) => ISCContext.Serializer.DeserializeArray<string>( stream, null, ref index );
-					Deserializations[typeof( byte?[] )] = ( byte[] stream, ref int index ) => ISCContext.Serializer.DeserializeArray( stream, (byte?)default( byte? ), ref index );
-					Deserializations[typeof( bool?[] )] = ( byte[] stream, ref int index ) => ISCContext.Serializer.DeserializeArray( stream, (bool?)default( bool? ), ref index );
-					Deserializations[typeof( short?[] )] = ( byte[] stream, ref int index ) => ISCContext.Serializer.DeserializeArray( stream, (short?)default( short? ), ref index );
-					Deserializations[typeof( int?[] )] = ( byte[] stream, ref int index ) => ISCContext.Serializer.DeserializeArray( stream, (int?)default( int? ), ref index );
-					Deserializations[typeof( long?[] )] = ( byte[] stream, ref int index ) => ISCContext.Serializer.DeserializeArray( stream, (long?)default( long? ), ref index );
-					Deserializations[typeof( float?[] )] = ( byte[] stream, ref int index ) => ISCContext.Serializer.DeserializeArray( stream, (float?)default( float? ), ref index );
-					Deserializations[typeof( double?[] )] = ( byte[] stream, ref int index ) => ISCContext.Serializer.DeserializeArray( stream, (double?)default( double? ), ref index );
-					Deserializations[typeof( char?[] )] = ( byte[] stream, ref int index ) => ISCContext.Serializer.DeserializeArray( stream, (char?)default( char? ), ref index );
-					Deserializations[typeof( DateTime?[] )] = ( byte[] stream, ref int index ) => ISCContext.Serializer.DeserializeArray( stream, (DateTime?)default( DateTime? ), ref index );
+					Deserializations[typeof( byte?[] )] = ( byte[] stream, ref int index ) => ISCContext.Serializer.DeserializeArray( stream, default( byte? ), ref index );
+					Deserializations[typeof( bool?[] )] = ( byte[] stream, ref int index ) => ISCContext.Serializer.DeserializeArray( stream, default( bool? ), ref index );
+					Deserializations[typeof( short?[] )] = ( byte[] stream, ref int index ) => ISCContext.Serializer.DeserializeArray( stream, default( short? ), ref index );
+					Deserializations[typeof( int?[] )] = ( byte[] stream, ref int index ) => ISCContext.Serializer.DeserializeArray( stream, default( int? ), ref index );
+					Deserializations[typeof( long?[] )] = ( byte[] stream, ref int index ) => ISCContext.Serializer.DeserializeArray( stream, default( long? ), ref index );
+					Deserializations[typeof( float?[] )] = ( byte[] stream, ref int index ) => ISCContext.Serializer.DeserializeArray( stream, default( float? ), ref index );
+					Deserializations[typeof( double?[] )] = ( byte[] stream, ref int index ) => ISCContext.Serializer.DeserializeArray( stream, default( double? ), ref index );
+					Deserializations[typeof( char?[] )] = ( byte[] stream, ref int index ) => ISCContext.Serializer.DeserializeArray( stream, default( char? ), ref index );
+					Deserializations[typeof( DateTime?[] )] = ( byte[] stream, ref int index ) => ISCContext.Serializer.DeserializeArray( stream, default( DateTime? ), ref index );
 					#endregion
 
 					// Fixed encoded sizes in bytes. Strings, Type and all arrays have no entry

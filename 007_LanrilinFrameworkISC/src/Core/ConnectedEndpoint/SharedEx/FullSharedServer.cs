@@ -135,8 +135,7 @@ namespace Lanrilin.Framework.ISC.Core.ConnectedEndpoint.SharedEx
 		            result &= sent;
 		        }
 		    });
-		    bool result2 = result;
-		    return result2;
+		    return result;
 		}
 
 		public FullSharedServer(TCPEndpointAddress baseAddress, IDispatchingContext dispctx, int maxBacklog)

@@ -325,8 +325,7 @@ namespace Lanrilin.Framework.ISC.Messaging.Runtime.Connectables
                     return true;
 
                 _logger.WriteDebug("Creating a new channel for reconnect partition {0}", partition);
-                var toret = Create(new[] { partition });
-                return toret;
+                return Create(new[] { partition });
             }
         }
 

@@ -186,8 +186,7 @@ namespace Lanrilin.Framework.ISC.Messaging.Runtime.Services
       if (message == null) throw new ArgumentNullException("message");
 
       // Returns the count reported by the inner publisher.
-      var sents = _publisher.Send(message, Interlocked.Increment(ref _progressive));
-      return sents;
+      return _publisher.Send(message, Interlocked.Increment(ref _progressive));
     }
 
     [Obsolete("This method will be removed in future versions. Use method Pause instead to disconnect all subscribers", false)]
