@@ -375,11 +375,9 @@ namespace Lanrilin.Framework.Logging
         {
             if (assembly != "." || assembly != "")
             {
-                TraceListener l;
                 Assembly a = null;
                 a = Assembly.LoadFrom(assembly);
-                l = (TraceListener)a.CreateInstance(type, false, BindingFlags.CreateInstance, null, new object[] { config }, null, null);
-                return l;
+                return (TraceListener)a.CreateInstance(type, false, BindingFlags.CreateInstance, null, new object[] { config }, null, null);
             }
             return null;
         }

@@ -119,7 +119,7 @@ namespace Lanrilin.Gfx.Anchor.Agent
                 Publisher.Publish(
                     $"lanrilin.anchor.{ToRoute(ProjectName)}.{ToRoute(control.Form)}.{control.ControlId}",
                     control.FunctionName,
-                    engine, newMsg.ToString(),
+                    engine, newMsg,
                     adaptor
                 );
 
@@ -158,7 +158,7 @@ namespace Lanrilin.Gfx.Anchor.Agent
                     // below as a connection failure.
                     TcpClient client = new TcpClient(engine.Host, int.Parse(engine.Port));
                     var stream = client.GetStream();
-                    var source = System.Text.Encoding.ASCII.GetBytes(message.ToString());
+                    var source = System.Text.Encoding.ASCII.GetBytes(message);
 
                     // Both timeouts are 10 seconds; a silent engine makes Read throw and the error
                     // is reported as a failed connection.

@@ -322,9 +322,7 @@ namespace Lanrilin.Magma.Common.CDWSLib
             if (string.IsNullOrEmpty(type) || string.IsNullOrEmpty(attribute))
                 return "";
 
-            string markType = getMarkType(type, attribute, passingStatus, args,mode);
-
-            return markType;
+            return getMarkType(type, attribute, passingStatus, args, mode);
         }
 
         public string getMarkTime(string time, string injury)
@@ -387,9 +385,7 @@ namespace Lanrilin.Magma.Common.CDWSLib
             }
             catch (Exception ex)
             {
-                string dataO_Millisecond = sMarkTime.Substring(11, 8) + ".000";
-
-                return dataO_Millisecond;
+                return sMarkTime.Substring(11, 8) + ".000";
             }
         }
 

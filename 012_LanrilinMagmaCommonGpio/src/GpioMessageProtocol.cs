@@ -60,13 +60,11 @@ namespace Lanrilin.Magma.Common.Gpio
 
             // Status byte is cast without range check, so values other than 0, 1 or 2 pass through
             // as undefined enum values.
-            var msg = new GpioMessage
+            return new GpioMessage
             {
                 status = (GpioChannelStatus)data[2],
                 channel = data[3],
             };
-
-            return msg;
         }
     }
 }

@@ -258,9 +258,7 @@ namespace Lanrilin.Magma.Common.XmlLib
 
             // The whole file is loaded into memory before transforming. Passing an empty URI makes
             // the lookup rely on the name.
-            var _xmlRdr = XDocument.Load(xmlFile).CreateReader();
-
-            return Transform(xsltName, "", _xmlRdr, arguments);
+            return Transform(xsltName, "", XDocument.Load(xmlFile).CreateReader(), arguments);
         }
 
     }

@@ -209,8 +209,7 @@ namespace Lanrilin.Magma.Playout.Core
             // throws here.
             item.PropertyChanged -= GraphicPropertyChanged;
 
-            bool ret = m_gfxList.Remove(item);
-            return ret;
+            return m_gfxList.Remove(item);
         }
 
         /// <summary>

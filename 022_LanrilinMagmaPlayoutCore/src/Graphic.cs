@@ -235,11 +235,11 @@ namespace Lanrilin.Magma.Playout.Core
             get
             {
                 if (m_groupInfo.Name == null) return "";
-                return m_groupInfo.Name.ToString();
+                return m_groupInfo.Name;
             }
             set
             {
-                if (m_groupInfo.Name == null || m_groupInfo.Name.ToString() != value)
+                if (m_groupInfo.Name == null || m_groupInfo.Name != value)
                 {
                     // GroupInfo listeners are told too, since the group object itself changed.
                     m_groupInfo.Name = value;
@@ -297,7 +297,7 @@ namespace Lanrilin.Magma.Playout.Core
         /// </summary>
         public object Clone()
         {
-            var graphic = new Graphic {
+            return new Graphic {
                 Description = this.Description,
                 Name = this.Name,
                 Channel = this.Channel,
@@ -320,8 +320,6 @@ namespace Lanrilin.Magma.Playout.Core
                 GroupInfo = new GraphicGroup {Name = GroupInfo.Name, IsExpanded = GroupInfo.IsExpanded},
                 CallUpCode = CallUpCode
             };
-
-            return graphic;
         }
 
         public override string ToString()

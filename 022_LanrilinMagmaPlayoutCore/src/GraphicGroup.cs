@@ -89,7 +89,7 @@ namespace Lanrilin.Magma.Playout.Core
             if (this.name == null)
                 return String.Empty;
             else
-                return this.name.ToString();
+                return this.name;
         }
         #endregion Equals GetHashCode
 	}

@@ -59,7 +59,7 @@ namespace Lanrilin.Framework.Logging.Listeners
             // only to the second, a rollover within the same second reuses the same name.
             return Dns.GetHostName()
                     + "_" + DateTime.Now.ToString("yyyyMMddTHHmmss")
-                    + "_" + Process.GetCurrentProcess().MainModule.ModuleName.ToString().Substring(0, Process.GetCurrentProcess().MainModule.ModuleName.ToString().Length - 4)
+                    + "_" + Process.GetCurrentProcess().MainModule.ModuleName.Substring(0, Process.GetCurrentProcess().MainModule.ModuleName.Length - 4)
                     + "_" + Process.GetCurrentProcess().Id.ToString();
         }
 

@@ -31,8 +31,7 @@ namespace Lanrilin.Magma.Common.Gpio.Producers
 
         public void BroadcastData(GpioMessage datagram)
         {
-            var data = GpioMessageProtocol.Serialize(datagram);
-            BroadcastData(data);
+            BroadcastData(GpioMessageProtocol.Serialize(datagram));
         }
 
         /// <summary>

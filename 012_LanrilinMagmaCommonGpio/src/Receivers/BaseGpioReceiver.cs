@@ -41,8 +41,7 @@ namespace Lanrilin.Magma.Common.Gpio.Receivers
                 // reading thread; ordering between successive changes is not guaranteed.
                 var t = Task.Factory.StartNew(() =>
                 {
-                    var state = e.ChannelStatus;
-                    Self.Execute(state);
+                    Self.Execute(e.ChannelStatus);
                 });
             }
         }

@@ -731,14 +731,12 @@ namespace Lanrilin.Magma.Playout.Controls.Navigation
 
         private void UpdateRundownDuration()
         {
-            float duration = 0f;
             int duration_ms = 0;
             // Durations are summed in milliseconds and converted once. For example, 1500 + 2500
             // gives 4000, shown as 4.0 seconds.
             foreach (var graphic in m_rundown)
                 duration_ms += graphic.Duration;
-            duration = duration_ms / 1000.0f;
-            RundownDuration = duration;
+            RundownDuration = duration_ms / 1000.0f;
         }
 
         private void UpdateRundownCallupCode()
@@ -1093,7 +1091,6 @@ namespace Lanrilin.Magma.Playout.Controls.Navigation
                 m_rundownStopwatch.Restart();
                 m_rundownTimer.Start();
 
-                var ct = token;
                 var enumerator = m_rundown.GetEnumerator();
 
                 // Playback starts at the first item, or at the item chosen with RundownJump when
@@ -1110,7 +1107,7 @@ namespace Lanrilin.Magma.Playout.Controls.Navigation
 
                 try
                 {
-                    while (!ct.IsCancellationRequested)
+                    while (!token.IsCancellationRequested)
                     {
                         // in case RundownCurrentItem is removed from rundown before stop (while is playing)
                         if (RundownCurrentItem != null && RundownCurrentItem.IsIn)
@@ -1150,7 +1147,7 @@ namespace Lanrilin.Magma.Playout.Controls.Navigation
                             // The wait is cancellable, so stopping play mode ends the current item
                             // early. The cancellation exception is swallowed, and the loop
                             // condition then exits.
-                            Task.Delay(RundownCurrentItem.Duration, ct).Wait();
+                            Task.Delay(RundownCurrentItem.Duration, token).Wait();
                         }
                         catch(Exception){}
 

@@ -24,8 +24,7 @@ namespace Lanrilin.Magma.Playout.Controls.Player
 
 		private void Refresh_Click(object sender, RoutedEventArgs e)
 		{
-			PlayerComponentViewModel vm = GetViewModel();
-			vm?.RefreshClipList();
+			GetViewModel()?.RefreshClipList();
 		}
 
 		private void MaskedTextBox_TextChanged(object sender, TextChangedEventArgs e)

@@ -800,8 +800,7 @@ namespace Lanrilin.Magma.Playout.Controls.Player
                 var videoTc = vp.GetTimecodeGenerator();
                 if (videoTc != null && frames != 0)
                 {
-                    var tcObj = videoTc.GenerateFromFrame(frames);
-                    offsetTime = tcObj.ToTimeSpanWithMilliseconds();
+                    offsetTime = videoTc.GenerateFromFrame(frames).ToTimeSpanWithMilliseconds();
                 }
                 // The engine stores the negated frame count, and Jump adds it to the target. With
                 // frames = 10, TimeOffset becomes -10 and a jump typed as frame 500 goes to 490. A

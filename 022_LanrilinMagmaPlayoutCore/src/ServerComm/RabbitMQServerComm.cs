@@ -443,7 +443,7 @@ namespace Lanrilin.Magma.Playout.Core.ServerComm
         private Task AsyncStart()
         {
             CancellationToken ct = _connectCancellation.Token;
-            var process = Task.Factory.StartNew(() =>
+            return Task.Factory.StartNew(() =>
             {
                 //-- Gestione connessione del CONSUMER --//
                 var consumerTask = Task.Factory.StartNew(() =>
@@ -502,7 +502,6 @@ namespace Lanrilin.Magma.Playout.Core.ServerComm
                     ConnectionStatus = (isConsumerConnected && isProducerConnected) ? ConnectionStatusType.CONNECTED : ConnectionStatusType.DISCONNECTED;
                 }, TaskContinuationOptions.AttachedToParent);
             }, ct);
-            return process;
         }
         #endregion
     }

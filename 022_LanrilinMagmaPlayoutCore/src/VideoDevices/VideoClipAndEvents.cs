@@ -84,8 +84,7 @@ namespace Lanrilin.Magma.Playout.Core.VideoDevices
         /// </summary>
         public static TimecodeGenerator GetTimecodeGenerator(this IVideoPlayer me)
         {
-            var tcGenerator = new TimecodeGenerator(me.FrameRate, me.HasDropFrames);
-            return tcGenerator;
+            return new TimecodeGenerator(me.FrameRate, me.HasDropFrames);
         }
 
         /// <summary>

@@ -21,8 +21,7 @@ namespace Lanrilin.Magma.Playout.Core.ComponentModel.Resolvers
 
         protected override string GetStringValue(string id, Type type)
         {
-            var xaArg = m_Xml.Attribute(id);
-            return xaArg?.Value;
+            return m_Xml.Attribute(id)?.Value;
         }
     }
 

@@ -87,8 +87,7 @@ namespace Lanrilin.Magma.Playout.Core.ContentManagement.Storages
             var response = await m_Http.PutAsync(MakeUrl("folders", path), new StringContent(string.Empty), m_CancToken);
             response.EnsureSuccessStatusCode();
 
-            var metadata = await response.Content.ReadAsAsync<RemoteContentMetadataResponse>();
-            return metadata;
+            return await response.Content.ReadAsAsync<RemoteContentMetadataResponse>();
         }
 
         public async Task<bool> RemoveFolder(string path)
@@ -115,8 +114,7 @@ namespace Lanrilin.Magma.Playout.Core.ContentManagement.Storages
             var response = await m_Http.PutAsync(MakeUrl("content", path), new ByteArrayContent(data), m_CancToken);
             response.EnsureSuccessStatusCode();
 
-            var metadata = await response.Content.ReadAsAsync<RemoteContentMetadataResponse>();
-            return metadata;
+            return await response.Content.ReadAsAsync<RemoteContentMetadataResponse>();
         }
         public async Task<byte[]>   ReadContent(string path)
         {

@@ -21,7 +21,7 @@ namespace Lanrilin.Magma.Playout.Core.GraphicServers.Implementations
         /// </summary>
         private GraphicsCommand CreateMagmaEngineCommand(string channelName, string layerName, string commandName)
         {
-            var commandObj = new GraphicsCommand()
+            return new GraphicsCommand()
             {
                 Content = new GraphicsMessage()
                 {
@@ -35,8 +35,6 @@ namespace Lanrilin.Magma.Playout.Core.GraphicServers.Implementations
                     }
                 }
             };
-
-            return commandObj;
         }
 
         /// <summary>

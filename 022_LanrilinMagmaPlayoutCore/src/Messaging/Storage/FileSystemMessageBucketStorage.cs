@@ -33,8 +33,7 @@ namespace Lanrilin.Magma.Playout.Core.Messaging.Storage
 
         public void Create(string name)
         {
-            var mb = new MessageBucket();
-            Overwrite(name, mb);
+            Overwrite(name, new MessageBucket());
         }
 
         public void Overwrite(string name, MessageBucket bucket)
