@@ -45,11 +45,10 @@ namespace Lanrilin.Magma.Playout.MagmaPlayout
         private App()
         {
             try {
-                // 34 is the value of DPI_AWARENESS_CONTEXT_PER_MONITOR_AWARE_V2 in the enum above.
                 // It is set in the constructor so it runs before any window exists. The catch lets
                 // startup continue where the entry point is not found, and the returned bool is
                 // ignored.
-                NativeMethods.SetProcessDpiAwarenessContext(34);
+                NativeMethods.SetProcessDpiAwarenessContext((int)NativeMethods.DPI_AWARENESS_CONTEXT.DPI_AWARENESS_CONTEXT_PER_MONITOR_AWARE_V2);
             } catch (Exception) {}
         }
 

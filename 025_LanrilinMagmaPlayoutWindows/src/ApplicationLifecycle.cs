@@ -40,7 +40,7 @@ namespace Lanrilin.Magma.Playout.Windows
         public ApplicationLifecycle()
         {
             var filename = "";
-            var uniqueInstance = true;
+            var allowMultipleInstances = true;
             var silent = false;
 
             string[] args = Environment.GetCommandLineArgs();
@@ -73,7 +73,7 @@ namespace Lanrilin.Magma.Playout.Windows
                                 filename = v;
                                 break;
                             case "unique":
-                                uniqueInstance = false;
+                                allowMultipleInstances = false;
                                 break;
                             case "silent":
                                 silent = true;
@@ -96,7 +96,7 @@ namespace Lanrilin.Magma.Playout.Windows
 
             // The global mutex check runs first. Because of short-circuit evaluation, the global
             // mutex is always created and probed, whatever the "unique" option says.
-            if (!IsFirstRunning() && !uniqueInstance)
+            if (!IsFirstRunning() && !allowMultipleInstances)
             {
                 if (!silent) MessageBox.Show("An instance of the program is already running.", "Lanrilin Magma Playout", MessageBoxButton.OK, MessageBoxImage.Information);
                 // Switching to explicit shutdown before calling Shutdown keeps window-close rules
@@ -212,8 +212,8 @@ namespace Lanrilin.Magma.Playout.Windows
         private Mutex GetMutex()
         {
             Mutex m = null;
-            string guid = @"Global\Lanrilin.Magma.Playout";
-            try { m = new Mutex(false, guid); }
+            string mutexName = @"Global\Lanrilin.Magma.Playout";
+            try { m = new Mutex(false, mutexName); }
             catch { m = null; }
             return m;
         }
@@ -264,8 +264,8 @@ namespace Lanrilin.Magma.Playout.Windows
             // The mutex name includes the hash of the full path, so relative and absolute
             // spellings of the same path map to the same mutex.
             var filename = Path.GetFullPath(string.IsNullOrEmpty(userFilename) ? defaultAppConfig : userFilename);
-            string guid = @"Global\Lanrilin.Magma.Playout." + filename.GetHashCode();
-            try { m = new Mutex(false, guid); }
+            string mutexName = @"Global\Lanrilin.Magma.Playout." + filename.GetHashCode();
+            try { m = new Mutex(false, mutexName); }
             catch { m = null; }
             return m;
         }
@@ -335,10 +335,9 @@ namespace Lanrilin.Magma.Playout.Windows
                     continue;
                 }
 
-                var shortcut = key;
-                if (!Enum.TryParse(shortcut, true, out Key parsedKey))
+                if (!Enum.TryParse(key, true, out Key parsedKey))
                 {
-                    Log.WriteWarning("ApplicationLifecycle.OverideShortcuts: key not recognized: {0}", shortcut);
+                    Log.WriteWarning("ApplicationLifecycle.OverideShortcuts: key not recognized: {0}", key);
                     continue;
                 }
 

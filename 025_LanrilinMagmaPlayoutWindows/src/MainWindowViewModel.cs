@@ -335,8 +335,7 @@ namespace Lanrilin.Magma.Playout.Windows
         /// <param name="e">Event arguments.</param>
         public void AboutExecuted(object sender, ExecutedRoutedEventArgs e)
         {
-            AboutBox myAboutBox = new AboutBox();
-            myAboutBox.ShowDialog();
+            new AboutBox().ShowDialog();
         }
 
         /// <summary>
@@ -688,8 +687,7 @@ namespace Lanrilin.Magma.Playout.Windows
             // Shows message box.
             myDialog.Owner = Application.Current.MainWindow;
             myDialog.Title = "Add new server";
-            bool? retVal = myDialog.ShowDialog();
-            if (retVal.GetValueOrDefault() == true)
+            if (myDialog.ShowDialog() == true)
             {
                 // The server is added only when the dialog returns true. Cancel or close leaves
                 // the list unchanged.
@@ -786,8 +784,7 @@ namespace Lanrilin.Magma.Playout.Windows
                 // Shows message box.
                 myDialog.Owner = Application.Current.MainWindow;
                 myDialog.Title = "Edit server";
-                bool? retVal = myDialog.ShowDialog();
-                if (retVal.GetValueOrDefault() == true)
+                if (myDialog.ShowDialog() == true)
                 {
                     EditSelectedServer.UpdateGraphicServer(SelectedServerForEditing);
                 }
@@ -1425,7 +1422,7 @@ namespace Lanrilin.Magma.Playout.Windows
         /// This counter is static, so all instances share it, and it persists until the process
         /// ends.
         /// </summary>
-        private static int _test_remove_me_frame = 0;
+        private static int _jogFrameCount = 0;
 
         /// <summary>
         /// Called when the VideoJog command has executed.
@@ -1438,9 +1435,9 @@ namespace Lanrilin.Magma.Playout.Windows
             // still refreshes the text.
             if (e.Parameter is int nrFrames)
             {
-                _test_remove_me_frame += nrFrames;
+                _jogFrameCount += nrFrames;
             }
-            StatusText = $"Frame: {_test_remove_me_frame}";
+            StatusText = $"Frame: {_jogFrameCount}";
         }
 
         /// <summary>
@@ -1830,12 +1827,12 @@ namespace Lanrilin.Magma.Playout.Windows
 			if (cmdToSend == GraphicServerCommand.Play)
 			{
 				var eventualGraphic = GetGraphic(sLayerLabel, sChannelLabel);
-				var layerVM = NavigationViewModel.ProductionViewModel.Play(eventualGraphic ?? new Graphic { Layer = sLayerLabel });
+				NavigationViewModel.ProductionViewModel.Play(eventualGraphic ?? new Graphic { Layer = sLayerLabel });
 			}
 			else if (cmdToSend == GraphicServerCommand.Stop)
 			{
 				var eventualGraphic = GetGraphic(sLayerLabel, sChannelLabel);
-				var layerVM = NavigationViewModel.ProductionViewModel.Stop(eventualGraphic ?? new Graphic { Layer = sLayerLabel });
+				NavigationViewModel.ProductionViewModel.Stop(eventualGraphic ?? new Graphic { Layer = sLayerLabel });
 			}
             return;
         }
@@ -2040,8 +2037,8 @@ namespace Lanrilin.Magma.Playout.Windows
                     var tag = anyCfgLanguage.Attribute("tag").Value;
                     // A language is kept only when enabled parses to true. Bad entries are logged
                     // and skipped.
-                    var enabled1 = bool.Parse(anyCfgLanguage.Attribute("enabled").Value);
-                    if (enabled1)
+                    var enabled = bool.Parse(anyCfgLanguage.Attribute("enabled").Value);
+                    if (enabled)
                     {
                         m_languages.Add(tag);
                     }
@@ -2135,12 +2132,7 @@ namespace Lanrilin.Magma.Playout.Windows
                     var pNodes = ReadParameters(anyCfg);
                     foreach (var pNode in pNodes)
                     {
-                        // The factory is cast to the concrete ComponentFactory to reach
-                        // CreateComponent. A factory of any other type makes the cast throw, which
-                        // is logged per device element.
-                        IVideoDevice device = 
-                            ((Lanrilin.Magma.Playout.Core.ComponentModel.Factory.ComponentFactory)m_appContext.Factory)
-                            .CreateComponent<IVideoDevice>(componentConfig, pNode, null);
+                        IVideoDevice device = m_appContext.Factory.CreateComponent<IVideoDevice>(componentConfig, pNode, null);
 
                         if (device != null)
                         {

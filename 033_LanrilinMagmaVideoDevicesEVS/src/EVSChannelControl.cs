@@ -63,15 +63,13 @@ namespace Lanrilin.Magma.VideoDevices.EVS
 			// Needs m_VideoContainer to be set; a device that is not a container makes this throw.
 			foreach (string id in from x in m_VideoContainer.GetVideoList() select x.VideoID)
 			{
-				string lsmid = id;
-				EVSManager.Instance().GetClipByLSMID(lsmid);
+				EVSManager.Instance().GetClipByLSMID(id);
 			}
 		}
 
 		void m_sonyPlayer_OnLSMID(object sender, Playout.Core.VideoDevices.VideoAddedEventArgs e)
 		{
-			string lsmid = e.VideoID;
-			EVSManager.Instance().GetClipByLSMID(lsmid);
+			EVSManager.Instance().GetClipByLSMID(e.VideoID);
 		}
 
 		private void AddPhaseTimeCodeToTSVideoManager(XmlDocument phaseXML, CRS_PhaseCode phaseCode, string phaseName)

@@ -40,7 +40,7 @@ namespace Lanrilin.OnStage.Graphics.Transformer
 			if (configItems.ContainsKey("extensionFiles"))
 			{
 				// Comma-separated paths, read in order after the embedded scripts.
-				extensionFiles = configItems["extensionFiles"].ToString().Split(',');
+				extensionFiles = configItems["extensionFiles"].Split(',');
 			}
 			if (configItems.ContainsKey("loadResources"))
 			{

@@ -248,8 +248,7 @@ namespace Lanrilin.OnStage.Graphics.Transformer.Transformers
 			if (this.script == null || ReloadTransformer)
 			{
 				// When no recompile is needed, scriptCode is ignored and the cached script runs.
-				bool compile = CompileScript(scriptCode);
-				if (!compile)
+				if (!CompileScript(scriptCode))
 				{
 					return default(TOutput);
 				}
@@ -264,8 +263,7 @@ namespace Lanrilin.OnStage.Graphics.Transformer.Transformers
 					ReloadTransformer = reload;
 				}
 			}
-			TOutput result = RunScript(input, parameters);
-			return result;
+			return RunScript(input, parameters);
 		}
 	}
 }
