@@ -189,7 +189,7 @@ namespace Lanrilin.Magma.Playout.Windows
 						subItem.Name = "MainMenu_" + String.Join("_", headers.Select(x => x.Replace(" ", "")).ToArray());
 						
 						// Top-level entries are inserted before the last main menu item, so that
-						// item stays at the end; with the XAML as shown, that item is About.
+						// item stays at the end; in MainWindowView.xaml that item is About.
 						if (currentMenu == m_menu)
 						{
 							//The menu is the main menu => add the sub menu at the index Count - 1
@@ -378,13 +378,13 @@ namespace Lanrilin.Magma.Playout.Windows
 
 				if (previewPluginContentId == _previewPluginOnAir)
 				{
-					var joViewModel = m_navigationView.DataContext as NavigationViewModel;
+					var navigationViewModel = m_navigationView.DataContext as NavigationViewModel;
 					
 					// OnAir content has to be loaded inside dedicated OnAir docking
-					if(afterLoad == false && joViewModel.ProductionViewModel.OnAirPanelMode == ProductionViewModel.OnAirPanelType.Discovery)
+					if(afterLoad == false && navigationViewModel.ProductionViewModel.OnAirPanelMode == ProductionViewModel.OnAirPanelType.Discovery)
 						m_navigationView.ReplaceOnAirPanel(wpfPreviewPlugin);
 				
-					if (joViewModel.ProductionViewModel.OnAirPanelMode != ProductionViewModel.OnAirPanelType.Static)
+					if (navigationViewModel.ProductionViewModel.OnAirPanelMode != ProductionViewModel.OnAirPanelType.Static)
 						continue;
 				}
 

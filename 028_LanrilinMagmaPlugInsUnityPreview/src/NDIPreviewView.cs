@@ -148,7 +148,7 @@ namespace Lanrilin.Magma.PlugIns.UnityPreview
 
             // Reading Handle forces the WinForms panel to create its native window, which
             // SetParent needs as the new parent.
-            var handleOne = processPanel.Handle.ToInt32();
+            var panelHandle = processPanel.Handle.ToInt32();
 
             processPanel.SizeChanged += OnResize;
             lastWidth = processPanel.Width;
@@ -162,7 +162,6 @@ namespace Lanrilin.Magma.PlugIns.UnityPreview
                 // Waits at most 2000 ms; the loop below then polls every 100 ms until the process
                 // reports a main window, exits, or 30 s pass.
                 process.WaitForInputIdle(2000);
-                var h = process.MainWindowHandle;
                 var deadline = DateTime.UtcNow.AddSeconds(30);
                 while (process.MainWindowHandle == IntPtr.Zero)
                 {

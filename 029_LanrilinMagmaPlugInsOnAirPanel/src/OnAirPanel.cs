@@ -86,10 +86,10 @@ namespace Lanrilin.Magma.PlugIns.OnAirPanel
 			// A missing url key leaves _url null, which is then passed to the browser when the tab
 			// loads.
 			_url = m_AppContext.Config?.Get(OnAirPanel.Folder + "/url").Value;
-			var tN = m_AppContext.Config?.Get(OnAirPanel.Folder + "/tabName").Value;
+			var tabName = m_AppContext.Config?.Get(OnAirPanel.Folder + "/tabName").Value;
 			// The tab keeps "ON AIR" unless a tabName is configured.
-			if (tN != null)
-				_tabName = tN;
+			if (tabName != null)
+				_tabName = tabName;
 		}
 
 		private void OnLoad(object sender, RoutedEventArgs e)
@@ -139,24 +139,24 @@ namespace Lanrilin.Magma.PlugIns.OnAirPanel
 		{
 			if (e.PropertyName == "ConnectionStatus")
 			{
-				var isConnected = false;
-				var value = false;
-				var needSend = (sender as IServerComm);
-				if (needSend.ConnectionStatus == ConnectionStatusType.CONNECTED)
+				var statusKnown = false;
+				var connected = false;
+				var serverComm = (sender as IServerComm);
+				if (serverComm.ConnectionStatus == ConnectionStatusType.CONNECTED)
 				{
-					isConnected = true;
-					value = true;
+					statusKnown = true;
+					connected = true;
 				}
-				else if (needSend.ConnectionStatus == ConnectionStatusType.DISCONNECTED)
+				else if (serverComm.ConnectionStatus == ConnectionStatusType.DISCONNECTED)
 				{
-					isConnected = true;
-					value = false;
+					statusKnown = true;
+					connected = false;
 				}
 				// Only CONNECTED (true) and DISCONNECTED (false) reach the page; any other
 				// status is dropped.
-				if (!isConnected) return;
-				var serverName = GetServerNameByConnectionString(needSend.Connection);
-				_browser.ExecuteScriptAsyncWhenPageLoaded($"D3uConnectionChange({JsonConvert.SerializeObject(value)}, `{serverName}`)");
+				if (!statusKnown) return;
+				var serverName = GetServerNameByConnectionString(serverComm.Connection);
+				_browser.ExecuteScriptAsyncWhenPageLoaded($"D3uConnectionChange({JsonConvert.SerializeObject(connected)}, `{serverName}`)");
 			}
 		}
 
@@ -255,14 +255,14 @@ namespace Lanrilin.Magma.PlugIns.OnAirPanel
 					// get a program channel and a null preview, and with none, both are null.
 					var preview = channelsList.Count > 1 ? new GraphicsChannel(channelsList[1]) : null;
 					var program = channelsList.Count > 0 ? new GraphicsChannel(channelsList[0]) : null;
-					var server = layers[i];
+					var layerName = layers[i];
 					strBuilder.Clear();
 					strBuilder.Append("L");
 					// Layer ids are one-based by position, so layers ["a","b"] get ids "L1" and
 					// "L2", and each layer's name is the string the page sent.
 					strBuilder.Append(i + 1);
 					var layerId = strBuilder.ToString();
-					var layer = new GraphicsLayer(new GraphicsLayerDesc(GraphicsLayerId.New(), server, layerId, string.Empty), preview, program);
+					var layer = new GraphicsLayer(new GraphicsLayerDesc(GraphicsLayerId.New(), layerName, layerId, string.Empty), preview, program);
 					mainViewModel.NavigationViewModel.ProductionViewModel.Layers.Add(new LayerViewModel(layer));
 				}
 				LayerChannelManager.PopulateFromDiscovery(channels, layers);

@@ -185,13 +185,13 @@ namespace Lanrilin.Magma.VideoDevices.EVS
                     // dictionary key.
                     string id = GetRelativeID(c.Attribute("LSMID").Value);
                     string name = c.Attribute("Name").Value;
-                    Clip wri = new Clip(id, name);
+                    Clip clip = new Clip(id, name);
                     XAttribute attribute = c.Attribute("Update");
                     if (attribute != null)
                     {
-                      wri.Update = DateTime.ParseExact(attribute.Value, timeFormat, System.Globalization.CultureInfo.InvariantCulture).ToUniversalTime();
+                      clip.Update = DateTime.ParseExact(attribute.Value, timeFormat, System.Globalization.CultureInfo.InvariantCulture).ToUniversalTime();
                     }
-                    list.Add(id, wri);
+                    list.Add(id, clip);
                   }
                 }
               }
@@ -406,14 +406,14 @@ namespace Lanrilin.Magma.VideoDevices.EVS
           Dictionary<string, Clip> fromdatabase = LoadList();
           // Only names of clips already held in memory are refreshed. Entries added or removed in
           // the file by someone else are not merged in, and Update times are not copied.
-          foreach (KeyValuePair<string, Clip> id in fromdatabase)
+          foreach (KeyValuePair<string, Clip> entry in fromdatabase)
           {
-            Clip clipdatabase = id.Value;
+            Clip clipdatabase = entry.Value;
 
             // se l'indice è presente in lista, effettua il controllo se è stato modificato il nome
             if (list.ContainsKey(clipdatabase.ID))
             {
-              Clip clip = list[id.Key];
+              Clip clip = list[entry.Key];
               if (clipdatabase.Name != clip.Name)
               {
                 clip.Name = clipdatabase.Name;

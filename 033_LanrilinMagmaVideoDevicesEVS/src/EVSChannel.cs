@@ -227,21 +227,21 @@ namespace Lanrilin.Magma.VideoDevices.EVS
             }
 
             // Imposta default per il bits stop
-            nParity = 1;
+            int nStopBits = 1;
             m_COMPortBitsStop = StopBits.One;
             // Only 0, 1 and 2 map to stop bits. Other values keep One. StopBits.None is rejected
             // by SerialPort when it is set.
-            if (pChannelConfig.Attributes["ComBitsStop"] != null && Int32.TryParse(pChannelConfig.Attributes["ComBitsStop"].Value, out nParity))
+            if (pChannelConfig.Attributes["ComBitsStop"] != null && Int32.TryParse(pChannelConfig.Attributes["ComBitsStop"].Value, out nStopBits))
             {
-                if (nParity == 0)
+                if (nStopBits == 0)
                 {
                     m_COMPortBitsStop = StopBits.None;
                 }
-                else if (nParity == 1)
+                else if (nStopBits == 1)
                 {
                     m_COMPortBitsStop = StopBits.One;
                 }
-                else if (nParity == 2)
+                else if (nStopBits == 2)
                 {
                     m_COMPortBitsStop = StopBits.Two;
                 }
@@ -405,7 +405,7 @@ namespace Lanrilin.Magma.VideoDevices.EVS
                 m_sony9PinVideoPlayer_private = new EVSVideoPlayer(
                     m_COMPort, m_COMPortSpeed, m_COMPortParity, m_COMPortDataBits, m_COMPortBitsStop,
                     FRAME_RATE,
-                    false,
+                    HAS_DROP_FRAMES,
                     m_syncCtx,
                     m_bUseTimeCodeOffset, m_channelSyncTimeout, m_channelLoadDBTimeout, m_syncSendTimeout,
                     "", "", null

@@ -540,16 +540,14 @@ public class EVSVideoPlayer : IVideoPlayer, IVideoRecorder, IVideoProxy, IVideoT
     {
         log.WriteDebug("Sending PresetCueIn command, Frame={0}", timeCodeCueIn);
 
-        long lFrame = timeCodeCueIn;
-        TimeBytes tb = ConvertFrameToTimeBytes(lFrame);
+        TimeBytes tb = ConvertFrameToTimeBytes(timeCodeCueIn);
         InternalSend(0x64, 0xA0, tb.ff, tb.ss, tb.mm, tb.hh);
     }
     public void PresetCueOut(long timeCodeCueOut)
     {
         log.WriteDebug("Sending PresetCueIn command, Frame={0}", timeCodeCueOut);
 
-        long lFrame = timeCodeCueOut;
-        TimeBytes tb = ConvertFrameToTimeBytes(lFrame);
+        TimeBytes tb = ConvertFrameToTimeBytes(timeCodeCueOut);
         InternalSend(0x64, 0xA1, tb.ff, tb.ss, tb.mm, tb.hh);
     }
 
@@ -969,18 +967,18 @@ public class EVSVideoPlayer : IVideoPlayer, IVideoRecorder, IVideoProxy, IVideoT
             // 0x06 = "request LTC/VITC" - first packet
             // 0x16 = "request LTC/VITC" - second packet 
             {
-                // Keeps the top bit of the frame byte so it can be put back after the offset
+                // Keeps the top bit of the hours byte so it can be put back after the offset
                 // timecode is rewritten. Each byte is BCD: the high nibble is tens and the low
                 // nibble is units, so 0x23 in the seconds byte reads as 2*10 + 3 = 23.
                 byte timecodeSideBits = (byte)(buffer[5] & 128);   // 128 = 0x80 = 10000000
-                timecodeFF = ((buffer[5] & 112) >> 4) * 10 + (buffer[5] & 15);
-                timecodeSS = ((buffer[4] & 112) >> 4) * 10 + (buffer[4] & 15);
-                timecodeMM = ((buffer[3] & 112) >> 4) * 10 + (buffer[3] & 15);
-                // Hours are masked with 48 (0x30), so only two tens bits are used; the duration
-                // and proxy decoders mask hours with 112 (0x70).
-                timecodeHH = ((buffer[2] & 48) >> 4) * 10 + (buffer[2] & 15);
+                timecodeHH = ((buffer[5] & 112) >> 4) * 10 + (buffer[5] & 15);
+                timecodeMM = ((buffer[4] & 112) >> 4) * 10 + (buffer[4] & 15);
+                timecodeSS = ((buffer[3] & 112) >> 4) * 10 + (buffer[3] & 15);
+                // Frames are masked with 48 (0x30), so only two tens bits are used; the duration
+                // and proxy decoders mask frames with 112 (0x70).
+                timecodeFF = ((buffer[2] & 48) >> 4) * 10 + (buffer[2] & 15);
 
-                Timecode timecode = m_timecodeGenerator.Generate(timecodeFF, timecodeSS, timecodeMM, timecodeHH);
+                Timecode timecode = m_timecodeGenerator.Generate(timecodeHH, timecodeMM, timecodeSS, timecodeFF);
 
                 if (m_bUseTimeCodeOffset && m_TimeOffset != 0)
                 {
@@ -992,9 +990,9 @@ public class EVSVideoPlayer : IVideoPlayer, IVideoRecorder, IVideoProxy, IVideoT
 
                     // insert new timecode in buffer
                     e.Buffer[5] = (byte)(tb.hh | timecodeSideBits);
-                    e.Buffer[4] = (byte)tb.mm;
-                    e.Buffer[3] = (byte)tb.ss;
-                    e.Buffer[2] = (byte)tb.ff;
+                    e.Buffer[4] = tb.mm;
+                    e.Buffer[3] = tb.ss;
+                    e.Buffer[2] = tb.ff;
 
                     // compute new checksum
                     int checksum = 0;
@@ -1104,12 +1102,12 @@ public class EVSVideoPlayer : IVideoPlayer, IVideoRecorder, IVideoProxy, IVideoT
                 // Duration of LSM name - outFrame
                 if ((buffer[0] & 0x0F) >= 4)
                 {
-                    int durationFF = ((buffer[5] & 112) >> 4) * 10 + (buffer[5] & 15);
-                    int durationSS = ((buffer[4] & 112) >> 4) * 10 + (buffer[4] & 15);
-                    int durationMM = ((buffer[3] & 112) >> 4) * 10 + (buffer[3] & 15);
-                    int durationHH = ((buffer[2] & 112) >> 4) * 10 + (buffer[2] & 15);
+                    int durationHH = ((buffer[5] & 112) >> 4) * 10 + (buffer[5] & 15);
+                    int durationMM = ((buffer[4] & 112) >> 4) * 10 + (buffer[4] & 15);
+                    int durationSS = ((buffer[3] & 112) >> 4) * 10 + (buffer[3] & 15);
+                    int durationFF = ((buffer[2] & 112) >> 4) * 10 + (buffer[2] & 15);
 
-                    Timecode timecode = m_timecodeGenerator.Generate(durationFF, durationSS, durationMM, durationHH);
+                    Timecode timecode = m_timecodeGenerator.Generate(durationHH, durationMM, durationSS, durationFF);
 
                     m_LastClipDurationTimeCode = timecode;
                     CallEvent((op) =>
@@ -1152,12 +1150,12 @@ public class EVSVideoPlayer : IVideoPlayer, IVideoRecorder, IVideoProxy, IVideoT
                     if (m_bUseTimeCodeOffset && m_TimeOffset != 0)
                     {
                         byte timecodeSideBits = (byte)(buffer[5] & 128);   // 128 = 0x80 = 10000000
-                        int timecodeFF = ((buffer[5] & 112) >> 4) * 10 + (buffer[5] & 15);
-                        int timecodeSS = ((buffer[4] & 112) >> 4) * 10 + (buffer[4] & 15);
-                        int timecodeMM = ((buffer[3] & 112) >> 4) * 10 + (buffer[3] & 15);
-                        int timecodeHH = ((buffer[2] & 112) >> 4) * 10 + (buffer[2] & 15);
+                        int timecodeHH = ((buffer[5] & 112) >> 4) * 10 + (buffer[5] & 15);
+                        int timecodeMM = ((buffer[4] & 112) >> 4) * 10 + (buffer[4] & 15);
+                        int timecodeSS = ((buffer[3] & 112) >> 4) * 10 + (buffer[3] & 15);
+                        int timecodeFF = ((buffer[2] & 112) >> 4) * 10 + (buffer[2] & 15);
 
-                        Timecode timecode = m_timecodeGenerator.Generate(timecodeFF, timecodeSS, timecodeMM, timecodeHH);
+                        Timecode timecode = m_timecodeGenerator.Generate(timecodeHH, timecodeMM, timecodeSS, timecodeFF);
 
                         // offset clock
                         timecode = timecode.AddFrames(-m_TimeOffset);
@@ -1167,9 +1165,9 @@ public class EVSVideoPlayer : IVideoPlayer, IVideoRecorder, IVideoProxy, IVideoT
 
                         // insert new timecode in buffer
                         e.Buffer[5] = (byte)(tb.hh | timecodeSideBits);
-                        e.Buffer[4] = (byte)tb.mm;
-                        e.Buffer[3] = (byte)tb.ss;
-                        e.Buffer[2] = (byte)tb.ff;
+                        e.Buffer[4] = tb.mm;
+                        e.Buffer[3] = tb.ss;
+                        e.Buffer[2] = tb.ff;
 
                         // compute new checksum
                         int checksum = 0;
@@ -1216,11 +1214,10 @@ public class EVSVideoPlayer : IVideoPlayer, IVideoRecorder, IVideoProxy, IVideoT
         // Splits the timecode into whole hours, minutes and seconds plus a frame count, each
         // packed as BCD. For example, 12 frames becomes (1<<4)+2 = 0x12.
         var (ts, fr) = timecode.ToTimeSpanWithFraction();
-        int intFr = fr;
 
         return new TimeBytes()
         {
-            ff = (byte)(((intFr / 10) << 4) + (intFr % 10)),
+            ff = (byte)(((fr / 10) << 4) + (fr % 10)),
             ss = (byte)(((ts.Seconds / 10) << 4) + (ts.Seconds % 10)),
             mm = (byte)(((ts.Minutes / 10) << 4) + (ts.Minutes % 10)),
             hh = (byte)(((ts.Hours / 10) << 4) + (ts.Hours % 10))

@@ -35,7 +35,7 @@ namespace MonoSerialPort
 
         private static void RaiseDataReceived(SerialPort __instance)
         {
-            var chars = new object[] { Activator.CreateInstance(typeof(SerialDataReceivedEventArgs),
+            var invokeArgs = new object[] { Activator.CreateInstance(typeof(SerialDataReceivedEventArgs),
                 BindingFlags.Instance | BindingFlags.NonPublic, null, new object[] { SerialData.Chars }, null) };
             new Thread(() =>
             {
@@ -43,7 +43,7 @@ namespace MonoSerialPort
                 {
                     for (; __instance.IsOpen; Thread.Sleep(5))
                         if (__instance.BytesToRead > 0)
-                            OnDataReceived.Invoke(__instance, chars);
+                            OnDataReceived.Invoke(__instance, invokeArgs);
                 }
                 catch (Exception e) when (e is IOException || !__instance.IsOpen)
                 {

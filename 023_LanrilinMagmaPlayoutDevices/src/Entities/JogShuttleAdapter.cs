@@ -128,8 +128,7 @@ namespace Lanrilin.Magma.Playout.Devices.Entities
         private const int SHUTTLEEVENTBUTTONLAST = 75;              //last event Button
         
         /// <summary>
-        /// These three values are not referenced by the shown callback path, which returns void to
-        /// the SDK.
+        /// Not used: the callback returns void to the SDK.
         /// </summary>
         private const int SHUTTLE_REPORT_HANDLED = 260275;
         private const int SHUTTLE_REPORT_NOT_HANDLED = 270476;
@@ -225,7 +224,7 @@ namespace Lanrilin.Magma.Playout.Devices.Entities
         }
 
         /// <summary>
-        /// This field is set here but not read anywhere in the shown code.
+        /// Set but never read.
         /// </summary>
         private long _lastJogChangeTime = DateTime.UtcNow.Ticks;
         private void raiseJogChanged(int value)
