@@ -43,18 +43,7 @@ namespace Lanrilin.Framework.ISC.Core.ConnectedEndpoint
 		{
 			// base Close
 			CloseAndRemoveAllSessions(false, true);
-			IEnumerable<DirectConnectedEndpoint> eps = new List<DirectConnectedEndpoint>();
-			lock (locker)
-			{
-				if (started)
-				{
-					eps = GetAndClearConnectedDirectEndpoints();
-					physicalLocalEndpoints = null;
-					client.Close();
-					started = false;
-				}
-			}
-			CloseDirectEndpoints(eps);
+			StopClient();
 
 			// unregister client direct connection
 			client = null;
@@ -144,33 +133,36 @@ namespace Lanrilin.Framework.ISC.Core.ConnectedEndpoint
 
 			// disconneto endpoint e unregistro client
 			if (unregisterClient)
+				StopClient();
+		}
+
+		private void StopClient()
+		{
+			// dati di connessione del server
+			IEnumerable<DirectConnectedEndpoint> eps = new List<DirectConnectedEndpoint>();
+
+			// Double-checked: the check outside the lock skips locking when the client is
+			// already stopped, and the check inside stops two callers from both closing it.
+			if (started)
 			{
-				// dati di connessione del server
-				IEnumerable<DirectConnectedEndpoint> eps = new List<DirectConnectedEndpoint>();
-
-				// Double-checked: the check outside the lock skips locking when the client is
-				// already stopped, and the check inside stops two callers from both closing it.
-				if (started)
+				lock (locker)
 				{
-					lock (locker)
+					if (started)
 					{
-						if (started)
-						{
-							LogVerbose(string.Format("Stopping CLIENT on physical address {0}", this.serverPhysicalAddress));
+						LogVerbose(string.Format("Stopping CLIENT on physical address {0}", this.serverPhysicalAddress));
 
-							// cattura collezione connessioni
-							eps = GetAndClearConnectedDirectEndpoints();
+						// cattura collezione connessioni
+						eps = GetAndClearConnectedDirectEndpoints();
 
-							physicalLocalEndpoints = null;
-							client.Close();
-							started = false;
-						}
+						physicalLocalEndpoints = null;
+						client.Close();
+						started = false;
 					}
 				}
-
-				// When the client was not running this closes an empty list.
-				CloseDirectEndpoints(eps);
 			}
+
+			// When the client was not running this closes an empty list.
+			CloseDirectEndpoints(eps);
 		}
 
 		#region ### DIRECT CLIENT ###

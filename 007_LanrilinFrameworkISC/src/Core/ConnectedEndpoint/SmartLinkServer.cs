@@ -31,18 +31,7 @@ namespace Lanrilin.Framework.ISC.Core.ConnectedEndpoint
         public override void Dispose()
         {
             CloseAndRemoveAllSessions(false, true);
-            IEnumerable<DirectConnectedEndpoint> eps = new List<DirectConnectedEndpoint>();
-            lock (locker)
-            {
-                if (started)
-                {
-                    eps = GetAndClearConnectedDirectEndpoints();
-                    physicalLocalEndpoints = null;
-                    server.Close();
-                    started = false;
-                }
-            }
-            CloseDirectEndpoints(eps);
+            StopServer();
             server = null;
             base.Dispose();
         }
@@ -85,26 +74,29 @@ namespace Lanrilin.Framework.ISC.Core.ConnectedEndpoint
             CloseAndRemoveSessions(scm, false, true);
 
 			if (stopServer)
+				StopServer();
+        }
+
+        private void StopServer()
+        {
+            IEnumerable<DirectConnectedEndpoint> eps = new List<DirectConnectedEndpoint>();
+			if (started)
 			{
-                IEnumerable<DirectConnectedEndpoint> eps = new List<DirectConnectedEndpoint>();
-				if (started)
+				lock (locker) 
 				{
-					lock (locker) 
+					if (started)
 					{
-						if (started)
-						{
-							LogVerbose(String.Format("Stopping SERVER on physical address {0}", serverPhysicalAddress));
-							eps = GetAndClearConnectedDirectEndpoints();
-							physicalLocalEndpoints = null;
-							server.Close();
-							started = false;
-						}
+						LogVerbose(String.Format("Stopping SERVER on physical address {0}", serverPhysicalAddress));
+						eps = GetAndClearConnectedDirectEndpoints();
+						physicalLocalEndpoints = null;
+						server.Close();
+						started = false;
 					}
 				}
-				// Direct endpoints are closed outside the lock, so their disconnect callbacks
-				// cannot block on locker.
-				CloseDirectEndpoints(eps);
 			}
+			// Direct endpoints are closed outside the lock, so their disconnect callbacks
+			// cannot block on locker.
+			CloseDirectEndpoints(eps);
         }
 
         private void OnDirectEndpointConnected(IConnectedEndpoint ep)
