@@ -419,15 +419,16 @@ namespace Lanrilin.Magma.Common.SocketLib
 
         private void DisposeSocket()
         {
-            if (m_socket != null)
+            // Taken out once, so a receive callback and Dispose never close the same socket twice.
+            Socket socket = Interlocked.Exchange(ref m_socket, null);
+            if (socket != null)
             {
-                if (m_socket.Connected)
+                if (socket.Connected)
                 {
-                    m_socket.Shutdown(SocketShutdown.Both);
-                    m_socket.Disconnect(false);
+                    socket.Shutdown(SocketShutdown.Both);
+                    socket.Disconnect(false);
                 }
-                m_socket.Close();
-                m_socket = null;
+                socket.Close();
             }
         }
 
