@@ -35,6 +35,7 @@ namespace Lanrilin.Magma.VideoDevices.EVS
         private readonly object m_SendLock = new object();         // Taken before the send buffer is filled and released after sending ... 
         private readonly object m_PortLock = new object();         // Taken when serial port is accessed in send and receive
         private readonly AutoResetEvent m_ResponseReceived = new AutoResetEvent(true); // Hold off sending until response is received to previous command
+        private const int ResponseTimeout = 1000;   // ms a command waits for the reply to the previous one before it is sent anyway
 
         private readonly Logger log;
 
@@ -229,9 +230,9 @@ namespace Lanrilin.Magma.VideoDevices.EVS
 
             lock ( m_SendLock )
             {
-                // Blocks until the previous command has been answered; the event starts signalled
-                // so the first send passes at once.
-                m_ResponseReceived.WaitOne();
+                // Waits until the previous command has been answered, or ResponseTimeout has passed;
+                // the event starts signalled so the first send passes at once.
+                m_ResponseReceived.WaitOne(ResponseTimeout);
 
                 lock ( m_PortLock )
                 {
@@ -272,7 +273,7 @@ namespace Lanrilin.Magma.VideoDevices.EVS
             {
                 // SendRaw adds no checksum; data must already be a complete packet and count must
                 // not exceed its length.
-                m_ResponseReceived.WaitOne();
+                m_ResponseReceived.WaitOne(ResponseTimeout);
 
                 lock ( m_PortLock )
                 {
@@ -418,7 +419,7 @@ namespace Lanrilin.Magma.VideoDevices.EVS
         private void ConsumePacket(byte[] packet)
         {
             // With no subscriber, packets are dropped and the reply event is never set here, so
-            // Send waits after its first command.
+            // each Send after the first waits out ResponseTimeout.
             if (OnPacketReceived != null)
             {
                 if (m_WakeOnResponseReceived)

@@ -134,6 +134,25 @@ namespace Lanrilin.Tests.EVS
         }
 
         [Fact]
+        public void ACommandGoesOutWhenTheDeviceLeftTheLastOneUnanswered()
+        {
+            string port = Path.Combine(m_Dir, "silent");
+            var line = StandIn.Pty(port, port + ".box"); // nothing answers on the box's end
+            var sony = new Sony9PinProtocol(Lanrilin.Framework.Logging.Logger.Get("EVS"), port);
+            try
+            {
+                Assert.Null(sony.ErrorString);
+                sony.Send(0x20, 0x01); // play
+                Assert.True(Task.Run(() => sony.Send(0x20, 0x00)).Wait(10000)); // stop
+            }
+            finally
+            {
+                sony.Close();
+                StandIn.Stop(line);
+            }
+        }
+
+        [Fact]
         public async Task WaitableQueueHandsItemsAcrossThreads()
         {
             var queue = new WaitableQueue<int>();
