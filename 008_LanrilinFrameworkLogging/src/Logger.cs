@@ -572,7 +572,6 @@ namespace Lanrilin.Framework.Logging
             /// </summary>
             private void Loop()
             {
-                Status = WorkerStatus.Started;
                 // Errors from a flush are passed to Error and the loop keeps running.
                 while (Status == WorkerStatus.Started)
                 {
@@ -613,6 +612,8 @@ namespace Lanrilin.Framework.Logging
                 {
                     // A worker started again after Stop must wait between flushes once more.
                     outOfBusiness.Reset();
+                    // Set before the thread starts, so a Stop that comes before its first line is kept.
+                    Status = WorkerStatus.Started;
                     var thread = new Thread(new ThreadStart(this.Loop));
                     thread.Name = string.Format("{0}_{1}", name, thread.ManagedThreadId);
                     thread.Start();

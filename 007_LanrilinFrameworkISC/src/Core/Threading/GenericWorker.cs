@@ -23,9 +23,6 @@ namespace Lanrilin.Framework.ISC.Core.Threading
 
         private void Loop()
         {
-            // Status is set on the new thread, so a Stop that lands before this line is
-            // overwritten and the loop still runs.
-            Status = WorkerStatus.Started;
             Begin();
             while (Status == WorkerStatus.Started)
             {
@@ -57,6 +54,8 @@ namespace Lanrilin.Framework.ISC.Core.Threading
                 // Registered with the context so it is stopped when the context releases its
                 // disposables.
                 ISCContext.AddDisposable(this);
+                // Set before the thread starts, so a Stop that comes before its first line is kept.
+                Status = WorkerStatus.Started;
                 SysThread loopThread = new SysThread(Loop);
                 loopThread.Name = string.Format("{0}_{1}", name, loopThread.ManagedThreadId);
                 loopThread.Start();
