@@ -164,9 +164,9 @@ namespace Lanrilin.Framework.Logging
             try
             {
                 // SourceLevels values are cumulative (Error 3, Warning 7, Information 15, All -1
-                // as a signed value). So "<=" means the switch admits this severity, except All,
-                // which as -1 blocks every event-log write here.
-                if (level.Item2 <= _tracer.Switch.Level)
+                // as a signed value, the highest unsigned). So "<=" unsigned means the switch
+                // admits this severity.
+                if ((uint)level.Item2 <= (uint)_tracer.Switch.Level)
                     _eventLogger.WriteEntry(builder.Length > 10000 ?
                         builder.Remove(9997, builder.Length - 9997 - 1).Append("...").ToString() :
                         builder.ToString(),
