@@ -13,6 +13,7 @@ namespace Lanrilin.Framework.ISC.Core.ConnectedEndpoint.Direct
 	public class DirectConnectedEndpoint : DirectSocketManager.NotificationTarget, IConnectedEndpoint
 	{
 		private object locker = new object();
+		private const int MaxMessageLength = 64 * 1024 * 1024; // the largest frame length a peer's header may declare
 
 		protected Socket sock;
 		protected DirectSocketManager sockmgr;
@@ -338,7 +339,7 @@ namespace Lanrilin.Framework.ISC.Core.ConnectedEndpoint.Direct
 						{ // got the msg type
 							currentMsg._mType = (MsgType)currentMsg._data[0];
 							currentMsg._count = BitConverter.ToInt32(currentMsg._data, 1);
-							if (currentMsg._count < 5)
+							if (currentMsg._count < 5 || currentMsg._count > MaxMessageLength)
 								throw new System.IO.InvalidDataException(string.Format("Invalid message length {0}", currentMsg._count));
 							currentMsg._EnsureSize();
 						}
