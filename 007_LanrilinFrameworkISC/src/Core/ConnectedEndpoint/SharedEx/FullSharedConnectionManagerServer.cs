@@ -40,7 +40,7 @@ namespace Lanrilin.Framework.ISC.Core.ConnectedEndpoint.SharedEx
 
 
         /// <summary>
-        /// Written under a lock elsewhere but read without one in OnSessionData.
+        /// Read and written under its own lock.
         /// </summary>
         private System.Collections.Generic.List<FullSharedConnectedEndpointServer> _bridgeEnpoints = new System.Collections.Generic.List<FullSharedConnectedEndpointServer>();
         private Logger _logger;
@@ -131,7 +131,9 @@ namespace Lanrilin.Framework.ISC.Core.ConnectedEndpoint.SharedEx
 
         internal void OnSessionData(string clientPath, string serverPath, byte[] data)
         {
-            var ep = _bridgeEnpoints.FirstOrDefault(b => b.ClientPath == clientPath && b.ServerPath == serverPath);
+            FullSharedConnectedEndpointServer ep;
+            lock (_bridgeEnpoints)
+                ep = _bridgeEnpoints.FirstOrDefault(b => b.ClientPath == clientPath && b.ServerPath == serverPath);
             if (ep != null)
             {
                 lock (queuedData)
