@@ -263,11 +263,13 @@ namespace Lanrilin.Framework.ISC.Data.Shared
 			if (relevanceCompare >= 0)
 				return;
 
-			// The relevance is major
-			_majorRelevances.Add(e.EventPartition);
-
-			// The list is kept sorted with the same comparer used for deciding conflicts.
-			_majorRelevances.Sort(RelevanceComparer);
+			// The relevance is major; the list is kept sorted with the same comparer used for
+			// deciding conflicts.
+			lock (_majorRelevances)
+			{
+				_majorRelevances.Add(e.EventPartition);
+				_majorRelevances.Sort(RelevanceComparer);
+			}
 		}
 
 		/// <summary>
@@ -296,13 +298,15 @@ namespace Lanrilin.Framework.ISC.Data.Shared
 				return;
 		
 			// The relevance is major: update the list
-			_majorRelevances.Remove(e.EventPartition);
+			lock (_majorRelevances)
+				_majorRelevances.Remove(e.EventPartition);
 
 			// Look for waiting commands in the new conditions
 			List<WaitingCommand<T>> expired;
 			// When a higher peer leaves, its pending confirmation is waived. Commands for which it
 			// was the last missing confirmation are released.
 			var list = _cache.FindAll(c => c.Signal(e.EventPartition), out expired);
+			PerformExpired(expired);
 
 			foreach (var command in list)
 			{
@@ -421,6 +425,7 @@ namespace Lanrilin.Framework.ISC.Data.Shared
 			// An incoming command from a lower peer loses to any matching command we are waiting
 			// on. In that case it is neither confirmed nor applied.
 			var queued = _cache.Find(c => c.Command.ConflictsWith(incomingCommand), out expired);
+			PerformExpired(expired);
 
 			if (queued != null)
 			{
@@ -465,21 +470,24 @@ namespace Lanrilin.Framework.ISC.Data.Shared
 		private void HandleEqualCommandNotify(T incomingCommand)
 		{
 			// Create a waiting list if we are not performing the command and there is someone waiting for our opinion
-			if (ResolutionMethod != ConflictResolutionOptions.NoDetect && ResolutionMethod != ConflictResolutionOptions.ConsistentWrites && _majorRelevances.Count > 0)
+			lock (_majorRelevances)
 			{
-				// Skip this wait process if it's a query
-				if ((CollectionCommandOperations)incomingCommand.Operation != CollectionCommandOperations.Query)
+				if (ResolutionMethod != ConflictResolutionOptions.NoDetect && ResolutionMethod != ConflictResolutionOptions.ConsistentWrites && _majorRelevances.Count > 0)
 				{
-					// The waiting list will be filtered out as soon as all the conditions
-					// that allow it to be flushed away are met.
-                    _cache.Add(new WaitingCommand<T>(incomingCommand, _majorRelevances));
+					// Skip this wait process if it's a query
+					if ((CollectionCommandOperations)incomingCommand.Operation != CollectionCommandOperations.Query)
+					{
+						// The waiting list will be filtered out as soon as all the conditions
+						// that allow it to be flushed away are met.
+						_cache.Add(new WaitingCommand<T>(incomingCommand, _majorRelevances));
 
-					// The waiting command receives the list of higher relevances. Each of those
-					// peers must confirm, or leave, before the command is released.
-					_logger.WriteDebug("Added command {0} that will wait for {1} confirmations [{2}]", 
-						incomingCommand.Identifier, 
-						_majorRelevances.Count, 
-                        String.Join(" | ", _majorRelevances.ToArray()));
+						// The waiting command receives the list of higher relevances. Each of those
+						// peers must confirm, or leave, before the command is released.
+						_logger.WriteDebug("Added command {0} that will wait for {1} confirmations [{2}]", 
+							incomingCommand.Identifier, 
+							_majorRelevances.Count, 
+							String.Join(" | ", _majorRelevances.ToArray()));
+					}
 				}
 			}
 
@@ -515,6 +523,7 @@ namespace Lanrilin.Framework.ISC.Data.Shared
 			// Every waiting command that conflicts with a higher peer's command loses, and is
 			// dropped without being applied.
 			var commands = _cache.FindAll(c => c.Command.ConflictsWith(incomingCommand), out expired);
+			PerformExpired(expired);
 
 			// We are the "minor" command here. Check either the timestamp or the relevance of commands and decide
 			// not to process us.
@@ -538,6 +547,18 @@ namespace Lanrilin.Framework.ISC.Data.Shared
 				if (commands.Count > 0)
 					OnPerform(incomingCommand);
 			}
+		}
+
+		/// <summary>
+		/// Commands whose confirmations did not all come within the active time are handled as
+		/// SOLITARY: a pessimistic one is performed now (an optimistic one was applied already).
+		/// </summary>
+		private void PerformExpired(List<WaitingCommand<T>> expired)
+		{
+			if (expired == null || ResolutionMethod != ConflictResolutionOptions.Pessimistic)
+				return;
+			foreach (var command in expired)
+				OnPerform(command.Command);
 		}
 
 		/// <summary>
@@ -614,6 +635,7 @@ namespace Lanrilin.Framework.ISC.Data.Shared
 				// The match is by identifier, not by ConflictsWith, so a confirmation only
 				// releases the command it names.
 				var c = _cache.Find(i => i.Command.Identifier == incomingCommand.Identifier, out expired);
+				PerformExpired(expired);
 
 				if (c == null)
 					return;
@@ -703,8 +725,8 @@ namespace Lanrilin.Framework.ISC.Data.Shared
 			_receiver.ConnectionFailed += HandleSubscriptionFailed;
 			_receiver.Disconnected += HandleUnsubscribed;
 			// Messages, connects and disconnects arrive on the subscriber's threads. Only the
-			// Notify and Confirmed handlers take syncObj, while _majorRelevances is changed
-			// without any lock.
+			// Notify and Confirmed handlers take syncObj; _majorRelevances is read and changed
+			// under its own lock.
 			_receiver.Message += HandleMessage;
 			_receiver.Error += HandleError;
 
