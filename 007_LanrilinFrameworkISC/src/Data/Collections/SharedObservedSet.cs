@@ -1009,10 +1009,11 @@ namespace Lanrilin.Framework.ISC.Data.Collections
 				_logger.WriteDebug("Shared Arrived Command {0} Key={1} Op={2} with relevance {3}", sharedCommand.Identifier, key, operation, sharedCommand.Relevance);
 				// While the aligner for the sender's relevance is running, its commands are queued
 				// and replayed by Receiver.Stop after the alignment, so live updates cannot be
-				// overwritten by older aligned items. Own commands are never deferred.
-				if (sharedCommand.Relevance != Relevance && _aligners[sharedCommand.Relevance].TryDefer(sharedCommand))
+				// overwritten by older aligned items. Own commands, and those of a relevance with
+				// no aligner (nothing is aligning for it), are never deferred.
+				if (sharedCommand.Relevance != Relevance && _aligners.TryGetValue(sharedCommand.Relevance, out var aligner) && aligner.TryDefer(sharedCommand))
 				{
-					_logger.WriteDebug("Shared cannot perform the command {0} Key={1} Op={2}: command relevance is {3} and shared relevance is {4}. Aligner is aligning? {5}", sharedCommand.Identifier, key, operation, sharedCommand.Relevance, Relevance, _aligners[sharedCommand.Relevance].IsAligning());
+					_logger.WriteDebug("Shared cannot perform the command {0} Key={1} Op={2}: command relevance is {3} and shared relevance is {4}. Aligner is aligning? {5}", sharedCommand.Identifier, key, operation, sharedCommand.Relevance, Relevance, aligner.IsAligning());
 					return true;
 				}
 				KeyDefinition storageKey = operation == CollectionCommandOperations.Clear ? null : sharedCommand.Signal.Key;
