@@ -341,9 +341,9 @@ namespace Lanrilin.Framework.ISC.Messaging.Locator
     private void onSourceJoin(string node)
     {
       logger.WriteDebug("Join node:{0}", node);
-      EnsureSource(node);
       lock (combinedDict)
       {
+        EnsureSource(node);
         if (!combinedDict.ContainsKey(mpcNodeName))
           return;
         foreach (var k in combinedDict[mpcNodeName].Keys)
