@@ -73,6 +73,7 @@ namespace Lanrilin.Tests.Isc
                 while (names.TryTake(out _)) { }
                 using (new Peer("publish"))
                     Take(names, n => n.StartsWith("red shape "));
+                subscriber.Dispose(); // and again at the end of the using
             }
         }
 
@@ -105,12 +106,18 @@ namespace Lanrilin.Tests.Isc
             {
                 requester.Connect();
                 Until(() => requester.Status.Current == RequesterStatus.Connected);
+                // a send cancelled by a RequestSending handler leaves the requester free for the next
+                var cancel = true;
+                requester.RequestSending += (s, e) => { e.Cancel = cancel; cancel = false; };
+                requester.Request(IscPeer.Program.Shape(_shape, "cancelled"));
+                Assert.Equal(RequesterStatus.Connected, requester.Status.Current);
                 requester.Request(IscPeer.Program.Shape(_shape, "slow"));
                 var request = Take(held, r => true);
                 requester.Abort();
                 Assert.Equal("slow", Take(aborted, m => true)["name"].GetString());
                 Assert.False(request.Reply(IscPeer.Program.Point(_point, 1, 1)));
                 Assert.Equal(RequesterStatus.Connected, requester.Status.Current);
+                requester.Dispose(); // and again at the end of the using
             }
             executor.Shutdown(1000);
         }
@@ -136,6 +143,7 @@ namespace Lanrilin.Tests.Isc
                 Assert.Equal(new[] { "shape 0", "shape 1" }, query(2, 2));
                 Assert.Equal(new string[0], query(0, 3));
                 Assert.Equal(new long[] { -10, -20, -30, -10, -40 }, Enumerable.Range(0, 5).Select(i => Take(ends, t => true)));
+                client.Dispose(); // and again at the end of the using
             }
         }
 

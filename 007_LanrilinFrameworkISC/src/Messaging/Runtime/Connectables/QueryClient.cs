@@ -427,11 +427,11 @@ namespace Lanrilin.Framework.ISC.Messaging.Runtime.Connectables {
 
 				// Detach comes before Dispose, so the context no longer holds a disposed
 				// dispatcher.
-				if (Threading.Dispatcher != null) {
+				if (Threading?.Dispatcher != null) {
 					EventForwarder.DetachDispatcher(Threading.Context, Threading.Dispatcher);
 					Threading.Dispatcher.Dispose();
 				}
-				Threading.Dispatcher = null;
+				if (Threading != null) Threading.Dispatcher = null;
 
 				if (_requester != null)
 					_requester.Dispose();

@@ -170,11 +170,14 @@ namespace Lanrilin.Framework.ISC.Messaging.Runtime.Connectables {
 
 			OnRequestSending(sender, e);
 
-            // Unlike QueryClient, this ignores e.Cancel: status becomes RequestPending even if a
-            // handler cancelled the send.
-            lock (syncObj)
+            // As in QueryClient, status becomes RequestPending only if no handler cancelled the
+            // send.
+            if (!e.Cancel)
             {
-                Status.ChangeStatus(RequesterStatus.RequestPending, e.InvolvedPartitions, e.EventPartition);
+                lock (syncObj)
+                {
+                    Status.ChangeStatus(RequesterStatus.RequestPending, e.InvolvedPartitions, e.EventPartition);
+                }
             }
 		}
 
@@ -345,11 +348,11 @@ namespace Lanrilin.Framework.ISC.Messaging.Runtime.Connectables {
 
                 ISCContext.Monitoring.Remove(this);
 
-				if (Threading.Dispatcher != null) {
+				if (Threading?.Dispatcher != null) {
 					EventForwarder.DetachDispatcher(Threading.Context, Threading.Dispatcher);
 					Threading.Dispatcher.Dispose();
 				}
-				Threading.Dispatcher = null;
+				if (Threading != null) Threading.Dispatcher = null;
 
 				if (_requester != null) {
 					_requester.Dispose();

@@ -181,11 +181,11 @@ namespace Lanrilin.Framework.ISC.Messaging.Runtime.Connectables
                 ISCContext.Monitoring.Remove(this);
                 // Detaches the dispatcher before disposing it, so the context no longer hands it
                 // events.
-                if (Threading.Dispatcher != null) {
+                if (Threading?.Dispatcher != null) {
                     EventForwarder.DetachDispatcher(Threading.Context, Threading.Dispatcher);
                     Threading.Dispatcher.Dispose();
                 }
-                Threading.Dispatcher = null;
+                if (Threading != null) Threading.Dispatcher = null;
                 if (_subscriber != null) _subscriber.Dispose();
                 _subscriber = null;
             }
