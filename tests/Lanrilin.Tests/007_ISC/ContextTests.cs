@@ -1,9 +1,11 @@
+using System.IO;
 using System.Linq;
 using Lanrilin.Framework.ISC.Core;
 using Lanrilin.Framework.ISC.Core.Configuration;
 using Lanrilin.Framework.ISC.Data.Types;
 using Lanrilin.Framework.Logging;
 using Xunit;
+using File = System.IO.File;
 
 namespace Lanrilin.Tests.Isc
 {
@@ -24,6 +26,24 @@ namespace Lanrilin.Tests.Isc
                 ISCContext.Release();
                 Assert.False(ISCContext.Initialized);
                 Assert.Empty(ISCContext.Repository.MessageTypes);
+            }
+        }
+
+        [Fact]
+        public void InitializesFromConfigurationTextsAsFromTheFiles()
+        {
+            Settings.Directory = IscTest.Folder;
+            ISCContext.Initialize(File.ReadAllText(Path.Combine(IscTest.Folder, "isc-config.xml")).Replace("$PAR:LocatorPort$", IscTest.FreePort().ToString()),
+                File.ReadAllText(Path.Combine(IscTest.Folder, "app-config.xml")));
+            try
+            {
+                Assert.Equal("Test", ISCContext.Application.Parameters["Site"]);
+                Assert.Equal(new[] { "locator", "messaging", "storage" }, ISCContext.Application.Plugins.Keys.OrderBy(k => k));
+            }
+            finally
+            {
+                ISCContext.Release();
+                Application.libConfigXML = Application.appConfigXML = null;
             }
         }
 

@@ -188,6 +188,8 @@ namespace Lanrilin.Framework.ISC.Core.Configuration
             {
                 Application.FrameworkConfiguration = new GenericConfiguration();
                 Application.FrameworkConfiguration.LoadFromXml(XElement.Parse(configXML), true);
+                // Narrowed to its configuration child, as the framework file is.
+                Application.FrameworkConfiguration = Application.FrameworkConfiguration.Get("configuration");
             }
 
             try
