@@ -16,10 +16,12 @@ namespace Lanrilin.Gfx.Anchor.Data.Service
 
         /// <summary>
         /// An entity with controls is always replaced; one without controls is inserted if its Id
-        /// is not stored yet, otherwise replaced.
+        /// is not stored yet, otherwise replaced. Each control is stamped with the form name first,
+        /// as FormRepository.Update does, so GetLink and GetPreview build paths from it.
         /// </summary>
         public bool Update(Form entity)
         {
+            entity.Controls?.ForEach(control => control.Form = entity.Name);
             if(entity.Controls == null || !entity.Controls.Any()) //controllo non presente, verifico se il form non esiste e faccio insert
             {
                 var f = _repository.Get(entity.Id);

@@ -27,7 +27,7 @@ namespace Lanrilin.Tests.AnchorData
                 Assert.True(service.Update(new Form { Project = "News", Name = "Old", IsActive = false }));
 
                 Assert.Equal(new[] { "Lower Thirds" }, service.GetActiveForms("News").Select(f => f.Name));
-                Assert.Equal(3, service.GetByName("Lower Thirds").Controls.Single().ControlId);
+                Assert.Equal("Lower Thirds-3-red", service.GetByName("Lower Thirds").Controls.Single().GetLink("red"));
                 Assert.Equal(3, service.GetGraphicControls("gfx/lower").Single().ControlId);
             }
             Directory.Delete(Path.GetDirectoryName(file.FolderPath), true);
