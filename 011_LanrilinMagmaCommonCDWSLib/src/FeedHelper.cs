@@ -19,10 +19,10 @@ namespace Lanrilin.Magma.Common.CDWSLib
 	public class FeedHelper
 	{
         /// <summary>
-        /// Shared by all instances and all callers; isFirstNextDate sets it once and nothing in
-        /// this class clears it.
+        /// Kept per instance, so each transform given a new FeedHelper marks its own next session;
+        /// isFirstNextDate sets it once and nothing in this class clears it.
         /// </summary>
-        private static bool foundCurrent = false;
+        private bool foundCurrent = false;
 
         /// <summary>
         /// Bit 1 of the flags marks an official lineup. Empty or null input is false; non-numeric
@@ -226,6 +226,20 @@ namespace Lanrilin.Magma.Common.CDWSLib
                     if (isRecoveredBalls((UInt64.Parse(type)), (UInt64.Parse(attribute)), (UInt64.Parse(passingStatus))))
                         return "recoveredBalls";
 
+                    // Crosses and goalkeeper kicks counted as passes are tested before the pass
+                    // labels, which would otherwise take them.
+                    if (isCrossesNotCompleted((UInt64.Parse(type)), (UInt64.Parse(attribute)), (UInt64.Parse(passingStatus))))
+                        return "crossNotCompleted";
+
+                    if (isCrossesCompleted((UInt64.Parse(type)), (UInt64.Parse(attribute)), (UInt64.Parse(passingStatus))))
+                        return "crossCompleted";
+
+                    if (isGoalKeeperKickNotCompleted((UInt64.Parse(type)), (UInt64.Parse(attribute)), (UInt64.Parse(passingStatus))))
+                        return "goalKeeperKickNotCompleted";
+
+                    if (isGoalKeeperKickCompleted((UInt64.Parse(type)), (UInt64.Parse(attribute)), (UInt64.Parse(passingStatus))))
+                        return "goalKeeperKickCompleted";
+
                     if (isPassesCompletedLong((UInt64.Parse(type)), (UInt64.Parse(attribute)), (UInt64.Parse(passingStatus))))
                         return "passesCompletedLong";
 
@@ -253,20 +267,8 @@ namespace Lanrilin.Magma.Common.CDWSLib
                     if (isDeliveryIntoPenltyArea((UInt64.Parse(type)), (UInt64.Parse(passingStatus))))
                         return "deliveryIntoPenaltyArea";
 
-                    if (isCrossesNotCompleted((UInt64.Parse(type)), (UInt64.Parse(attribute)), (UInt64.Parse(passingStatus))))
-                        return "crossNotCompleted";
-
-                    if (isCrossesCompleted((UInt64.Parse(type)), (UInt64.Parse(attribute)), (UInt64.Parse(passingStatus))))
-                        return "crossCompleted";
-
                     if (isCrosses((UInt64.Parse(type)), (UInt64.Parse(attribute))))
                         return "cross";
-
-                    if (isGoalKeeperKickNotCompleted((UInt64.Parse(type)), (UInt64.Parse(attribute)), (UInt64.Parse(passingStatus))))
-                        return "goalKeeperKickNotCompleted";
-
-                    if (isGoalKeeperKickCompleted((UInt64.Parse(type)), (UInt64.Parse(attribute)), (UInt64.Parse(passingStatus))))
-                        return "goalKeeperKickCompleted";
 
                     if (isGoalKeeperKick((UInt64.Parse(type)), (UInt64.Parse(attribute))))
                         return "goalKeeperKick";
@@ -1352,10 +1354,10 @@ namespace Lanrilin.Magma.Common.CDWSLib
 
         /// <summary>
         /// Returns "true" for only the first session whose date is on or after today, and "false"
-        /// for every later call. The flag that makes this happen is static, so it is shared by
-        /// every caller in the process and is never reset here.
+        /// for every later call on this instance. The flag that makes this happen is never reset
+        /// here.
         /// </summary>
-        public static string isFirstNextDate(string sessionDate, string today)
+        public string isFirstNextDate(string sessionDate, string today)
         {
             string first = "false";
             if (today != string.Empty && sessionDate != string.Empty)
@@ -1366,8 +1368,8 @@ namespace Lanrilin.Magma.Common.CDWSLib
                 System.DateTime sessionDate_ = new System.DateTime(int.Parse(sessionDate.Substring(0, 4)), int.Parse(sessionDate.Substring(5, 2)), int.Parse(sessionDate.Substring(8, 2)));
                 if (today_ <= sessionDate_)
                 {
-                    // Once one date has matched, the flag stays set, so a later call for a
-                    // different list still answers "false".
+                    // Once one date has matched, the flag stays set, so a later call on this
+                    // instance, even for a different list, answers "false".
                     if (!foundCurrent)
                     {
                         first = "true";

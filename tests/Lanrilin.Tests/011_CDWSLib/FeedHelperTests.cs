@@ -45,15 +45,19 @@ namespace Lanrilin.Tests.CDWSLib
                 "<xsl:value-of select=\"concat(f:formatDate(@start, 'dd/MM HH:mm'), '|', f:getVenueDataByUTC(@start, '72000000', 'HH:mm'))\"/>" +
                 "</xsl:template></xsl:stylesheet>");
 
-            var args = new XsltArgumentList();
-            args.AddExtensionObject("urn:cdws-feed", new FeedHelper());
             var xslt = new Xslt();
             xslt.Load("feed", Path.Combine(dir, "feed.xsl"));
 
-            Assert.Equal(
-                "goal|9&rsquo; + 2|37.5%;shotsOffTargetWoodworks|1&rsquo;|100%;passesCompletedLong|0&rsquo;|0%;" +
-                "Booked,Absent,Fielded,a.b.c.falsetruefalse01/05 20:00|22:00",
-                xslt.Transform("feed", Path.Combine(dir, "feed.xml"), args));
+            // each render, with its own helper, marks its own next session
+            for (int render = 0; render < 2; render++)
+            {
+                var args = new XsltArgumentList();
+                args.AddExtensionObject("urn:cdws-feed", new FeedHelper());
+                Assert.Equal(
+                    "goal|9&rsquo; + 2|37.5%;shotsOffTargetWoodworks|1&rsquo;|100%;passesCompletedLong|0&rsquo;|0%;" +
+                    "Booked,Absent,Fielded,a.b.c.falsetruefalse01/05 20:00|22:00",
+                    xslt.Transform("feed", Path.Combine(dir, "feed.xml"), args));
+            }
         }
 
         [Fact]
@@ -67,6 +71,9 @@ namespace Lanrilin.Tests.CDWSLib
             Assert.Equal("doubleYellowcard", helper.getMarkType("12", "0", "0", "Committed", "main"));
             Assert.Equal("", helper.getMarkType("1", "0", "0", "", "main"));
             Assert.Equal("timing", helper.getMarkType("1024", "0", "0", "", "all"));
+            // a cross or a goalkeeper kick counted as a pass keeps its own label
+            Assert.Equal("crossCompleted", helper.getMarkType("1", "1", "33", "", "all"));
+            Assert.Equal("goalKeeperKickNotCompleted", helper.getMarkType("1", "34359738368", "32", "", "all"));
             Assert.Equal("Resume", helper.timingToString(0x20000));
         }
 
