@@ -151,12 +151,7 @@ namespace Lanrilin.Magma.VideoDevices.EVS
 		{
 			// Salvataggio e aggiunta database
 			string lsmid = m_VideoContainer.GetAvailableVideoID();
-			// The generated ID and name are replaced just below, so only the fixed values reach
-			// the device and the catalogue.
 			string clipname = string.Format("Clip {0} {1} [{2}]", DateTime.Now.ToShortDateString(), DateTime.Now.ToShortTimeString(), lsmid);
-
-			lsmid = "lsmid";
-			clipname = "clipname";
 
 			// The ID is preset before saving so the device stores the clip under that ID.
 			m_VideoContainer.PresetVideoID(lsmid);
