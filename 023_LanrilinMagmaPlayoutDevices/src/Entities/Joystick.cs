@@ -135,11 +135,13 @@ namespace Lanrilin.Magma.Playout.Devices.Entities
 				if (n == Winmm.JOYERR_NOERROR)
 				{
 					int currentState = pji.dwButtons;
-					// With no button down, the POV value is used as the state instead, so
-					// direction angles are tested as button bits below; a POV of 0 (up) is
-					// replaced with 36000 so it is told apart from "nothing pressed".
+					// With no button down, the POV value is used as the state instead; a POV of
+					// 0 (up) is replaced with 36000 so it is told apart from "nothing pressed".
 					if (currentState == 0 && (currentState = pji.dwPOV) == 0)
 						currentState = JOYSTICK_UPARROW;
+					// A direction angle stands for its pad button below (left 11, down 12,
+					// right 13, up 14), not for the button bits of its value.
+					int buttons = currentState == pji.dwButtons ? currentState : currentState % JOYSTICK_RIGHTARROW == 0 ? 1 << (13 - currentState / JOYSTICK_RIGHTARROW % 4) : 0;
 
 					//filter axis events
 					if (currentState != JOYSTICK_NOARROW)
@@ -149,7 +151,7 @@ namespace Lanrilin.Magma.Playout.Devices.Entities
 						for (int k = 0; k < NB_JOYSTICK_BUTTONS; k++)
 						{
 							int bit = (int)Pow(2, k);
-							if ((currentState & bit) == bit)
+							if ((buttons & bit) == bit)
 							{
 								var joystickButtonDown = JoystickButtonDown;
 								joystickButtonDown?.Invoke(this, new JoystickEventArgs { EventType = JoystickEvent.JoyButton1Pressed + k, JoystickID = item });
