@@ -438,11 +438,11 @@ namespace Lanrilin.Magma.Playout.Windows
             // and the LastGraphicOnAir reset still happen.
             if(NavigationViewModel.ProductionViewModel.ProductionWorkflow == ProductionWorkflowMode.FLEXY)
             {
-                SendGraphicServerCommand(GraphicServerCommand.Clear, sLayerLabel: layerViewModel.Label, sChannelLabel: channel);
+                SendGraphicServerCommand(GraphicServerCommand.Clear, sLayerLabel: layerViewModel?.Label, sChannelLabel: channel);
             }
             else if (NavigationViewModel.ProductionViewModel.ProductionWorkflow == ProductionWorkflowMode.FIRM)
             {
-                SendGraphicServerCommand(GraphicServerCommand.ClearAll, sLayerLabel: layerViewModel.Label);
+                SendGraphicServerCommand(GraphicServerCommand.ClearAll, sLayerLabel: layerViewModel?.Label);
             }
             // Setting null makes the navigation panel show "..." and "----".
             LastGraphicOnAir = null;
@@ -2420,7 +2420,8 @@ namespace Lanrilin.Magma.Playout.Windows
             NavigationViewModel.ActiveNavigation = editNavigation as IWpfNavigation;
 
             // Sometimes when switching tabs, a glitch appears and the webview in which we want to display the graphic is not active yet.
-            // For this reason, here we put a little interval.
+            // For this reason, here we put a little interval. The rest runs back on the calling
+            // (UI) thread, since it works on the navigations.
             Task.Delay(100).ContinueWith(t =>
             {
                 // Try to retrieve the navigation containing the selected graphic
@@ -2452,7 +2453,7 @@ namespace Lanrilin.Magma.Playout.Windows
                     // Load data inside edit navigation.
                     editNavigation.Edit(strData);
                 }
-            });
+            }, TaskScheduler.FromCurrentSynchronizationContext());
         }
 
         private string ProcessOnAirProvider(Graphic graphic, Dictionary<string, object> additionalParameters, GraphicServer aServer, IOnAirProvider anOnAirProvider)
