@@ -341,7 +341,10 @@ namespace Lanrilin.Framework.Logging
                     }
                     else
                     {
-                        Listeners.Add(conf.Get("name").Value, LoadPlugin(conf.Get("assembly").Value, conf.Get("classname").Value, conf.Get("configuration")));
+                        TraceListener pluginListener = LoadPlugin(conf.Get("assembly").Value, conf.Get("classname").Value, conf.Get("configuration"));
+                        pluginListener.Name = conf.Get("name").Value;
+                        pluginListener.Filter = new ChangeableLevelFilter(_listenerLevels[pluginListener.Name]);
+                        Listeners.Add(pluginListener.Name, pluginListener);
                     }
                 }
                 // Flush interval in milliseconds, 3000 by default. A value that isn't an integer

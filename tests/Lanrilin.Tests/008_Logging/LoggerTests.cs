@@ -1,3 +1,4 @@
+using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using System.Xml.Linq;
@@ -16,7 +17,9 @@ namespace Lanrilin.Tests.Logging
             var config = new GenericConfiguration(XElement.Parse(
                 "<application><logging><level>Warning</level><listeners><listener><name>D3XmlTraceListener</name>" +
                 "<configuration><init><filespath>" + dir + "/</filespath></init><level>All</level></configuration>" +
-                "</listener></listeners><sources><source><name>Verbose</name><level>All</level></source></sources></logging></application>"));
+                "</listener><listener><name>Plugin</name><assembly>" + typeof(Logger).Assembly.Location + "</assembly>" +
+                "<classname>Lanrilin.Framework.Logging.Listeners.D3XmlTraceListener</classname><configuration><init><filespath>" + dir +
+                "/plugin/</filespath></init><level>Error</level></configuration></listener></listeners><sources><source><name>Verbose</name><level>All</level></source></sources></logging></application>"));
 
             Logger.ReleaseAll();
             Logger.Create(config);
@@ -25,6 +28,10 @@ namespace Lanrilin.Tests.Logging
                 Logger.Get("Quiet").WriteInfo("hidden {0}", 1);
                 Logger.Get("Quiet").WriteError("shown {0}", 2);
                 Logger.Get("Verbose.Part").WriteDebug("detail {0}", 3);
+                // A listener loaded from its assembly and class takes its configured level, and the level can be changed.
+                Assert.Equal(SourceLevels.Error, Logger.Controller.GetListeners()["Plugin"]);
+                Logger.Controller.SetListenerLevel("Plugin", SourceLevels.Warning);
+                Assert.Equal(SourceLevels.Warning, Logger.Controller.GetListeners()["Plugin"]);
                 // Once a logger exists, a second Create is refused.
                 Assert.Throws<LoggerException>(() => Logger.Create(config));
             }
