@@ -2632,9 +2632,8 @@ namespace Lanrilin.Magma.Playout.Windows
         /// <param name="e">Event arguments.</param>
         public void LoadTransformExecuted(object sender, ExecutedRoutedEventArgs e)
         {
-            // This needs at least one plugin exposing LoadTransform. Without one the field is null
-            // and the call throws.
-            _loadTransform(m_engines);
+            // Handed to every plugin exposing LoadTransform; without one, nothing is done.
+            _loadTransform?.Invoke(m_engines);
         }
 
         /// <summary>
